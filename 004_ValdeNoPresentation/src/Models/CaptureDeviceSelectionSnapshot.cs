@@ -1,0 +1,24 @@
+namespace ValdeNo.Presentation.Models;
+
+/// <summary>
+/// Loading state of the capture device list.
+/// </summary>
+public enum CaptureDeviceInventoryState
+{
+    NotLoaded,
+    Loading,
+    Available,
+    NoDevices,
+    PermissionDenied,
+    Failed
+}
+
+/// <summary>
+/// How a capture device change is handled.
+/// </summary>
+public enum CaptureDeviceChangeAction
+{
+    Ignore,
+    WakeReconnect,
+    EndCurrentSegmentAndReopen
+}

@@ -1,0 +1,12 @@
+namespace ValdeNo.Core.Devices;
+
+/// <summary>
+/// Requested differs from Active, so a request that was asked for but not confirmed stays visible.
+/// </summary>
+public enum RawCaptureState
+{
+    Unknown,
+    NotSupported,
+    Requested,
+    Active
+}

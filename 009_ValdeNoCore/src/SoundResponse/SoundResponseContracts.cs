@@ -1,0 +1,238 @@
+namespace ValdeNo.Core.SoundResponse;
+
+public enum SoundResponseExecutionMode
+{
+    FastOnly = 0,
+    SemanticOnly = 1,
+    FastStartSemanticHold = 2,
+    FastCandidateSemanticConfirm = 3
+}
+
+public enum SoundResponseTriggerCombination
+{
+    Any = 0,
+    All = 1
+}
+
+public enum SoundResponseFastEventKind
+{
+    SingleImpact = 0,
+    RepeatedImpact = 1,
+    SustainedThreshold = 2,
+    LoudnessEventStarted = 3,
+    LoudnessEventEnded = 4,
+    UserDefined = 5
+}
+
+/// <summary>
+/// Numbering starts at 1 and UnknownHighNoise sits at 99 so new categories can fit below it without
+/// renumbering.
+/// </summary>
+public enum SoundResponseProductCategory
+{
+    /// <summary>
+    /// Values are stored in rules, so a category's number must never be reused.
+    /// </summary>
+    VoiceActivity = 1,
+    Pet = 2,
+    MusicOrTelevision = 3,
+    AlarmOrHorn = 4,
+    ToolsOrConstruction = 5,
+    TrafficOrMachinery = 6,
+    HouseholdAppliance = 7,
+    ImpactOrContact = 8,
+    FootstepsOrMovement = 9,
+    LowFrequencyContinuous = 10,
+    UnknownHighNoise = 99
+}
+
+public enum SoundResponseSemanticPresenceRequirement
+{
+    Present = 0,
+    Disappeared = 1
+}
+
+public enum SoundResponseSemanticStabilityMode
+{
+    SingleWindow = 0,
+    ConsecutiveWindows = 1,
+    MedianScore = 2,
+    SpecifiedOccurrences = 3
+}
+
+public enum SoundResponseTriggerPath
+{
+    FastDsp = 0,
+    ProductCategory = 1,
+    RawYamNet = 2,
+    Combined = 3,
+    ManualTest = 4
+}
+
+/// <summary>
+/// Decides what happens when the same rule fires again while its sound is still playing.
+/// </summary>
+public enum SoundResponseRetriggerPolicy
+{
+    RestartFromBeginning = 0,
+    IgnoreWhilePlaying = 1,
+    QueueAfterCurrent = 2
+}
+
+/// <summary>
+/// Decides what happens when different rules want to play at the same time.
+/// </summary>
+public enum SoundResponseConcurrencyPolicy
+{
+    SingleByPriority = 0,
+    AllowMix = 1,
+    InterruptLowerPriority = 2,
+    Queue = 3
+}
+
+public enum SoundResponseHomeActivityPolicy
+{
+    Respond = 0,
+    Ignore = 1,
+    DoNotParticipate = 2
+}
+
+/// <summary>
+/// Same values as MonitoringContaminationPolicy, so the two can be converted by number; keep them
+/// matching.
+/// </summary>
+public enum SoundResponseMonitoringPolicy
+{
+    ContinueAndMark = 0,
+    PauseNewEvents = 1,
+    PauseMonitoring = 2
+}
+
+public enum SoundResponsePauseMonitoringResumePolicy
+{
+    ResumeAutomatically = 0,
+    RequireManualResume = 1
+}
+
+public enum SoundResponseInputDropoutPlaybackPolicy
+{
+    ContinueCurrentPlayback = 0,
+    StopCurrentPlayback = 1
+}
+
+public enum SoundResponseOutputEndpointSelectionMode
+{
+    GlobalDefault = 0,
+    SpecificEndpoint = 1,
+    FollowWindowsDefault = 2
+}
+
+/// <summary>
+/// Unlike SoundResponseOutputEndpointSelectionMode, value 0 here means following the Windows
+/// default.
+/// </summary>
+public enum SoundResponseGlobalOutputSelectionMode
+{
+    FollowWindowsDefault = 0,
+    ExplicitSet = 1
+}
+
+public enum SoundResponseEndpointFallbackPolicy
+{
+    None = 0,
+    GlobalDefault = 1,
+    WindowsDefault = 2
+}
+
+public enum SoundResponsePlaybackMode
+{
+    Once = 0,
+    FixedLoopCount = 1,
+    FixedDuration = 2,
+    UntilUserStops = 3
+}
+
+/// <summary>
+/// Rule states roughly follow the firing sequence from Armed through Cooldown; Faulted and Disabled
+/// sit outside it.
+/// </summary>
+public enum SoundResponseRuleState
+{
+    Disabled = 0,
+    EnabledDisarmed = 1,
+    Armed = 2,
+    Candidate = 3,
+    Triggered = 4,
+    Starting = 5,
+    Playing = 6,
+    Stopping = 7,
+    Cooldown = 8,
+    Faulted = 9
+}
+
+/// <summary>
+/// Operation state values are persisted, so the numbers must stay fixed; new states go at the end.
+/// </summary>
+public enum SoundResponseOperationState
+{
+    Created = 0,
+    Suppressed = 1,
+    Enqueued = 2,
+    OpeningDevice = 3,
+    Rendering = 4,
+    StopRequested = 5,
+    Completed = 6,
+    Failed = 7,
+    SemanticUnconfirmed = 8,
+    AuditPending = 9,
+    /// <summary>
+    /// Used after recovery when it cannot be known whether the sound was actually heard.
+    /// </summary>
+    RecoveredPhysicalOutputUnknown = 10
+}
+
+/// <summary>
+/// None means the operation was not suppressed; every other value names the reason it was skipped.
+/// </summary>
+public enum SoundResponseSuppressionReason
+{
+    None = 0,
+    Disarmed = 1,
+    RuleDisabled = 2,
+    CandidateContaminated = 3,
+    StaleContinuity = 4,
+    Cooldown = 5,
+    DuplicateOperation = 6,
+    LowerPriority = 7,
+    QueueExpired = 8,
+    GlobalStop = 9,
+    Sleeping = 10,
+    EndpointChanged = 11,
+    CandidateContaminationUnknown = 12,
+    RequiresMigrationConfirmation = 13,
+    SemanticConfirmationLate = 14,
+    SameRuleAlreadyActive = 15,
+    DailyActivationLimitReached = 16,
+    HomeActivityIgnored = 17,
+    HomeActivityUnverified = 18,
+    EndpointPendingConfirmation = 19,
+    ConcurrencyBusy = 20,
+    HomeActivityNotPresent = 21,
+    PlaybackLibraryEmpty = 22,
+    SelectedAssetUnavailable = 23,
+    PreparationFailed = 24
+}
+
+public enum SoundResponseStopReason
+{
+    Completed = 0,
+    UserStop = 1,
+    GlobalStop = 2,
+    DeviceDisconnected = 3,
+    Sleep = 4,
+    ApplicationExit = 5,
+    Failure = 6,
+    Preempted = 7,
+    SemanticConfirmationTimedOut = 8,
+    InputDisconnected = 9
+}
