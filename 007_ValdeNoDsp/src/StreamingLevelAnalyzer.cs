@@ -80,7 +80,7 @@ public sealed class StreamingLevelAnalyzer
                     unweighted = 0;
                 }
 
-                float aWeighted = _aWeightingFilters[channel].Process(unweighted);
+                double aWeighted = _aWeightingFilters[channel].Process(unweighted);
                 _channels[channel].Add(unweighted, aWeighted);
             }
 

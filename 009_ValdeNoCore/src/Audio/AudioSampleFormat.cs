@@ -9,5 +9,12 @@ public enum AudioSampleFormat
     Pcm16,
     Pcm24,
     Pcm32,
-    IeeeFloat32
+    IeeeFloat32,
+    UnsignedInt8 = Pcm8,
+    SignedInt16 = Pcm16,
+    SignedInt24 = Pcm24,
+    SignedInt32 = Pcm32,
+    Float32 = IeeeFloat32,
+    Float32Ieee = IeeeFloat32,
+    Float32LittleEndian = IeeeFloat32
 }

@@ -38,5 +38,6 @@ public enum EvidenceWriteStatus
     Succeeded = 1,
     Failed = 2,
     PartiallySucceeded = 3,
-    LegacyNotProvided = 4
+    LegacyNotProvided = 4,
+    Truncated = 5
 }

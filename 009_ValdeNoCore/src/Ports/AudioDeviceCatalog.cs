@@ -19,5 +19,9 @@ public enum AudioDeviceChangeKind
     Added = 0,
     Removed = 1,
     Changed = 2,
-    DefaultChanged = 3
+    DefaultChanged = 3,
+    FormatChanged = 4,
+    DefaultEndpointChanged = DefaultChanged,
+    EndpointRemoved = Removed,
+    EndpointStateChanged = Changed
 }

@@ -6,14 +6,6 @@ using ValdeNo.Core.Time;
 
 namespace ValdeNo.Core.Ports;
 
-public enum AudioDeviceChangeKind
-{
-    Added,
-    Removed,
-    DefaultChanged,
-    FormatChanged
-}
-
 /// <summary>
 /// At least one snapshot is present; which one depends on the change, e.g. an added device may have
 /// only Current.

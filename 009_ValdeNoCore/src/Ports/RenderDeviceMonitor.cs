@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using ValdeNo.Core.Devices;
 using ValdeNo.Core.Time;
 
@@ -25,6 +26,13 @@ public interface IRenderDeviceMonitor : IAsyncDisposable
     ValueTask<RenderDeviceInventory> ReadInventoryAsync(
         CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// The render endpoints present at one read, and the current default among them.
+/// </summary>
+public sealed record RenderDeviceInventory(
+    ImmutableArray<RenderDeviceSnapshot> Devices,
+    RenderDeviceSnapshot? DefaultDevice);
 
 /// <summary>
 /// Adapter callback boundary.

@@ -2,20 +2,6 @@ using ValdeNo.Core.Time;
 
 namespace ValdeNo.Core.SoundResponse;
 
-public enum SoundResponseRuleState
-{
-    Disabled,
-    EnabledDisarmed,
-    Armed,
-    Candidate,
-    Triggered,
-    Starting,
-    Playing,
-    Stopping,
-    Cooldown,
-    Faulted,
-}
-
 /// <summary>
 /// Each transition method accepts only the listed source states and throws otherwise; Disable and
 /// Fault bypass this check and succeed from any state.

@@ -1,14 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using ValdeNo.Core.Recognition;
-using ValdeNo.Core.Observability;
-using ValdeNo.Core.Playback;
-using ValdeNo.Core.Security;
-using ValdeNo.Core.Serialization;
 using ValdeNo.Core.Time;
-using ValdeNo.Core.Configuration;
-using ValdeNo.Core.Persistence;
 
 namespace ValdeNo.Core.SoundResponse;
 

@@ -55,6 +55,7 @@ public enum SoundResponseSemanticPresenceRequirement
 public enum SoundResponseSemanticStabilityMode
 {
     SingleWindow = 0,
+    Single = SingleWindow,
     ConsecutiveWindows = 1,
     MedianScore = 2,
     SpecifiedOccurrences = 3
@@ -116,8 +117,9 @@ public enum SoundResponsePauseMonitoringResumePolicy
 
 public enum SoundResponseInputDropoutPlaybackPolicy
 {
-    ContinueCurrentPlayback = 0,
-    StopCurrentPlayback = 1
+    ContinueWithSuspendedMonitoring = 0,
+    Stop = 1,
+    Pause = 2
 }
 
 public enum SoundResponseOutputEndpointSelectionMode
@@ -167,7 +169,19 @@ public enum SoundResponseRuleState
     Playing = 6,
     Stopping = 7,
     Cooldown = 8,
-    Faulted = 9
+    Faulted = 9,
+    Enabled = 10,
+    DisarmedConditionFalse = 11,
+    CapturingImpact = 12,
+    EvidenceReady = 13,
+    Queued = 14,
+    Resolving = 15,
+    CooldownUntil = 16,
+    FrequencyLimited = 17,
+    PlaybackFailed = 18,
+    BlockedByConflict = 19,
+    Degraded = 20,
+    Error = 21
 }
 
 /// <summary>
