@@ -23,5 +23,10 @@ public enum AudioHealth
     NoSamples = 1 << 0,
     Silent = 1 << 1,
     ClippingDetected = 1 << 2,
-    NonFiniteSamples = 1 << 3
+    NonFiniteSamples = 1 << 3,
+
+    // Names the event recorder uses for the flag above.
+    Clipped = ClippingDetected,
+    Saturated = ClippingDetected,
+    Ok = None
 }

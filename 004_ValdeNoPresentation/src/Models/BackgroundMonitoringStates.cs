@@ -33,15 +33,3 @@ public enum AudioInputState
     DroppedFrames,
     InputStreamFailed
 }
-
-/// <summary>
-/// Lifecycle of one capture endpoint lane.
-/// </summary>
-public enum CaptureEndpointLaneState
-{
-    Connecting,
-    Active,
-    Unavailable,
-    Stopping,
-    Stopped
-}

@@ -10,7 +10,9 @@ public enum CaptureDeviceInventoryState
     Available,
     NoDevices,
     PermissionDenied,
-    Failed
+    Failed,
+    PermissionRequired = PermissionDenied,
+    Unavailable = Failed
 }
 
 /// <summary>

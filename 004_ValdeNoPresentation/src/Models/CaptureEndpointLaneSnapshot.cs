@@ -2,12 +2,22 @@ using ValdeNo.Core.Devices;
 
 namespace ValdeNo.Presentation.Models;
 
+/// <summary>
+/// Lifecycle of one capture endpoint lane.
+/// </summary>
 public enum CaptureEndpointLaneState
 {
     Pending,
     Active,
     Unavailable,
-    Failed
+    Failed,
+    Stopping,
+    Stopped,
+    Disposed,
+    Connecting = Pending,
+    Starting = Pending,
+    Streaming = Active,
+    Disabled = Disposed
 }
 
 /// <summary>

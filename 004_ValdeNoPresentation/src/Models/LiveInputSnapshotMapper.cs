@@ -1,6 +1,5 @@
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Core.Calibration;
-using ValdeNo.Core.Detection;
 using ValdeNo.Core.Devices;
 using ValdeNo.Core.Levels;
 using ValdeNo.Core.Time;
@@ -65,19 +64,19 @@ public sealed class LiveInputSnapshotMapper
             InputState: AudioInputState.Connecting,
             CalibrationState: CalibrationDisplayState.Uncalibrated,
             RunState: MonitoringRunState.Stopped,
-            DecibelsA: null,
+            CurrentDba: null,
             ThresholdDba: thresholdDba,
-            CurrentEventLabel: null,
-            CurrentEventConfidence: null,
-            CurrentEventNeedsConfirmation: false,
-            CurrentEventAge: TimeSpan.Zero,
+            SuspectedSoundType: null,
+            ClassificationConfidence: null,
+            IsRecording: false,
+            RecordingElapsed: TimeSpan.Zero,
             TrendSamples: Array.Empty<TrendSample>(),
-            InputText: string.IsNullOrWhiteSpace(connectionText) ? "正在连接默认录音设备" : connectionText.Trim(),
+            DeviceConnectionText: string.IsNullOrWhiteSpace(connectionText) ? "正在连接默认录音设备" : connectionText.Trim(),
             InputQualityText: string.IsNullOrWhiteSpace(connectionText) ? "等待默认录音设备提供音频" : "等待所选录音设备提供音频",
-            ActiveConnectionCount: null,
-            NetworkFailureStateVisible: false,
+            BatteryPercent: null,
+            IsDemoInput: false,
             HasClippingOrInvalidSamples: false,
-            SoundClassification: SoundClassificationAvailability.Unavailable);
+            ClassificationAvailability: SoundClassificationAvailability.Unavailable);
     }
 
     public static MonitoringSnapshot CreateUnavailableSnapshot(
@@ -103,23 +102,23 @@ public sealed class LiveInputSnapshotMapper
             InputState: ToInputState(reason),
             CalibrationState: CalibrationDisplayState.Uncalibrated,
             RunState: MonitoringRunState.Stopped,
-            DecibelsA: null,
+            CurrentDba: null,
             ThresholdDba: thresholdDba,
-            CurrentEventLabel: null,
-            CurrentEventConfidence: null,
-            CurrentEventNeedsConfirmation: false,
-            CurrentEventAge: TimeSpan.Zero,
+            SuspectedSoundType: null,
+            ClassificationConfidence: null,
+            IsRecording: false,
+            RecordingElapsed: TimeSpan.Zero,
             TrendSamples: Array.Empty<TrendSample>(),
-            InputText: string.IsNullOrWhiteSpace(connectionText)
+            DeviceConnectionText: string.IsNullOrWhiteSpace(connectionText)
                 ? "输入中断，正在按退避策略重新连接"
                 : connectionText,
             InputQualityText: string.IsNullOrWhiteSpace(inputQualityText)
                 ? InputQualityTextFor(reason)
                 : inputQualityText,
-            ActiveConnectionCount: null,
-            NetworkFailureStateVisible: false,
+            BatteryPercent: null,
+            IsDemoInput: false,
             HasClippingOrInvalidSamples: hasClippingOrInvalidSamples,
-            SoundClassification: SoundClassificationAvailability.Unavailable,
+            ClassificationAvailability: SoundClassificationAvailability.Unavailable,
             InputDiagnostics: inputDiagnostics);
     }
 
@@ -132,19 +131,19 @@ public sealed class LiveInputSnapshotMapper
             InputState: AudioInputState.Available,
             CalibrationState: _calibrationState,
             RunState: MonitoringRunState.Stopped,
-            DecibelsA: null,
+            CurrentDba: null,
             ThresholdDba: _thresholdDba,
-            CurrentEventLabel: null,
-            CurrentEventConfidence: null,
-            CurrentEventNeedsConfirmation: false,
-            CurrentEventAge: TimeSpan.Zero,
+            SuspectedSoundType: null,
+            ClassificationConfidence: null,
+            IsRecording: false,
+            RecordingElapsed: TimeSpan.Zero,
             TrendSamples: [],
-            InputText: $"已连接 · {_connectionRouteText}",
+            DeviceConnectionText: $"已连接 · {_connectionRouteText}",
             InputQualityText: quality.Summary,
-            ActiveConnectionCount: null,
-            NetworkFailureStateVisible: false,
+            BatteryPercent: null,
+            IsDemoInput: false,
             HasClippingOrInvalidSamples: HasClippingOrInvalidSamples(quality),
-            SoundClassification: SoundClassificationAvailability.Unavailable,
+            ClassificationAvailability: SoundClassificationAvailability.Unavailable,
             InputDiagnostics: quality.Diagnostics);
     }
 
@@ -182,19 +181,19 @@ public sealed class LiveInputSnapshotMapper
             InputState: AudioInputState.Available,
             CalibrationState: ToDisplayState(reading.Calibration),
             RunState: MonitoringRunState.Stopped,
-            DecibelsA: decibelsA,
+            CurrentDba: decibelsA,
             ThresholdDba: _thresholdDba,
-            CurrentEventLabel: null,
-            CurrentEventConfidence: null,
-            CurrentEventNeedsConfirmation: false,
-            CurrentEventAge: TimeSpan.Zero,
+            SuspectedSoundType: null,
+            ClassificationConfidence: null,
+            IsRecording: false,
+            RecordingElapsed: TimeSpan.Zero,
             TrendSamples: CreateTrendSamples(),
-            InputText: $"已连接 · {_connectionRouteText}",
+            DeviceConnectionText: $"已连接 · {_connectionRouteText}",
             InputQualityText: quality.Summary,
-            ActiveConnectionCount: null,
-            NetworkFailureStateVisible: false,
+            BatteryPercent: null,
+            IsDemoInput: false,
             HasClippingOrInvalidSamples: HasClippingOrInvalidSamples(quality),
-            SoundClassification: SoundClassificationAvailability.Unavailable,
+            ClassificationAvailability: SoundClassificationAvailability.Unavailable,
             InputDiagnostics: quality.Diagnostics);
     }
 
@@ -288,19 +287,19 @@ public sealed class LiveInputSnapshotMapper
             InputState: AudioInputState.Available,
             CalibrationState: _calibrationState,
             RunState: MonitoringRunState.Stopped,
-            DecibelsA: null,
+            CurrentDba: null,
             ThresholdDba: _thresholdDba,
-            CurrentEventLabel: null,
-            CurrentEventConfidence: null,
-            CurrentEventNeedsConfirmation: false,
-            CurrentEventAge: TimeSpan.Zero,
+            SuspectedSoundType: null,
+            ClassificationConfidence: null,
+            IsRecording: false,
+            RecordingElapsed: TimeSpan.Zero,
             TrendSamples: CreateTrendSamples(),
-            InputText: "正在检查连续静音",
+            DeviceConnectionText: "正在检查连续静音",
             InputQualityText: quality.Summary,
-            ActiveConnectionCount: null,
-            NetworkFailureStateVisible: false,
+            BatteryPercent: null,
+            IsDemoInput: false,
             HasClippingOrInvalidSamples: HasClippingOrInvalidSamples(quality),
-            SoundClassification: SoundClassificationAvailability.Unavailable,
+            ClassificationAvailability: SoundClassificationAvailability.Unavailable,
             InputDiagnostics: quality.Diagnostics);
     }
 

@@ -75,17 +75,17 @@ public static class MonitoringProductDefaults
         return new NoiseRuleSnapshot(
             RulesVersion,
             confirmedThresholdDba,
-            AlertHoldDuration: TimeSpan.FromSeconds(2),
-            AlertResetHysteresisDba: 4,
-            InvalidHoldDuration: TimeSpan.FromSeconds(5),
-            RecordStartHoldDuration: TimeSpan.FromSeconds(10),
-            RecordStopHoldDuration: TimeSpan.FromSeconds(10),
-            MaximumRecordingDuration: TimeSpan.FromSeconds(20),
-            NotificationCooldown: TimeSpan.FromMinutes(15),
-            UserCommittableRiseMarginDba: 12,
-            MinimumReasonableIntervalSamples: 3,
-            DefaultSampleInterval: TimeSpan.FromSeconds(10),
-            WatchBandHysteresisDba: 0.35);
+            sustainedTriggerDuration: TimeSpan.FromSeconds(2),
+            releaseHysteresisDecibels: 4,
+            releaseDuration: TimeSpan.FromSeconds(5),
+            preRoll: TimeSpan.FromSeconds(10),
+            postRoll: TimeSpan.FromSeconds(10),
+            mergeWindow: TimeSpan.FromSeconds(20),
+            maximumEvidenceDuration: TimeSpan.FromMinutes(15),
+            strongImpulseOffsetDecibels: 12,
+            repeatingImpulseCount: 3,
+            repeatingImpulseWindow: TimeSpan.FromSeconds(10),
+            unknownClassificationThreshold: 0.35);
     }
 
     public static bool IsReasonableUserThreshold(double thresholdDba)

@@ -78,6 +78,8 @@ public sealed partial class EventReviewViewModel : ObservableObject
 
     public RelayCommand SubmitReviewCommand { get; }
 
+    public bool CanSubmitReview => SelectedDisposition is not null;
+
     public string AttributionBoundaryText =>
         "这是用户人工复核标记，不是对声音方向、房间、住户、邻居或责任的事实认定。";
 

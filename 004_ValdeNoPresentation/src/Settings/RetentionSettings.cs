@@ -101,13 +101,13 @@ public sealed record RetentionSettings
     public StorageRetentionPolicy ToStorageRetentionPolicy()
     {
         return new StorageRetentionPolicy(
-            AutomaticRetentionWindow: TimeSpan.FromDays(RetentionDays),
-            MaximumEvidenceBytes: MaximumEvidenceBytes,
-            RecycleBinRetentionWindow: TimeSpan.FromDays(RecycleBinRetentionDays),
-            EarlyWarningEvidenceBytes: EarlyWarningEvidenceBytes,
-            EarlyWarningFreeDiskBytes: EarlyWarningFreeDiskBytes,
-            MinimumFreeDiskBytes: MinimumFreeDiskBytes,
-            AllowCleanupWhenTimeProtectionIsActive: false);
+            retentionPeriod: TimeSpan.FromDays(RetentionDays),
+            maximumEvidenceBytes: MaximumEvidenceBytes,
+            recycleBinRetentionPeriod: TimeSpan.FromDays(RecycleBinRetentionDays),
+            earlyWarningEvidenceBytes: EarlyWarningEvidenceBytes,
+            earlyWarningFreeDiskBytes: EarlyWarningFreeDiskBytes,
+            minimumFreeDiskBytes: MinimumFreeDiskBytes,
+            allowAutomaticPermanentDeletionForCapacity: false);
     }
 
     /// <summary>

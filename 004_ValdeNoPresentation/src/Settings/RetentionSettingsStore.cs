@@ -6,7 +6,8 @@ namespace ValdeNo.Presentation.Settings;
 public enum RetentionCloseWindowBehavior
 {
     ExitApplication,
-    RequestBackgroundMonitoring
+    RequestBackgroundMonitoring,
+    ExitAfterDraining = ExitApplication
 }
 
 /// <summary>

@@ -44,7 +44,7 @@ public sealed partial class NoiseEventStatisticsViewModel : ObservableObject
         _hourly = projection.Hourly
             .Select(item => new HourlyNoiseEventStatisticsViewModel(
                 item,
-                maximumEventCountForScale: hourlyMaximumEventCount))
+                maximumEventCount: hourlyMaximumEventCount))
             .ToImmutableArray();
         _matchingEventRows = projection.Events
             .Select(item => new MatchingNoiseEventStatisticsViewModel(
@@ -108,6 +108,7 @@ public sealed partial class NoiseEventStatisticsViewModel : ObservableObject
     /// </summary>
     public string CalendarMonthText => _calendarMonth.ToString("yyyy 年 M 月", CultureInfo.InvariantCulture);
     public DateOnly? SelectedCalendarDate => _selectedCalendarDate;
+    public bool HasSelectedCalendarDate => _selectedCalendarDate is not null;
     public bool IsCalendarPositionUserAdjusted => _isCalendarPositionUserAdjusted;
 
     public int SelectedDayEventCount =>

@@ -92,6 +92,14 @@ public sealed partial class EventCurvePointViewModel
     /// </summary>
     public double? CenterMarkerTop => CenterPlotY is { } y ? y - 4d : null;
 
+    /// <summary>An available sample with a plotted center; only such points join a curve segment.</summary>
+    public bool HasCenterValue => !IsUnavailable && CenterPlotY is not null;
+
+    public bool HasUncalibratedRange =>
+        CalibrationStatus == CalibrationStatus.Uncalibrated &&
+        LowerBoundDecibelsA is not null &&
+        UpperBoundDecibelsA is not null;
+
     /// <summary>
     /// Seconds use invariant culture with up to three decimals, so 1.5 s shows as "+1.5" and 2 s as
     /// "+2" regardless of the UI locale.

@@ -121,11 +121,7 @@ public class MonitoringViewModel : ObservableObject
     public NoiseEventListViewModel EventRecords { get; } = new();
     public NoiseEventFilterViewModel StatisticsFilter { get; } = new();
     private NoiseEventStatisticsViewModel _statistics = NoiseEventStatisticsViewModel.Create(
-        Array.Empty<NoiseEvent>(),
-        dateKind: null,
-        from: null,
-        to: null,
-        localTimeZone: null);
+        Array.Empty<NoiseEvent>());
     private MonitoredHighNoiseStatisticsViewModel _monitoredStatistics = MonitoredHighNoiseStatisticsViewModel.CreateEmpty();
     public ICommand StartCommand { get; }
     public ICommand PauseCommand { get; }

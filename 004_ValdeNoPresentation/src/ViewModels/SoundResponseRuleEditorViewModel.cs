@@ -1220,7 +1220,7 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
 
             // Safe to unwrap: with the raw path on, the check above already rejected a null frozen
             // identity. The English label is pinned into the saved identity.
-            semanticIdentity = _frozenSemanticIdentity!.Value with
+            semanticIdentity = _frozenSemanticIdentity! with
             {
                 ExactEnglishSourceLabel = selectedRawClass.SourceLabel
             };
@@ -1361,11 +1361,11 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
             paths,
             minimumConfidence,
             SelectedRawClass?.SourceClassIndex,
-            minimumLoudness: minimumLoudness,
-            minimumDuration: minimumDuration,
-            minimumOccurrences: responseOccurrenceCount,
-            occurrenceWindow: occurrenceWindow,
-            productCategoryCatalogIdentities: monitoringCatalogIdentities)
+            MinimumLoudnessDba: minimumLoudness,
+            MinimumDuration: minimumDuration,
+            MinimumOccurrences: responseOccurrenceCount,
+            OccurrenceWindow: occurrenceWindow,
+            ProductCategories: monitoringCatalogIdentities)
         {
             Combination = Combination,
             ExecutionMode = ExecutionMode,

@@ -155,6 +155,6 @@ public sealed class SoundResponseUnavailablePlaybackLibraryItemViewModel
             SoundResponseAssetStorageMode.ExternalOriginal,
             string.Empty,
             SoundResponseAssetValidationState.Missing,
-            inspection: null,
+            Inspection: null,
             "内容当前不可用。");
 }

@@ -8,7 +8,7 @@ public abstract record CalibrationProfileEvidence
     protected CalibrationProfileEvidence(CalibrationStatus status)
     {
         // Both calibrated statuses pass here; any other status, such as uncalibrated, is rejected.
-        if (status is not (CalibrationStatus.Automatic or CalibrationStatus.Manual))
+        if (status is not (CalibrationStatus.Automatic or CalibrationStatus.Reference))
         {
             throw new ArgumentOutOfRangeException(nameof(status), status, "Profile evidence requires a calibrated status.");
         }
@@ -16,7 +16,7 @@ public abstract record CalibrationProfileEvidence
         Status = status;
     }
 
-    /// <summary>Automatic for same-device profiles, Manual for a certified external reference.</summary>
+    /// <summary>Automatic for same-device profiles, Reference for a certified external reference.</summary>
     public CalibrationStatus Status { get; }
 }
 

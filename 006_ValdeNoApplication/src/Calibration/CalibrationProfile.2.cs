@@ -8,7 +8,8 @@ public enum AutomaticCalibrationEvidenceKind
 
 public enum ReferenceCalibrationWeighting
 {
-    A = 1
+    A = 1,
+    AWeighted = A
 }
 
 /// <summary>

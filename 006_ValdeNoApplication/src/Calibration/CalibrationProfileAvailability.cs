@@ -26,7 +26,7 @@ public sealed record CalibrationProfileAvailability
     /// </summary>
     public CalibrationInvalidationReason? MonitoringInvalidationReason => Reason switch
     {
-        CalibrationProfileAvailabilityReason.DeviceChainChanged => CalibrationInvalidationReason.DeviceChanged,
+        CalibrationProfileAvailabilityReason.DeviceChainChanged => CalibrationInvalidationReason.DeviceChainChanged,
         _ => null,
     };
 

@@ -8,7 +8,10 @@ public enum CalibrationProfileLimitation
 {
     None = 0,
     EnhancementsNotConfirmedDisabled = 1 << 0,
-    RawCaptureNotConfirmedActive = 1 << 1
+    RawCaptureNotConfirmedActive = 1 << 1,
+    Known = EnhancementsNotConfirmedDisabled | RawCaptureNotConfirmedActive,
+    EnhancementsNotReportedOff = EnhancementsNotConfirmedDisabled,
+    RawCaptureNotConfirmed = RawCaptureNotConfirmedActive
 }
 
 /// <summary>
@@ -30,7 +33,20 @@ public enum CalibrationProfileAvailabilityReason
     SensitivityMetadataUnavailableOrChanged,
     ProfileFormatUnsupported,
     UnknownCapturePath,
-    SensitivityMetadataOutsideSupportedRange
+    SensitivityMetadataOutsideSupportedRange,
+    None = Available,
+    Missing = ProfileNotFound,
+    Invalid = StoreInvalidOrUnsupported,
+    Unreadable = StoreReadFailed,
+    ProcessingNotBypassed = EnhancementsNotDisabled,
+    RawCaptureUnavailable = RawCaptureNotActive,
+    BluetoothPathUntrusted = BluetoothCapturePath,
+    BandwidthInsufficient = SampleRateTooLow,
+    VirtualDevice = VirtualCapturePath,
+    PhysicalCaptureUnclassified = UnknownCapturePath,
+    MicrophoneSensitivityUnavailable = SensitivityMetadataUnavailableOrChanged,
+    MicrophoneSensitivityOutOfRange = SensitivityMetadataOutsideSupportedRange,
+    UnsupportedProfileFormat = ProfileFormatUnsupported
 }
 
 public enum CalibrationProfileSaveStatus
@@ -41,7 +57,13 @@ public enum CalibrationProfileSaveStatus
     StoreInvalidOrUnsupported,
     StoreReadFailed,
     StoreWriteFailed,
-    AlreadyCurrent
+    AlreadyCurrent,
+    Success = Saved,
+    InvalidRequest = InvalidReferenceInput,
+    Unavailable = DeviceIneligible,
+    Invalid = StoreInvalidOrUnsupported,
+    Unreadable = StoreReadFailed,
+    PersistenceFailed = StoreWriteFailed
 }
 
 public enum CalibrationProfileStoreLoadStatus
@@ -49,7 +71,11 @@ public enum CalibrationProfileStoreLoadStatus
     NotFound = 0,
     Loaded,
     InvalidOrUnsupported,
-    Error
+    Error,
+    Missing = NotFound,
+    Success = Loaded,
+    Invalid = InvalidOrUnsupported,
+    Unreadable = Error
 }
 
 /// <summary>

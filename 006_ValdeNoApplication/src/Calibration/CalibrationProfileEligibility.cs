@@ -31,13 +31,13 @@ public static class CalibrationProfileEligibility
                 CalibrationProfileAvailabilityReason.UnknownCapturePath);
         }
 
-        if (device.Kind == AudioDeviceKind.BluetoothVoice)
+        if (device.Kind == AudioDeviceKind.Bluetooth)
         {
             return CalibrationProfileAvailability.Unavailable(
                 CalibrationProfileAvailabilityReason.BluetoothCapturePath);
         }
 
-        if (device.Kind == AudioDeviceKind.VirtualOrLoopback)
+        if (device.Kind == AudioDeviceKind.Virtual)
         {
             return CalibrationProfileAvailability.Unavailable(
                 CalibrationProfileAvailabilityReason.VirtualCapturePath);
@@ -64,7 +64,7 @@ public static class CalibrationProfileEligibility
                 CalibrationProfileAvailabilityReason.SensitivityMetadataOutsideSupportedRange);
         }
 
-        // Only a confirmed Disabled state passes; Unknown and Unavailable both fail the automatic
+        // Only a confirmed Disabled state passes; Unknown and Enabled both fail the automatic
         // path.
         if (device.Enhancements != DeviceProcessingState.Disabled)
         {
@@ -95,13 +95,13 @@ public static class CalibrationProfileEligibility
                 CalibrationProfileAvailabilityReason.InputGainUnavailable);
         }
 
-        if (device.Kind == AudioDeviceKind.BluetoothVoice)
+        if (device.Kind == AudioDeviceKind.Bluetooth)
         {
             return CalibrationProfileAvailability.Unavailable(
                 CalibrationProfileAvailabilityReason.BluetoothCapturePath);
         }
 
-        if (device.Kind == AudioDeviceKind.VirtualOrLoopback)
+        if (device.Kind == AudioDeviceKind.Virtual)
         {
             return CalibrationProfileAvailability.Unavailable(
                 CalibrationProfileAvailabilityReason.VirtualCapturePath);
@@ -113,9 +113,9 @@ public static class CalibrationProfileEligibility
                 CalibrationProfileAvailabilityReason.SampleRateTooLow);
         }
 
-        // Unavailable is the only enhancement state that rejects here. Unknown is carried forward
-        // as a limitation below, and Enabled passes without any flag.
-        if (device.Enhancements == DeviceProcessingState.Unavailable)
+        // Enabled is the only enhancement state that rejects here. Unknown is carried forward
+        // as a limitation below, and Disabled passes without any flag.
+        if (device.Enhancements == DeviceProcessingState.Enabled)
         {
             return CalibrationProfileAvailability.Unavailable(
                 CalibrationProfileAvailabilityReason.EnhancementsNotDisabled);
@@ -182,9 +182,9 @@ public static class CalibrationProfileEligibility
         // expected to carry one of the two calibrated statuses.
         return profile.Record.Status switch
         {
-            ValdeNo.Core.Calibration.CalibrationStatus.Calibrated =>
+            ValdeNo.Core.Calibration.CalibrationStatus.Automatic =>
                 EvaluateAutomaticDeviceChain(device),
-            ValdeNo.Core.Calibration.CalibrationStatus.CalibratedWithReference =>
+            ValdeNo.Core.Calibration.CalibrationStatus.Reference =>
                 EvaluateReferenceDeviceChain(device),
             _ => throw new ArgumentOutOfRangeException(
                 nameof(profile),
@@ -201,7 +201,7 @@ public static class CalibrationProfileEligibility
 
         // A profile whose status and evidence kind disagree is reported as ProfileNotFound and
         // never reaches Evaluate. EvaluateReference below follows the same rule.
-        if (profile.Record.Status != ValdeNo.Core.Calibration.CalibrationStatus.Calibrated
+        if (profile.Record.Status != ValdeNo.Core.Calibration.CalibrationStatus.Automatic
             || profile.Evidence is not AutomaticCalibrationProfileEvidence)
         {
             return CalibrationProfileAvailability.Unavailable(
@@ -217,7 +217,7 @@ public static class CalibrationProfileEligibility
     {
         ArgumentNullException.ThrowIfNull(profile);
 
-        if (profile.Record.Status != ValdeNo.Core.Calibration.CalibrationStatus.CalibratedWithReference
+        if (profile.Record.Status != ValdeNo.Core.Calibration.CalibrationStatus.Reference
             || profile.Evidence is not ReferenceCalibrationProfileEvidence)
         {
             return CalibrationProfileAvailability.Unavailable(

@@ -124,7 +124,7 @@ public sealed class CalibrationProfileService
         var candidates = profiles
             .Where(profile => profile.DeviceChainFingerprint == device.Fingerprint)
             .OrderByDescending(profile => profile.Record.Status == ValdeNo.Core.Calibration.CalibrationStatus
-                .CalibratedWithReference)
+                .Reference)
             .ThenByDescending(profile => profile.Record.EstablishedAtUtc)
             .ThenBy(profile => profile.Id)
             .ToArray();

@@ -30,7 +30,7 @@ public sealed record ReferenceCalibrationProfileEvidence : CalibrationProfileEvi
         string referenceSource,
         string? environmentDescription,
         string? note)
-        : base(ValdeNo.Core.Calibration.CalibrationStatus.Calibrated)
+        : base(ValdeNo.Core.Calibration.CalibrationStatus.Reference)
     {
         // Weighting is checked first, so a non-A reading throws for weighting even when the other
         // arguments are also invalid.

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using ValdeNo.Core.Calibration;
 using ValdeNo.Dsp;
-using ValdeNo.Dsp.Calibration;
 
 namespace ValdeNo.Application.Calibration;
 

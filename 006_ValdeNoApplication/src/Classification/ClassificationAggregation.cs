@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using ValdeNo.Core.Product;
-using ValdeNo.Dsp.Yamnet;
 
 namespace ValdeNo.Application.Classification;
 

@@ -13,7 +13,8 @@ public enum ClassificationRevisionAvailability
 {
     Available = 1,
     Unknown,
-    Unavailable
+    Unavailable,
+    InsufficientEvidence = Unknown
 }
 
 /// <summary>

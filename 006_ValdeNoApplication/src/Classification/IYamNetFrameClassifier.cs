@@ -1,6 +1,5 @@
 using System.Threading.Channels;
 using ValdeNo.Application.Detection;
-using ValdeNo.Application.Policy;
 using ValdeNo.Core.Audio;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Time;

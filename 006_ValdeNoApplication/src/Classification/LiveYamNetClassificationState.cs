@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.Detection;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Time;
 using ValdeNo.Dsp.ClassificationInput;

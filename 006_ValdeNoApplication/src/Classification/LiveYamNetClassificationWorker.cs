@@ -395,7 +395,7 @@ public sealed class LiveYamNetClassificationWorker : IAsyncDisposable
                 expectedProvenance.CreateAggregationProvenance(),
                 recentFrames.Select(ClassificationFrameOutcome.Available).ToImmutableArray(),
                 _clock.MonotonicEpoch);
-            EventClassificationAnalysisResult aggregation = EventClassificationAggregator.Analyze(analysis);
+            ClassificationAnalysisDraft aggregation = EventClassificationAggregator.Analyze(analysis);
             LiveYamNetClassificationUpdate? update;
             // When the aggregator does not classify, the per-frame Top-1 label is preferred over
             // an Unknown or Unavailable update so the label stays responsive.
@@ -487,7 +487,7 @@ public sealed class LiveYamNetClassificationWorker : IAsyncDisposable
         bool topSourceHasMappedCategory = identity.Mapping.TryMap(topSource, out ProductSoundCategory category);
         string productCategoryName = topSourceHasMappedCategory
             ? category.ToString()
-            : SoundResponseProductCategory.Unknown.ToString();
+            : SoundResponseProductCategory.UnknownHighNoise.ToString();
         LiveYamNetSoundResponseContext context = segment.SoundResponseContext;
         // Sequence numbers start at 1 for each segment and are also used in the candidate id, so
         // ids stay unique only together with AnalysisId.
@@ -495,7 +495,7 @@ public sealed class LiveYamNetClassificationWorker : IAsyncDisposable
         var candidate = new SemanticSoundResponseCandidate(
             $"live-yamnet-{segment.AnalysisId.Value:N}-{sequence:D12}",
             sequence,
-            SoundResponseTriggerPath.SemanticMultiLabel,
+            SoundResponseTriggerPath.DirectSemanticBypass,
             topSource.SourceClassIndex,
             topSource.SourceLabel,
             productCategoryName,
@@ -563,7 +563,7 @@ public sealed class LiveYamNetClassificationWorker : IAsyncDisposable
         // overwriting any mapped Unknown score.
         if (!topSourceHasMappedCategory)
         {
-            result[SoundResponseProductCategory.Unknown.ToString()] = topSource.Confidence;
+            result[SoundResponseProductCategory.UnknownHighNoise.ToString()] = topSource.Confidence;
         }
 
         return result;

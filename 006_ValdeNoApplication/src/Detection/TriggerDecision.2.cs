@@ -35,5 +35,7 @@ public enum TriggerPhase
     Idle,
     Candidate,
     Recording,
-    PostRoll
+    PostRoll,
+    // Never entered by TriggerEngine; callers may still compare a decision against it.
+    Disabled
 }

@@ -231,7 +231,7 @@ internal static partial class DiagnosticsContentSafety
                 nameof(snapshot));
         }
 
-        if (snapshot.ModelStatus == RuntimeModelAvailabilityStatus.NotObserved &&
+        if (snapshot.ModelStatus == RuntimeModelAvailabilityStatus.NotRun &&
             snapshot.ModelUnavailableReason != RuntimeModelUnavailableReason.NotObserved)
         {
             throw new ArgumentException(

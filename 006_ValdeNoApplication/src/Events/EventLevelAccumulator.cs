@@ -103,15 +103,15 @@ public sealed class EventLevelAccumulator
         // The ±5 bands are filled only for uncalibrated approximations. Otherwise they are null.
         bool approximate = _calibrationStatus == CalibrationStatus.UncalibratedApproximation;
         return new EventLevelSummary(
-            LevelDba: levelDba,
-            PeakDba: peakDba,
-            RawLevelDbfs: rawLevel,
-            RawPeakDbfs: peakRaw,
-            CalibrationStatus: _calibrationStatus.Value,
-            LowerApproximationDba: approximate ? levelDba - 5 : null,
-            UpperApproximationDba: approximate ? levelDba + 5 : null,
-            LowerApproximationRawDbfs: approximate ? peakDba - 5 : null,
-            UpperApproximationRawDbfs: approximate ? peakDba + 5 : null);
+            averageDecibelsA: levelDba,
+            peakDecibelsA: peakDba,
+            averageRawDbfs: rawLevel,
+            peakRawDbfs: peakRaw,
+            calibrationStatus: _calibrationStatus.Value,
+            averageLowerBoundDecibelsA: approximate ? levelDba - 5 : null,
+            averageUpperBoundDecibelsA: approximate ? levelDba + 5 : null,
+            peakLowerBoundDecibelsA: approximate ? peakDba - 5 : null,
+            peakUpperBoundDecibelsA: approximate ? peakDba + 5 : null);
     }
 
     private static void AddEnergy(

@@ -380,7 +380,7 @@ public sealed class EventRecordingCoordinator
             window.AWeightedPeakDba,
             _calibration.Status == CalibrationStatus.Uncalibrated,
             window.Health.HasFlag(AudioHealth.Clipped),
-            AllowsLoudnessTrigger: true);
+            IsInputValid: true);
         var decision = _triggerEngine.Process(sample);
 
         if (_active is null && decision.HasAction(TriggerAction.BeginEvent))

@@ -60,7 +60,7 @@ public static class EvidenceJournalProtocol
     public static EvidenceJournal CreatePlan(
         MonitoringSessionId sessionId,
         EventRecordingDraft draft)
-        => CreatePlan(sessionId, draft, fileSequence: 1);
+        => CreatePlan(sessionId, draft, firstFileSequence: 1);
 
     /// <summary>
     /// 依 captured local confirmed，產生正式 final 相對路徑：
@@ -92,7 +92,7 @@ public static class EvidenceJournalProtocol
                 segment.Format,
                 segment.Blocks[0].StartedAt,
                 segment.Blocks[^1].EndedAt,
-                State: EvidenceJournalSegmentState.Planned));
+                state: EvidenceJournalSegmentState.Planned));
         }
 
         // The operation id is random, unlike the segment ids, so two plans for the same draft

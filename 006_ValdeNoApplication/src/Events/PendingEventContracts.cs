@@ -50,7 +50,8 @@ public enum JournalEvidenceProbeStatus
     PublishedUnverifiable,
     Mismatch,
     Unsafe,
-    ReadFailed
+    ReadFailed,
+    Verified = PublishedAndVerified
 }
 #endregion
 #region Recovery
@@ -65,6 +66,7 @@ public enum PendingEventRecoveryDisposition
     AlreadyRecovered,
     SkippedTerminal,
     SkippedLegacy,
-    Deferred
+    Deferred,
+    Finalized = Recovered
 }
 #endregion

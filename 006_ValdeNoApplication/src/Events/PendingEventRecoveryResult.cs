@@ -6,7 +6,7 @@ namespace ValdeNo.Application.Events;
 public sealed record PendingEventRecoveryResult(
     NoiseEvent SourceEvent,
     PendingEventRecoveryDisposition Disposition,
-    NoiseEvent RecoveredEvent)
+    NoiseEvent? FailedRecoveryEvent)
 {
     /// <summary>Gets a value indicating whether recovery successfully published a durable event.</summary>
     public bool WasRecovered => Disposition == PendingEventRecoveryDisposition.Recovered;

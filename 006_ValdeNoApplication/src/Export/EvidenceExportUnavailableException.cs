@@ -39,7 +39,7 @@ public sealed class EvidenceExportUnavailableException : IOException
 
         // A null evidence identifier is allowed and simply leaves the evidence part out of the
         // message; only an empty one is refused.
-        if (evidenceId is { Value: Guid.Empty })
+        if (evidenceId is { } id && id.Value == Guid.Empty)
         {
             throw new ArgumentException(
                 "An unavailable-evidence failure cannot use an empty evidence identifier.",

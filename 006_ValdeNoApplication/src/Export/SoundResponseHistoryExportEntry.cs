@@ -51,6 +51,11 @@ public sealed partial record SoundResponseHistoryExportEntry(
         System.Collections.Immutable.ImmutableArray<SoundResponseHistoryExportRoute>.Empty;
 
     /// <summary>
+    /// A candidate suppression is recorded under its own suppression id, never under an operation.
+    /// </summary>
+    public bool IsCandidateSuppression => CandidateSuppressionId is not null;
+
+    /// <summary>
     /// Throws ArgumentException on the first broken rule, so an entry either passes every check or
     /// is not written; options only gates display names.
     /// </summary>

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text;
-using ValdeNo.Application.SoundResponse.Actions;
 using ValdeNo.Application.SoundResponse.History;
 using ValdeNo.Application.SoundResponse.Persistence;
 

@@ -102,7 +102,7 @@ public sealed class AudioStreamAnalyzer
             ? LevelReading.Unavailable(
                 block.StartedAt,
                 _calibration,
-                InputUnavailableReason.StreamDiscontinuity)
+                InputUnavailableReason.DroppedFrames)
             : null;
         return new AudioAnalysisBatch(
             block,
@@ -147,18 +147,18 @@ public sealed class AudioStreamAnalyzer
 
         // Digital silence accumulates across consecutive windows and resets on any other non-valid
         // window or on a valid reading.
-        var digitalSilence = window.Health.HasFlag(AudioHealth.DigitalSilence);
+        var digitalSilence = window.Health.HasFlag(AudioHealth.Silent);
         if (digitalSilence)
             _consecutiveDigitalSilence += window.Duration;
         else
             _consecutiveDigitalSilence = TimeSpan.Zero;
-        var reason = InputUnavailableReason.InternalFailure;
+        var reason = InputUnavailableReason.StreamFault;
         return new AnalyzedLevelWindow(
             LevelReading.Unavailable(observedAt, _calibration, reason),
             window.Duration,
             window.Unweighted.PeakDbfs,
             window.AWeighted.Dbfs,
-            MeasuredDecibels: null,
+            AWeightedPeakDba: null,
             window.Health,
             digitalSilence && _consecutiveDigitalSilence < InputQualityMonitor.DefaultAssessmentDuration);
     }
@@ -173,8 +173,8 @@ public sealed class AudioStreamAnalyzer
         if (record is null) return MeasurementProfile.Uncalibrated(estimateOffset);
         var mode = record.Status switch
         {
-            CalibrationStatus.Calibrated => CalibrationMode.Calibrated,
-            CalibrationStatus.AdjustedWithinLimit => CalibrationMode.Adjusted,
+            CalibrationStatus.Automatic => CalibrationMode.DeviceAutomatic,
+            CalibrationStatus.Reference => CalibrationMode.Reference,
             _ => throw new InvalidOperationException("Unsupported calibrated state.")
         };
         return new MeasurementProfile(record.OffsetDecibels, mode);
@@ -185,8 +185,8 @@ public sealed class AudioStreamAnalyzer
         // Any non-float sample format is treated as signed integer PCM with bits taken from bytes
         // per sample, e.g. 2 bytes gives 16 bits.
         var encoding = format.SampleFormat == AudioSampleFormat.Float32Ieee
-            ? PcmSampleEncoding.Float32
-            : PcmSampleEncoding.SignedInt;
+            ? PcmSampleEncoding.IeeeFloat32
+            : PcmSampleEncoding.LinearPcm;
         return new PcmFormat(
             format.SampleRate,
             format.Channels,

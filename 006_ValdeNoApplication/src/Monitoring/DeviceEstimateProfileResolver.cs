@@ -38,9 +38,9 @@ public static class DeviceEstimateProfileResolver
         {
             AudioDeviceKind.Usb => 125,
             AudioDeviceKind.Bluetooth => 115,
-            AudioDeviceKind.BuiltInMicrophone => 120,
-            AudioDeviceKind.AnalogInput => 120,
-            AudioDeviceKind.VirtualInput => 100,
+            AudioDeviceKind.BuiltIn => 120,
+            AudioDeviceKind.Analog => 120,
+            AudioDeviceKind.Virtual => 100,
             _ => 120
         };
         return new DeviceEstimateProfile(
@@ -53,9 +53,9 @@ public static class DeviceEstimateProfileResolver
     {
         AudioDeviceKind.Usb => "USB 麦克风",
         AudioDeviceKind.Bluetooth => "蓝牙麦克风",
-        AudioDeviceKind.BuiltInMicrophone => "内置麦克风",
-        AudioDeviceKind.AnalogInput => "模拟输入",
-        AudioDeviceKind.VirtualInput => "虚拟输入",
+        AudioDeviceKind.BuiltIn => "内置麦克风",
+        AudioDeviceKind.Analog => "模拟输入",
+        AudioDeviceKind.Virtual => "虚拟输入",
         _ => "未知设备类型"
     };
 }

@@ -99,7 +99,7 @@ public sealed record InputQualityDiagnostics(
     {
         RawCaptureState.Active => RawCaptureMetadataStatus.Active,
         RawCaptureState.Requested => RawCaptureMetadataStatus.Requested,
-        RawCaptureState.Unsupported => RawCaptureMetadataStatus.NotSupported,
+        RawCaptureState.NotSupported => RawCaptureMetadataStatus.NotSupported,
         _ => RawCaptureMetadataStatus.Unknown
     };
 

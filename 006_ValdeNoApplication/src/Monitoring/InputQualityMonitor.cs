@@ -1,5 +1,6 @@
 using ValdeNo.Core.Devices;
 using ValdeNo.Core.Levels;
+using ValdeNo.Dsp;
 
 namespace ValdeNo.Application.Monitoring;
 
@@ -40,17 +41,17 @@ public sealed class InputQualityMonitor
         _observedDuration += window.Duration;
         // A window counts as silent if its spectrum is flagged silent or its reading reports
         // sustained silence. Any other window breaks the consecutive-silence run.
-        if (window.Health.HasFlag(SpectrumHealth.Silence)
-            || window.Reading.UnavailableReason == InputUnavailableReason.SustainedSilence)
+        if (window.Health.HasFlag(AudioHealth.Silent)
+            || window.Reading.UnavailableReason == InputUnavailableReason.InputMuted)
         {
             _silentDuration += window.Duration;
             _consecutiveSilentDuration += window.Duration;
         }
         else
             _consecutiveSilentDuration = TimeSpan.Zero;
-        if (window.Health.HasFlag(SpectrumHealth.Clipping))
+        if (window.Health.HasFlag(AudioHealth.ClippingDetected))
             _clippedDuration += window.Duration;
-        if (window.Health.HasFlag(SpectrumHealth.NonFiniteSample))
+        if (window.Health.HasFlag(AudioHealth.NonFiniteSamples))
             _invalidDuration += window.Duration;
         return Assess();
     }
@@ -67,12 +68,12 @@ public sealed class InputQualityMonitor
         UpdateDiagnostics(callbackAnalysisLatency, captureOverflowObserved);
         var label = reason switch
         {
-            InputUnavailableReason.PermissionDenied => "不可用 · 麦克风权限被拒绝",
+            InputUnavailableReason.CapturePermissionDenied => "不可用 · 麦克风权限被拒绝",
             InputUnavailableReason.DeviceDisconnected => "不可用 · 录音设备已断开",
-            InputUnavailableReason.SustainedSilence => "不可用 · 输入持续静音",
-            InputUnavailableReason.SleepOverlap => "不可用 · 系统休眠导致输入中断",
-            InputUnavailableReason.DroppedGap => "不可用 · 输入发生丢帧空档",
-            InputUnavailableReason.NoDevice => "不可用 · 没有录音设备",
+            InputUnavailableReason.InputMuted => "不可用 · 输入持续静音",
+            InputUnavailableReason.SystemSleeping => "不可用 · 系统休眠导致输入中断",
+            InputUnavailableReason.DroppedFrames => "不可用 · 输入发生丢帧空档",
+            InputUnavailableReason.NoInput => "不可用 · 没有录音设备",
             _ => "不可用 · 输入流故障"
         };
         // A fatal condition returns Unavailable regardless of the observed totals. The counters
@@ -107,12 +108,12 @@ public sealed class InputQualityMonitor
         // of 10 s and 4.6 s observed, the label reads "4/10".
         if (_observedDuration < _assessmentDuration)
             return new(
-                InputQualityGrade.Unknown,
+                InputQualityGrade.Checking,
                 $"后台输入检查中 · {Math.Floor(_observedDuration.TotalSeconds):0}/{_assessmentDuration.TotalSeconds:0} 秒",
                 _observedDuration,
                 silent,
                 clipped,
-                InvalidSampleIncluded: _invalidDuration > TimeSpan.Zero,
+                HasInvalidSamples: _invalidDuration > TimeSpan.Zero,
                 Diagnostics: _diagnostics);
         // Only an unbroken run of silence as long as the assessment duration makes the input
         // unavailable. Total silence that is spread out does not.
@@ -123,7 +124,7 @@ public sealed class InputQualityMonitor
                 _observedDuration,
                 silent,
                 clipped,
-                InputUnavailableReason.SustainedSilence,
+                InputUnavailableReason.InputMuted,
                 _invalidDuration > TimeSpan.Zero,
                 _diagnostics);
         // A single invalid window keeps the grade Limited until Reset. Clipping is Limited at 5%
@@ -135,29 +136,29 @@ public sealed class InputQualityMonitor
                 _observedDuration,
                 silent,
                 clipped,
-                InvalidSampleIncluded: _invalidDuration > TimeSpan.Zero,
+                HasInvalidSamples: _invalidDuration > TimeSpan.Zero,
                 Diagnostics: _diagnostics);
         // These checks depend only on the device snapshot, so once enough audio is observed they
         // apply to every window.
         if (_device.Format.SampleRate < 16_000
             || _device.Enhancements == DeviceProcessingState.Enabled
-            || _device.RawCapture == RawCaptureState.Unavailable)
+            || _device.RawCapture == RawCaptureState.NotSupported)
             return new(
                 InputQualityGrade.Limited,
                 "受限 · 当前格式或设备处理可能影响估算",
                 _observedDuration,
                 silent,
                 clipped,
-                InvalidSampleIncluded: _invalidDuration > TimeSpan.Zero,
+                HasInvalidSamples: _invalidDuration > TimeSpan.Zero,
                 Diagnostics: _diagnostics);
         if (_device.Enhancements == DeviceProcessingState.Unknown || _device.RawCapture == RawCaptureState.Unknown)
             return new(
-                InputQualityGrade.Acceptable,
+                InputQualityGrade.Usable,
                 "可用 · 设备处理状态尚未完全确认",
                 _observedDuration,
                 silent,
                 clipped,
-                InvalidSampleIncluded: _invalidDuration > TimeSpan.Zero,
+                HasInvalidSamples: _invalidDuration > TimeSpan.Zero,
                 Diagnostics: _diagnostics);
         return new(
             InputQualityGrade.Good,
@@ -165,7 +166,7 @@ public sealed class InputQualityMonitor
             _observedDuration,
             silent,
             clipped,
-            InvalidSampleIncluded: _invalidDuration > TimeSpan.Zero,
+            HasInvalidSamples: _invalidDuration > TimeSpan.Zero,
             Diagnostics: _diagnostics);
     }
     private void UpdateDiagnostics(TimeSpan? callbackAnalysisLatency, bool captureOverflowObserved)

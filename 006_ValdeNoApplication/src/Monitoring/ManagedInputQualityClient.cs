@@ -20,7 +20,8 @@ public enum CaptureOverflowStatus
 {
     Unknown,
     NotObserved,
-    Observed
+    Observed,
+    NotProvided = Unknown
 }
 
 public enum CallbackAnalysisLatencyStatus
@@ -34,21 +35,26 @@ public enum AgcPumpingStatus
 {
     Unknown,
     NotObserved,
-    Suspected
+    Suspected,
+    Insufficient = Unknown
 }
 
 public enum EffectiveBandwidthStatus
 {
     Unknown,
     NotObserved,
-    LimitedBySampleRate
+    LimitedBySampleRate,
+    Insufficient = Unknown,
+    Reduced = LimitedBySampleRate,
+    Adequate = NotObserved
 }
 
 public enum SignalToNoiseStatus
 {
     Unknown,
     NotObserved,
-    Available
+    Available,
+    NotEnoughData = Unknown
 }
 
 public enum RuntimeModelAvailabilityStatus
@@ -79,12 +85,14 @@ public enum RawCaptureMetadataStatus
     Unknown,
     Active,
     Requested,
-    NotSupported
+    NotSupported,
+    Absent = Unknown
 }
 
 public enum SensitivityMetadataStatus
 {
     Unknown,
     Reasonable,
-    OutsideSupportedRange
+    OutsideSupportedRange,
+    NotProvided = Unknown
 }

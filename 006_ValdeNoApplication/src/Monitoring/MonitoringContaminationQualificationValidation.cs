@@ -75,8 +75,8 @@ internal static class MonitoringContaminationQualificationValidation
 
         // In this pattern, "and" binds tighter than the "is" test, so the empty-sources condition
         // applies to both known-contaminated assessments.
-        if (overlay.Assessment is MonitoringContaminationAssessment.KnownContaminated
-            or MonitoringContaminationAssessment.SubstantiallyKnownContaminated
+        if (overlay.Assessment is MonitoringContaminationAssessment.SystemOutputContaminated
+            or MonitoringContaminationAssessment.ExternalOverlapPossible
             && overlay.Sources.IsEmpty)
         {
             throw new ArgumentException(

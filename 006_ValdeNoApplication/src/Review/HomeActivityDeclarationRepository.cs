@@ -4,7 +4,9 @@ namespace ValdeNo.Application.Review;
 
 public enum HomeActivityDeclarationScopeKind
 {
-    SessionAllTerminalEvents
+    SessionAllTerminalEvents,
+    SameMonitoringSession = SessionAllTerminalEvents,
+    ExistingOpenSession = SessionAllTerminalEvents
 }
 
 /// <summary>

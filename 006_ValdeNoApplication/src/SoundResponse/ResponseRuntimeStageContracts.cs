@@ -22,5 +22,9 @@ public enum SoundResponseStageDisposition
     FastCandidateRecorded,
     SemanticConfirmed,
     SemanticConfirmationLate,
-    SemanticUnconfirmed
+    SemanticUnconfirmed,
+
+    // Names the rule engine uses for the dispositions that dispatch output at once.
+    DispatchFast = StartImmediately,
+    DispatchBoundedCombined = StartAwaitingSemantic
 }

@@ -124,7 +124,7 @@ public sealed class SoundResponseConfigurationService : ISoundResponseConfigurat
             // can be told apart from one that overflows; 1000 rows means the bound was exceeded.
             var history = await _repository.GetRuleRevisionHistoryAsync(
                 ruleId,
-                maximumRevisions: MaximumHistory + 1,
+                limit: MaximumHistory + 1,
                 cancellationToken).ConfigureAwait(false);
             if (history.Count == 0)
             {
@@ -271,7 +271,7 @@ public sealed class SoundResponseConfigurationService : ISoundResponseConfigurat
 
         var history = await _repository.GetRuleRevisionHistoryAsync(
             ruleId,
-            maximumRevisions: 1,
+            limit: 1,
             cancellationToken).ConfigureAwait(false);
         // Only the newest revision is fetched; a mismatch with expectedRevision, or no history at
         // all, yields null and the callers report a stale edit.

@@ -84,8 +84,8 @@ public sealed record SoundResponseCaptureProfile(
             ? null
             : new SoundResponseHomeActivityFact(
                 IsHomeActivity: homePresence == SoundResponseCaptureHomePresence.Home,
-                ConfirmationSourceId: $"capture-confirmation:{Guid.NewGuid():N}",
-                CorrelationId: $"capture-profile-revision:{revision}");
+                VerificationIdentity: $"capture-confirmation:{Guid.NewGuid():N}",
+                VerificationRevision: $"capture-profile-revision:{revision}");
         // Validation still runs because the mode or presence value may be unpublished or
         // undefined.
         var result = new SoundResponseCaptureProfile(canonicalMode, homePresence, fact);

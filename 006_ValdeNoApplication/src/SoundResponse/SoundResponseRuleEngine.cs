@@ -305,7 +305,7 @@ public sealed class SoundResponseRuleEngine
                 match.TriggerPath,
                 candidate.CandidateId,
                 candidate.Window.Epoch,
-                queuedAt: _clock.Now,
+                decidedAt: _clock.Now,
                 queueExpiresAt: _clock.Now.Add(rule.Action.QueueValidity));
             operations.Add(operation);
 

@@ -1,5 +1,3 @@
-using ValdeNo.Core.SoundResponses;
-
 namespace ValdeNo.Application.SoundResponseAssets;
 
 /// <summary>表示创建一份内部响应素材所需的确定生成规格。</summary>

@@ -1,5 +1,4 @@
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Core.SoundResponse.Audio;
 
 namespace ValdeNo.Application.SoundResponseAssets;
 

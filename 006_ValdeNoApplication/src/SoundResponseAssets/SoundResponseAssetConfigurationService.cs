@@ -43,7 +43,7 @@ public sealed class SoundResponseAssetConfigurationService : ISoundResponseAsset
             record.Validate();
             // Deleted entries are hidden from the catalog, but only after validation and the
             // duplicate check, so a bad tombstone still fails the listing.
-            if (record.ValidationState == SoundResponseAssetValidationState.Deleted)
+            if ((SoundResponseAssetValidationState)record.ValidationState == SoundResponseAssetValidationState.Deleted)
             {
                 continue;
             }

@@ -1,12 +1,16 @@
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Core.SoundResponse.Audio;
 
 namespace ValdeNo.Application.SoundResponseAssets;
 
 public enum SoundResponseAssetContainerFormat
 {
     PcmWave,
-    GeneratedNoise
+    GeneratedNoise,
+
+    // Name the asset validation uses for the PCM WAVE container.
+    Wav = PcmWave,
+    PcmWav = PcmWave,
+    GeneratedAudio = GeneratedNoise
 }
 
 /// <summary>
@@ -18,14 +22,16 @@ public enum SoundResponseAssetSampleFormat
     Pcm16,
     Pcm24,
     Pcm32,
-    GeneratedFloat32
+    GeneratedFloat32,
+    Float32 = GeneratedFloat32
 }
 
 public enum SoundResponseAssetStorageMode
 {
     Referenced,
     ManagedCopy,
-    Generated
+    Generated,
+    ExternalOriginal = Referenced
 }
 
 /// <summary>
@@ -38,12 +44,16 @@ public enum SoundResponseAssetValidationState
     Changed,
     Unsupported,
     Unreadable,
-    Deleted
+    Deleted,
+    Available = Validated
 }
 
 public enum SoundResponseAssetAdmission
 {
     Allowed,
     RequiresReconfirmation,
-    Rejected
+    Rejected,
+
+    // Name the asset configuration service uses for an allowed asset.
+    Admitted = Allowed
 }

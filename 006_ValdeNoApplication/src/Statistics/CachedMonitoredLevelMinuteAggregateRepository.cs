@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ValdeNo.Core.Statistics;
 
 namespace ValdeNo.Application.Statistics;
 

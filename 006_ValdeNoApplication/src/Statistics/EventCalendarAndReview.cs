@@ -6,7 +6,9 @@ namespace ValdeNo.Application.Statistics;
 public enum EventCalendarTimeBasis
 {
     SavedCaptureLocalOffset,
-    LegacyUtc
+    LegacyUtc,
+    PersistedLocalOffset = SavedCaptureLocalOffset,
+    LegacyUtcCompatibility = LegacyUtc
 }
 
 public enum NoiseEventCategory
@@ -18,7 +20,14 @@ public enum NoiseEventCategory
     Construction,
     Other,
     Unknown,
-    Unanalyzed
+    Unanalyzed,
+    Knock = Impact,
+    Vocalization = Speech,
+    MusicOrMedia = Music,
+    AnimalOrPet = Animal,
+    ConstructionOrTool = Construction,
+    OtherAcoustic = Other,
+    NotAnalyzed = Unanalyzed
 }
 
 /// <summary>
@@ -37,7 +46,9 @@ public enum NoiseEventCategorySource
 public enum TriggerReasonMatchMode
 {
     AnySelected,
-    AllSelected
+    AllSelected,
+    Any = AnySelected,
+    RequireAll = AllSelected
 }
 
 public enum EventIntegrityFilter
@@ -45,7 +56,10 @@ public enum EventIntegrityFilter
     Any,
     NoKnownLimitations,
     HasKnownLimitations,
-    MetadataNotProvided
+    MetadataNotProvided,
+    CompleteOnly = NoKnownLimitations,
+    RestrictedOnly = HasKnownLimitations,
+    LegacyUnrestrictedUnknown = MetadataNotProvided
 }
 
 public enum UserEventReviewFilter
@@ -55,16 +69,9 @@ public enum UserEventReviewFilter
     HomeActivity,
     PossibleExternal,
     Unknown,
-    FalsePositive
-}
-
-/// <summary>
-/// CurveCoverageIncomplete withholds a duration that would otherwise be understated.
-/// </summary>
-public enum NoiseEventThresholdDurationAvailability
-{
-    Available,
-    NoMatchingEvents,
-    ThresholdNotProvided,
-    CurveCoverageIncomplete
+    FalsePositive,
+    NotReviewed = Unreviewed,
+    ConfirmedFromUnit = HomeActivity,
+    ConfirmedExternal = PossibleExternal,
+    Unsure = Unknown
 }

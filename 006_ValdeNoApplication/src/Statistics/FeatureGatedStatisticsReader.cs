@@ -1,5 +1,4 @@
 using ValdeNo.Application.Membership;
-using ValdeNo.Core.Statistics;
 
 namespace ValdeNo.Application.Statistics;
 

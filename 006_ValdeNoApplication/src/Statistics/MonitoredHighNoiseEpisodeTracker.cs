@@ -232,9 +232,9 @@ public sealed class MonitoredHighNoiseEpisodeTracker
             window.Reading.DecibelsA,
             window.Reading.UpperBoundDecibelsA,
             window.AWeightedPeakDba,
-            window.Reading.Calibration.Status == CalibrationStatus.Calibrated,
+            window.Reading.Calibration.Status == CalibrationStatus.Uncalibrated,
             window.Health.HasFlag(AudioHealth.ClippingDetected),
-            HighNoisePolicy: true);
+            IsInputValid: true);
     }
 
     private DateTimeOffset ConvertToUtc(MonotonicTimestamp observedAt) =>

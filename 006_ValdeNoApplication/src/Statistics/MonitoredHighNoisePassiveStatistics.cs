@@ -5,7 +5,14 @@ public enum MonitoredHighNoiseStatisticsRangeKind
     CustomCalendar,
     Rolling24Hours,
     Rolling7Days,
-    Rolling30Days
+    Rolling30Days,
+    /// <summary>
+    /// The running session's view; it has no preset duration, so a range query rejects it.
+    /// </summary>
+    CurrentSession,
+    Last24Hours = Rolling24Hours,
+    Last7Days = Rolling7Days,
+    Last30Days = Rolling30Days
 }
 
 /// <summary>
@@ -16,7 +23,10 @@ public enum MonitoredHighNoiseSavedNoiseStatus
     Unknown,
     NotSaved,
     Saving,
-    Saved
+    Saved,
+    Yes = Saved,
+    No = NotSaved,
+    InProgress = Saving
 }
 
 public interface IMonitoredHighNoiseRangeStatisticsReader

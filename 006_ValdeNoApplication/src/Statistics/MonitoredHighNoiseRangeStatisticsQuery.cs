@@ -16,6 +16,34 @@ public sealed record MonitoredHighNoiseRangeStatisticsQuery(
     public DateOnly LastDate => FirstDate.AddDays(DayCount - 1);
     public bool IsRolling => RangeKind != MonitoredHighNoiseStatisticsRangeKind.CustomCalendar;
 
+    /// <summary>
+    /// Throws ArgumentException when the day count, UTC observation time, time zone or range
+    /// boundary is not usable.
+    /// </summary>
+    public void Validate()
+    {
+        if (DayCount is < 1 or > MaximumDayCount)
+            throw new ArgumentOutOfRangeException(nameof(DayCount), DayCount, "The statistics range must cover 1 to 366 days.");
+        if (ObservedAtUtc.Offset != TimeSpan.Zero)
+            throw new ArgumentException("The statistics observation time must be UTC.");
+        if (string.IsNullOrWhiteSpace(WindowsTimeZoneId))
+            throw new ArgumentException("The statistics range requires a time zone.");
+
+        TimeZoneInfo timeZone;
+        try
+        {
+            timeZone = TimeZoneInfo.FindSystemTimeZoneById(WindowsTimeZoneId);
+        }
+        catch (Exception exception) when (exception is TimeZoneNotFoundException or InvalidTimeZoneException)
+        {
+            throw new ArgumentException("The statistics time zone is not available.", exception);
+        }
+
+        if (FirstDate.DayNumber + (DayCount - 1) > DateOnly.MaxValue.DayNumber)
+            throw new ArgumentOutOfRangeException(nameof(DayCount), DayCount, "The statistics range ends after the last date.");
+        ValidateRangeBoundary(timeZone);
+    }
+
     private void ValidateRangeBoundary(TimeZoneInfo timeZone)
     {
         if (!Enum.IsDefined(RangeKind))

@@ -12,10 +12,10 @@ public sealed record NoiseEventFilter
     /// which keeps unknown bits from being quietly ignored when matching.
     /// </summary>
     private const LoudnessTriggerReason KnownTriggerReasons =
-        LoudnessTriggerReason.AbsoluteSpikeDetected
-        | LoudnessTriggerReason.SustainedZonesDetected
-        | LoudnessTriggerReason.DeviationExceedsLearnedBaseline
-        | LoudnessTriggerReason.LearnedZoneChangeDetected;
+        LoudnessTriggerReason.SustainedLoudness
+        | LoudnessTriggerReason.RepeatingImpulses
+        | LoudnessTriggerReason.StrongImpulse
+        | LoudnessTriggerReason.SemanticRetention;
 
     public NoiseEventFilter(
         DateOnly? startDateInclusive = null,

@@ -21,7 +21,18 @@ public enum NoiseEventThresholdDurationAvailability
     /// At least one threshold is present but at least one curve cannot be
     /// verified as a coherent complete sequence.
     /// </summary>
-    IncompleteCurve
+    IncompleteCurve,
+    /// <summary>
+    /// No event matched the scope, so there is nothing to total.
+    /// </summary>
+    NoMatchingEvents,
+    NoCandidateEvents = NoMatchingEvents,
+    PartialThresholdNotProvided = ThresholdNotProvided,
+    PartialCurveUnavailable = IncompleteCurve,
+    /// <summary>
+    /// CurveCoverageIncomplete withholds a duration that would otherwise be understated.
+    /// </summary>
+    CurveCoverageIncomplete = IncompleteCurve
 }
 
 /// <summary>

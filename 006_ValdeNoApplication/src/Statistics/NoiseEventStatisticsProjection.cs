@@ -114,7 +114,7 @@ public sealed record NoiseEventStatisticsProjection
         // integrity-limited, so the two counts do not overlap.
         IntegrityLimitedEventCount = Events.Count(item =>
             item.Event.Metadata.Availability == EventMetadataAvailability.Available &&
-            item.Event.Integrity != EventIntegrityStatus.Complete);
+            item.Event.Integrity != EventIntegrityState.None);
         IntegrityNotProvidedEventCount = Events.Count(item =>
             item.Event.Metadata.Availability == EventMetadataAvailability.Unavailable);
     }

@@ -16,8 +16,29 @@ public enum StorageDirectoryMigrationStatus
     MigratedAndCleaned,
     MigratedCleanupPending,
     CleanupCompleted,
-    Blocked
+    Blocked,
+    /// <summary>
+    /// The move stopped on a condition that a later start may clear; the pending move is kept.
+    /// </summary>
+    FailedRetryable,
+    NotNeeded = NoPendingMigration,
+    FellBackToDefault = PointerInvalidUsingDefault,
+    Migrated = MigratedAndCleaned,
+    CrashRecoverableCleanupPending = MigratedCleanupPending,
+    RecoveredAfterCrash = CleanupCompleted,
+    BlockedByUnsafeState = Blocked
 }
+
+/// <summary>
+/// The outcome of a startup migration pass; <see cref="ActiveDataDirectory"/> is the folder the
+/// program must open afterwards.
+/// </summary>
+public sealed record StorageDirectoryMigrationResult(
+    StorageDirectoryMigrationStatus Status,
+    string ActiveDataDirectory,
+    bool CleanupPending = false,
+    bool UsedCrossVolumeCopy = false,
+    string? UserVisibleMessage = null);
 
 public enum StorageLocationLoadStatus
 {

@@ -7,7 +7,13 @@ public enum StorageEvidenceState
     Retained,
     InRecycleBin,
     PermanentlyDeleted,
-    DeletionPending
+    DeletionPending,
+    Active = Retained,
+    RecycleBin = InRecycleBin,
+    Trashed = InRecycleBin,
+    Deleted = PermanentlyDeleted,
+    DeletionClaimed = DeletionPending,
+    PendingPermanentDelete = DeletionPending
 }
 
 public enum StorageRetentionActionKind

@@ -14,7 +14,10 @@ public enum StorageWriteAdmissionDecision
 {
     AllowAudioEvidenceAndMetadata,
     WarnAndAllowAudioEvidenceAndMetadata,
-    BlockAudioEvidenceKeepMetadata
+    BlockAudioEvidenceKeepMetadata,
+    Normal = AllowAudioEvidenceAndMetadata,
+    EarlyWarning = WarnAndAllowAudioEvidenceAndMetadata,
+    BlockAudioEvidence = BlockAudioEvidenceKeepMetadata
 }
 
 /// <summary>
@@ -31,7 +34,12 @@ public enum StorageWriteAdmissionReason
     EvidenceCapacityExceeded = 1 << 3,
     EvidenceCapacityBlockedByLockedEvidence = 1 << 4,
     AutomaticRetentionExecutionFailed = 1 << 5,
-    EvidenceCapacityRequiresDeletionAuthorization = 1 << 6
+    EvidenceCapacityRequiresDeletionAuthorization = 1 << 6,
+    EvidenceEarlyWarning = EvidenceUsageWarningThresholdReached,
+    FreeDiskEarlyWarning = FreeDiskWarningThresholdReached,
+    FreeDiskEmergency = DiskSafetyFloorReached,
+    LockedEvidenceBlocksAutomaticReclamation = EvidenceCapacityBlockedByLockedEvidence,
+    AutomaticEvictionOperationFailed = AutomaticRetentionExecutionFailed
 }
 
 public interface IStorageSpaceProbe

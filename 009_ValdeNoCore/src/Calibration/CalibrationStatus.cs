@@ -10,5 +10,17 @@ public enum CalibrationStatus
     /// Automatic and Reference are the two kinds of established calibration.
     /// </summary>
     Automatic,
-    Reference
+    Reference,
+
+    // Names the application layer uses for the statuses above.
+    UncalibratedApproximation = Uncalibrated,
+    AutomaticallyCalibrated = Automatic,
+    ReferenceCalibrated = Reference,
+    NotCalibrated = Uncalibrated,
+    DeviceAutomatic = Automatic,
+    DeviceAutoCalibrated = Automatic,
+    AutomaticVerified = Automatic,
+    DeviceSupplied = Automatic,
+    ReferenceVerified = Reference,
+    ExternalReference = Reference
 }

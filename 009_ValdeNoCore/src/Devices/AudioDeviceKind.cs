@@ -10,5 +10,11 @@ public enum AudioDeviceKind
     Usb,
     Analog,
     Bluetooth,
-    Virtual
+    Virtual,
+    BuiltInMicrophone = BuiltIn,
+    UsbMicrophone = Usb,
+    AnalogInput = Analog,
+    WiredMicrophone = Analog,
+    BluetoothMicrophone = Bluetooth,
+    VirtualInput = Virtual
 }

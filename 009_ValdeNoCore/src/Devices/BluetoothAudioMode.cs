@@ -9,5 +9,9 @@ public enum BluetoothAudioMode
     NotApplicable,
     Unknown,
     ClassicHfp,
-    LeAudio
+    LeAudio,
+    ClassicHandsFree = ClassicHfp,
+    HandsFree = ClassicHfp,
+    LowEnergy = LeAudio,
+    LowEnergyAudio = LeAudio
 }

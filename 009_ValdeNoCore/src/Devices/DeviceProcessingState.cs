@@ -7,5 +7,7 @@ public enum DeviceProcessingState
 {
     Unknown,
     Disabled,
-    Enabled
+    Enabled,
+    Off = Disabled,
+    On = Enabled
 }

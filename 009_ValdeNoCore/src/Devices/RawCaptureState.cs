@@ -8,5 +8,9 @@ public enum RawCaptureState
     Unknown,
     NotSupported,
     Requested,
-    Active
+    Active,
+    Enabled = Active,
+    Supported = Active,
+    Unsupported = NotSupported,
+    RequestedButNotConfirmed = Requested
 }

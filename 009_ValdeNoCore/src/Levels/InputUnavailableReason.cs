@@ -11,5 +11,24 @@ public enum InputUnavailableReason
     InputMuted,
     StreamFault,
     SystemSleeping,
-    DroppedFrames
+    DroppedFrames,
+
+    // Names the Wasapi adapter uses for the reasons above.
+    MutedOrBelowMeterThreshold = InputMuted,
+    ContinuityLost = DroppedFrames,
+    Disconnected = DeviceDisconnected,
+
+    // A format change ends the stream as a dropped-frame discontinuity.
+    UnsupportedFormat = DroppedFrames,
+    NoInputDevice = NoInput,
+    NoRecordingDevice = NoInput,
+    PermissionDenied = CapturePermissionDenied,
+    DeviceUnavailable = DeviceDisconnected,
+    DeviceChanged = DeviceDisconnected,
+    PersistentSilence = InputMuted,
+    Silenced = InputMuted,
+    StreamFailed = StreamFault,
+    StreamFailure = StreamFault,
+    SystemSleepResumeGap = SystemSleeping,
+    SystemSuspended = SystemSleeping
 }

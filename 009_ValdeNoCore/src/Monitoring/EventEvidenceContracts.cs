@@ -7,13 +7,24 @@ public enum EventLocalTimeContextStatus
     /// Marks records written before local time context was stored, so readers do not treat a
     /// missing value as a real one.
     /// </summary>
-    LegacyNotProvided = 1
+    LegacyNotProvided = 1,
+
+    // Name the application layer uses for the status above.
+    Known = Provided,
+    Captured = Provided
 }
 
 public enum EventMetadataAvailability
 {
     Captured = 0,
-    LegacyNotProvided = 1
+    LegacyNotProvided = 1,
+
+    // Names the application layer uses for the values above.
+    Available = Captured,
+    CapturedLegacy = LegacyNotProvided,
+    NotProvided = LegacyNotProvided,
+    Unavailable = LegacyNotProvided,
+    LegacyMissing = LegacyNotProvided
 }
 
 /// <summary>
@@ -29,7 +40,23 @@ public enum EventIntegrityState
     ContainsClipping = 1 << 2,
     ContainsDroppedFrames = 1 << 3,
     ContainsInputInterruption = 1 << 4,
-    ContainsClockAnomaly = 1 << 5
+    ContainsClockAnomaly = 1 << 5,
+
+    // Names the application layer uses for the flags above.
+    EventWriteFailure = EvidenceWriteFailed,
+    PersistenceFailure = EvidenceWriteFailed,
+    CaptureFailure = EvidenceIncomplete,
+    Clipped = ContainsClipping,
+    Saturated = ContainsClipping,
+    InputLost = ContainsInputInterruption,
+    Unknown = ContainsInputInterruption,
+    TimestampAnomaly = ContainsClockAnomaly,
+    Normal = None,
+    Clean = None,
+    Clipping = ContainsClipping,
+    FrameLoss = ContainsDroppedFrames,
+    InputInterruption = ContainsInputInterruption,
+    ClockAnomaly = ContainsClockAnomaly
 }
 
 public enum EvidenceWriteStatus
@@ -39,5 +66,17 @@ public enum EvidenceWriteStatus
     Failed = 2,
     PartiallySucceeded = 3,
     LegacyNotProvided = 4,
-    Truncated = 5
+    Truncated = 5,
+
+    // Names the application layer uses. A partial write keeps some segments and carries a
+    // failure detail, as Truncated does.
+    Pending = NotAttempted,
+    Unattempted = NotAttempted,
+    NotExpected = NotAttempted,
+    Completed = Succeeded,
+    Complete = Succeeded,
+    Partial = Truncated,
+    Incomplete = Truncated,
+    NotDetermined = LegacyNotProvided,
+    Unavailable = LegacyNotProvided
 }

@@ -21,5 +21,20 @@ public enum LevelSampleHealth
     /// </summary>
     Reconnected = 1 << 7,
     ClockAnomaly = 1 << 8,
-    NoInput = 1 << 9
+    NoInput = 1 << 9,
+
+    // Names the event recorder uses for the flags above.
+    Clipped = ClippingDetected,
+    Saturated = ClippingDetected,
+    InputSaturated = ClippingDetected,
+    TimestampRegression = ClockAnomaly,
+    Normal = None,
+    Clipping = ClippingDetected,
+    Disconnected = DeviceDisconnected,
+    Silenced = InputMuted,
+    PermissionDenied = CapturePermissionDenied,
+    StreamFailure = StreamFault,
+    SystemSleepResumeGap = SystemSleeping,
+    DeviceReconnect = Reconnected,
+    NoInputDevice = NoInput
 }

@@ -10,5 +10,13 @@ public enum LoudnessTriggerReason
     SustainedLoudness = 1 << 0,
     RepeatingImpulses = 1 << 1,
     StrongImpulse = 1 << 2,
-    SemanticRetention = 1 << 3
+    SemanticRetention = 1 << 3,
+
+    // Names the event recorder uses for the reasons above.
+    SustainedLevel = SustainedLoudness,
+    RepeatedImpact = RepeatingImpulses,
+    StrongImpact = StrongImpulse,
+    SustainedExceedance = SustainedLoudness,
+    RepeatedImpacts = RepeatingImpulses,
+    ImpulseSemanticsRequested = SemanticRetention
 }

@@ -7,7 +7,11 @@ public enum MonitoringContaminationPolicy
 {
     ContinueAndMark = 0,
     PauseNewEvents = 1,
-    PauseMonitoring = 2
+    PauseMonitoring = 2,
+
+    // Names the response isolation controller uses for the policies above.
+    Exclude = PauseNewEvents,
+    ResumeInNewEpoch = PauseMonitoring
 }
 
 public enum MonitoringContaminationBoundaryConfidence
@@ -17,7 +21,10 @@ public enum MonitoringContaminationBoundaryConfidence
     /// </summary>
     RequestedOutput = 0,
     DeviceAccepted = 1,
-    AcousticallyVerified = 2
+    AcousticallyVerified = 2,
+
+    // Name the response isolation controller uses for a span opened at device acceptance.
+    HeadIncluded = DeviceAccepted
 }
 
 public enum MonitoringContaminationAssessment
@@ -25,5 +32,19 @@ public enum MonitoringContaminationAssessment
     Clean = 0,
     SystemOutputContaminated = 1,
     ExternalOverlapPossible = 2,
-    Unknown = 3
+    Unknown = 3,
+
+    // Names the response isolation layer uses for the assessments above.
+    Excluded = SystemOutputContaminated,
+    InferredContaminated = SystemOutputContaminated,
+    ReviewRequired = ExternalOverlapPossible,
+    ManualContaminated = ExternalOverlapPossible,
+    NotProcessed = Unknown,
+
+    // Names the statistics projection uses for an assessment it cannot settle.
+    ContaminatedOrUnknown = Unknown,
+    AmbiguousOrConflicting = Unknown,
+    NoPlaybackContamination = Clean,
+    ContaminatedByPlayback = SystemOutputContaminated,
+    LikelyContaminated = ExternalOverlapPossible
 }

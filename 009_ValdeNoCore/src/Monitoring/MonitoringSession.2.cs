@@ -49,5 +49,9 @@ public enum AuditAction
     SoundResponseFailed = 29,
     SoundResponseRecovered = 30,
     SoundResponseAssetChanged = 31,
-    SoundResponseOutputDeviceChanged = 32
+    SoundResponseOutputDeviceChanged = 32,
+
+    // Names the application layer uses for the actions above.
+    EventLifecycle = EventRecorded,
+    SettingChanged = ConfigurationChanged
 }

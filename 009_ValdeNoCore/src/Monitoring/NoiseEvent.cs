@@ -280,6 +280,7 @@ public sealed record NoiseEvent
             EvidenceWriteStatus.Succeeded => hasEvidence,
             EvidenceWriteStatus.Failed => !hasEvidence,
             EvidenceWriteStatus.PartiallySucceeded => hasEvidence,
+            EvidenceWriteStatus.Truncated => hasEvidence,
             _ => false
         };
         if (!outcomeMatches)

@@ -5,13 +5,27 @@ public enum SoundResponseExecutionMode
     FastOnly = 0,
     SemanticOnly = 1,
     FastStartSemanticHold = 2,
-    FastCandidateSemanticConfirm = 3
+    FastCandidateSemanticConfirm = 3,
+
+    // Names the application layer uses for the modes above; ClassificationOnly and Parallel are
+    // the legacy (v1) spellings recognised by the guided-threshold migration.
+    SingleOnly = FastOnly,
+    FastStartThenSemanticConfirm = FastStartSemanticHold,
+    FastThenSemantic = FastStartSemanticHold,
+    FastCandidateThenSemanticConfirm = FastCandidateSemanticConfirm,
+    ImmediateSemanticOnly = FastCandidateSemanticConfirm,
+    ClassificationOnly = SemanticOnly,
+    Parallel = FastOnly,
+    Immediate = FastOnly,
+    ConfirmAndExecute = FastCandidateSemanticConfirm,
+    PredictAndStabilize = FastStartSemanticHold
 }
 
 public enum SoundResponseTriggerCombination
 {
     Any = 0,
-    All = 1
+    All = 1,
+    FastAndSemantic = All
 }
 
 public enum SoundResponseFastEventKind
@@ -21,7 +35,26 @@ public enum SoundResponseFastEventKind
     SustainedThreshold = 2,
     LoudnessEventStarted = 3,
     LoudnessEventEnded = 4,
-    UserDefined = 5
+    UserDefined = 5,
+    /// <summary>Legacy (v1) fast kind, recognised only by the guided-threshold migration.</summary>
+    RecognizedVocalization = 6,
+
+    // Names the application layer uses for the kinds above.
+    StrongImpact = SingleImpact,
+    RepeatedImpacts = RepeatedImpact,
+    SustainedLevel = SustainedThreshold,
+    Onset = LoudnessEventStarted,
+    Recovery = LoudnessEventEnded,
+    UserDefinedLevelWindow = UserDefined,
+    ContinuousLoudness = UserDefined,
+    UserDefinedSpectrum = UserDefined,
+    PredeclaredDetectorEvent = UserDefined,
+    IsolatedImpact = SingleImpact,
+    SingleImpactOne = SingleImpact,
+    ContinuousSound = SustainedThreshold,
+    LoudnessStarted = LoudnessEventStarted,
+    LoudnessEnded = LoudnessEventEnded,
+    UserDefinedEvent = UserDefined
 }
 
 /// <summary>
@@ -43,13 +76,28 @@ public enum SoundResponseProductCategory
     ImpactOrContact = 8,
     FootstepsOrMovement = 9,
     LowFrequencyContinuous = 10,
-    UnknownHighNoise = 99
+    UnknownHighNoise = 99,
+    Human = VoiceActivity,
+    Animal = Pet,
+    Media = MusicOrTelevision,
+    Tool = ToolsOrConstruction,
+    IndoorMechanical = TrafficOrMachinery,
+    Appliance = HouseholdAppliance,
+    Impact = ImpactOrContact,
+    Footsteps = FootstepsOrMovement,
+    Low = LowFrequencyContinuous,
+    Unknown = UnknownHighNoise
 }
 
 public enum SoundResponseSemanticPresenceRequirement
 {
     Present = 0,
-    Disappeared = 1
+    Disappeared = 1,
+
+    // Names the application layer uses for the values above.
+    Any = Present,
+    DisappearanceStartsExit = Disappeared,
+    NotRequired = Any
 }
 
 public enum SoundResponseSemanticStabilityMode
@@ -58,7 +106,16 @@ public enum SoundResponseSemanticStabilityMode
     Single = SingleWindow,
     ConsecutiveWindows = 1,
     MedianScore = 2,
-    SpecifiedOccurrences = 3
+    SpecifiedOccurrences = 3,
+
+    // Names the application layer uses for the modes above.
+    NonConsecutiveWindows = SingleWindow,
+    SameSemanticIdentity = SingleWindow,
+    MedianConfidence = MedianScore,
+    AtLeastWindowsWithinOccurrenceWindow = SpecifiedOccurrences,
+    Disabled = SingleWindow,
+    MedianWindows = MedianScore,
+    WindowCount = SpecifiedOccurrences
 }
 
 public enum SoundResponseTriggerPath
@@ -67,7 +124,24 @@ public enum SoundResponseTriggerPath
     ProductCategory = 1,
     RawYamNet = 2,
     Combined = 3,
-    ManualTest = 4
+    ManualTest = 4,
+
+    // Names the application layer uses for the paths above. FlowSegmentation, RichnessFusion and
+    // DirectSemanticBypass are the semantic candidate paths; ProductClassification,
+    // SemanticDetectorEvent and UserDefinedDbaCondition are the legacy (v1) spellings.
+    Semantic = ProductCategory,
+    SemanticIndependentOfficial = RawYamNet,
+    SemanticHint = Combined,
+    FlowSegmentation = ProductCategory,
+    RichnessFusion = Combined,
+    DirectSemanticBypass = RawYamNet,
+    ProductClassification = ProductCategory,
+    SemanticDetectorEvent = RawYamNet,
+    UserDefinedDbaCondition = FastDsp,
+    Fast = FastDsp,
+    ExactModelLabel = RawYamNet,
+    RawYamNetIndex = RawYamNet,
+    Composite = Combined
 }
 
 /// <summary>
@@ -77,7 +151,12 @@ public enum SoundResponseRetriggerPolicy
 {
     RestartFromBeginning = 0,
     IgnoreWhilePlaying = 1,
-    QueueAfterCurrent = 2
+    QueueAfterCurrent = 2,
+
+    // Names the application layer uses for the policies above.
+    Restart = RestartFromBeginning,
+    Ignore = IgnoreWhilePlaying,
+    Queue = QueueAfterCurrent
 }
 
 /// <summary>
@@ -88,14 +167,31 @@ public enum SoundResponseConcurrencyPolicy
     SingleByPriority = 0,
     AllowMix = 1,
     InterruptLowerPriority = 2,
-    Queue = 3
+    Queue = 3,
+
+    // Names the application layer uses for the policies above.
+    Skip = SingleByPriority,
+    Mix = AllowMix
 }
 
 public enum SoundResponseHomeActivityPolicy
 {
     Respond = 0,
     Ignore = 1,
-    DoNotParticipate = 2
+    DoNotParticipate = 2,
+
+    // Names the application layer uses for the policies above; MonitoringAlreadyActive is the
+    // legacy (v1) default.
+    RequireHomeActivity = Respond,
+    ExcludeHomeActivity = Ignore,
+    All = DoNotParticipate,
+    MonitoringAlreadyActive = DoNotParticipate,
+    Any = DoNotParticipate,
+    Independent = DoNotParticipate,
+    ActiveOnly = Respond,
+    OnlyOnHomeActivity = Respond,
+    InactiveOnly = Ignore,
+    OnlyOnNonHomeActivity = Ignore
 }
 
 /// <summary>
@@ -106,7 +202,11 @@ public enum SoundResponseMonitoringPolicy
 {
     ContinueAndMark = 0,
     PauseNewEvents = 1,
-    PauseMonitoring = 2
+    PauseMonitoring = 2,
+
+    // Names the application layer uses for the policies above.
+    None = ContinueAndMark,
+    ResumeInNewEpoch = PauseMonitoring
 }
 
 public enum SoundResponsePauseMonitoringResumePolicy
@@ -126,7 +226,12 @@ public enum SoundResponseOutputEndpointSelectionMode
 {
     GlobalDefault = 0,
     SpecificEndpoint = 1,
-    FollowWindowsDefault = 2
+    FollowWindowsDefault = 2,
+    OrderedFallback = FollowWindowsDefault,
+
+    // Names the Wasapi adapter uses for the modes above.
+    AppGlobal = GlobalDefault,
+    WindowsDefault = FollowWindowsDefault
 }
 
 /// <summary>
@@ -136,14 +241,24 @@ public enum SoundResponseOutputEndpointSelectionMode
 public enum SoundResponseGlobalOutputSelectionMode
 {
     FollowWindowsDefault = 0,
-    ExplicitSet = 1
+    ExplicitSet = 1,
+
+    // Names the Wasapi adapter uses for the modes above.
+    WindowsDefault = FollowWindowsDefault,
+    ExplicitEndpointSet = ExplicitSet
 }
 
 public enum SoundResponseEndpointFallbackPolicy
 {
     None = 0,
     GlobalDefault = 1,
-    WindowsDefault = 2
+    WindowsDefault = 2,
+
+    // Name the Wasapi adapter uses for the global fallback.
+    FixedGlobalEndpoint = GlobalDefault,
+    PreferredOnly = None,
+    GlobalDefaultWithConsent = GlobalDefault,
+    WindowsDefaultWithConsent = WindowsDefault
 }
 
 public enum SoundResponsePlaybackMode
@@ -151,7 +266,11 @@ public enum SoundResponsePlaybackMode
     Once = 0,
     FixedLoopCount = 1,
     FixedDuration = 2,
-    UntilUserStops = 3
+    UntilUserStops = 3,
+
+    // Names the render request uses for the modes above.
+    ExactlyOnce = Once,
+    UntilStop = UntilUserStops
 }
 
 /// <summary>
@@ -202,7 +321,21 @@ public enum SoundResponseOperationState
     /// <summary>
     /// Used after recovery when it cannot be known whether the sound was actually heard.
     /// </summary>
-    RecoveredPhysicalOutputUnknown = 10
+    RecoveredPhysicalOutputUnknown = 10,
+
+    // Names the application layer uses for the states above.
+    None = Created,
+    Planned = Created,
+    Prepared = Created,
+    Awaiting = Created,
+    Queued = Enqueued,
+    Scheduled = Enqueued,
+    Opening = OpeningDevice,
+    Starting = OpeningDevice,
+    Emitted = Rendering,
+    Stopped = Completed,
+    FaultIsolated = Failed,
+    Expired = Suppressed
 }
 
 /// <summary>
@@ -234,7 +367,32 @@ public enum SoundResponseSuppressionReason
     HomeActivityNotPresent = 21,
     PlaybackLibraryEmpty = 22,
     SelectedAssetUnavailable = 23,
-    PreparationFailed = 24
+    PreparationFailed = 24,
+    ConditionNotMatched = 25,
+    StateMismatch = 26,
+    DailyLimitUnavailable = 27,
+    ManualSafetyRejected = 28,
+    OutputEndpointMissing = 29,
+    PersistenceFailed = 30,
+
+    // Names the application layer uses for the reasons above.
+    CapabilityDenied = Disarmed,
+    EpochMismatch = StaleContinuity,
+    DuplicateOrExpiredCandidateSequence = DuplicateOperation,
+    PriorityLost = LowerPriority,
+    LowerPriorityPlaybackRunning = ConcurrencyBusy,
+    SameRuleDebounce = SameRuleAlreadyActive,
+    WorkerQueueExpired = QueueExpired,
+    SystemOutputContamination = CandidateContaminated,
+    AttributionUncertain = CandidateContaminated,
+    Unknown = CandidateContaminationUnknown,
+    UnknownSource = CandidateContaminationUnknown,
+    MigrationConfirmationRequired = RequiresMigrationConfirmation,
+    HomeActivityStateUnknown = HomeActivityUnverified,
+    RequiredHomeActivityNotPresent = HomeActivityNotPresent,
+    ExcludedHomeActivityPresent = HomeActivityIgnored,
+    AssetUnavailable = SelectedAssetUnavailable,
+    OutputFailure = PreparationFailed
 }
 
 public enum SoundResponseStopReason
@@ -248,5 +406,21 @@ public enum SoundResponseStopReason
     Failure = 6,
     Preempted = 7,
     SemanticConfirmationTimedOut = 8,
-    InputDisconnected = 9
+    InputDisconnected = 9,
+    QueueExpired = 10,
+
+    // Names the application and WPF layers use for the reasons above.
+    PlaybackEnded = Completed,
+    UserStopped = UserStop,
+    UserRequest = UserStop,
+    UserDisabled = UserStop,
+    ManualDisarm = UserStop,
+    InputUnavailable = InputDisconnected,
+    ApplicationShutdown = ApplicationExit,
+    ServiceShutdown = ApplicationExit,
+    OutputFailure = Failure,
+    FailureOrDegradation = Failure,
+    NewerEventPreemption = Preempted,
+    Replaced = Preempted,
+    SemanticConfirmationFailed = SemanticConfirmationTimedOut
 }

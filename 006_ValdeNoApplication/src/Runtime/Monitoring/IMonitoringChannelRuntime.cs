@@ -52,12 +52,22 @@ public enum MonitoringRuntimeState
 {
     Stopped,
     Monitoring,
-    Paused
+    Paused,
+    // Names the WPF program and the sound-response adapters use for the same states.
+    Idle = Stopped,
+    Running = Monitoring,
+    Active = Monitoring,
+    Listening = Monitoring
 }
 
 public enum MonitoringRuntimeOperationStatus
 {
     Applied,
     Ignored,
-    Rejected
+    Rejected,
+    /// <summary>The batch's device or calibration no longer fits the session's frozen configuration.</summary>
+    ConfigurationMismatch,
+    Succeeded = Applied,
+    Completed = Applied,
+    Failed = Rejected
 }

@@ -3,7 +3,6 @@ using ValdeNo.Application.Events;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Core.Calibration;
 using ValdeNo.Core.Devices;
-using ValdeNo.Core.Measurement;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Rules;
 using ValdeNo.Core.Time;

@@ -240,14 +240,14 @@ public sealed class FastDspSoundResponseCandidateProducer
                     nameof(batch));
             }
             TriggerDecision decision = _trigger.Process(new TriggerSample(
-                Elapsed: end.Elapsed,
-                Duration: window.Duration,
-                DecibelsA: window.Reading.DecibelsA,
-                UpperBoundDecibelsA: window.Reading.UpperBoundDecibelsA,
-                AWeightedPeakDba: window.AWeightedPeakDba,
-                Calibrated: window.Reading.Calibration.Status == CalibrationStatus.Calibrated,
-                ClippingDetected: window.Health.HasFlag(AudioHealth.ClippingDetected),
-                StrongImpactEligible: true));
+                MonotonicTime: end.Elapsed,
+                WindowDuration: window.Duration,
+                CenterDba: window.Reading.DecibelsA,
+                UpperDba: window.Reading.UpperBoundDecibelsA,
+                PeakDba: window.AWeightedPeakDba,
+                IsUncalibrated: window.Reading.Calibration.Status == CalibrationStatus.Uncalibrated,
+                IsClipped: window.Health.HasFlag(AudioHealth.ClippingDetected),
+                IsInputValid: true));
             // Each window covers the span that ends at its observation time.
             MonotonicTimestamp start = new(end.Elapsed - window.Duration);
             PublishUserDefinedLevelWindow(window, start, end, homeActivityFact);
@@ -366,14 +366,14 @@ public sealed class FastDspSoundResponseCandidateProducer
         // into reused ids.
         long sequence = checked(++_sequence);
         var candidate = new FastDspSoundResponseCandidate(
-            CandidateId: $"fast:{context.CaptureAttempt}:{context.ContinuityEpoch}:{sequence}",
-            SourceSequence: sequence,
-            DetectorVersion: _options.DetectorVersion,
-            EventKind: kind.ToString(),
-            PeakLevelDba: window.AWeightedPeakDba ?? window.Reading.DecibelsA.GetValueOrDefault(),
-            RepeatCount: Math.Max(1, repeatCount),
-            ParametersJson: _parameters,
-            Window: new SoundResponseCandidateWindow(
+            candidateId: $"fast:{context.CaptureAttempt}:{context.ContinuityEpoch}:{sequence}",
+            sequenceNumber: sequence,
+            detectorVersion: _options.DetectorVersion,
+            eventKind: kind.ToString(),
+            peakDba: window.AWeightedPeakDba ?? window.Reading.DecibelsA.GetValueOrDefault(),
+            repeatCount: Math.Max(1, repeatCount),
+            ruleParameterSnapshot: _parameters,
+            window: new SoundResponseCandidateWindow(
                 context.Epoch,
                 start,
                 end,
@@ -384,8 +384,8 @@ public sealed class FastDspSoundResponseCandidateProducer
                 context.MonitoringMode,
                 SoundResponseContaminationAdmission.Unknown,
                 homeActivityFact),
-            EventPhase: kind,
-            DetectorKind: _options.DetectorKind);
+            eventKindCode: kind,
+            detectorKind: _options.DetectorKind);
         if (centerEstimateDba is { } center)
         {
             candidate = candidate with { CenterEstimateDba = center };

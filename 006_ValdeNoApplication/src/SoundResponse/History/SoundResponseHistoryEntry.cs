@@ -40,6 +40,9 @@ public sealed record SoundResponseHistoryEntry(
     /// </summary>
     public bool IsSuppressedBeforeOutput => SuppressionReason is not null;
 
+    /// <summary>A candidate-level suppression has no operation, decision, rule or revision.</summary>
+    public bool IsCandidateSuppression => CandidateSuppressionId is not null;
+
     /// <summary>
     /// True only when both TriggerPath is 4 and Actor is exactly "draft-preview" (ordinal,
     /// case-sensitive); either alone does not count.

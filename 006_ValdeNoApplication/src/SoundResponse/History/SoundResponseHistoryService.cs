@@ -90,7 +90,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
                 ResolvedOutputEndpoint: null,
                 RequestedApplicationVolume: null,
                 MonitoringPolicy: null,
-                FailureReason: decision.SuppressionReason,
+                SuppressionReason: decision.SuppressionReason,
                 TriggerPath: decision.TriggerPath,
                 Actor: decision.Actor));
         }
@@ -236,7 +236,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
         // The export reuses the page shape with HasNextPage false. The page number and size here
         // do not limit the entries, which are all passed through.
         var historyPage = new SoundResponseHistoryPage(
-            new SoundResponseHistoryQuery(query.SinceUtc, PageNumber: 0, PageSize: 50),
+            new SoundResponseHistoryQuery(query.SinceUtc, pageNumber: 0, pageSize: 50),
             entries
                 .OrderByDescending(static item => item.OccurredAtUtc)
                 .ThenByDescending(static item => item.CandidateSuppressionId ?? item.OperationId)
@@ -280,7 +280,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
                     : _endpointDisplay(operation.ResolvedOutputEndpoint),
                 RequestedApplicationVolume: operation.RequestedApplicationVolume,
                 MonitoringPolicy: operation.MonitoringPolicy,
-                FailureReason: null,
+                SuppressionReason: null,
                 TriggerPath: operation.TriggerPath,
                 Actor: operation.Actor)
             { OutputRoutes = routes };
@@ -297,7 +297,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
             route.TerminalKind,
             route.TerminalAtUtc,
             route.TerminalDetail,
-            UsesLegacyProjection: false);
+            IsLegacySingletonProjection: false);
 
     private SoundResponseHistoryOutputRoute CreateLegacyRouteProjection(SoundResponseOperationSummary operation)
         => new(
@@ -318,7 +318,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
             },
             null,
             "旧版单输出记录未保存逐设备接受时间和终止详情。",
-            UsesLegacyProjection: true);
+            IsLegacySingletonProjection: true);
 
     private static SoundResponseHistoryEntry CreateHistoryEntry(SoundResponseSuppressedDecisionRecord decision)
         => new(
@@ -336,7 +336,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
             ResolvedOutputEndpoint: null,
             RequestedApplicationVolume: null,
             MonitoringPolicy: null,
-            FailureReason: decision.SuppressionReason,
+            SuppressionReason: decision.SuppressionReason,
             TriggerPath: decision.TriggerPath,
             Actor: decision.Actor);
 
@@ -360,7 +360,7 @@ public sealed class SoundResponseHistoryService : ISoundResponseHistoryReader
             ResolvedOutputEndpoint: null,
             RequestedApplicationVolume: null,
             MonitoringPolicy: null,
-            FailureReason: decision.SuppressionReason,
+            SuppressionReason: decision.SuppressionReason,
             TriggerPath: decision.TriggerPath,
             Actor: decision.Actor,
             CandidateSuppressionId: decision.SuppressionId,

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.InteropServices;
-using ValdeNo.Core.DecisionEngine;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.SoundResponse;
 using ValdeNo.Core.Time;
@@ -303,6 +302,29 @@ public sealed class ResponseMonitoringIsolationController
         new(state, ImmutableArray<ResponseIsolationAction>.Empty, true, false);
     private static ResponseIsolationTransition NoOp(ResponseMonitoringIsolationState state) =>
         new(state, ImmutableArray<ResponseIsolationAction>.Empty, false, true);
+
+    /// <summary>
+    /// An unknown boundary or a pending manual resume fences everything. While outputs are live,
+    /// incoming input is marked, PauseNewEvents and stronger close event and live classification
+    /// admission, and ResumeInNewEpoch also fences the runtime and response candidates.
+    /// </summary>
+    private ResponseMonitoringIsolationState BuildState()
+    {
+        var active = _outputs.Count > 0;
+        var policy = _latchedSessionPolicy ?? SoundResponseMonitoringPolicy.None;
+        var fenced = _boundaryUnknown || _manualMonitoringResumeRequired ||
+            (active && policy >= SoundResponseMonitoringPolicy.ResumeInNewEpoch);
+        var eventsPaused = fenced || (active && policy >= SoundResponseMonitoringPolicy.PauseNewEvents);
+        return new ResponseMonitoringIsolationState(
+            _epoch, _generation, policy,
+            IsRuntimeFenced: fenced,
+            IsNewEventAdmissionOpen: !eventsPaused,
+            IsLiveClassificationAdmissionOpen: !eventsPaused,
+            IsCandidateAdmissionOpen: !fenced,
+            IsIncomingInputMarked: active,
+            HasUnknownBoundary: _boundaryUnknown,
+            RequiresManualMonitoringResume: _manualMonitoringResumeRequired);
+    }
 
     private MonitoringContaminationOverlay BuildOverlay(
         MonotonicEpochId epoch, MonotonicTimestamp startsAt, MonotonicTimestamp endsAt)

@@ -1,4 +1,3 @@
-using ValdeNo.Application.AudioIo;
 using ValdeNo.Core.SoundResponse;
 using ValdeNo.Core.Time;
 
@@ -43,8 +42,8 @@ public sealed class ResponseMonitoringIsolationOrchestrator
             new ResponseIsolationTransition(
                 _controller.State,
                 [],
-                RequiresPortApply: false,
-                BoundaryUncertain: false),
+                IsStale: false,
+                IsNoOp: true),
             cancellationToken);
 
     /// <summary>

@@ -18,7 +18,21 @@ public enum SoundResponsePersistedOperationState
     Failed,
     SemanticUnconfirmed,
     AuditPending,
-    RecoveredPhysicalOutputUnknown
+    RecoveredPhysicalOutputUnknown,
+
+    // A replayed operation whose stored details were removed by privacy cleanup.
+    Purged,
+
+    // Names the SQLite store uses for the states above.
+    Candidate = Created,
+    Prepared = Enqueued,
+    PreparedAwaitingDurableEvidence = Enqueued,
+    Rejected = Suppressed,
+    Rendered = Rendering,
+    Stopped = Completed,
+    Succeeded = Completed,
+    TerminalReconstructed = RecoveredPhysicalOutputUnknown,
+    TimedOut = RecoveredPhysicalOutputUnknown
 }
 
 /// <summary>
@@ -29,7 +43,10 @@ public enum SoundResponsePersistedDecision
     Suppressed = 0,
     Enqueued,
     Rendered,
-    Failed
+    Failed,
+
+    // Name the runtime uses for a decision accepted into the output queue.
+    Accepted = Enqueued
 }
 
 public enum SoundResponsePersistedMonitoringPolicy

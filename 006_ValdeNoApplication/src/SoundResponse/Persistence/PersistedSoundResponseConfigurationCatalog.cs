@@ -173,7 +173,7 @@ public sealed class PersistedSoundResponseConfigurationCatalog :
 
             // Rows that are not validated still count toward the limit and the duplicate check,
             // but are left out of the library.
-            if (record.ValidationState == SoundResponseAssetValidationState.Validated)
+            if ((SoundResponseAssetValidationState)record.ValidationState == SoundResponseAssetValidationState.Validated)
             {
                 var asset = SoundResponseConfigurationCodec.FromRecord(record)
                     ?? throw new InvalidDataException("A validated playback-library item could not be decoded.");

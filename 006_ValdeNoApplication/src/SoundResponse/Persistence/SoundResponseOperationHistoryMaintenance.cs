@@ -59,9 +59,8 @@ public sealed record SoundResponseOperationHistoryMaintenanceRequest
     /// </summary>
     public void Validate()
     {
-        // The returned value is discarded; the call is kept only to reject an observation time
-        // that SoundResponseRuleRevisionRecord.Utc does not accept.
-        _ = SoundResponseRuleRevisionRecord.Utc(ObservedAtUtc, nameof(ObservedAtUtc));
+        // Rejects an observation time that SoundResponseRuleRevisionRecord.Utc does not accept.
+        SoundResponseRuleRevisionRecord.Utc(ObservedAtUtc, nameof(ObservedAtUtc));
         // A pass handles at least one record and at most 1000, so an empty or unbounded batch is
         // refused.
         if (MaximumRecords is < 1 or > MaximumBatchSize)

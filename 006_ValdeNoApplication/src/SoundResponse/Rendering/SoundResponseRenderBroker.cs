@@ -26,5 +26,18 @@ public enum SoundResponseRenderResultKind
     RejectedInvalidSource,
     Failed,
     Stopped,
-    Completed
+    Completed,
+
+    // Names the Wasapi render broker uses for the kinds above.
+    Cancelled = RejectedExpired,
+    Superseded = RejectedStaleGeneration,
+    Duplicate = RejectedDuplicateOperation,
+    FailedToOpen = RejectedEndpointUnavailable,
+    InternalFault = RejectedInvalidSource,
+    RouteChanged = Failed,
+    FirstDataSubmitted = RenderAccepted,
+    CompletedNaturally = Completed,
+
+    // Name the runtime uses for a start that awaits its first submitted data.
+    Started = Enqueued
 }

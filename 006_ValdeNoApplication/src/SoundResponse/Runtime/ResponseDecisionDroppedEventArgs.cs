@@ -3,27 +3,6 @@ using System;
 namespace ValdeNo.Application.SoundResponse.Runtime;
 
 /// <summary>
-/// Identifies the SoundResponseRuntime queue layer that discarded an event.
-/// </summary>
-public enum ResponseDecisionDropLayer
-{
-    /// <summary>Unmanaged candidate transport rings, including audio-producer backpressure.</summary>
-    CandidateIngressOrAudioProducer = 0,
-
-    /// <summary>Bounded managed queue between candidate ingress and the runtime worker.</summary>
-    ManagedCandidateQueue = 1
-}
-
-/// <summary>
-/// Identifies why the runtime queue layer discarded an event.
-/// </summary>
-public enum ResponseDecisionDropReason
-{
-    /// <summary>A producer or ingress ring rejected the newest buffer under backpressure.</summary>
-    QueueFull = 0
-}
-
-/// <summary>
 /// Immutable loss and latest queue-pressure state exposed by the active runtime.
 /// </summary>
 /// <param name="Sequence">Monotonically increasing internal snapshot version.</param>

@@ -110,7 +110,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
         // Take(10_001) stops enumeration one past the limit, so the check below can detect
         // overflow without materialising an unbounded key set.
         SoundResponseDailyLimitKey[] keys = [
-            .. revisions.Where(static rule => rule.Action.DailyLimitPolicy is not null)
+            .. revisions.Where(static rule => rule.Action.DailyActivationLimit is not null)
                 .Select(rule => CreateDailyLimitKey(rule, clock.UtcNow)).Distinct().Take(10_001)];
         // 10,000 distinct keys are accepted and 10,001 are rejected.
         if (keys.Length > 10_000) {
@@ -1508,7 +1508,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             times.DetectedUtc, times.DetectedMonotonic.Elapsed.Ticks, times.DecidedUtc,
             times.DecidedMonotonic.Elapsed.Ticks, times.PreparedUtc, times.PreparedMonotonic.Elapsed.Ticks,
             op.Epoch.Value, op.QueueExpiresAt.Elapsed.Ticks,
-            op.Rule.Action.MonitoringPolicy, frontier, Guid.NewGuid(),
+            (PersistRecord.SoundResponsePersistedMonitoringPolicy)op.Rule.Action.MonitoringPolicy, frontier, Guid.NewGuid(),
             candidate is ManualTestSoundResponseCandidate manual && manual.IsDraftPreview
                 ? "draft-preview" : candidate is ManualTestSoundResponseCandidate ? "manual-test" : "runtime",
             string.Empty, op.DailyLimitKey) with {
@@ -1539,6 +1539,17 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             } catch { return false; }
         }
         return true;
+    }
+
+    /// <summary>
+    /// A frozen asset needs an identity and a content fingerprint; a catalog id and revision come
+    /// as a pair.
+    /// </summary>
+    private static void ValidateAsset(Rendering.ISoundResponseFrozenAsset asset) {
+        if (string.IsNullOrWhiteSpace(asset.AssetIdentity) || string.IsNullOrWhiteSpace(asset.ContentFingerprint) ||
+            asset.AssetId.HasValue != asset.Revision.HasValue || asset.AssetId == Guid.Empty || asset.Revision is < 1) {
+            throw new InvalidOperationException("The frozen response asset is incomplete.");
+        }
     }
 
     private static void ValidateSameFrozenAsset(
@@ -1709,7 +1720,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             fact.Times.DetectedUtc, fact.Times.DetectedMonotonic.Elapsed.Ticks,
             fact.Times.DecidedUtc, fact.Times.DecidedMonotonic.Elapsed.Ticks,
             operation.Epoch.Value, fact.AuditId,
-            fact.IsDraftPreview ? "draft-preview" : fact.IsManual ? "manual-test" : "runtime");
+            fact.IsDraftPreview ? "draft-preview" : fact.IsManual ? "manual-test" : "runtime", string.Empty);
         await _repository.AppendSuppressedDecisionAsync(
             suppression with { IdempotencyFingerprint = suppression.ComputeFingerprint() },
             CancellationToken.None).ConfigureAwait(false);
@@ -1746,7 +1757,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
                 candidate.Window.Epoch.Value, candidate.Window.CaptureAttempt,
                 candidate.Window.ContinuityEpoch, candidate.Window.InputEndpointIdentity,
                 candidate.Window.InputFormatConfigurationHash, candidate.Window.MonitoringMode,
-                CreateDeterministicGuid("candidate-suppression-audit", recordIdentity)) with {
+                CreateDeterministicGuid("candidate-suppression-audit", recordIdentity), "runtime", string.Empty) with {
                 Actor = "runtime" };
             suppression = suppression with { IdempotencyFingerprint = suppression.ComputeFingerprint() };
             suppression.Validate();

@@ -1,0 +1,143 @@
+using ValdeNo.Application.SoundResponse;
+using ValdeNo.Core.SoundResponse;
+using ValdeNo.Core.Time;
+
+namespace ValdeNo.Tests.Application;
+
+public sealed class SoundResponseRuleEngineTests
+{
+    private sealed class TestClock : ISoundResponseClock
+    {
+        public MonotonicEpochId Epoch { get; } = new(Guid.NewGuid());
+        public MonotonicTimestamp Now { get; set; } = new(TimeSpan.FromSeconds(10));
+        public DateTimeOffset UtcNow { get; set; } = new(2024, 5, 1, 12, 0, 0, TimeSpan.Zero);
+    }
+
+    private readonly TestClock _clock = new();
+    private readonly SoundResponseRuleEngine _engine;
+
+    public SoundResponseRuleEngineTests()
+    {
+        _engine = new SoundResponseRuleEngine(new ResponseIsolationController(), _clock, new GuidSoundResponseIdGenerator());
+    }
+
+    private static SoundResponseRuleRevision Rule(
+        TimeSpan? cooldown = null,
+        int? dailyLimit = null,
+        SoundResponseHomeActivityPolicy homePolicy = SoundResponseHomeActivityPolicy.DoNotParticipate) =>
+        new(Guid.Parse("11111111-1111-1111-1111-111111111111"), 1, "loud", true, 1, "v2",
+            new SoundResponseTriggerDefinition(
+                new HashSet<SoundResponseTriggerPath> { SoundResponseTriggerPath.FastDsp },
+                MinimumLoudnessDba: 70) { HomeActivityPolicy = homePolicy },
+            new SoundResponseActionDefinition(
+                "asset", "endpoint", 0.5, SoundResponsePlaybackMode.Once, null, null,
+                cooldown ?? TimeSpan.Zero, TimeSpan.FromSeconds(5),
+                SoundResponseMonitoringPolicy.ContinueAndMark, SoundResponseConcurrencyPolicy.SingleByPriority)
+            {
+                DailyActivationLimit = dailyLimit,
+                DailyLimitWindowsTimeZoneId = dailyLimit is null ? null : "UTC"
+            },
+            new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero), new string('a', 64));
+
+    private FastDspSoundResponseCandidate Loud(long sequence, double peakDba = 75, double startSeconds = 11) =>
+        new($"fast:{sequence}", sequence, "v1", "Onset", peakDba, 1, new Dictionary<string, string>(),
+            new SoundResponseCandidateWindow(
+                _clock.Epoch,
+                new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds)),
+                new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds + 0.1)),
+                1, 1, "mic", "48k", "Standard"),
+            SoundResponseFastEventKind.Onset, "level");
+
+    private void Arm()
+    {
+        _engine.Arm(_clock.Epoch);
+        _clock.Now = new MonotonicTimestamp(TimeSpan.FromSeconds(12));
+    }
+
+    [Fact]
+    public void Loud_candidate_on_armed_engine_creates_one_operation()
+    {
+        Arm();
+        var evaluation = _engine.Evaluate(Loud(1), [Rule()]);
+        var operation = Assert.Single(evaluation.Operations);
+        Assert.Equal(SoundResponseTriggerPath.FastDsp, operation.TriggerPath);
+        Assert.NotNull(evaluation.RootDecisionId);
+    }
+
+    [Fact]
+    public void Disarmed_engine_suppresses_every_candidate()
+    {
+        var evaluation = _engine.Evaluate(Loud(1), [Rule()]);
+        Assert.Empty(evaluation.Operations);
+        Assert.Equal([SoundResponseSuppressionReason.Disarmed], evaluation.Suppressions);
+    }
+
+    [Fact]
+    public void Quiet_candidate_does_not_match_the_rule()
+    {
+        Arm();
+        var evaluation = _engine.Evaluate(Loud(1, peakDba: 65), [Rule()]);
+        Assert.Empty(evaluation.Operations);
+        Assert.Equal([SoundResponseSuppressionReason.ConditionNotMatched], evaluation.Suppressions);
+    }
+
+    [Fact]
+    public void Window_that_started_before_arming_is_rejected()
+    {
+        _clock.Now = new MonotonicTimestamp(TimeSpan.FromSeconds(20));
+        _engine.Arm(_clock.Epoch);
+        var evaluation = _engine.Evaluate(Loud(1, startSeconds: 15), [Rule()]);
+        Assert.Equal([SoundResponseSuppressionReason.EpochMismatch], evaluation.Suppressions);
+    }
+
+    [Fact]
+    public void Replayed_sequence_number_is_suppressed_as_duplicate()
+    {
+        Arm();
+        Assert.Single(_engine.Evaluate(Loud(1), [Rule()]).Operations);
+        var replay = _engine.Evaluate(Loud(1), [Rule()]);
+        Assert.Empty(replay.Operations);
+        Assert.Equal([SoundResponseSuppressionReason.DuplicateOrExpiredCandidateSequence], replay.Suppressions);
+    }
+
+    [Fact]
+    public void Rule_in_cooldown_is_suppressed_until_cooldown_ends()
+    {
+        Arm();
+        var rule = Rule(cooldown: TimeSpan.FromSeconds(30));
+        var operation = Assert.Single(_engine.Evaluate(Loud(1), [rule]).Operations);
+        _engine.RecordOperationEnded(operation, _clock.Now);
+
+        var during = _engine.Evaluate(Loud(2), [rule]);
+        Assert.Equal([SoundResponseSuppressionReason.Cooldown], during.Suppressions);
+
+        _clock.Now = _clock.Now.Add(TimeSpan.FromSeconds(31));
+        Assert.Single(_engine.Evaluate(Loud(3), [rule]).Operations);
+    }
+
+    [Fact]
+    public void Rule_requiring_home_activity_is_suppressed_without_a_home_activity_fact()
+    {
+        Arm();
+        var evaluation = _engine.Evaluate(
+            Loud(1), [Rule(homePolicy: SoundResponseHomeActivityPolicy.RequireHomeActivity)]);
+        Assert.Empty(evaluation.Operations);
+        Assert.Equal([SoundResponseSuppressionReason.HomeActivityStateUnknown], evaluation.Suppressions);
+    }
+
+    [Fact]
+    public void Daily_limit_counts_pending_preparations_and_releases_on_cancel()
+    {
+        Arm();
+        var rule = Rule(dailyLimit: 1);
+        var first = Assert.Single(_engine.Evaluate(Loud(1), [rule]).Operations);
+        var second = Assert.Single(_engine.Evaluate(Loud(2), [rule]).Operations);
+
+        Assert.True(_engine.TryPrepareDailyLimit(first, out _));
+        Assert.False(_engine.TryPrepareDailyLimit(second, out var suppression));
+        Assert.Equal(SoundResponseSuppressionReason.DailyActivationLimitReached, suppression);
+
+        _engine.CancelDailyLimitPreparation(first);
+        Assert.True(_engine.TryPrepareDailyLimit(second, out _));
+    }
+}
