@@ -52,7 +52,8 @@ internal enum PcmIngressTerminalKind
     None,
     CaptureStopped,
     Overflow,
-    Shutdown
+    Shutdown,
+    Completed = CaptureStopped
 }
 
 /// <summary>

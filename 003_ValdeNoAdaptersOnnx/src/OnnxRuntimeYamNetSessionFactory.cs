@@ -80,7 +80,7 @@ internal sealed class OnnxRuntimeYamNetSession : IYamNetRuntimeSession
 
         var dimensions = inputShape.AsSpan();
         // Wraps the caller's memory as the input tensor without copying it.
-        var tensor = new DenseTensor<float>(MemoryMarshal.AsMemory(waveform), dimensions, reversedStride: false);
+        var tensor = new DenseTensor<float>(MemoryMarshal.AsMemory(waveform), dimensions, reverseStride: false);
         NamedOnnxValue input = NamedOnnxValue.CreateFromTensor(inputName, tensor);
 
         ValueTask<YamNetRuntimeTensor> result;

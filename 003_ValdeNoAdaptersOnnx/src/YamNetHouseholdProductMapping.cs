@@ -81,10 +81,10 @@ public static class YamNetHouseholdProductMapping
         }
 
         // Both sides are sorted and distinct, so this is set equality. Every category except
-        // NoProductClassification must be mapped at least once, and an entry using
-        // NoProductClassification also fails.
+        // UnknownHighNoise must be mapped at least once, and an entry using
+        // UnknownHighNoise also fails.
         var concreteCategories = Enum.GetValues<ProductSoundCategory>()
-            .Where(category => category != ProductSoundCategory.NoProductClassification)
+            .Where(category => category != ProductSoundCategory.UnknownHighNoise)
             .OrderBy(category => category).ToArray();
         var representedCategories = decoded.Entries
             .Select(entry => entry.Category)

@@ -79,11 +79,11 @@ public static class YamNetProductLabelMappingAssetReader
                 string sourceLabel = RequiredString(entryElement, "sourceLabel");
                 string categoryName = RequiredString(entryElement, "category");
                 // TryParse alone would also accept numeric strings such as "3"; the name
-                // round-trip allows only the exact declared name, and Unknown is excluded.
+                // round-trip allows only the exact declared name, and UnknownHighNoise is excluded.
                 if (!Enum.TryParse<ProductSoundCategory>(categoryName, ignoreCase: false, out ProductSoundCategory category)
                     || !Enum.IsDefined(category)
                     || !string.Equals(Enum.GetName(category), categoryName, StringComparison.Ordinal)
-                    || category == ProductSoundCategory.Unknown)
+                    || category == ProductSoundCategory.UnknownHighNoise)
                 {
                     throw new InvalidDataException($"'{categoryName}' is not a concrete product sound category.");
                 }

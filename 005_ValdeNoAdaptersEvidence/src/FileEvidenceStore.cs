@@ -423,20 +423,20 @@ public sealed class FileEvidenceStore
 			}
 			if (!segment.HasPreparedMaterial)
 			{
-				return new JournalEvidenceProbe(JournalEvidenceProbeStatus.Unverifiable);
+				return new JournalEvidenceProbe(JournalEvidenceProbeStatus.PublishedUnverifiable);
 			}
 
 			var evidence = segment.ToPreparedEvidenceReference();
 			var verification = await VerifyAsync(evidence, cancellationToken).ConfigureAwait(false);
 			return verification.Failure switch
 			{
-				EvidenceVerificationFailure.None => new JournalEvidenceProbe(JournalEvidenceProbeStatus.Valid, evidence),
+				EvidenceVerificationFailure.None => new JournalEvidenceProbe(JournalEvidenceProbeStatus.PublishedAndVerified, evidence),
 				EvidenceVerificationFailure.FileMissing => new JournalEvidenceProbe(JournalEvidenceProbeStatus.Missing),
 				EvidenceVerificationFailure.LengthMismatch or EvidenceVerificationFailure.HashMismatch
-					=> new JournalEvidenceProbe(JournalEvidenceProbeStatus.Invalid),
+					=> new JournalEvidenceProbe(JournalEvidenceProbeStatus.Mismatch),
 				EvidenceVerificationFailure.PathOutsideRoot => new JournalEvidenceProbe(JournalEvidenceProbeStatus.Unsafe),
-				EvidenceVerificationFailure.ReadFailed => new JournalEvidenceProbe(JournalEvidenceProbeStatus.Unavailable),
-				_ => new JournalEvidenceProbe(JournalEvidenceProbeStatus.Unavailable)
+				EvidenceVerificationFailure.ReadFailed => new JournalEvidenceProbe(JournalEvidenceProbeStatus.ReadFailed),
+				_ => new JournalEvidenceProbe(JournalEvidenceProbeStatus.ReadFailed)
 			};
 		}
 		catch (EvidencePathRejectedException)
@@ -449,11 +449,11 @@ public sealed class FileEvidenceStore
 		}
 		catch (UnauthorizedAccessException)
 		{
-			return new JournalEvidenceProbe(JournalEvidenceProbeStatus.Unavailable);
+			return new JournalEvidenceProbe(JournalEvidenceProbeStatus.ReadFailed);
 		}
 		catch (IOException)
 		{
-			return new JournalEvidenceProbe(JournalEvidenceProbeStatus.Unavailable);
+			return new JournalEvidenceProbe(JournalEvidenceProbeStatus.ReadFailed);
 		}
 	}
 

@@ -1,6 +1,4 @@
 using ValdeNo.Application.Ports.Evidence;
-using ValdeNo.Core.Domain;
-using ValdeNo.Core.Domain.Dossier;
 
 namespace ValdeNo.Adapters.Evidence;
 

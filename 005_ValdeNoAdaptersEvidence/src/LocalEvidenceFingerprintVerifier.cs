@@ -9,7 +9,7 @@ namespace ValdeNo.Adapters.Evidence;
 public sealed class LocalEvidenceFingerprintVerifier : IEvidenceFingerprintVerifierPort
 {
     /// <inheritdoc />
-    public EvidenceVerificationResult Verify(
+    public EvidenceFingerprintVerification Verify(
         string absoluteRootPath,
         string relativeArchivalPath,
         long expectedByteLength,
@@ -25,26 +25,26 @@ public sealed class LocalEvidenceFingerprintVerifier : IEvidenceFingerprintVerif
         // Returns null when the relative path would resolve outside the root.
         var combined = SafeArchivalLocatorPolicy.SanitizeToCombinedPath(root, relativeArchivalPath);
         if (combined is not { } full)
-            return new EvidenceVerificationResult(
+            return new EvidenceFingerprintVerification(
                 false,
                 "Archival path escapes the configured import root.",
-                EvidenceVerificationFailure.PathOutsideRoot);
+                EvidenceFingerprintFailure.PathOutsideRoot);
 
         if (!File.Exists(full))
-            return new EvidenceVerificationResult(
+            return new EvidenceFingerprintVerification(
                 false,
                 "Expected evidence file missing under the import root.",
-                EvidenceVerificationFailure.FileMissing);
+                EvidenceFingerprintFailure.FileMissing);
 
         try
         {
             var info = new FileInfo(full);
             // Size is compared before reading so a mismatched file is never fully loaded.
             if (info.Length != expectedByteLength)
-                return new EvidenceVerificationResult(
+                return new EvidenceFingerprintVerification(
                     false,
                     $"Byte size {info.Length} does not match frozen baseline {expectedByteLength}.",
-                    EvidenceVerificationFailure.LengthMismatch);
+                    EvidenceFingerprintFailure.LengthMismatch);
 
             // The whole file is read into memory before hashing.
             var payload = File.ReadAllBytes(full);
@@ -52,19 +52,19 @@ public sealed class LocalEvidenceFingerprintVerifier : IEvidenceFingerprintVerif
             var exp = (expectedContentSha256Hex ?? string.Empty).Trim();
             // Case-insensitive so an uppercase baseline still matches the lowercase hash.
             if (!string.Equals(actual, exp, StringComparison.OrdinalIgnoreCase))
-                return new EvidenceVerificationResult(
+                return new EvidenceFingerprintVerification(
                     false,
                     "Content hash does not match the frozen SHA-256 baseline.",
-                    EvidenceVerificationFailure.HashMismatch);
+                    EvidenceFingerprintFailure.HashMismatch);
 
-            return new EvidenceVerificationResult(true);
+            return new EvidenceFingerprintVerification(true);
         }
         catch (IOException ex)
         {
-            return new EvidenceVerificationResult(
+            return new EvidenceFingerprintVerification(
                 false,
                 ex.Message,
-                EvidenceVerificationFailure.ReadFailed);
+                EvidenceFingerprintFailure.ReadFailed);
         }
     }
 }

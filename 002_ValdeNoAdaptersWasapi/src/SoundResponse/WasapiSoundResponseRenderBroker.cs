@@ -76,7 +76,7 @@ public sealed class WasapiSoundResponseRenderBroker : ISoundResponseRenderBroker
         _outputFactory = outputFactory;
         _clock = clock ?? throw new ArgumentNullException(nameof(clock));
         _globalEndpointSelection = globalEndpointSelection
-            ?? new MutableWasapiGlobalRenderEndpointSelectionProvider(null);
+            ?? new MutableWasapiGlobalRenderEndpointSelectionProvider((string?)null);
     }
 
     public long GlobalStopGeneration => Interlocked.Read(ref _globalStopGeneration);

@@ -10,5 +10,10 @@ public enum StorageAdmissionRefreshAttemptStatus
     Succeeded,
     Failed,
     Canceled,
-    Stopped
+    Stopped,
+    Applied = Succeeded,
+    ApplicationPreempted = SkippedAlreadyInProgress,
+    ResultRejected = Failed,
+    TimedOut = Canceled,
+    Unavailable = Stopped
 }
