@@ -252,7 +252,7 @@ internal static class SqliteEntityCodec
                 || !timeline.IsLegacyNotProvided
                 || !trigger.IsLegacyNotProvided
                 || integrity != EventIntegrityState.None
-                || evidenceWrite.Status != EvidenceWriteStatus.NotProvided
+                || evidenceWrite.Status != EvidenceWriteStatus.LegacyNotProvided
                 || !estimation.IsLegacyNotProvided
                 || !levelSamples.IsEmpty
                 || occurrenceId is not null)
@@ -320,7 +320,7 @@ internal static class SqliteEntityCodec
         {
             // A legacy timeline may not contain threshold or confirmation points, nor any time
             // point that has local context.
-            if (document.FirstThresholdCrossed is not null || document.Confirmed is not null || started.LocalTimeContextStatus != EventLocalTimeContextStatus.NotProvided || ended.LocalTimeContextStatus != EventLocalTimeContextStatus.NotProvided)
+            if (document.FirstThresholdCrossed is not null || document.Confirmed is not null || started.LocalTimeContextStatus != EventLocalTimeContextStatus.LegacyNotProvided || ended.LocalTimeContextStatus != EventLocalTimeContextStatus.LegacyNotProvided)
             {
                 throw new InvalidDataException("Stored legacy event timeline contains captured values.");
             }
@@ -344,7 +344,7 @@ internal static class SqliteEntityCodec
         var status = ParseEnum<EventLocalTimeContextStatus>(document.LocalTimeContextStatus, nameof(document.LocalTimeContextStatus));
         // A time point without local context must have neither a zone id nor an offset. A point
         // with context must have both.
-        if (status is EventLocalTimeContextStatus.NotProvided)
+        if (status is EventLocalTimeContextStatus.LegacyNotProvided)
         {
             if (document.LocalTimeZoneId is not null || document.LocalUtcOffsetTicks is not null)
             {

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
-using ValdeNo.Application.Abstractions;
 using ValdeNo.Core;
 
 namespace ValdeNo.Adapters.Sqlite;

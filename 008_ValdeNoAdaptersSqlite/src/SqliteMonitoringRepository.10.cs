@@ -64,7 +64,7 @@ public sealed partial class SqliteMonitoringRepository :
         // The operation must carry the manual-preview trigger, the literal actor "draft-preview",
         // and the same rule ID and revision as the preview rule. Otherwise it is rejected before
         // anything is written.
-        if (prepared.TriggerPath != ValdeNo.Application.SoundResponse.Persistence.SoundResponseTriggerPathContract.ManualDraftPreview
+        if (prepared.TriggerPath != (int)SoundResponseTriggerPath.ManualTest
             || !string.Equals(prepared.Actor, "draft-preview", StringComparison.Ordinal)
             || previewRule.RuleId != prepared.RuleId
             || previewRule.Revision != prepared.RuleRevision)
@@ -144,7 +144,7 @@ public sealed partial class SqliteMonitoringRepository :
                 return;
             }
             await AppendSoundResponseTransitionAsync(connection, transaction, record.OperationId, record.Ordinal, SoundResponsePersistedOperationState.AuditPending, record.OccurredAtUtc, record.OccurredAtMonotonicTicks, ToCompactId(record.MonotonicEpochId), record.Detail, token).ConfigureAwait(false);
-            await AppendAuditWithinTransactionAsync(connection, transaction, CreateSoundResponseAudit(record.AuditId, record.OccurredAtUtc, record.OccurredAtMonotonicTicks, record.MonotonicEpochId, AuditAction.SoundResponseOperationAuditPending, record.OperationId, record.Detail ?? "AuditPending", record.Actor, "sound-response:audit-pending:"), token).ConfigureAwait(false);
+            await AppendAuditWithinTransactionAsync(connection, transaction, CreateSoundResponseAudit(record.AuditId, record.OccurredAtUtc, record.OccurredAtMonotonicTicks, record.MonotonicEpochId, AuditAction.AuditGapDetected, record.OperationId, record.Detail ?? "AuditPending", record.Actor, "sound-response:audit-pending:"), token).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
     }
 
@@ -301,170 +301,9 @@ public sealed partial class SqliteMonitoringRepository :
         NoiseEventId eventId,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        await InitializeAsync(cancellationToken).ConfigureAwait(false);
-        var entityId = ToId(eventId);
-
-        await using var connection = new SqliteConnection(_connectionString);
-        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-
-        await using var command = connection.CreateCommand();
-        command.CommandText =
-            """
-            SELECT
-                revised.revision_id,
-                revised.event_id,
-                revised.previous_revision_id,
-                changed.review_session_id,
-                revised.review_mode,
-                revised.classification_state,
-                revised.time_accuracy,
-                revised.location_input,
-                revised.notes,
-                revised.revised_at_utc_ticks,
-                revised.revised_at_monotonic_ticks,
-                revised.monotonic_epoch_id,
-                revised.audit_id,
-                revised.review_basis_revision_id,
-                revised.review_basis_recorded_at_utc_ticks,
-                revised.review_basis_recorded_at_monotonic_ticks,
-                revised.review_basis_monotonic_epoch_id,
-                revised.review_basis_audit_id,
-                changed.confirmed_life_context
-            FROM noise_event_classification_revisions AS revised
-            JOIN noise_event_classification_revisions AS changed
-              ON changed.event_id = $eventId
-             AND changed.recorded_at_utc_ticks = revised.revised_at_utc_ticks
-             AND changed.recorded_at_monotonic_ticks = revised.revised_at_monotonic_ticks
-             AND changed.monotonic_epoch_id = revised.monotonic_epoch_id
-             AND changed.review_mode IN (1, 2)
-            WHERE revised.event_id = $eventId
-              AND revised.review_mode IN (1, 2)
-            ORDER BY revised.revised_at_utc_ticks,
-                     revised.revised_at_monotonic_ticks,
-                     revised.revision_id;
-            """;
-        _ = command.Parameters.AddWithValue("$eventId", entityId);
-
-        string? pendingRevisionId = null;
-        string? pendingEventId = null;
-        string? pendingPreviousRevisionId = null;
-        string? pendingClassificationRevisionId = null;
-        string? pendingReviewMode = null;
-        string? pendingState = null;
-        string? pendingTimeAccuracy = null;
-        string? pendingLocationInput = null;
-        string? pendingNotes = null;
-        long pendingRevisedAtUtcTicks = 0;
-        long pendingRevisedAtMonotonicTicks = 0;
-        string? pendingMonotonicEpochId = null;
-        string? pendingAuditId = null;
-        string? pendingReviewBasisRevisionId = null;
-        long? pendingReviewBasisRecordedAtUtcTicks = null;
-        long? pendingReviewBasisRecordedAtMonotonicTicks = null;
-        string? pendingReviewBasisMonotonicEpochId = null;
-        string? pendingReviewBasisAuditId = null;
-        string? pendingConfirmedLifeContext = null;
-        bool hasPendingRow = false;
-
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        await foreach (var revision in LoadReviewRevisionsAsync(eventId, cancellationToken).ConfigureAwait(false))
         {
-            var nextRevisionId = ReadString(reader, "revision_id");
-            var nextClassificationRevisionId = ReadString(reader, "review_session_id");
-            var nextReviewMode = ReadString(reader, "review_mode");
-            var nextEventId = ReadString(reader, "event_id");
-            var nextPreviousRevisionId = ReadString(reader, "previous_revision_id");
-            var nextState = ReadString(reader, "classification_state");
-            var nextTimeAccuracy = ReadString(reader, "time_accuracy");
-            var nextLocationInput = ReadString(reader, "location_input");
-            var nextNotes = ReadString(reader, "notes");
-            var nextRevisedAtUtcTicks = ReadLong(reader, "revised_at_utc_ticks");
-            var nextRevisedAtMonotonicTicks = ReadLong(reader, "revised_at_monotonic_ticks");
-            var nextMonotonicEpochId = ReadString(reader, "monotonic_epoch_id");
-            var nextAuditId = ReadString(reader, "audit_id");
-            var nextReviewBasisRevisionId = ReadNullableString(reader, "review_basis_revision_id");
-            var nextReviewBasisRecordedAtUtcTicks = ReadNullableLong(reader, "review_basis_recorded_at_utc_ticks");
-            var nextReviewBasisRecordedAtMonotonicTicks =
-                ReadNullableLong(reader, "review_basis_recorded_at_monotonic_ticks");
-            var nextReviewBasisMonotonicEpochId =
-                ReadNullableString(reader, "review_basis_monotonic_epoch_id");
-            var nextReviewBasisAuditId = ReadNullableString(reader, "review_basis_audit_id");
-            var nextConfirmedLifeContext = ReadNullableString(reader, "confirmed_life_context");
-
-            // The previous row can only be materialized now, since its successor classification ID
-            // is the current row's review_session_id.
-            if (hasPendingRow)
-            {
-                yield return MaterializeEventReviewRevision(
-                    pendingRevisionId!,
-                    pendingEventId!,
-                    pendingPreviousRevisionId,
-                    pendingClassificationRevisionId!,
-                    pendingReviewMode!,
-                    pendingState!,
-                    pendingTimeAccuracy!,
-                    pendingLocationInput,
-                    pendingNotes,
-                    pendingRevisedAtUtcTicks,
-                    pendingRevisedAtMonotonicTicks,
-                    pendingMonotonicEpochId!,
-                    pendingAuditId!,
-                    nextClassificationRevisionId,
-                    pendingReviewBasisRevisionId,
-                    pendingReviewBasisRecordedAtUtcTicks.GetValueOrDefault(pendingRevisedAtUtcTicks),
-                    pendingReviewBasisRecordedAtMonotonicTicks.GetValueOrDefault(pendingRevisedAtMonotonicTicks),
-                    pendingReviewBasisMonotonicEpochId ?? pendingMonotonicEpochId!,
-                    pendingReviewBasisAuditId,
-                    pendingConfirmedLifeContext);
-            }
-
-            pendingRevisionId = nextRevisionId;
-            pendingEventId = nextEventId;
-            pendingPreviousRevisionId = nextPreviousRevisionId;
-            pendingClassificationRevisionId = nextClassificationRevisionId;
-            pendingReviewMode = nextReviewMode;
-            pendingState = nextState;
-            pendingTimeAccuracy = nextTimeAccuracy;
-            pendingLocationInput = nextLocationInput;
-            pendingNotes = nextNotes;
-            pendingRevisedAtUtcTicks = nextRevisedAtUtcTicks;
-            pendingRevisedAtMonotonicTicks = nextRevisedAtMonotonicTicks;
-            pendingMonotonicEpochId = nextMonotonicEpochId;
-            pendingAuditId = nextAuditId;
-            pendingReviewBasisRevisionId = nextReviewBasisRevisionId;
-            pendingReviewBasisRecordedAtUtcTicks = nextReviewBasisRecordedAtUtcTicks;
-            pendingReviewBasisRecordedAtMonotonicTicks = nextReviewBasisRecordedAtMonotonicTicks;
-            pendingReviewBasisMonotonicEpochId = nextReviewBasisMonotonicEpochId;
-            pendingReviewBasisAuditId = nextReviewBasisAuditId;
-            pendingConfirmedLifeContext = nextConfirmedLifeContext;
-            hasPendingRow = true;
-        }
-
-        // Flushes the last buffered row. It has no successor, so null is passed where a following
-        // classification ID would go.
-        if (hasPendingRow)
-        {
-            yield return MaterializeEventReviewRevision(
-                pendingRevisionId!,
-                pendingEventId!,
-                pendingPreviousRevisionId,
-                pendingClassificationRevisionId!,
-                pendingReviewMode!,
-                pendingState!,
-                pendingTimeAccuracy!,
-                pendingLocationInput,
-                pendingNotes,
-                pendingRevisedAtUtcTicks,
-                pendingRevisedAtMonotonicTicks,
-                pendingMonotonicEpochId!,
-                pendingAuditId!,
-                null,
-                pendingReviewBasisRevisionId,
-                pendingReviewBasisRecordedAtUtcTicks.GetValueOrDefault(pendingRevisedAtUtcTicks),
-                pendingReviewBasisRecordedAtMonotonicTicks.GetValueOrDefault(pendingRevisedAtMonotonicTicks),
-                pendingReviewBasisMonotonicEpochId ?? pendingMonotonicEpochId!,
-                pendingReviewBasisAuditId,
-                pendingConfirmedLifeContext);
+            yield return revision;
         }
     }
 
@@ -558,7 +397,7 @@ public sealed partial class SqliteMonitoringRepository :
                     connection,
                     transaction,
                     declaration,
-                    requireSessionWithoutEvents: true,
+                    requireActiveSession: true,
                     cancellationToken)
                 .ConfigureAwait(false);
 
@@ -605,7 +444,7 @@ public sealed partial class SqliteMonitoringRepository :
                     connection,
                     transaction,
                     persistedDeclaration,
-                    requireSessionWithoutEvents: false,
+                    requireActiveSession: false,
                     cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ValdeNo.Application.Audit;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
@@ -13,8 +12,6 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Classification;
-using ValdeNo.Core.Exposure;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.Time;
@@ -89,7 +86,7 @@ public sealed partial class SqliteMonitoringRepository :
                 // Closing and short service-stop interruption both obey the v6 CAS contracts.
                 // A closed-to-closed discrepancy is intentionally handled below as immutable.
                 int updated;
-                if (session.LifecycleState == MonitoringLifecycleState.Closed)
+                if (session.LifecycleState == MonitoringLifecycleState.ClosedNormally)
                 {
                     updated = await ExecuteNonQueryAsync(
                         connection,
@@ -98,7 +95,7 @@ public sealed partial class SqliteMonitoringRepository :
                         command => BindSessionClose(command, session),
                         cancellationToken).ConfigureAwait(false);
                 }
-                else if (session.LifecycleState == MonitoringLifecycleState.Interrupted)
+                else if (session.LifecycleState == MonitoringLifecycleState.InterruptedUncleanly)
                 {
                     updated = await ExecuteNonQueryAsync(
                         connection,
@@ -120,7 +117,7 @@ public sealed partial class SqliteMonitoringRepository :
                     // A session with an unknown epoch cannot take the normal close path. Only the
                     // interrupted path is left for it, so the error names that route.
                     if (existing.MonotonicEpoch.IsUnknown &&
-                        session.LifecycleState == MonitoringLifecycleState.Closed)
+                        session.LifecycleState == MonitoringLifecycleState.ClosedNormally)
                     {
                         throw new InvalidOperationException("An unknown-epoch session migrated before v6 cannot be normally closed; startup recovery must mark it interrupted.");
                     }
@@ -205,7 +202,7 @@ public sealed partial class SqliteMonitoringRepository :
         Add(command, "$endedAtUtcTicks", SqliteEntityCodec.ToUtcTicks(endedAtUtc));
         Add(command, "$endedAtMonotonicTicks", SqliteEntityCodec.ToMonotonicTicks(endedAt));
         Add(command, "$activeState", (int)MonitoringLifecycleState.Active);
-        Add(command, "$closedNormallyState", (int)MonitoringLifecycleState.Closed);
+        Add(command, "$closedNormallyState", (int)MonitoringLifecycleState.ClosedNormally);
         Add(command, "$monotonicEpochId", ToEpochId(gap.MonotonicEpoch));
     }
 
@@ -222,7 +219,7 @@ public sealed partial class SqliteMonitoringRepository :
 
         Add(command, "$gapId", ToId(gap.Id));
         Add(command, "$activeState", (int)MonitoringLifecycleState.Active);
-        Add(command, "$interruptedState", (int)MonitoringLifecycleState.Interrupted);
+        Add(command, "$interruptedState", (int)MonitoringLifecycleState.InterruptedUncleanly);
         Add(command, "$monotonicEpochId", ToEpochId(gap.MonotonicEpoch));
         AddRecoveryObservation(command, gap.RecoveryObservation);
     }

@@ -65,14 +65,14 @@ public sealed partial class SqliteMonitoringRepository
         if (persistedGap.IsOpen && !gap.IsOpen)
         {
             int updated;
-            if (gap.LifecycleState == MonitoringLifecycleState.Closed)
+            if (gap.LifecycleState == MonitoringLifecycleState.ClosedNormally)
             {
                 updated = await ExecuteNonQueryAsync(connection, transaction, CloseSystemGapSql, command =>
                 {
                     BindSystemGapClose(command, gap);
                 }, cancellationToken).ConfigureAwait(false);
             }
-            else if (gap.LifecycleState == MonitoringLifecycleState.Interrupted)
+            else if (gap.LifecycleState == MonitoringLifecycleState.InterruptedUncleanly)
             {
                 updated = await ExecuteNonQueryAsync(connection, transaction, InterruptSystemGapSql, command =>
                 {
@@ -90,7 +90,7 @@ public sealed partial class SqliteMonitoringRepository
             {
                 // A gap stored with an unknown epoch cannot be closed normally. It can only be
                 // marked interrupted, and this gives that case its own message.
-                if (persistedGap.MonotonicEpoch.IsUnknown && gap.LifecycleState == MonitoringLifecycleState.Closed)
+                if (persistedGap.MonotonicEpoch.IsUnknown && gap.LifecycleState == MonitoringLifecycleState.ClosedNormally)
                 {
                     throw new InvalidOperationException("An unknown-epoch system gap migrated before v6 cannot be normally closed; startup recovery must mark it interrupted.");
                 }
@@ -340,7 +340,7 @@ public sealed partial class SqliteMonitoringRepository
         var expectedAction = session.LifecycleState switch
         {
             MonitoringLifecycleState.Active => AuditAction.SessionStarted,
-            MonitoringLifecycleState.Closed => AuditAction.SessionClosed,
+            MonitoringLifecycleState.ClosedNormally => AuditAction.SessionStopped,
             _ => throw new ArgumentException("Atomic lifecycle-audit commits support normal session inserts and normal session closes only.", nameof(session)),
         };
         // An open session's audit must carry its start times. A closed session's audit must carry
@@ -358,8 +358,8 @@ public sealed partial class SqliteMonitoringRepository
     {
         var expectedAction = gap.LifecycleState switch
         {
-            MonitoringLifecycleState.Active => AuditAction.SystemGapStarted,
-            MonitoringLifecycleState.Closed => AuditAction.SystemGapClosed,
+            MonitoringLifecycleState.Active => AuditAction.SystemGapOpened,
+            MonitoringLifecycleState.ClosedNormally => AuditAction.SystemGapClosed,
             _ => throw new ArgumentException("Atomic lifecycle-audit commits support normal system-gap inserts and normal system-gap closes only.", nameof(gap)),
         };
         var expectedOccurredAtUtc = gap.IsOpen

@@ -10,15 +10,8 @@ using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Review;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Diagnostics;
-using ValdeNo.Core.Examples;
-using ValdeNo.Core.Models;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.Privacy;
-using ValdeNo.Core.Review;
-using ValdeNo.Core.Sound;
-using ValdeNo.Core.Storage;
 using ValdeNo.Core.Time;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
@@ -94,7 +87,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
             request.ObservedAtUtc,
             request.ObservedAt,
             request.RecoveredByEpoch,
-            AuditAction.SessionRecoveredAsInterrupted,
+            AuditAction.SessionInterruptedUncleanly,
             "monitoring-session",
             ToId(interruptedSession.Id),
             details,
@@ -123,7 +116,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
             request.ObservedAtUtc,
             request.ObservedAt,
             request.RecoveredByEpoch,
-            AuditAction.SystemGapRecoveredAsInterrupted,
+            AuditAction.SystemGapInterruptedUncleanly,
             "system-gap",
             ToId(interruptedGap.Id),
             details,
@@ -412,7 +405,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
         // belong to a gap-observed audit, otherwise two different operations would share one key.
         if (existing is not null)
         {
-            if (existing.Action != AuditAction.MonitoringLifecycleAuditGapObserved)
+            if (existing.Action != AuditAction.AuditGapDetected)
             {
                 throw new InvalidDataException("A historical lifecycle audit-gap operation key is occupied by a different audit action.");
             }
@@ -437,7 +430,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
             request.ObservedAtUtc,
             request.ObservedAt,
             request.RecoveredByEpoch,
-            AuditAction.MonitoringLifecycleAuditGapObserved,
+            AuditAction.AuditGapDetected,
             subjectType,
             entityId.ToString("N"),
             "Startup detected a historical normally closed lifecycle without its " + missingOperation + " audit; the missing operation was not reconstructed.",

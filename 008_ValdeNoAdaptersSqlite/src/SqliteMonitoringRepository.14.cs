@@ -5,12 +5,10 @@ using System.IO.Compression;
 using Microsoft.Data.Sqlite;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Monitoring;
-using ValdeNo.Application.Observability;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
-using ValdeNo.Core.Domain;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.Time;
@@ -20,7 +18,7 @@ namespace ValdeNo.Adapters.Sqlite;
 /// <summary>
 /// Durable SQLite store for the V1 local monitoring state machine.
 /// </summary>
-public sealed partial class SqliteMonitoringRepository(string databasePath) : IMonitoringRepository,
+public sealed partial class SqliteMonitoringRepository : IMonitoringRepository,
     IAuditOperationLookup,
     IEventEvidenceJournalRepository,
     IStorageRetentionRepository,
@@ -57,11 +55,11 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         var lifecycle = ReadStoredLifecycle(reader, "system gap");
         return lifecycle.State switch
         {
-            MonitoringLifecycleState.Open => open,
-            MonitoringLifecycleState.Closed => startedEpoch.IsUnknown
+            MonitoringLifecycleState.Active => open,
+            MonitoringLifecycleState.ClosedNormally => startedEpoch.IsUnknown
                 ? open.Close(lifecycle.EndedAtUtc!.Value, lifecycle.EndedAt!.Value)
                 : open.Close(lifecycle.EndedAtUtc!.Value, lifecycle.EndedAt!.Value, startedEpoch),
-            MonitoringLifecycleState.Interrupted => open.MarkInterrupted(
+            MonitoringLifecycleState.InterruptedUncleanly => open.MarkInterrupted(
                 lifecycle.RecoveryObservation ?? throw new InvalidDataException(
                     "An interrupted system gap requires its recovery observation.")),
             _ => throw new InvalidDataException("Stored system gap has an unsupported lifecycle state.")
@@ -162,7 +160,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
             record.DecidedAtUtc,
             SqliteEntityCodec.FromMonotonicTicks(record.DecidedAtMonotonicTicks),
             new MonotonicEpochId(record.MonotonicEpochId),
-            AuditAction.SoundResponseDecisionChanged,
+            AuditAction.SoundResponseSuppressed,
             "SoundResponseSuppressedDecision",
             ToCompactId(record.OperationId),
             record.SuppressionReason,
@@ -199,7 +197,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
             record.DecidedAtUtc,
             SqliteEntityCodec.FromMonotonicTicks(record.DecidedAtMonotonicTicks),
             new MonotonicEpochId(record.MonotonicEpochId),
-            AuditAction.SoundResponseDecisionChanged,
+            AuditAction.SoundResponseSuppressed,
             "SoundResponseCandidateSuppression",
             ToCompactId(record.SuppressionId),
             record.SuppressionReason,
@@ -233,7 +231,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         // Only a Succeeded transition produces an audit action; every other state yields null and
         // so writes no audit.
         return state == SoundResponsePersistedOperationState.Succeeded
-            ? AuditAction.SoundResponseDecisionChanged
+            ? AuditAction.SoundResponseStopped
             : null;
     }
 
@@ -276,9 +274,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         ArgumentNullException.ThrowIfNull(journal);
         ValidatePendingJournal(pendingEvent, journal);
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
-        await ExecuteWriteAsync((connection, transaction, token) =>
-            EnsurePendingWithJournalWithinTransactionAsync(
-                connection, transaction, pendingEvent, journal, token), cancellationToken)
+        await SavePendingEventWithJournalAsync(pendingEvent, journal, cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -334,40 +330,9 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
     {
         ArgumentNullException.ThrowIfNull(auditEntry);
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
-        var changed = false;
-        await ExecuteWriteAsync(async (connection, transaction, token) =>
-        {
-            var current = await ReadLifecycleAsync(
-                connection, transaction, eventId, token).ConfigureAwait(false);
-            // Locking is allowed only while the event is in Review. A missing or non-Review event
-            // returns false without writing an audit.
-            if (current == null || current.State != NoiseEventState.Review)
-            {
-                return;
-            }
-
-            await using var command = CreateCommand(
-                connection,
-                transaction,
-                """
-                UPDATE noise_events SET is_locked = $isLocked
-                WHERE event_id = $eventId AND state = $state;
-                """,
-                value =>
-                {
-                    Add(value, "$eventId", ToId(eventId));
-                    Add(value, "$state", (int)NoiseEventState.Review);
-                    Add(value, "$isLocked", isLocked ? 1 : 0);
-                });
-            changed = await command.ExecuteNonQueryAsync(token).ConfigureAwait(false) == 1;
-            // The audit is written only when exactly one row changed, inside the same transaction,
-            // so an audit never exists without its change.
-            if (changed)
-            {
-                await InsertAuditAsync(connection, transaction, auditEntry, token).ConfigureAwait(false);
-            }
-        }, cancellationToken).ConfigureAwait(false);
-        return changed;
+        // The lock and its audit entry are written together by the retention-row update.
+        return await UpdateEventStorageExpectationAsync(eventId, isLocked, auditEntry, cancellationToken)
+            .ConfigureAwait(false);
     }
 
     /// <summary>
@@ -385,36 +350,10 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         ArgumentNullException.ThrowIfNull(auditEntry);
         ValidateRetentionTransition(expectedState, nextState, recycleBinEnteredAtUtc);
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
-        var changed = false;
-        await ExecuteWriteAsync(async (connection, transaction, token) =>
-        {
-            await using var command = CreateCommand(
-                connection,
-                transaction,
-                """
-                UPDATE noise_events
-                SET retention_state=$nextState,
-                    recycle_bin_entered_at_utc_ticks=$binTicks
-                WHERE event_id=$eventId AND state=$reviewState
-                  AND retention_state=$expected AND is_locked=$lock;
-                """,
-                value =>
-                {
-                    Add(value, "$eventId", ToId(eventId));
-                    Add(value, "$reviewState", (int)NoiseEventState.Review);
-                    Add(value, "$expected", (int)expectedState);
-                    Add(value, "$nextState", (int)nextState);
-                    Add(value, "$lock", expectedIsLocked ? 1 : 0);
-                    // A null time binds as null and clears any earlier recycle-bin entry time.
-                    Add(value, "$binTicks", recycleBinEnteredAtUtc?.UtcTicks);
-                });
-            changed = await command.ExecuteNonQueryAsync(token).ConfigureAwait(false) == 1;
-            if (changed)
-            {
-                await InsertAuditAsync(connection, transaction, auditEntry, token).ConfigureAwait(false);
-            }
-        }, cancellationToken).ConfigureAwait(false);
-        return changed;
+        // The compare-and-set on the retention row and its audit entry run in one transaction.
+        return await TransitionEventStorageAsync(
+                eventId, expectedState, expectedIsLocked, nextState, recycleBinEnteredAtUtc, auditEntry, cancellationToken)
+            .ConfigureAwait(false);
     }
 
     private static void BindEvidence(
@@ -483,7 +422,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         var valid = write.Status switch
         {
             EvidenceWriteStatus.Complete => hasEvidence && !write.HasFailure && !hasDetail,
-            EvidenceWriteStatus.Degraded => hasEvidence && write.HasFailure && hasDetail,
+            EvidenceWriteStatus.Truncated => hasEvidence && write.HasFailure && hasDetail,
             EvidenceWriteStatus.Failed => !hasEvidence && write.HasFailure && hasDetail,
             _ => false
         };
@@ -638,7 +577,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         }
 
         const EventIntegrityState evidenceFacts =
-            EventIntegrityState.EvidenceWriteDegraded |
+            EventIntegrityState.EvidenceIncomplete |
             EventIntegrityState.EvidenceWriteFailed;
         // Everything except the two evidence-write bits must be carried over unchanged; only those
         // two bits may differ between the stored and incoming metadata.
@@ -653,8 +592,8 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
         // existing Integrity with neither bit plus a failing Degraded write must arrive with both
         // bits set, or the transition is refused.
         var expectedIntegrity = incoming.EvidenceWrite.HasFailure
-            ? existing.Integrity | EventIntegrityState.EvidenceWriteDegraded | EventIntegrityState.EvidenceWriteFailed
-            : existing.Integrity & ~EventIntegrityState.EvidenceWriteDegraded;
+            ? existing.Integrity | EventIntegrityState.EvidenceIncomplete | EventIntegrityState.EvidenceWriteFailed
+            : existing.Integrity & ~EventIntegrityState.EvidenceIncomplete;
         // A clean outcome may still carry EvidenceWriteFailed, so the expected value admits it
         // rather than rejecting an incoming row that kept that bit.
         if (!incoming.EvidenceWrite.HasFailure &&
@@ -668,7 +607,7 @@ public sealed partial class SqliteMonitoringRepository(string databasePath) : IM
     private static bool IsTerminalEvidenceWriteStatus(EvidenceWriteStatus status)
     {
         return status is EvidenceWriteStatus.Complete
-            or EvidenceWriteStatus.Degraded
+            or EvidenceWriteStatus.Truncated
             or EvidenceWriteStatus.Failed;
     }
 }

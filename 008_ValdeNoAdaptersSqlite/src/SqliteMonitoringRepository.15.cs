@@ -19,7 +19,6 @@ using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Core.Audio;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
-using CoreSoundResponseReview = ValdeNo.Core.SoundResponses.SoundResponseReview;
 
 namespace ValdeNo.Adapters.Sqlite;
 
@@ -481,52 +480,11 @@ public sealed partial class SqliteMonitoringRepository :
             CancellationToken cancellationToken = default)
         {
             ArgumentNullException.ThrowIfNull(settings);
-            // The time is captured once so that the hashed value and the stored ticks are exactly
-            // the same instant.
             var changedAtUtc = DateTimeOffset.UtcNow;
             await InitializeAsync(cancellationToken).ConfigureAwait(false);
-            await ExecuteWriteAsync(async (connection, transaction, token) =>
-            {
-                // The latest row is read inside the write transaction, so the computed revision
-                // and previous hash match the row that the insert follows.
-                var latestRow = await QueryFirstOrDefaultAsync(connection, transaction,
-                    "SELECT revision, previous_entry_hash, entry_hash FROM sound_response_operation_history_retention_settings ORDER BY revision DESC LIMIT 1;",
-                    null, reader => new
-                    {
-                        Revision = reader.GetInt64(0),
-                        PreviousHash = reader.GetString(1),
-                        EntryHash = reader.GetString(2)
-                    }, token).ConfigureAwait(false);
-                // The first saved setting gets revision 1 and chains from
-                // TamperEvidentEntry.InitialHash. Each later entry takes the previous row's entry
-                // hash. For example, with a latest revision of 4, the new row is revision 5 and
-                // its previous hash is row 4's entry hash.
-                var revision = latestRow?.Revision + 1 ?? 1;
-                var previousHash = latestRow?.EntryHash ?? TamperEvidentEntry.InitialHash;
-                // The hash covers the previous hash, a fixed kind label, the revision, the change
-                // time and the day key. Changing any of these or their order breaks the chain for
-                // every later row.
-                var entryHash = TamperEvidentEntry.ComputeHash(
-                    previousHash, "SoundResponseRetention", revision,
-                    changedAtUtc, settings.RetentionDayKey);
-                const string insert = """
-                                      INSERT INTO sound_response_operation_history_retention_settings (
-                                          revision, changed_at_utc_ticks, retention_day_key,
-                                          previous_entry_hash, entry_hash)
-                                      VALUES ($revision, $changedAtUtcTicks, $retentionDayKey,
-                                              $previousHash, $entryHash);
-                                      """;
-                await ExecuteNonQueryAsync(connection, transaction, insert,
-                         command =>
-                         {
-                             Add(command, "$revision", revision);
-                             Add(command, "$changedAtUtcTicks", changedAtUtc.UtcTicks);
-                             Add(command, "$retentionDayKey", settings.RetentionDayKey);
-                             Add(command, "$previousHash", previousHash);
-                             Add(command, "$entryHash", entryHash);
-                         }, token)
-                     .ConfigureAwait(false);
-            }, cancellationToken).ConfigureAwait(false);
+            // A new revision is appended; earlier revisions are kept.
+            await ChangeSoundResponseOperationHistoryRetentionAsync(settings, changedAtUtc, cancellationToken)
+                .ConfigureAwait(false);
         }
 
         /// <summary>

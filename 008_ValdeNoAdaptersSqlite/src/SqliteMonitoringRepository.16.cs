@@ -9,15 +9,12 @@ using ValdeNo.Application.Audio;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Events;
 using ValdeNo.Core.Ports;
 
 namespace ValdeNo.Adapters.Sqlite;
 
 public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, IAuditOperationLookup, IEventEvidenceJournalRepository, IStorageRetentionRepository, IMonitoringLifecycleRecoveryRepository, IMonitoringLifecycleAuditRepository, IEventTerminalCommitRepository, ValdeNo.Application.Classification.IEventClassificationRevisionRepository, ValdeNo.Application.Review.IEventReviewRevisionRepository, ValdeNo.Application.Review.IHomeActivityDeclarationRepository, ValdeNo.Application.Export.IExportSnapshotRepository, ValdeNo.Application.Monitoring.IMonitoringContaminationPersistenceRepository, ValdeNo.Application.SoundResponse.Persistence.ISoundResponsePersistenceRepository, ValdeNo.Application.SoundResponse.Runtime.ISoundResponseDailyLimitLedger, ValdeNo.Application.Statistics.IMonitoredHighNoiseOccurrenceRepository, ValdeNo.Application.Statistics.IMonitoredHighNoiseOccurrenceDurableSpool, ValdeNo.Application.Statistics.IMonitoredLevelMinuteAggregateRepository, IDisposable, IAsyncDisposable
 {
-    private const int CanonicalPayloadBrotliWindow = 22;
-
     /// <summary>
     /// Brings the database file to CurrentSchemaVersion. Every schema step runs in one transaction,
     /// so a failure at any step leaves the file at the version it had before this call.

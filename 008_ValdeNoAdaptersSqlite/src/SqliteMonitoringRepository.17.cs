@@ -3,14 +3,8 @@ using System.Text.Json;
 using System.Threading.Tasks.Sources;
 using Microsoft.Data.Sqlite;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.Events;
-using ValdeNo.Core.Experiences;
-using ValdeNo.Core.Experiences.Events;
-using ValdeNo.Core.Health;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.Statistics;
-using ValdeNo.Core.StatusBanners;
 
 namespace ValdeNo.Adapters.Sqlite;
 
@@ -346,17 +340,4 @@ WHERE operation_id=$operationId;
             detail,
             actor,
             operationKeyPrefix + ToCompactId(operationId));
-
-    /// <summary>
-    /// The caller supplies the ordinal. The next free ordinal for this operation has to be chosen
-    /// before calling, as the migration does with MAX(ordinal)+1. The monotonic ticks are nullable
-    /// to allow the no-monotonic state written for uncertain recovery.
-    /// </summary>
-    private static async Task AppendSoundResponseTransitionAsync(SqliteConnection connection, SqliteTransaction transaction, Guid operationId, int ordinal, ValdeNo.Application.SoundResponse.Persistence.SoundResponsePersistedOperationState state, DateTimeOffset occurredAtUtc, long? occurredAtMonotonicTicks, string monotonicEpochId, string? detail, CancellationToken cancellationToken, int? stopReason = null)
-    {
-        await ExecuteNonQueryAsync(connection, transaction, """
-INSERT INTO sound_response_operation_transitions(operation_id,ordinal,state,occurred_at_utc_ticks,occurred_at_monotonic_ticks,monotonic_epoch_id,stop_reason,detail)
-VALUES($operationId,$ordinal,$state,$utc,$mono,$epoch,$stop,$detail);
-""", c => { Add(c, "$operationId", ToCompactId(operationId)); Add(c, "$ordinal", ordinal); Add(c, "$state", (int)state); Add(c, "$utc", occurredAtUtc.UtcTicks); Add(c, "$mono", occurredAtMonotonicTicks); Add(c, "$epoch", monotonicEpochId); Add(c, "$stop", stopReason); Add(c, "$detail", detail); }, cancellationToken).ConfigureAwait(false);
-    }
 }

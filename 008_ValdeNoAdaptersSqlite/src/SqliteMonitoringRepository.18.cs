@@ -4,8 +4,6 @@ using Microsoft.Data.Sqlite;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Storage;
-using ValdeNo.Application.Analysis;
-using ValdeNo.Application.Auditing;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Review;
@@ -13,11 +11,7 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Auditing;
-using ValdeNo.Core.Classification;
-using ValdeNo.Core.Export;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.Review;
 
 namespace ValdeNo.Adapters.Sqlite;
 
@@ -42,13 +36,12 @@ public sealed partial class SqliteMonitoringRepository
         IDisposable,
         IAsyncDisposable
 {
-    private readonly MonitoredHighNoiseOccurrenceFileSpool _monitoredHighNoiseOccurrenceSpool;
-
     /// <summary>
-    /// Allowed state moves form a one-way graph. Pending can go to InProgress. InProgress can go to
-    /// Executing, then Executing to Writing, and each can stop at Cancelled, Faulted or
-    /// CancellationRequested. Only WriteConfirmed, Cancelled and UnknownOutcome may reach Terminal.
-    /// Superseded, Faulted and Terminal have no outgoing moves, and a state never moves to itself.
+    /// Allowed state moves form the one-way graph of the operation state machine: Created goes to
+    /// Enqueued, Enqueued to OpeningDevice, OpeningDevice to Rendering; a stop may be requested and
+    /// a failure recorded before any terminal, Completed and SemanticUnconfirmed follow Rendering or
+    /// StopRequested, AuditPending follows an ended outcome, and recovery may close any started
+    /// operation. A state never moves to itself.
     /// </summary>
     private static bool IsSoundResponseTransitionAllowed(
         SoundResponsePersistedOperationState previous,
@@ -56,42 +49,39 @@ public sealed partial class SqliteMonitoringRepository
     {
         return (previous, next) switch
         {
-            (SoundResponsePersistedOperationState.Pending,
-                SoundResponsePersistedOperationState.Superseded or SoundResponsePersistedOperationState.InProgress) => true,
-            (SoundResponsePersistedOperationState.InProgress,
-                SoundResponsePersistedOperationState.Superseded or
-                SoundResponsePersistedOperationState.Executing or
-                SoundResponsePersistedOperationState.CancellationRequested or
-                SoundResponsePersistedOperationState.Cancelled or
-                SoundResponsePersistedOperationState.Faulted) => true,
-            (SoundResponsePersistedOperationState.Executing,
-                SoundResponsePersistedOperationState.Writing or
-                SoundResponsePersistedOperationState.CancellationRequested or
-                SoundResponsePersistedOperationState.Cancelled or
-                SoundResponsePersistedOperationState.Faulted) => true,
-            (SoundResponsePersistedOperationState.Writing,
-                SoundResponsePersistedOperationState.CancellationRequested or
-                SoundResponsePersistedOperationState.WriteConfirmed or
-                SoundResponsePersistedOperationState.Cancelled or
-                SoundResponsePersistedOperationState.UnknownOutcome or
-                SoundResponsePersistedOperationState.Faulted) => true,
-            (SoundResponsePersistedOperationState.CancellationRequested,
-                SoundResponsePersistedOperationState.WriteConfirmed or
-                SoundResponsePersistedOperationState.Cancelled or
-                SoundResponsePersistedOperationState.UnknownOutcome or
-                SoundResponsePersistedOperationState.Faulted) => true,
-            (SoundResponsePersistedOperationState.WriteConfirmed or
-                SoundResponsePersistedOperationState.Cancelled or
-                SoundResponsePersistedOperationState.UnknownOutcome,
-                SoundResponsePersistedOperationState.Terminal) => true,
+            (SoundResponsePersistedOperationState.Created,
+                SoundResponsePersistedOperationState.Enqueued or
+                SoundResponsePersistedOperationState.Suppressed or
+                SoundResponsePersistedOperationState.StopRequested) => true,
+            (SoundResponsePersistedOperationState.Enqueued,
+                SoundResponsePersistedOperationState.Suppressed or
+                SoundResponsePersistedOperationState.OpeningDevice or
+                SoundResponsePersistedOperationState.StopRequested or
+                SoundResponsePersistedOperationState.Failed or
+                SoundResponsePersistedOperationState.RecoveredPhysicalOutputUnknown) => true,
+            (SoundResponsePersistedOperationState.OpeningDevice,
+                SoundResponsePersistedOperationState.Rendering or
+                SoundResponsePersistedOperationState.StopRequested or
+                SoundResponsePersistedOperationState.Failed or
+                SoundResponsePersistedOperationState.RecoveredPhysicalOutputUnknown) => true,
+            (SoundResponsePersistedOperationState.Rendering or
+                SoundResponsePersistedOperationState.StopRequested,
+                SoundResponsePersistedOperationState.StopRequested or
+                SoundResponsePersistedOperationState.Completed or
+                SoundResponsePersistedOperationState.Failed or
+                SoundResponsePersistedOperationState.SemanticUnconfirmed or
+                SoundResponsePersistedOperationState.RecoveredPhysicalOutputUnknown) => previous != next,
+            (SoundResponsePersistedOperationState.Completed or
+                SoundResponsePersistedOperationState.Failed or
+                SoundResponsePersistedOperationState.SemanticUnconfirmed,
+                SoundResponsePersistedOperationState.AuditPending) => true,
             _ => false
         };
     }
 
     /// <summary>
-    /// Inserts or fully overwrites the occurrence row for the event. Unlike the monitored
-    /// occurrence append, a repeat with different values replaces the stored ones. The caller's
-    /// transaction must be active.
+    /// Inserts or overwrites the link from the event to its monitored high-noise occurrence. An
+    /// event without an occurrence has no link. The caller's transaction must be active.
     /// </summary>
     private static async Task EnsureEventOccurrenceLinkWithinTransactionAsync(
         SqliteConnection connection,
@@ -99,39 +89,16 @@ public sealed partial class SqliteMonitoringRepository
         NoiseEvent noiseEvent,
         CancellationToken cancellationToken)
     {
+        if (noiseEvent.Metadata.MonitoredHighNoiseOccurrenceId is not { } occurrenceId)
+        {
+            return;
+        }
+
         const string sql = """
-            INSERT INTO event_occurrences(
-                event_id,
-                started_at_utc_ticks,
-                ended_at_utc_ticks,
-                peak_dba,
-                average_dba,
-                window_end_utc_ticks,
-                external_noise,
-                review_state,
-                window_end_utc_offset_ticks,
-                window_end_windows_timezone_id)
-            VALUES(
-                $eventId,
-                $startedAtUtcTicks,
-                $endedAtUtcTicks,
-                $peakDba,
-                $averageDba,
-                $windowEndUtcTicks,
-                $externalNoise,
-                $reviewState,
-                $windowEndUtcOffsetTicks,
-                $windowEndWindowsTimeZoneId)
+            INSERT INTO event_monitored_high_noise_occurrence_links(event_id, occurrence_id)
+            VALUES($eventId, $occurrenceId)
             ON CONFLICT(event_id) DO UPDATE SET
-                started_at_utc_ticks = excluded.started_at_utc_ticks,
-                ended_at_utc_ticks = excluded.ended_at_utc_ticks,
-                peak_dba = excluded.peak_dba,
-                average_dba = excluded.average_dba,
-                window_end_utc_ticks = excluded.window_end_utc_ticks,
-                external_noise = excluded.external_noise,
-                review_state = excluded.review_state,
-                window_end_utc_offset_ticks = excluded.window_end_utc_offset_ticks,
-                window_end_windows_timezone_id = excluded.window_end_windows_timezone_id;
+                occurrence_id = excluded.occurrence_id;
             """;
 
         await ExecuteNonQueryAsync(
@@ -140,54 +107,18 @@ public sealed partial class SqliteMonitoringRepository
             sql,
             command =>
             {
-                Add(command, "$eventId", ToCompactId(noiseEvent.EventId));
-                Add(command, "$startedAtUtcTicks", SqliteEntityCodec.ToUtcTicks(noiseEvent.StartedAt));
-                Add(command, "$endedAtUtcTicks", SqliteEntityCodec.ToUtcTicks(noiseEvent.EndedAt));
-                Add(command, "$peakDba", SqliteEntityCodec.FormatNullableDouble(noiseEvent.PeakDba));
-                Add(command, "$averageDba", SqliteEntityCodec.FormatNullableDouble(noiseEvent.AverageDba));
-                Add(command, "$windowEndUtcTicks", ToNullableUtcTicks(noiseEvent.WindowEndUtc));
-                Add(command, "$externalNoise", noiseEvent.IsExternalNoise);
-                Add(command, "$reviewState", noiseEvent.ReviewState);
-                Add(command, "$windowEndUtcOffsetTicks", noiseEvent.WindowEndUtcOffset?.Ticks);
-                Add(command, "$windowEndWindowsTimeZoneId", noiseEvent.WindowEndWindowsTimeZoneId);
+                Add(command, "$eventId", ToId(noiseEvent.Id));
+                Add(command, "$occurrenceId", ToCompactId(occurrenceId));
             },
             cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
-    /// Counts overlays by assessment. An empty input gives four zeros. An unknown assessment value
-    /// aborts the whole count as corrupt storage.
+    /// Counts overlays by assessment through the application's statistics projector.
     /// </summary>
     private static MonitoringStatisticsContaminationSnapshot BuildContaminationStatistics(
         IEnumerable<MonitoringContaminationOverlay> overlays)
-    {
-        var clear = 0;
-        var suspected = 0;
-        var confirmed = 0;
-        var assessmentFailed = 0;
-        foreach (var overlay in overlays)
-        {
-            switch (overlay.Assessment)
-            {
-                case MonitoringContaminationAssessment.Clear:
-                    clear++;
-                    break;
-                case MonitoringContaminationAssessment.Suspected:
-                    suspected++;
-                    break;
-                case MonitoringContaminationAssessment.Confirmed:
-                    confirmed++;
-                    break;
-                case MonitoringContaminationAssessment.AssessmentFailed:
-                    assessmentFailed++;
-                    break;
-                default:
-                    throw new InvalidDataException("A stored contamination qualification has an invalid assessment.");
-            }
-        }
-
-        return new MonitoringStatisticsContaminationSnapshot(clear, suspected, confirmed, assessmentFailed);
-    }
+        => ValdeNo.Application.SoundResponse.Isolation.MonitoringContaminationStatisticsProjector.Project(overlays);
 
     /// <summary>
     /// The spool operations delegate to the file spool. This class only adds them to the repository
@@ -334,29 +265,23 @@ public sealed partial class SqliteMonitoringRepository
         DateTimeOffset observedAtUtc,
         CancellationToken cancellationToken = default)
     {
-        if (dayCount is < StatisticsOccurrenceWindow.MinimumDayCount
-            or > StatisticsOccurrenceWindow.MaximumDayCount)
+        // A rolling range is widened by up to two days on each side before it reaches the store.
+        if (dayCount is < 1
+            or > MonitoredHighNoiseRangeStatisticsQuery.MaximumDayCount + 4)
         {
             throw new ArgumentOutOfRangeException(nameof(dayCount));
         }
 
-        var timeZone = NoiseStatisticsWorker.ResolveWindowsTimeZone(windowsTimeZoneId);
-        // Only a window starting at the observer's current local date is served. Element 0 of the
-        // observed date set must equal firstDate, so asking for past or future windows throws.
-        if (firstDate != NoiseStatisticsWorker.GetObservedDateSet(observedAtUtc, timeZone)[0])
-        {
-            throw new ArgumentException(
-                "The requested first date is not the logical current date.",
-                nameof(firstDate));
-        }
+        var timeZone = TimeZoneInfo.FindSystemTimeZoneById(windowsTimeZoneId);
 
         // The first and last boundaries bound a half-open UTC range: start is inclusive and end is
         // exclusive. Local days with a daylight-saving shift therefore map to the correct UTC
         // instants.
-        var boundaries = StatisticsBoundariesWorker.GetOccurrenceBoundaries(
-            firstDate,
-            dayCount,
-            timeZone);
+        DateTimeOffset[] boundaries =
+        [
+            GetLocalMidnightUtc(firstDate, timeZone),
+            GetLocalMidnightUtc(firstDate.AddDays(dayCount), timeZone)
+        ];
         const string sql = """
             SELECT occurrence_id, detected_at_utc_ticks, trigger_decibels_a, peak_decibels_a,
                    threshold_decibels_a, detected_utc_offset_ticks,
@@ -423,6 +348,15 @@ public sealed partial class SqliteMonitoringRepository
             }
         }
         return result;
+    }
+
+    private static DateTimeOffset GetLocalMidnightUtc(DateOnly date, TimeZoneInfo timeZone)
+    {
+        var local = date.ToDateTime(TimeOnly.MinValue, DateTimeKind.Unspecified);
+        // A midnight skipped by a daylight-saving shift starts the day at the first valid instant.
+        while (timeZone.IsInvalidTime(local))
+            local = local.AddMinutes(30);
+        return new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(local, timeZone), TimeSpan.Zero);
     }
 
     /// <summary>

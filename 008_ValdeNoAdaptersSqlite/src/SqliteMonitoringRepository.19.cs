@@ -8,7 +8,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Storage;
-using ValdeNo.Application.Envelopes;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Review;
@@ -17,13 +16,8 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Core;
-using ValdeNo.Core.Domain;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.SoundResponse.Operations;
-using ValdeNo.Core.SoundResponse.Rules;
-using ValdeNo.Core.SoundResponse.Triggering;
-using ValdeNo.Core.SoundResponse.Assets;
 using ValdeNo.Core.Time;
 
 namespace ValdeNo.Adapters.Sqlite;
@@ -274,41 +268,4 @@ public sealed partial class SqliteMonitoringRepository :
             "event_classification_revision_contamination_qualifications",
             "revision_id",
             "event_classification_revision_contamination_links");
-
-    private sealed partial record StoredEventClassificationRevision(
-        EventClassificationRevisionId Id,
-        NoiseEventId EventId,
-        int RevisionNumber,
-        DateTimeOffset CreatedAtUtc,
-        MonotonicTimestamp CreatedAt,
-        MonotonicEpochId CreatedMonotonicEpoch,
-        MonotonicEpochId SourceMonotonicEpoch,
-        ClassificationRevisionAvailability Availability,
-        string FailureReason,
-        DateTimeOffset AnalyzedAtUtc,
-        MonotonicTimestamp AnalyzedAt,
-        MonotonicEpochId AnalyzedMonotonicEpoch,
-        string ModelVersion,
-        string MappingVersion,
-        string MappingSourceProvenance,
-        string AggregationVersion,
-        string ClassifierAdapter,
-        string ModelAssetSha256,
-        string ModelAssetProvenance,
-        string MappingAssetSha256,
-        string MappingAssetProvenance,
-        long FrameStrideTicks,
-        int SmoothingWindowFrames,
-        int MinimumSmoothedWindows,
-        double MinimumEventConfidence,
-        double EventHighPercentile,
-        ClassificationAvailability DecisionAvailability,
-        ProductSoundCategory DecisionCategory,
-        double DecisionConfidence,
-        double DecisionMedianConfidence,
-        double DecisionHighPercentileConfidence,
-        int DecisionContributingWindowCount,
-        string DecisionExplanation,
-        string CanonicalPayloadJson,
-        string CanonicalPayloadSha256);
 }

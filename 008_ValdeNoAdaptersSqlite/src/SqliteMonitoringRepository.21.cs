@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using ValdeNo.Application.Ambient;
 using ValdeNo.Application.Calibration;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Events;
@@ -18,19 +17,14 @@ using ValdeNo.Application.SoundResponse;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
-using ValdeNo.Core.Ambient;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Notifications;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.Time;
-using ValdeNo.Core.Statistics;
 
 namespace ValdeNo.Adapters.Sqlite;
 
 public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, IAuditOperationLookup, IEventEvidenceJournalRepository, IStorageRetentionRepository, IMonitoringLifecycleRecoveryRepository, IMonitoringLifecycleAuditRepository, IEventTerminalCommitRepository, IEventClassificationRevisionRepository, IEventReviewRevisionRepository, IHomeActivityDeclarationRepository, IExportSnapshotRepository, IMonitoringContaminationPersistenceRepository, ISoundResponsePersistenceRepository, ISoundResponseDailyLimitLedger, IMonitoredHighNoiseOccurrenceRepository, IMonitoredHighNoiseOccurrenceDurableSpool, IMonitoredLevelMinuteAggregateRepository, IDisposable, IAsyncDisposable
 {
-    private sealed partial record StoredEventClassificationRawFrame;
-
     /// <summary>
     /// Row shape for a reconciliation target. StartsAtTicks and EndsAtTicks are raw tick counts
     /// rather than DateTimeOffset, and EpochId ties them to one monotonic epoch, so ticks from
@@ -75,15 +69,5 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
         string? Note,
         string CanonicalPayloadJson,
         string CanonicalPayloadSha256,
-        AuditEntryId AuditId);
-
-    private sealed partial record StoredHomeActivityDeclaration(
-        HomeActivityDeclarationId Id,
-        MonitoringSessionId SessionId,
-        DateTimeOffset DeclaredAtUtc,
-        MonotonicTimestamp DeclaredAt,
-        MonotonicEpochId MonotonicEpoch,
-        HomeActivityDeclarationScopeKind Scope,
-        string Actor,
         AuditEntryId AuditId);
 }

@@ -10,7 +10,6 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Classification;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.Time;
@@ -62,21 +61,4 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
         Guid EntityId,
         AuditAction LifecycleAction,
         AuditEntryId AuditId);
-
-    /// <summary>
-    /// Holds both wall-clock and monotonic bounds, and snapshots of device, calibration and rules
-    /// taken with the event.
-    /// </summary>
-    private sealed record StoredEvent(
-        NoiseEventId Id,
-        MonitoringSessionId SessionId,
-        DateTimeOffset StartedAtUtc,
-        DateTimeOffset EndedAtUtc,
-        MonotonicTimestamp StartedAt,
-        MonotonicTimestamp EndedAt,
-        EventLevelSummary Levels,
-        ValdeNo.Core.Devices.AudioDeviceSnapshot Device,
-        ValdeNo.Core.Calibration.CalibrationState Calibration,
-        ValdeNo.Core.Rules.NoiseRuleSnapshot Rules,
-        string MetadataJson);
 }

@@ -14,7 +14,6 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Storage;
 using ValdeNo.Application.Statistics;
-using ValdeNo.Core.Analysis;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.Time;

@@ -68,7 +68,7 @@ public sealed partial class SqliteMonitoringRepository
 
         // The read, the idempotency check and the update share one write transaction, so the state
         // that was checked is the state that gets updated.
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             EvidenceJournal? journal = await ReadEvidenceJournalAsync(connection, transaction, eventId, token)
                 .ConfigureAwait(false);
@@ -95,7 +95,7 @@ public sealed partial class SqliteMonitoringRepository
                 Add(command, "$failureDetail", normalizedFailureDetail);
                 Add(command, "$attemptFailedState", (int)EvidenceJournalSegmentState.AttemptFailed);
                 Add(command, "$plannedState", (int)EvidenceJournalSegmentState.Planned);
-                Add(command, "$preparedState", (int)EvidenceJournalSegmentState.Prepared);
+                Add(command, "$preparedState", (int)EvidenceJournalSegmentState.PreparedForPublish);
             }, token).ConfigureAwait(false);
 
             // Any count other than exactly one means no row accepted the change, and throwing
@@ -118,7 +118,7 @@ public sealed partial class SqliteMonitoringRepository
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(preparedEvidence);
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             // A missing journal and a bad ordinal both fail inside the transaction, before
             // anything is written.
@@ -129,7 +129,7 @@ public sealed partial class SqliteMonitoringRepository
             ValidatePreparedEvidence(segment, preparedEvidence);
             // Marking an already prepared segment with identical evidence returns without writing.
             // Different evidence is rejected, so a prepared identity is never overwritten.
-            if (segment.State == EvidenceJournalSegmentState.Prepared)
+            if (segment.State == EvidenceJournalSegmentState.PreparedForPublish)
             {
                 if (segment.ToPreparedEvidenceReference() != preparedEvidence)
                 {
@@ -156,7 +156,7 @@ public sealed partial class SqliteMonitoringRepository
                 Add(command, "$ordinal", ordinal);
                 Add(command, "$byteLength", preparedEvidence.ByteLength);
                 Add(command, "$sha256", preparedEvidence.Sha256);
-                Add(command, "$preparedState", (int)EvidenceJournalSegmentState.Prepared);
+                Add(command, "$preparedState", (int)EvidenceJournalSegmentState.PreparedForPublish);
                 Add(command, "$plannedState", (int)EvidenceJournalSegmentState.Planned);
                 Add(command, "$attemptFailedState", (int)EvidenceJournalSegmentState.AttemptFailed);
             }, token).ConfigureAwait(false);
@@ -185,7 +185,7 @@ public sealed partial class SqliteMonitoringRepository
     {
         ArgumentNullException.ThrowIfNull(record);
 
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             // This finds an operation that is already marked 'removed' and has no transition rows
             // left. For such an operation the call returns without appending anything, so
@@ -251,7 +251,7 @@ WHERE operation_id=$operationId
     }
 
     /// <inheritdoc />
-    public async Task MarkOutboxDeliveredAsync(
+    public async ValueTask<bool> AcknowledgeEventOutboxAsync(
         string operationKey,
         DateTimeOffset deliveredAtUtc,
         CancellationToken cancellationToken)
@@ -271,7 +271,8 @@ WHERE operation_id=$operationId
         // The key is trimmed only after the whitespace check, so the trimmed key is never empty.
         string normalizedOperationKey = operationKey.Trim();
         bool acknowledged = false;
-        await RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await InitializeAsync(cancellationToken).ConfigureAwait(false);
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             int updated = await ExecuteNonQueryAsync(
                 connection,
@@ -308,13 +309,7 @@ WHERE operation_id=$operationId
                     "An outbox delivery could not be acknowledged from its pending state.");
             }
         }, cancellationToken);
-        // The cache is invalidated only after the transaction has committed and only when this
-        // call changed a row. A rolled-back write therefore never clears it.
-        if (acknowledged)
-        {
-            await InvalidateSoundResponseCacheAfterCommittedMaintenanceWriteAsync(
-                cancellationToken).ConfigureAwait(false);
-        }
+        return acknowledged;
     }
 
     /// <summary>
@@ -326,16 +321,15 @@ WHERE operation_id=$operationId
     /// <returns>A task that completes when the event is visibly pending.</returns>
     public async Task SavePendingEventWithJournalAsync(
         NoiseEvent pendingEvent,
-        EvidencePlan plan,
+        EvidenceJournal plan,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(pendingEvent);
         ArgumentNullException.ThrowIfNull(plan);
-        // The planned journal is built before the transaction, so an invalid plan fails before any
-        // database work starts.
-        EvidenceJournal journal = EvidenceJournal.CreatePlanned(plan);
+        // The plan is the planned journal itself; its constructor already refused an invalid plan.
+        EvidenceJournal journal = plan;
 
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             // The event is saved before the journal is checked, and both happen in the same
             // transaction, so an event and its journal commit together.
@@ -408,7 +402,7 @@ WHERE operation_id=$operationId
     {
         ArgumentNullException.ThrowIfNull(auditEntry);
         bool changed = false;
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             // The retention row is ensured first, so the update below has a row to match even for
             // an event that has never been stored.
@@ -451,7 +445,7 @@ WHERE operation_id=$operationId
     {
         ArgumentNullException.ThrowIfNull(auditEntry);
         bool changed = false;
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             await EnsureRetentionStateAsync(connection, transaction, eventId, token).ConfigureAwait(false);
             // The expected state and the expected lock flag act together as a compare-and-set. A
@@ -497,7 +491,7 @@ WHERE operation_id=$operationId
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        await this.RunWriteTransactionAsync(async (connection, transaction, token) =>
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
         {
             // Revisions are numbered inside the write transaction. An empty table gives revision
             // 1, and a table whose highest revision is 3 gives revision 4. Earlier revisions are

@@ -4,24 +4,18 @@ using System.Globalization;
 using System.Text.Json;
 using System.IO.Compression;
 using Microsoft.Data.Sqlite;
-using ValdeNo.Application.AudioCapture;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Diagnostics;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
-using ValdeNo.Application.Logging;
 using ValdeNo.Application.Monitoring;
-using ValdeNo.Application.PrivacyBoundary;
 using ValdeNo.Application.Review;
 using ValdeNo.Application.SoundResponse;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Alerting;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.Classification;
-using ValdeNo.Core.Logging;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.SoundResponse;
@@ -56,9 +50,9 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
             var stored = new List<StoredEventClassificationRevision>();
             var command = CreateCommand(connection, transaction, SelectEventClassificationRevisionsSql, bound =>
             {
-                // The identifier is bound in the "D" format with the invariant culture, so it
-                // matches the stored text exactly.
-                bound.Parameters.AddWithValue("@event_id", eventId.Value.ToString("D", CultureInfo.InvariantCulture));
+                // The identifier is bound in the stored compact form, so it matches the stored text
+                // exactly.
+                bound.Parameters.AddWithValue("$eventId", ToId(eventId));
             });
             await using (command)
             {
@@ -128,7 +122,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
             var stored = new List<StoredEventReviewRevision>();
             var command = CreateCommand(connection, transaction, SelectEventReviewRevisionsSql, bound =>
             {
-                bound.Parameters.AddWithValue("@event_id", eventId.Value.ToString("D", CultureInfo.InvariantCulture));
+                bound.Parameters.AddWithValue("$eventId", ToId(eventId));
             });
             await using (command)
             {

@@ -13,13 +13,11 @@ using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Review;
-using ValdeNo.Application.SoundResponse.Domain;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.Events;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 

@@ -9,7 +9,6 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Events;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.SoundResponse;
@@ -23,7 +22,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
     /// event is materialized from the same database state. Nothing is yielded until the transaction
     /// has committed.
     /// </summary>
-    public async IAsyncEnumerable<NoiseEvent> GetEventsForSessionAsync(
+    public async IAsyncEnumerable<NoiseEvent> GetEventsAsync(
         MonitoringSessionId sessionId,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
@@ -42,7 +41,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
                 connection,
                 transaction,
                 SelectEventsSql,
-                command => command.Parameters.AddWithValue("$sessionId", sessionId.ToString())))
+                command => Add(command, "$sessionId", ToId(sessionId))))
             {
                 await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
                 {

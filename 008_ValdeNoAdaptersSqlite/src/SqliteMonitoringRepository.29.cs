@@ -13,15 +13,9 @@ using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.Events;
-using ValdeNo.Core.Export;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Privacy;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.Review;
-using ValdeNo.Core.Storage;
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Core.Statistics;
 
 namespace ValdeNo.Adapters.Sqlite;
 
@@ -32,7 +26,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
     /// cancellation token passed to WithCancellation reaches the query through
     /// EnumeratorCancellation.
     /// </summary>
-    public async IAsyncEnumerable<MonitoringSession> ReadOpenSessionsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<MonitoringSession> GetOpenSessionsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
         // Checked after initialization so a disposal that begins while storage is being set up

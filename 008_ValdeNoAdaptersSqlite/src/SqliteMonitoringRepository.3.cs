@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using ValdeNo.Application.Classification;
-using ValdeNo.Application.Evidence;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Monitoring;
@@ -16,8 +15,6 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Evidence;
-using ValdeNo.Core.Metrics;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.Time;
@@ -49,13 +46,7 @@ public sealed partial class SqliteMonitoringRepository :
     /// _writeGate allows a single writer at a time. Lifecycle state changes lock on _lifecycleSync.
     /// </summary>
     private readonly object _lifecycleSync = new();
-    private readonly string _connectionString;
-    private readonly string _databasePath;
-    private readonly string _databaseDirectory;
     private readonly SemaphoreSlim _writeGate = new(1, 1);
-    private readonly MonitoredHighNoiseOccurrenceFileSpool _monitoredHighNoiseOccurrenceSpool;
-    private readonly Lazy<Task> _initialization;
-    private readonly Action<SqliteTransactionFaultPoint>? _faultInjector;
 
     public SqliteMonitoringRepository(string databasePath)
         : this(databasePath, faultInjector: null)

@@ -8,7 +8,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 using Microsoft.Data.Sqlite;
-using ValdeNo.Application.Configuration;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Review;
@@ -66,7 +65,7 @@ public sealed partial class SqliteMonitoringRepository :
             connection,
             null,
             SelectOpenSystemGapsSql,
-            command => Add(command, "$activeState", (int)MonitoringActiveState.Active));
+            command => Add(command, "$activeState", (int)MonitoringLifecycleState.Active));
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {

@@ -15,12 +15,9 @@ using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.Core.Events;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
 using ValdeNo.Core.SoundResponse;
-using MonitoringLifecycleRecovery = ValdeNo.Core.Events.MonitoringLifecycleRecovery;
-using MonitoringLifecycleRecoverySubject = ValdeNo.Core.Events.MonitoringLifecycleRecoverySubject;
 
 namespace ValdeNo.Adapters.Sqlite;
 

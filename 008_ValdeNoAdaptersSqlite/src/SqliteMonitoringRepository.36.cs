@@ -10,17 +10,11 @@ using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Review;
-using ValdeNo.Application.SoundResponse.Diagnostics;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
-using ValdeNo.Application.SoundResponse.State;
 using ValdeNo.Application.Statistics;
-using ValdeNo.Core.Classification;
-using ValdeNo.Core.Events;
-using ValdeNo.Core.Home;
 using ValdeNo.Core.Ports;
 using AppStorage = ValdeNo.Application.Storage;
-using ValdeNo.Core.Statistics;
 using ValdeNo.Core.SoundResponse;
 
 namespace ValdeNo.Adapters.Sqlite;
@@ -107,5 +101,9 @@ public enum SqliteEvidenceLayoutMigrationStatus
     /// </summary>
     CleanupPending,
     DeferredPendingEvidenceJournal,
-    Blocked
+    Blocked,
+    /// <summary>
+    /// The data directory could not be inspected or changed; startup must not open the store.
+    /// </summary>
+    ApplyFailed
 }

@@ -1,15 +1,11 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ValdeNo.Application.Health.Audit;
-using ValdeNo.Application.Health.Recovery;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Ports;
-using AuditRecord = ValdeNo.Application.Health.Audit.AuditRecord;
 using AppClassificationRepository = ValdeNo.Application.Classification.IEventClassificationRevisionRepository;
 using AppManualReviewRepository = ValdeNo.Application.Review.IEventReviewRevisionRepository;
 using AppActivityDeclarationRepository = ValdeNo.Application.Review.IHomeActivityDeclarationRepository;
-using AppRevisionPage = ValdeNo.Application.Audit.AuditRevisionPage;
 using AppEventTerminalCommitRepository = ValdeNo.Application.Events.IEventTerminalCommitRepository;
 using AppEventEvidenceJournalRepository = ValdeNo.Application.Events.IEventEvidenceJournalRepository;
 using AppStorageRetentionRepository = ValdeNo.Application.Storage.IStorageRetentionRepository;
@@ -57,7 +53,7 @@ public sealed partial class SqliteMonitoringRepository
         AppendTerminalAsync(
             record,
             SoundResponsePersistedOperationState.Failed,
-            AuditAction.SoundResponseExecutionFailed,
+            AuditAction.SoundResponseFailed,
             cancellationToken);
 
     public ValueTask AppendSemanticUnconfirmedAsync(
@@ -66,7 +62,7 @@ public sealed partial class SqliteMonitoringRepository
         AppendTerminalAsync(
             record,
             SoundResponsePersistedOperationState.SemanticUnconfirmed,
-            AuditAction.SoundResponseExecutionFailed,
+            AuditAction.SoundResponseFailed,
             cancellationToken);
 
     /// <summary>
@@ -77,11 +73,10 @@ public sealed partial class SqliteMonitoringRepository
         SoundResponseContaminationClosureRecord record,
         CancellationToken cancellationToken = default)
     {
-        // The return values are discarded; these calls are made only for the exceptions they throw
-        // on an invalid id or non-UTC time.
-        _ = SoundResponseRuleRevisionRecord.RequireId(record.IntervalId, nameof(record.IntervalId));
-        _ = SoundResponseRuleRevisionRecord.Utc(record.EndedAtUtc, nameof(record.EndedAtUtc));
-        _ = SoundResponseRuleRevisionRecord.RequireId(record.MonotonicEpochId, nameof(record.MonotonicEpochId));
+        // These calls are made only for the exceptions they throw on an invalid id or non-UTC time.
+        SoundResponseRuleRevisionRecord.RequireId(record.IntervalId, nameof(record.IntervalId));
+        SoundResponseRuleRevisionRecord.Utc(record.EndedAtUtc, nameof(record.EndedAtUtc));
+        SoundResponseRuleRevisionRecord.RequireId(record.MonotonicEpochId, nameof(record.MonotonicEpochId));
         // Checks that need no database run before initialisation or a transaction, so a bad record
         // fails without touching storage.
         if (!Enum.IsDefined(record.BoundaryConfidence)

@@ -166,8 +166,8 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
         // writes a qualification row, so the target is not picked up again.
         if (sources.Count == 0) return MonitoringContaminationOverlay.Clean;
         var assessment = hasContinueAndMarkOverlap
-            ? MonitoringContaminationAssessment.OutputObservedContaminationContinued
-            : MonitoringContaminationAssessment.OutputObservedContaminatedWindow;
+            ? MonitoringContaminationAssessment.ContaminatedByPlayback
+            : MonitoringContaminationAssessment.LikelyContaminated;
         return new MonitoringContaminationOverlay(assessment, sources);
     }
     private static async ValueTask<bool> ExistsAsync(SqliteConnection connection, SqliteTransaction transaction, string sql, string targetId, CancellationToken cancellationToken)
@@ -183,14 +183,11 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
     /// </summary>
     public async ValueTask RecordPreparedAsync(NoiseEventId eventId, int ordinal, EvidenceReference preparedEvidence, CancellationToken cancellationToken = default)
     {
-        // The ordinal names one stage of an event's evidence. The null error arguments record the
-        // request as prepared only, with no dispatch error.
+        // The ordinal names one segment of the event's evidence journal.
         ArgumentOutOfRangeException.ThrowIfNegative(ordinal);
         ArgumentNullException.ThrowIfNull(preparedEvidence);
         await InitializeAsync(cancellationToken);
-        await ExecuteWriteAsync((connection, transaction, token) =>
-            ExecuteAtomicJournalPreparationWriteAsync(connection, transaction, eventId, ordinal, preparedEvidence, null, null, token),
-            cancellationToken);
+        await MarkSegmentPreparedAsync(eventId, ordinal, preparedEvidence, cancellationToken);
     }
 
     /// <summary>
@@ -201,39 +198,13 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
     {
         ArgumentOutOfRangeException.ThrowIfNegative(ordinal);
         // Blank details are rejected so that every counted attempt leaves a readable diagnostic.
-        // Surrounding whitespace is trimmed before the length cap is applied.
+        // Surrounding whitespace is trimmed.
         string normalizedFailureDetail = string.IsNullOrWhiteSpace(failureDetail)
             ? throw new ArgumentException("A journal attempt failure requires a diagnostic detail.", nameof(failureDetail))
             : failureDetail.Trim();
 
         await InitializeAsync(cancellationToken);
-        await ExecuteWriteAsync(async (connection, transaction, token) =>
-        {
-            // Only a stage that has neither a committed evidence id nor a dispatch error is
-            // updated, so an outcome already recorded is never overwritten. When the incremented
-            // count reaches the retry limit, the stage is marked dead-letter. Once set, the flag
-            // stays set.
-            const string sql = """
-                UPDATE event_evidence_units
-                SET attempt_count=attempt_count+1, last_failure_detail=$failure,
-                    is_dead_letter=CASE WHEN attempt_count+1 >= $retry_limit THEN 1 ELSE is_dead_letter END
-                WHERE event_id=$event_id AND ordinal=$ordinal AND
-                      committed_evidence_id IS NULL AND dispatch_error_kind IS NULL
-                """;
-            var command = CreateCommand(connection, transaction, sql, c =>
-            {
-                // The detail is cut to the storage text limit instead of being rejected, so a long
-                // provider message can still be recorded.
-                Add(c, "$failure", normalizedFailureDetail.Length <= StorageRetentionMaximumTextLength
-                    ? normalizedFailureDetail : normalizedFailureDetail[..StorageRetentionMaximumTextLength]);
-                Add(c, "$retry_limit", StorageRetentionMaximumEvidenceAttempts);
-                Add(c, "$event_id", ToId(eventId));
-                Add(c, "$ordinal", ordinal);
-            });
-            await using (command)
-                if (await command.ExecuteNonQueryAsync(token) != 1)
-                    throw new InvalidDataException("An evidence attempt failure did not identify one prepared stage.");
-        }, cancellationToken);
+        await RecordSegmentAttemptFailureAsync(eventId, ordinal, normalizedFailureDetail, cancellationToken);
     }
 
     /// <summary>

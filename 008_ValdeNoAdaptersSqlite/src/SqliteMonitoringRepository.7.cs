@@ -5,23 +5,16 @@ using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Review;
-using ValdeNo.Application.Notifications;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
 using ValdeNo.Application.SoundResponse;
-using ValdeNo.Application.SoundResponse.ModelLifecycle;
 using ValdeNo.Application.SoundResponse.Persistence;
 using ValdeNo.Application.SoundResponse.Runtime;
 using System.Text.Json;
 using ValdeNo.Core.Calibration;
-using ValdeNo.Core.Classification;
-using ValdeNo.Core.Events;
 using ValdeNo.Core.Levels;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Notifications;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.Retention;
-using ValdeNo.Core.Review;
 using ValdeNo.Core.Time;
 
 namespace ValdeNo.Adapters.Sqlite;
@@ -301,8 +294,8 @@ public sealed partial class SqliteMonitoringRepository :
         // by a later run. Only unknown lineage legitimately means the observer
         // could not safely establish the prior monotonic timeline.
         MonitoringInterruptionReason reason = sourceEpoch.IsUnknown
-            ? MonitoringInterruptionReason.UnknownLineage
-            : MonitoringInterruptionReason.UnexpectedTermination;
+            ? MonitoringInterruptionReason.LegacyEpochUnknown
+            : MonitoringInterruptionReason.PreviousRuntimeDidNotClose;
         return new RecoveryObservation(request.ObservedAtUtc, request.RecoveredByEpoch, reason);
     }
 
@@ -574,7 +567,7 @@ public sealed partial class SqliteMonitoringRepository :
         SqliteConnection connection,
         SqliteTransaction? transaction,
         string commandText,
-        Action<SqliteCommand>? configure)
+        Action<SqliteCommand>? configure = null)
     {
         SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;

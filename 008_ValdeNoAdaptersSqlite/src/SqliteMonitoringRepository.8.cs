@@ -1,10 +1,9 @@
 namespace ValdeNo.Adapters.Sqlite;
 
 using Application.Events; using Application.SoundResponse.Persistence; using Application.SoundResponse.Runtime; using Application.Statistics; using Core.Monitoring; using System.Data; using System.Globalization; using System.IO.Compression; using System.Runtime.CompilerServices; using System.Security.Cryptography; using System.Text.Json; using Application.Storage; using Application.Classification; using Application.Review; using Application.Export; using Application.Monitoring; using Core.Ports; using Microsoft.Data.Sqlite;
-public sealed partial class SqliteMonitoringRepository(string databasePath) : IMonitoringRepository, IAuditOperationLookup, IEventEvidenceJournalRepository, IStorageRetentionRepository, IMonitoringLifecycleRecoveryRepository, IMonitoringLifecycleAuditRepository, IEventTerminalCommitRepository,
+public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, IAuditOperationLookup, IEventEvidenceJournalRepository, IStorageRetentionRepository, IMonitoringLifecycleRecoveryRepository, IMonitoringLifecycleAuditRepository, IEventTerminalCommitRepository,
  IEventClassificationRevisionRepository, IEventReviewRevisionRepository, IHomeActivityDeclarationRepository, IExportSnapshotRepository, IMonitoringContaminationPersistenceRepository, ISoundResponsePersistenceRepository, ISoundResponseDailyLimitLedger, IMonitoredHighNoiseOccurrenceRepository, IMonitoredHighNoiseOccurrenceDurableSpool, IMonitoredLevelMinuteAggregateRepository
 {
-    public const int CurrentSchemaVersion = 30;
     /// <summary>
     /// Only the highest revision of each rule is listed. Revisions that back a draft preview are
     /// excluded, so a rule whose newest revision is a preview does not appear here at all.

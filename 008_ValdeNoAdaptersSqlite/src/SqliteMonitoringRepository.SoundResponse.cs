@@ -3,9 +3,9 @@ using Microsoft.Data.Sqlite;
 using ValdeNo.Application.Review;
 using ValdeNo.Application.SoundResponse;
 using ValdeNo.Application.SoundResponse.Persistence;
-using ValdeNo.Application.SoundResponse.Planning;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Core.Monitoring;
+using ValdeNo.Core.SoundResponse;
 using ValdeNo.Core.Time;
 
 namespace ValdeNo.Adapters.Sqlite;
@@ -71,7 +71,7 @@ public sealed partial class SqliteMonitoringRepository
                     nextOrdinal,
                     SoundResponsePersistedOperationState.TerminalReconstructed,
                     request.RecoveredAtUtc,
-                    monotonicTicks: null,
+                    occurredAtMonotonicTicks: null,
                     monotonicEpochId: null,
                     request.RecoveryReason,
                     token).ConfigureAwait(false);
@@ -93,8 +93,8 @@ public sealed partial class SqliteMonitoringRepository
                     {
                         Add(command, "$intervalId", ToCompactId(intervalId));
                         Add(command, "$endedAtUtcTicks", SqliteEntityCodec.ToUtcTicks(request.RecoveredAtUtc));
-                        Add(command, "$boundaryConfidence", (int)SoundResponseContaminationBoundaryConfidence.Conservative);
-                        Add(command, "$collisionState", (int)SoundResponseContaminationCollisionState.ConservativeClose);
+                        Add(command, "$boundaryConfidence", (int)SoundResponsePersistedBoundaryConfidence.Requested);
+                        Add(command, "$collisionState", (int)SoundResponsePersistedCollisionState.Unknown);
                     },
                     token).ConfigureAwait(false);
 
@@ -259,7 +259,7 @@ public sealed partial class SqliteMonitoringRepository
                     record.AcceptedAtUtc,
                     record.AcceptedAtMonotonicTicks,
                     record.MonotonicEpochId,
-                    AuditAction.SoundResponseStateChanged,
+                    AuditAction.SoundResponseStarted,
                     record.OperationId,
                     "RenderAccepted",
                     record.Actor,
@@ -305,7 +305,7 @@ public sealed partial class SqliteMonitoringRepository
             // again, or the whole transaction rolls back.
             await AppendAuditWithinTransactionAsync(connection, transaction, new AuditEntry(
                 new AuditEntryId(record.AuditId), record.AcceptedAtUtc, SqliteEntityCodec.FromMonotonicTicks(record.AcceptedAtMonotonicTicks),
-                new MonotonicEpochId(record.MonotonicEpochId), AuditAction.SoundResponseStateChanged, "SoundResponseOutputRoute",
+                new MonotonicEpochId(record.MonotonicEpochId), AuditAction.SoundResponseStarted, "SoundResponseOutputRoute",
                 renderLegId, $"RenderAccepted:{record.ResolvedOutputEndpoint}", record.Actor, $"sound-response:route-render:{operationId}:{renderLegId}"),
                 token).ConfigureAwait(false);
             // An ignored insert means an acceptance already exists for this operation and leg.
@@ -430,15 +430,14 @@ public sealed partial class SqliteMonitoringRepository
         if (!Enum.IsDefined(record.State) || record.State is
             SoundResponsePersistedOperationState.Prepared or SoundResponsePersistedOperationState.Rendered or
             SoundResponsePersistedOperationState.Stopped or SoundResponsePersistedOperationState.Failed or
-            SoundResponsePersistedOperationState.RuleRevision or SoundResponsePersistedOperationState.RolledBack or
-            SoundResponsePersistedOperationState.Expired or SoundResponsePersistedOperationState.TerminalReconstructed)
+            SoundResponsePersistedOperationState.TerminalReconstructed)
         {
             throw new ArgumentOutOfRangeException(nameof(record), "This state has a dedicated durable fact or is reserved for preparation/recovery.");
         }
-        // Only Evaluated and Deduplicated require a non-blank detail. Other allowed states may
-        // pass a null or blank detail.
-        if (record.State is SoundResponsePersistedOperationState.Evaluated or
-            SoundResponsePersistedOperationState.Deduplicated &&
+        // Only Suppressed and StopRequested require a non-blank detail (the reason). Other allowed
+        // states may pass a null or blank detail.
+        if (record.State is SoundResponsePersistedOperationState.Suppressed or
+            SoundResponsePersistedOperationState.StopRequested &&
             string.IsNullOrWhiteSpace(record.Detail))
         {
             throw new ArgumentException("A state-changing response transition needs an explicit detail.", nameof(record));
@@ -471,4 +470,48 @@ public sealed partial class SqliteMonitoringRepository
             SoundResponsePersistedOperationState.Stopped,
             AuditAction.SoundResponseStopped,
             cancellationToken);
+
+    /// <summary>
+    /// Shared terminal path: appends the terminal transition with its stop reason and the audit
+    /// entry in one transaction.
+    /// </summary>
+    private async ValueTask AppendTerminalAsync(
+        SoundResponseTerminalRecord record,
+        SoundResponsePersistedOperationState state,
+        AuditAction action,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        ValidateTransitionIdentity(record.OperationId, record.Ordinal, record.OccurredAtUtc, record.OccurredAtMonotonicTicks, record.MonotonicEpochId, record.AuditId, record.Actor);
+        await InitializeAsync(cancellationToken).ConfigureAwait(false);
+        await ExecuteWriteAsync(async (connection, transaction, token) =>
+        {
+            await AppendSoundResponseTransitionAsync(
+                connection,
+                transaction,
+                record.OperationId,
+                record.Ordinal,
+                state,
+                record.OccurredAtUtc,
+                record.OccurredAtMonotonicTicks,
+                ToCompactId(record.MonotonicEpochId),
+                record.Detail,
+                token,
+                record.StopReason).ConfigureAwait(false);
+            await AppendAuditWithinTransactionAsync(
+                connection,
+                transaction,
+                CreateSoundResponseAudit(
+                    record.AuditId,
+                    record.OccurredAtUtc,
+                    record.OccurredAtMonotonicTicks,
+                    record.MonotonicEpochId,
+                    action,
+                    record.OperationId,
+                    record.Detail,
+                    record.Actor,
+                    "sound-response:terminal:"),
+                token).ConfigureAwait(false);
+        }, cancellationToken).ConfigureAwait(false);
+    }
 }

@@ -16,7 +16,10 @@ public enum MonitoringRunState
 {
     Stopped,
     Monitoring,
-    Paused
+    Paused,
+    // Names the WPF window uses: idle with only the live meter (no high-noise record open), and recording.
+    Ready = Stopped,
+    Recording = Monitoring
 }
 
 /// <summary>
@@ -31,5 +34,8 @@ public enum AudioInputState
     DeviceMuted,
     DeviceDisconnected,
     DroppedFrames,
-    InputStreamFailed
+    InputStreamFailed,
+    // Names the WPF capture fleet uses: a live input, and one still opening.
+    Detecting = Available,
+    Unavailable = Connecting
 }

@@ -38,6 +38,7 @@ public enum CalibrationProfileAvailabilityReason
     Missing = ProfileNotFound,
     Invalid = StoreInvalidOrUnsupported,
     Unreadable = StoreReadFailed,
+    StorageUnavailable = StoreReadFailed,
     ProcessingNotBypassed = EnhancementsNotDisabled,
     RawCaptureUnavailable = RawCaptureNotActive,
     BluetoothPathUntrusted = BluetoothCapturePath,

@@ -392,7 +392,16 @@ public enum SoundResponseSuppressionReason
     RequiredHomeActivityNotPresent = HomeActivityNotPresent,
     ExcludedHomeActivityPresent = HomeActivityIgnored,
     AssetUnavailable = SelectedAssetUnavailable,
-    OutputFailure = PreparationFailed
+    OutputFailure = PreparationFailed,
+
+    // Names the WPF sound-response host uses for the reasons above.
+    IncompleteCaptureContext = StateMismatch,
+    HostOriginatedPlayback = CandidateContaminated,
+    SourceConfidenceNearThreshold = CandidateContaminationUnknown,
+    RoutingIdentityChanged = EndpointChanged,
+    RuleRevisionMismatch = RuleDisabled,
+    CaptureGenerationMismatch = StaleContinuity,
+    ManualStopUnsettled = ManualSafetyRejected
 }
 
 public enum SoundResponseStopReason
