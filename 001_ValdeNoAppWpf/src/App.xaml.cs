@@ -57,7 +57,7 @@ public partial class App : System.Windows.Application
         {
             StorageDirectoryMigrationJournalLoadResult journal =
                 storageLocationStore.LoadMigrationJournal();
-            if (journal.Status != StorageLocationLoadStatus.Loaded)
+            if (journal.Status != StorageDirectoryMigrationJournalLoadStatus.Loaded)
             {
                 // Prefers the migration's own message, then the journal's, then a fixed text, so
                 // the user always gets some detail.
@@ -163,7 +163,7 @@ public partial class App : System.Windows.Application
 
         if (IsDemoRequested(e.Args))
         {
-            var demoWindow = new MainWindow(demoMode: true);
+            var demoWindow = new MainWindow(useDemoInput: true);
             MainWindow = demoWindow;
             demoWindow.Show();
             return;

@@ -5,7 +5,7 @@ namespace ValdeNo.App.Wpf;
 internal sealed record CalibrationProfileChangeCommitResult(
     CalibrationProfileSaveResult ProfileSave,
     CalibrationProfileAuditCommitStatus AuditStatus,
-    string? AuditFailureText)
+    string? AuditFailureText = null)
 {
     public bool IsProfileSaved => ProfileSave.IsSaved;
     public bool HasCurrentProfile => ProfileSave.HasCurrentProfile;

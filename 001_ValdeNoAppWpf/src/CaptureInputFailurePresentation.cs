@@ -1,3 +1,4 @@
+using System.IO;
 using ValdeNo.Presentation.Models;
 
 namespace ValdeNo.App.Wpf;
@@ -13,9 +14,9 @@ internal static class CaptureInputFailurePresentation
     public static MonitoringSnapshot ProjectUnavailableSnapshot(MonitoringSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-        // Active and silent-pending-review inputs are left as they are. Every other state gets
-        // replacement connection and quality text.
-        if (snapshot.InputState is AudioInputState.Active or AudioInputState.SilentPendingReview)
+        // Available inputs (including silence still under review) are left as they are. Every
+        // other state gets replacement connection and quality text.
+        if (snapshot.InputState is AudioInputState.Available)
         {
             return snapshot;
         }
@@ -80,11 +81,11 @@ internal static class CaptureInputFailurePresentation
 
         return state switch
         {
-            AudioInputState.PermissionRequired => "麦克风权限被拒绝，请在 Windows 隐私设置中允许访问",
-            AudioInputState.DeviceUnavailable => "未找到可用的录音设备",
-            AudioInputState.MutedSilent => "输入持续静音，请检查麦克风静音和音量",
+            AudioInputState.PermissionDenied => "麦克风权限被拒绝，请在 Windows 隐私设置中允许访问",
+            AudioInputState.NoRecordingDevice => "未找到可用的录音设备",
+            AudioInputState.DeviceMuted => "输入持续静音，请检查麦克风静音和音量",
             AudioInputState.DeviceDisconnected => "录音设备已断开，请重新连接",
-            AudioInputState.Dropout => "输入发生丢帧，请检查设备连接",
+            AudioInputState.DroppedFrames => "输入发生丢帧，请检查设备连接",
             _ => "输入流异常，请重新连接设备后重试"
         };
     }
@@ -93,8 +94,8 @@ internal static class CaptureInputFailurePresentation
     {
         return state switch
         {
-            AudioInputState.PermissionRequired => "等待麦克风权限",
-            AudioInputState.DeviceUnavailable => "等待可用的录音设备",
+            AudioInputState.PermissionDenied => "等待麦克风权限",
+            AudioInputState.NoRecordingDevice => "等待可用的录音设备",
             AudioInputState.DeviceDisconnected => "设备已断开，正在等待重连",
             _ => "输入已中断，正在等待重连"
         };

@@ -230,7 +230,7 @@ public partial class MainWindow
             // Resume monitoring also means a fresh coarse activity observation.
             // Do not let a drawer declaration from the previous idle interval
             // suppress the first new-session high-noise record unexpectedly.
-            _viewModel.ClearHomeActivityDeclaration(notifyUser: true);
+            _viewModel.ClearHomeActivityDeclaration();
 
             // Runtime facts were applied first.  A detection/evidence quarantine
             // is deliberately not copied into this start result.
@@ -442,7 +442,7 @@ public partial class MainWindow
         // Completed elapsed minutes are monitored statistics, not a millisecond heartbeat.
         _ = PersistPendingMonitoredLevelMinutesAsync(
             _viewModel.SelectedNavigationIndex == 2,
-            forceRescan: false,
+            includeCurrentMinute: false,
             _startupLifetime.Token);
         RefreshTodaySummaryIfDueAsync();
     }

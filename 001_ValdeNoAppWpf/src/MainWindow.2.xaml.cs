@@ -12,25 +12,18 @@ using ValdeNo.Adapters.Sqlite;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Application.SoundResponse;
 using ValdeNo.Application.SoundResponse.Runtime;
-using ValdeNo.Application.SoundResponse.Testing;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Application.Storage;
-using ValdeNo.App.Wpf.Diagnostics;
 using ValdeNo.App.Wpf.Membership;
 using ValdeNo.App.Wpf.Services;
 using ValdeNo.App.Wpf.SoundResponse;
-using ValdeNo.App.Wpf.Windows;
-using ValdeNo.Presentation.Evidence;
 using ValdeNo.Presentation.Models;
 using ValdeNo.Presentation.ViewModels;
-using ValdeNo.Core.Events;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Signals;
 using ValdeNo.Core.SoundResponse;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using System.Windows.Controls;
-using ValdeNo.Presentation.Layout;
 
 namespace ValdeNo.App.Wpf
 {
@@ -686,7 +679,7 @@ namespace ValdeNo.App.Wpf
                                 MonitoringRuntimeResult stopResult = await composition.StopAsync(
                                     CancellationToken.None);
                                 ApplyTerminalEventPersistences(stopResult);
-                                _viewModel.ClearHomeActivityDeclaration(publish: false);
+                                _viewModel.ClearHomeActivityDeclaration();
                             }
                             catch (Exception exception)
                             {

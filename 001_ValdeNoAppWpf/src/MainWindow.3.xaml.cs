@@ -15,15 +15,12 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using ValdeNo.Adapters.Wasapi;
 using ValdeNo.Application.Events;
-using ValdeNo.Application.Configuration;
 using ValdeNo.Application.Diagnostics;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Localization;
 using ValdeNo.Core.Devices;
 using ValdeNo.Presentation.Models;
-using ValdeNo.Presentation.Localization;
 
 namespace ValdeNo.App.Wpf;
 
@@ -437,9 +434,9 @@ public partial class MainWindow : Window
             {
                 foreach (var terminal in terminalPersistences)
                 {
-                    // save is false here because the outbox acknowledgement below records these
-                    // events as a batch.
-                    ApplyTerminalEventPersistenceToUi(terminal, save: false);
+                    // acknowledgeOutbox is false here because the outbox acknowledgement below
+                    // records these events as a batch.
+                    ApplyTerminalEventPersistenceToUi(terminal, acknowledgeOutbox: false);
                 }
 
                 BeginAcknowledgeLoadedEventOutbox(
@@ -663,7 +660,7 @@ public partial class MainWindow : Window
         ArgumentNullException.ThrowIfNull(e);
         QueueUiAction(() => ApplyTerminalEventPersistenceToUi(
             e.Result,
-            save: true));
+            acknowledgeOutbox: true));
     }
 
     private void Runtime_OnEventPersistenceFailed(

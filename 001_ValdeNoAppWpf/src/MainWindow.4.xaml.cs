@@ -12,18 +12,9 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using ValdeNo.Application.Recording;
-using ValdeNo.Application.Runtime.Editions;
-using ValdeNo.Application.Runtime.HighNoiseRecording;
 using ValdeNo.Application.Runtime.Monitoring;
-using ValdeNo.Application.UseCases;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.ValueObjects;
-using ValdeNo.Domain;
-using ValdeNo.Presentation.Facade;
-using ValdeNo.Presentation.Localization;
 using ValdeNo.Presentation.ViewModels;
-using ValdeNo.Presentation.ViewModels.Settings;
 
 namespace ValdeNo.App.Wpf
 {
@@ -114,15 +105,16 @@ namespace ValdeNo.App.Wpf
         ];
 
         /// <summary>
-        /// Returns true when the actual state has not yet progressed past the expected one. When
-        /// STARTING is expected, both STOPPED and STARTING qualify; for any other expected state,
-        /// only STOPPED does.
+        /// Returns true when the actual state has not yet progressed past the expected one. The
+        /// runtime has no separate starting state (a start goes straight to Monitoring): when
+        /// Monitoring is expected, both Stopped and Monitoring qualify; for any other expected
+        /// state, only Stopped does.
         /// </summary>
         internal static bool IsStateAtOrBeforeExpected(MonitoringRuntimeState actual, MonitoringRuntimeState expected)
         {
-            return expected == MonitoringRuntimeState.STARTING
-                ? actual is MonitoringRuntimeState.STOPPED or MonitoringRuntimeState.STARTING
-                : actual == MonitoringRuntimeState.STOPPED;
+            return expected == MonitoringRuntimeState.Monitoring
+                ? actual is MonitoringRuntimeState.Stopped or MonitoringRuntimeState.Monitoring
+                : actual == MonitoringRuntimeState.Stopped;
         }
 
         /// <summary>

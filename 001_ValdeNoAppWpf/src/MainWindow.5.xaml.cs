@@ -6,11 +6,6 @@ namespace ValdeNo.App.Wpf;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record RememberedSoundType
-    {
-        public string Type { get; init; }
-    }
-
     private sealed class NoOpAsyncDisposable : IAsyncDisposable
     {
         /// <summary>

@@ -2,15 +2,11 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using ValdeNo.App.Wpf.Streaming;
 using ValdeNo.App.Wpf.SoundResponse;
-using ValdeNo.App.Wpf.SoundResponse.ForegroundJfk;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Adapters.Wasapi;
-using ValdeNo.Core.ConversationContext;
 using ValdeNo.Core.Devices;
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Core.Trust;
 using ValdeNo.Presentation.Models;
 using ValdeNo.Presentation.ViewModels;
 

@@ -3,21 +3,14 @@ using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Controls;
-using ValdeNo.App.Wpf.Processes;
 using ValdeNo.App.Wpf.SoundResponse;
-using ValdeNo.Application.Factories;
-using ValdeNo.Application.LLM.Categories;
-using ValdeNo.Application.Privacy;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Core;
-using ValdeNo.Core.Diagnostics;
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Adapters.Wasapi.PackagedDependencies;
 using ValdeNo.Presentation.Models;
 using ValdeNo.Presentation.ViewModels;
-using ValdeNo.Presentation.Views;
 using Microsoft.Win32;
 
 namespace ValdeNo.App.Wpf;
@@ -57,7 +50,7 @@ public partial class MainWindow : Window
         {
             // The runtime is built on the thread pool. ConfigureAwait(true) brings execution back
             // to the UI context for the field and view-model writes that follow.
-            var audioRuntimeTask = Task.Run(PackagedDependencyOwnedRuntimeCatalog.CreateMonitoringSessionRuntime, cancellationToken);
+            var audioRuntimeTask = Task.Run(() => CreateSoundResponseRuntimeBundleAsync(composition, configuration, relay, cancellationToken), cancellationToken);
             responseBundle = await audioRuntimeTask.ConfigureAwait(true);
             // The runtime must come back disarmed. An armed runtime at this point is rejected, and
             // the catch block disposes it before anything reaches the user.
@@ -84,10 +77,14 @@ public partial class MainWindow : Window
                     audioInputHost,
                     composition.Runtime,
                     composition.EventClassificationWorker,
-                    static unavailableConfiguration => new MonitoringSessionStartRequest(
-                        unavailableConfiguration,
-                        MonitoringCapturePreflightResult.Unavailable(
-                            MonitoringCaptureOutcome.NoRenderEndpointMasterFacts)),
+                    // A resumed session starts on exactly the configuration the restart confirmed.
+                    resumeConfiguration => new MonitoringSessionStartRequest(
+                        resumeConfiguration.Device,
+                        resumeConfiguration.Calibration,
+                        resumeConfiguration.Rules,
+                        resumeConfiguration.Estimation,
+                        composition.ApplicationVersion,
+                        "wpf-user"),
                     wpfContextProvider,
                     audioInputFleet,
                     composition.RuntimeChannels),

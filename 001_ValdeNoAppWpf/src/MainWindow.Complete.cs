@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using Lanlemex.Controls;
-using Lanlemex.Theming;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -19,13 +17,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Forms;
-using ValdeNo.Application.MonitoringSession;
 using ValdeNo.Application.Statistics;
 using ValdeNo.App.Wpf.Presentation;
 using ValdeNo.App.Wpf.Services;
 using ValdeNo.Application.Storage;
 using ValdeNo.Presentation.ViewModels;
-using ValdeNo.Presentation.Localization;
 using ValdeNo.Presentation.Models;
 using ValdeNo.Presentation.Statistics;
 using HANDLE = global::System.IntPtr;
@@ -153,7 +149,7 @@ namespace ValdeNo.App.Wpf
                 "更换保存位置",
                 "是",
                 "否",
-                defaultConfirm: true) != LanlemexMessageBoxResult.Confirm)
+                secondaryIsDefault: false) != LanlemexMessageBoxChoice.Primary)
             {
                 return;
             }
@@ -274,8 +270,8 @@ namespace ValdeNo.App.Wpf
                     "取消更换",
                     "是",
                     "否",
-                    defaultConfirm: true)
-                != LanlemexMessageBoxResult.Confirm)
+                    secondaryIsDefault: false)
+                != LanlemexMessageBoxChoice.Primary)
             {
                 return;
             }

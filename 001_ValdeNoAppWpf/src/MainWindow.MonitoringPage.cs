@@ -327,11 +327,10 @@ public partial class MainWindow
                     return;
                 }
 
-                // Only permanent deletions that do not carry the ActiveEvidence reason are shown
-                // for confirmation; other actions in the plan proceed without asking.
+                // Only permanent deletions are shown for confirmation; other actions in the plan
+                // proceed without asking.
                 StorageRetentionAction[] permanentActions = previewPlan.Actions
-                    .Where(static action => action.Kind == StorageRetentionActionKind.PermanentlyDelete
-                        && (action.Reasons & StorageRetentionActionReason.ActiveEvidence) == 0)
+                    .Where(static action => action.Kind == StorageRetentionActionKind.PermanentlyDelete)
                     .ToArray();
                 if (permanentActions.Length > 0
                     && !this.ConfirmPermanentRetentionCleanup(permanentActions))
@@ -436,8 +435,7 @@ public partial class MainWindow
             "删除旧录音？",
             primaryText: "是",
             secondaryText: "否",
-            defaultPrimary: true,
-            cancelPrimary: true);
+            secondaryIsDefault: false);
         return choice == LanlemexMessageBoxChoice.Primary;
     }
 
@@ -656,7 +654,7 @@ public partial class MainWindow
 
             // Started under the lock so two callers cannot both find no running task and start two
             // applications.
-            _thresholdApplyTask = this.ApplyThresholdDraftCoreAsync();
+            _thresholdApplyTask = this.ApplyCaptureThresholdAsync();
             return _thresholdApplyTask;
         }
     }

@@ -14,7 +14,6 @@ using ValdeNo.Application.Events;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Core.Calibration;
-using ValdeNo.Core.Capture;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Presentation.Models;
 using ValdeNo.Presentation.ViewModels;
@@ -29,7 +28,7 @@ public partial class MainWindow : Window
     private long _captureConfigurationIntentVersion;
     private const string CaptureEndpointSettingsFileName = "capture-endpoints.json";
     private const long MinimumHealthyCapturePromotionHeartbeats = 5;
-    private MembershipPreviewRuntime _membershipPreview;
+    private MembershipPreviewRuntime? _membershipPreview;
     private bool _membershipOperationPending;
     private Task? _membershipCheckpointTask;
     private Task? _membershipUserActionTask;
@@ -586,8 +585,8 @@ public partial class MainWindow : Window
         }
 
         _viewModel.SetProductInitializationRetryState(
-            retryAvailable: false,
-            busy: true);
+            isAvailable: false,
+            isInProgress: true);
         _viewModel.SetRuntimeControlAvailability(
             false,
             "正在初始化本地高噪记录服务；完成前不会开始检测或保存音频。");
@@ -633,8 +632,8 @@ public partial class MainWindow : Window
             StartPeriodicStorageAdmissionRefreshScheduler(composition);
             RefreshEvidenceRetentionConsentRequirement(composition);
             _viewModel.SetProductInitializationRetryState(
-                retryAvailable: false,
-                busy: false);
+                isAvailable: false,
+                isInProgress: false);
         }
         catch (OperationCanceledException)
             when (_isClosing || _startupLifetime.IsCancellationRequested)
@@ -656,8 +655,8 @@ public partial class MainWindow : Window
             _viewModel.SetRuntimeControlAvailability(false, description);
             _viewModel.ReportOperationalFailure(description);
             _viewModel.SetProductInitializationRetryState(
-                retryAvailable: true,
-                busy: false);
+                isAvailable: true,
+                isInProgress: false);
             return;
         }
         finally

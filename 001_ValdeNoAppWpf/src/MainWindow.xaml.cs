@@ -1,34 +1,20 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using ValdeNo.Adapters.Onnx;
 using ValdeNo.Adapters.Sqlite;
-using ValdeNo.Adapters.Onnx.Models;
-using ValdeNo.Adapters.Sqlite.Repositories;
 using ValdeNo.Adapters.Wasapi;
 using ValdeNo.Application.Calibration;
 using ValdeNo.Application.Monitoring;
-using ValdeNo.Application.OnDeviceModels;
-using ValdeNo.Application.OnDeviceModels.Workflows;
-using ValdeNo.Application.SpeakerIdentity;
-using ValdeNo.Application.SpeakerRecognition;
 using ValdeNo.Application.Diagnostics;
-using ValdeNo.Application.Collaboration;
-using ValdeNo.Application.Scenes;
 using ValdeNo.App.Wpf.Services;
 using ValdeNo.Core.Calibration;
 using ValdeNo.Core.Audio;
-using ValdeNo.Core.Collaboration;
 using ValdeNo.Core.Devices;
 using ValdeNo.Core.Levels;
-using ValdeNo.Core.Permissions;
 using ValdeNo.Core.Ports;
-using ValdeNo.Core.SoundResponses;
 using ValdeNo.Presentation.Models;
-using ValdeNo.Presentation.Diagnostics;
-using ValdeNo.Presentation.Security;
 using ValdeNo.Presentation.ViewModels;
-using ValdeNo.Presentation.Views;
-using MicrophonePermissionState = ValdeNo.Core.Permissions.MicrophonePermissionState;
 
 namespace ValdeNo.App.Wpf;
 
@@ -53,14 +39,14 @@ public partial class MainWindow : Window
             RestoreSavedCaptureEndpointSelection();
             StartAudioInputHost(composition);
             _viewModel.SetRuntimeControlAvailability(
-                microphoneAvailable: true,
-                operationalFailure: null);
+                isAvailable: true,
+                unavailableReason: null);
             ClearMicrophoneOperationalFailure();
         }
         catch (Exception)
         {
             ApplyLiveSnapshot(LiveInputSnapshotMapper.CreateUnavailableSnapshot(
-                InputUnavailableReason.Unknown,
+                InputUnavailableReason.StreamFault,
                 "默认录音设备",
                 "无法启动默认录音设备连接；不会把故障当作安静输入",
                 null,
@@ -68,8 +54,8 @@ public partial class MainWindow : Window
                 false,
                 null));
             _viewModel.SetRuntimeControlAvailability(
-                microphoneAvailable: false,
-                operationalFailure: "麦克风暂时无法启动；程序会自动重连。若持续失败，请检查 Windows 麦克风权限或前往设备页。");
+                isAvailable: false,
+                unavailableReason: "麦克风暂时无法启动；程序会自动重连。若持续失败，请检查 Windows 麦克风权限或前往设备页。");
             ReportMicrophoneOperationalFailure("麦克风暂时无法启动；程序会自动重连。若持续失败，请检查 Windows 麦克风权限或前往设备页。");
         }
     }

@@ -16,7 +16,6 @@ using ValdeNo.Application.Calibration;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Membership;
 using ValdeNo.Application.Monitoring;
-using ValdeNo.Application.Monitoring.ThresholdState;
 using ValdeNo.Application.Review;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Application.SoundResponse.Candidates;
@@ -184,11 +183,11 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
             // unavailable until a later successful update marks it available again.
             worker.Updated += update =>
             {
-                if (update.State == LiveYamNetClassificationState.Failed)
+                if (update.State == LiveYamNetClassificationState.Unavailable)
                 {
-                    RuntimePerformance.MarkModelNotAvailable(RuntimeModelUnavailableReason.ExecutionFailed);
+                    RuntimePerformance.MarkModelNotAvailable(RuntimeModelUnavailableReason.InferenceFailed);
                 }
-                else if (update.State is LiveYamNetClassificationState.RawAvailable or LiveYamNetClassificationState.Candidate)
+                else if (update.State is LiveYamNetClassificationState.Classified or LiveYamNetClassificationState.Unknown)
                 {
                     RuntimePerformance.MarkModelAvailable();
                 }
@@ -334,11 +333,11 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
                     new UnifiedSoundResponseCandidateIngressAdapter(soundResponseIngress));
                 liveClassificationWorker.Updated += update =>
                 {
-                    if (update.State == LiveYamNetClassificationState.Failed)
+                    if (update.State == LiveYamNetClassificationState.Unavailable)
                     {
-                        runtimePerformanceProbe.MarkModelNotAvailable(RuntimeModelUnavailableReason.ExecutionFailed);
+                        runtimePerformanceProbe.MarkModelNotAvailable(RuntimeModelUnavailableReason.InferenceFailed);
                     }
-                    else if (update.State is LiveYamNetClassificationState.RawAvailable or LiveYamNetClassificationState.Candidate)
+                    else if (update.State is LiveYamNetClassificationState.Classified or LiveYamNetClassificationState.Unknown)
                     {
                         runtimePerformanceProbe.MarkModelAvailable();
                     }
@@ -358,7 +357,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
                 FileNotFoundException or
                 TypeLoadException)
             {
-                runtimePerformanceProbe.MarkModelNotAvailable(RuntimeModelUnavailableReason.AssetUnsupported);
+                runtimePerformanceProbe.MarkModelNotAvailable(RuntimeModelUnavailableReason.DependencyUnavailable);
             }
             // With no gate supplied, every feature is allowed.
             IProductFeatureGate productFeatureGate = featureGate ?? AllowAllProductFeatureGate.Instance;
@@ -976,7 +975,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
                 CalibrationProfileSaveStatus.Unavailable,
                 Profile: null,
                 CalibrationProfileAvailability.Unavailable(
-                    CalibrationProfileAvailabilityReason.ReferenceCalibrationMissing),
+                    CalibrationProfileAvailabilityReason.SensitivityMetadataUnavailableOrChanged),
                 null,
                 UserVisibleMessage: "当前设备未提供可验证的 Windows 麦克风灵敏度元数据；不会创建或覆盖本机自动校准档案。");
         }
@@ -1867,13 +1866,13 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
 
         DiagnosticsSystemIssueCategory category = kind switch
         {
-            SystemGapKind.CaptureStartupFailure => DiagnosticsSystemIssueCategory.CaptureStartupFailure,
-            SystemGapKind.DeviceDisconnected => DiagnosticsSystemIssueCategory.DeviceDisconnected,
-            SystemGapKind.MicrophonePermission => DiagnosticsSystemIssueCategory.MicrophonePermission,
-            SystemGapKind.CaptureStreamFailure => DiagnosticsSystemIssueCategory.CaptureStreamFailure,
-            SystemGapKind.ProcessUnavailable => DiagnosticsSystemIssueCategory.ProcessUnavailable,
-            SystemGapKind.CleanShutdown => DiagnosticsSystemIssueCategory.CleanShutdown,
-            SystemGapKind.Unknown => DiagnosticsSystemIssueCategory.Unknown,
+            SystemGapKind.DeviceDisconnected => DiagnosticsSystemIssueCategory.DeviceConnection,
+            SystemGapKind.CapturePermissionDenied => DiagnosticsSystemIssueCategory.CapturePermission,
+            SystemGapKind.InputMuted => DiagnosticsSystemIssueCategory.InputSignal,
+            SystemGapKind.InputStreamFault => DiagnosticsSystemIssueCategory.InputStream,
+            SystemGapKind.SystemSleeping => DiagnosticsSystemIssueCategory.SystemSleep,
+            SystemGapKind.DroppedFrames => DiagnosticsSystemIssueCategory.DroppedFrames,
+            SystemGapKind.DiskWriteFailure => DiagnosticsSystemIssueCategory.StorageWrite,
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "Unknown system gap kind.")
         };
         // checked makes a counter overflow throw instead of wrapping.
@@ -1884,7 +1883,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
     {
         return state switch
         {
-            MonitoringRuntimeState.Idle => DiagnosticsRuntimeState.Idle,
+            MonitoringRuntimeState.Idle => DiagnosticsRuntimeState.Stopped,
             MonitoringRuntimeState.Running => DiagnosticsRuntimeState.Monitoring,
             MonitoringRuntimeState.Paused => DiagnosticsRuntimeState.Paused,
             _ => throw new ArgumentOutOfRangeException(nameof(state), state, "Unknown monitoring runtime state.")
@@ -1895,11 +1894,11 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
     {
         return kind switch
         {
-            AudioDeviceKind.BuiltInMicrophone => DiagnosticsDeviceCapabilityCategory.BuiltInMicrophone,
-            AudioDeviceKind.ExternalMicrophone => DiagnosticsDeviceCapabilityCategory.ExternalMicrophone,
-            AudioDeviceKind.Headset => DiagnosticsDeviceCapabilityCategory.Headset,
-            AudioDeviceKind.WebcamMicrophone => DiagnosticsDeviceCapabilityCategory.WebcamMicrophone,
-            AudioDeviceKind.LineInput => DiagnosticsDeviceCapabilityCategory.LineInput,
+            AudioDeviceKind.BuiltIn => DiagnosticsDeviceCapabilityCategory.BuiltIn,
+            AudioDeviceKind.Usb => DiagnosticsDeviceCapabilityCategory.Usb,
+            AudioDeviceKind.Analog => DiagnosticsDeviceCapabilityCategory.Analog,
+            AudioDeviceKind.Bluetooth => DiagnosticsDeviceCapabilityCategory.Bluetooth,
+            AudioDeviceKind.Virtual => DiagnosticsDeviceCapabilityCategory.Virtual,
             AudioDeviceKind.Unknown => DiagnosticsDeviceCapabilityCategory.Unknown,
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "Unknown audio-device kind.")
         };
@@ -1909,9 +1908,9 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
     {
         return status switch
         {
-            CalibrationStatus.ReferenceCalibrated => DiagnosticsCalibrationStatus.ReferenceEstimated,
-            CalibrationStatus.TrustedDeviceProfileMatched => DiagnosticsCalibrationStatus.TrustedDeviceProfileMatched,
-            CalibrationStatus.Missing => DiagnosticsCalibrationStatus.Missing,
+            CalibrationStatus.Reference => DiagnosticsCalibrationStatus.Reference,
+            CalibrationStatus.Automatic => DiagnosticsCalibrationStatus.Automatic,
+            CalibrationStatus.Uncalibrated => DiagnosticsCalibrationStatus.Uncalibrated,
             _ => throw new ArgumentOutOfRangeException(nameof(status), status, "Unknown calibration status.")
         };
     }
@@ -1921,13 +1920,13 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
     {
         if (admission is null)
         {
-            return DiagnosticsStorageCapacityStatus.NotEvaluated;
+            return DiagnosticsStorageCapacityStatus.NotMeasured;
         }
 
         // Blocked takes precedence over a warning, and a warning over the write-permission check.
         if (admission.IsBlocked)
         {
-            return DiagnosticsStorageCapacityStatus.Exhausted;
+            return DiagnosticsStorageCapacityStatus.NewAudioWritesBlocked;
         }
 
         if (admission.RequiresWarning)
@@ -1936,8 +1935,8 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
         }
 
         return admission.NewAudioEvidenceWritesAllowed
-            ? DiagnosticsStorageCapacityStatus.Available
-            : DiagnosticsStorageCapacityStatus.Restricted;
+            ? DiagnosticsStorageCapacityStatus.Normal
+            : DiagnosticsStorageCapacityStatus.Unavailable;
     }
 
     private static DiagnosticsArchitecture MapArchitecture(Architecture architecture)
@@ -2020,11 +2019,11 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
     {
         return failure switch
         {
-            YamNetModelAssetFailure.Missing or YamNetModelAssetFailure.MissingRequiredFile =>
+            YamNetModelAssetFailure.ManifestMissing or YamNetModelAssetFailure.ReferencedAssetMissing =>
                 RuntimeModelUnavailableReason.AssetMissing,
-            YamNetModelAssetFailure.UnsupportedFile =>
-                RuntimeModelUnavailableReason.AssetInvalid,
-            _ => RuntimeModelUnavailableReason.AssetInvalid
+            YamNetModelAssetFailure.ModelPackageInvalid =>
+                RuntimeModelUnavailableReason.InitializationFailed,
+            _ => RuntimeModelUnavailableReason.InitializationFailed
         };
     }
 

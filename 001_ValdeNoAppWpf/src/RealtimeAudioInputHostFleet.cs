@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using ValdeNo.App.Wpf.Analysis;
 using ValdeNo.App.Wpf.SoundResponse;
 using ValdeNo.Core.Devices;
 using ValdeNo.Core.Time;
@@ -35,23 +34,23 @@ internal sealed class RealtimeAudioInputHostFleet : IAsyncDisposable
 
     public RealtimeAudioInputHostFleet(
         CaptureEndpointSelectionSet initialSelection,
-        RealtimeAudioInputLaneHostFactory hostFactory,
-        Action<string, long, MonitoringSnapshot> applyPrimarySnapshot,
+        RealtimeAudioInputLaneHostFactory createLaneHost,
+        Action<string, long, MonitoringSnapshot> applyPrimaryLiveSnapshot,
         Action<string, CaptureConfigurationPublication> applyLaneCaptureConfiguration,
         Action<string, long, CaptureConfigurationPublication> applyPrimaryCaptureConfiguration,
-        Action<CaptureEndpointLaneSnapshot> applyLaneSnapshot,
-        Action<string, Exception>? reportLaneFailure = null,
-        Action<string, long>? clearPrimaryProjection = null)
+        Action<CaptureEndpointLaneSnapshot> applyCaptureLaneSnapshot,
+        Action<string, Exception>? reportCaptureLaneFailure = null,
+        Action<string, long>? clearPrimaryProjectionForPromotion = null)
     {
         _selection = initialSelection ?? throw new ArgumentNullException(nameof(initialSelection));
         _liveProjectionRouteIdentity = GetPrimaryRouteIdentity(initialSelection);
-        _hostFactory = hostFactory ?? throw new ArgumentNullException(nameof(hostFactory));
-        _applyPrimarySnapshot = applyPrimarySnapshot ?? throw new ArgumentNullException(nameof(applyPrimarySnapshot));
+        _hostFactory = createLaneHost ?? throw new ArgumentNullException(nameof(createLaneHost));
+        _applyPrimarySnapshot = applyPrimaryLiveSnapshot ?? throw new ArgumentNullException(nameof(applyPrimaryLiveSnapshot));
         _applyLaneCaptureConfiguration = applyLaneCaptureConfiguration ?? throw new ArgumentNullException(nameof(applyLaneCaptureConfiguration));
         _applyPrimaryCaptureConfiguration = applyPrimaryCaptureConfiguration ?? throw new ArgumentNullException(nameof(applyPrimaryCaptureConfiguration));
-        _applyLaneSnapshot = applyLaneSnapshot ?? throw new ArgumentNullException(nameof(applyLaneSnapshot));
-        _reportLaneFailure = reportLaneFailure;
-        _clearPrimaryProjection = clearPrimaryProjection;
+        _applyLaneSnapshot = applyCaptureLaneSnapshot ?? throw new ArgumentNullException(nameof(applyCaptureLaneSnapshot));
+        _reportLaneFailure = reportCaptureLaneFailure;
+        _clearPrimaryProjection = clearPrimaryProjectionForPromotion;
 
         foreach (var route in initialSelection.ExpandRoutes())
         {

@@ -372,9 +372,9 @@ internal sealed class RealtimeRuntimeBatchQueue : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(calibration);
         return new AudioAnalysisBatch(
-            sourceBlock: null,
-            analyzedWindows: [],
-            unavailableReading: LevelReading.Unavailable(
+            SourceBlock: null,
+            Windows: [],
+            UnavailableReading: LevelReading.Unavailable(
                 observedAt,
                 calibration,
                 InputUnavailableReason.DroppedFrames),

@@ -11,4 +11,4 @@ internal sealed record StorageDirectoryMigrationCheckpointContext(
     string SourceDirectory,
     string TargetDirectory,
     string StagingDirectory,
-    string RelativePath);
+    string? RelativePath);

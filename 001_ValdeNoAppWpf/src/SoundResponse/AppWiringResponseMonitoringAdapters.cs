@@ -1,11 +1,8 @@
 using ValdeNo.Adapters.Evidence;
 using ValdeNo.Adapters.Wasapi;
-using ValdeNo.Application.AudioCapture;
 using ValdeNo.Application.SoundResponse.Candidates;
 using ValdeNo.Application.SoundResponse.Isolation;
-using ValdeNo.Core.AudioCapture;
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Presentation.ViewModels.SoundResponse;
 
 namespace ValdeNo.App.Wpf.SoundResponse;
 

@@ -53,7 +53,7 @@ public sealed class SoundResponseBundledAssetSeeder
                 // A valid asset with the same SHA-256 is reused, so reseeding does not import
                 // duplicates.
                 var existing = current.FirstOrDefault(candidate =>
-                    candidate.ValidationState == SoundResponseAssetValidationState.Valid &&
+                    candidate.ValidationState == SoundResponseAssetValidationState.Validated &&
                     string.Equals(candidate.ContentFingerprint, item.Sha256, StringComparison.OrdinalIgnoreCase));
                 if (existing is not null)
                 {

@@ -1,4 +1,3 @@
-using ValdeNo.Application.Assets;
 using ValdeNo.Application.SoundResponse;
 using ValdeNo.Application.SoundResponse.Isolation;
 using ValdeNo.Application.SoundResponse.Runtime;

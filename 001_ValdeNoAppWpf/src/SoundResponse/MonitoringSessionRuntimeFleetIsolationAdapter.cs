@@ -171,7 +171,7 @@ internal sealed class MonitoringSessionRuntimeFleetIsolationAdapter
 
         var fleetAttempt = await _captureFleet
             .RestartInputsForSoundResponseWhileFencedAsync(
-                requestElevation: true,
+                includePrimary: true,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         // Exactly one primary attempt is expected; SingleOrDefault throws if the restart reports

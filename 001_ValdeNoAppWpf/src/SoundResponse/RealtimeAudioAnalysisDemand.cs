@@ -1,5 +1,3 @@
-using ValdeNo.Application.Assets;
-using ValdeNo.Application.Processing;
 using ValdeNo.Application.SoundResponse.Runtime;
 
 namespace ValdeNo.App.Wpf.SoundResponse;

@@ -1,7 +1,6 @@
 using ValdeNo.Adapters.Evidence;
 using ValdeNo.Adapters.Sqlite;
 using ValdeNo.Adapters.Wasapi;
-using ValdeNo.Application.Processing;
 using ValdeNo.Application.SoundResponse.Isolation;
 
 namespace ValdeNo.App.Wpf.SoundResponse;

@@ -353,7 +353,7 @@ public sealed class WpfResponseMonitoringIsolationPort(
         }
 
         bool requestedSessionReplacement =
-            transition.Actions.Contains(ResponseIsolationAction.ResumeWithNewMonitoringSession);
+            transition.Actions.Contains(ResponseIsolationAction.ResumeMonitoringInNewEpoch);
         bool hadFence = _heldRuntimeFence is not null;
         ResponseMonitoringSessionResume? resume = null;
 
@@ -636,13 +636,13 @@ public sealed class WpfResponseMonitoringIsolationPort(
         return new ResponseMonitoringIsolationState(
             last?.Epoch ?? MonotonicEpochId.New(),
             last?.Generation ?? 0,
-            Core.SoundResponse.SoundResponseMonitoringPolicy.Disabled,
-            isRuntimeFenced: true,
-            isNewEventAdmissionOpen: false,
-            isLiveClassificationAdmissionOpen: false,
-            isCandidateAdmissionOpen: false,
-            isIncomingInputMarked: false,
-            hasUnknownBoundary: true,
-            requiresManualMonitoringResume: true);
+            Core.SoundResponse.SoundResponseMonitoringPolicy.PauseMonitoring,
+            IsRuntimeFenced: true,
+            IsNewEventAdmissionOpen: false,
+            IsLiveClassificationAdmissionOpen: false,
+            IsCandidateAdmissionOpen: false,
+            IsIncomingInputMarked: false,
+            HasUnknownBoundary: true,
+            RequiresManualMonitoringResume: true);
     }
 }

@@ -1,7 +1,5 @@
-using ValdeNo.Application.SoundResponse.Outputs;
 using ValdeNo.Application.SoundResponse.Runtime;
 using ValdeNo.Core.SoundResponse;
-using ValdeNo.Presentation.Recording;
 
 namespace ValdeNo.App.Wpf.SoundResponse;
 

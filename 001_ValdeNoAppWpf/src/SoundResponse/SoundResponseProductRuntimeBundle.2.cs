@@ -173,7 +173,7 @@ public sealed class SoundResponseProductRuntimeBundle :
     /// secondary channel is monitoring. It is independent of the sound-response switch.
     /// </summary>
     RealtimeAudioAnalysisDemand IRealtimeAudioAnalysisDemandSource.AnalysisDemand =>
-        (IsUserEnabled ? RealtimeAudioAnalysisDemand.TriggerCandidateClassification
+        (IsUserEnabled ? RealtimeAudioAnalysisDemand.SoundResponse
                        : RealtimeAudioAnalysisDemand.None)
         | ((Volatile.Read(ref _monitoringRuntime)?.State == MonitoringRuntimeState.Listening ||
             Volatile.Read(ref _secondaryMonitoringRuntimes)?.IsAnyChannelMonitoring == true)
@@ -213,9 +213,9 @@ public sealed class SoundResponseProductRuntimeBundle :
         options.Validate(wpfDependencies is not null);
 
         var clock = new SoundResponseClockAdapter(options.Clock);
-        // Generation and revision are fixed at 999 for the catalog this bundle builds.
+        // The catalog this bundle builds holds at most 999 current rules and 999 asset revisions.
         var catalog = new PersistedSoundResponseConfigurationCatalog(
-            options.Persistence, generation: 999, revision: 999);
+            options.Persistence, maximumCurrentRules: 999, maximumAssetRevisions: 999);
         var configuration = new SoundResponseConfigurationService(
             options.Persistence, () => clock.UtcNow);
 
@@ -1019,7 +1019,7 @@ public sealed class SoundResponseProductRuntimeBundle :
             initial with { IsCandidateAdmissionOpen = false };
         await attached.Port.ApplyAsync(
             new ResponseIsolationTransition(closedBoundary, [
-                ResponseIsolationAction.EstablishMonitoringContaminationBoundary
+                ResponseIsolationAction.PauseResponseCandidates
             ]),
             cancellationToken).ConfigureAwait(false);
         ResponseMonitoringCaptureAttempt attempt =

@@ -7,7 +7,6 @@ using ValdeNo.Adapters.Wasapi;
 using ValdeNo.Adapters.Wasapi.SoundResponse;
 using ValdeNo.Application.Classification;
 using ValdeNo.Application.Detection;
-using ValdeNo.Application.Localization;
 using ValdeNo.Application.Membership;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.Runtime.Monitoring;

@@ -92,7 +92,7 @@ public sealed partial class WasapiSoundResponseRuntimeAdapterBundle : IAsyncDisp
         ArgumentNullException.ThrowIfNull(assetRevisions);
         ArgumentNullException.ThrowIfNull(broker);
         var store = new WindowsSoundResponseAssetStoreOwner(dataRoot);
-        return new(assetRevisions, store, broker, ownsBroker);
+        return new(assetRevisions, store.Store, broker, ownsBroker);
     }
 
     /// <summary>

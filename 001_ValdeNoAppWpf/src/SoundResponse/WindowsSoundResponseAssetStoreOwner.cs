@@ -1,3 +1,4 @@
+using System.IO;
 using ValdeNo.Adapters.Wasapi.SoundResponse;
 
 namespace ValdeNo.App.Wpf.SoundResponse;

@@ -483,7 +483,7 @@ public sealed class StatisticsRangeTrendChart : FrameworkElement
 
     private static bool ShouldStaggerSevenDayLabels(RenderSnapshot snapshot, double plotWidth, double pixelsPerDip)
     {
-        if (snapshot.Mode != MonitoredHighNoiseTrendMode.SevenDays ||
+        if (snapshot.Mode != MonitoredHighNoiseTrendMode.SevenDayDayNight ||
             snapshot.Points.Count < 2 ||
             plotWidth <= 0)
         {
@@ -511,12 +511,12 @@ public sealed class StatisticsRangeTrendChart : FrameworkElement
         }
 
         int stride;
-        // LastHour labels every third point and SevenDays labels every point; other modes label
+        // Hourly labels every third point and SevenDayDayNight labels every point; other modes label
         // every point up to eight and otherwise aim for about six labels.
         stride = mode switch
         {
-            MonitoredHighNoiseTrendMode.LastHour => 3,
-            MonitoredHighNoiseTrendMode.SevenDays => 1,
+            MonitoredHighNoiseTrendMode.Hourly => 3,
+            MonitoredHighNoiseTrendMode.SevenDayDayNight => 1,
             _ when pointCount <= 8 => 1,
             _ => Math.Max(1, (int)Math.Ceiling(pointCount / 6.0))
         };
@@ -529,9 +529,9 @@ public sealed class StatisticsRangeTrendChart : FrameworkElement
 
         var lastIndex = pointCount - 1;
         // Appends the last point's label only when it is far enough from the previous label, at
-        // least three quarters of a stride, so the final two labels do not collide. LastHour never
+        // least three quarters of a stride, so the final two labels do not collide. Hourly never
         // gets this extra label.
-        if (mode != MonitoredHighNoiseTrendMode.LastHour &&
+        if (mode != MonitoredHighNoiseTrendMode.Hourly &&
             indices[^1] != lastIndex &&
             lastIndex - indices[^1] >= Math.Max(1, (int)Math.Ceiling(stride * 0.75)))
         {
@@ -1033,7 +1033,7 @@ public sealed class StatisticsRangeTrendChart : FrameworkElement
         IReadOnlyList<RenderPoint> Points)
     {
         public static RenderSnapshot Empty { get; } = new(
-            MonitoredHighNoiseTrendMode.LastHour,
+            MonitoredHighNoiseTrendMode.Hourly,
             string.Empty,
             []);
     }
