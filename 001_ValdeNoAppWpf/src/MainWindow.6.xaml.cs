@@ -98,7 +98,7 @@ public partial class MainWindow : Window
                     responseViewModelAtRelease?.TryCaptureAutomaticResponseRestoreIntent(
                         out responseRestoreToken) == true;
                 await StopAndDisposeSoundResponseRuntimeAsync(
-                        SoundResponseStopReason.UserStopped,
+                        SoundResponseStopReason.UserStop,
                         responseWasReleasedForCaptureChange
                             ? "正在为新的收音设备重建声音响应…"
                             : "收音设备选择已变化：已更新关闭状态下的响应采集上下文。")

@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         _viewModel.CalibrationSettings.ClearActiveDevice();
         var outputDevice = currentHost.Selection.PrimaryDevice?.DisplayName;
         ApplyLiveSnapshot(LiveInputSnapshotMapper.CreateUnavailableSnapshot(
-            InputUnavailableReason.Disconnected,
+            InputUnavailableReason.DeviceDisconnected,
             outputDevice,
             "主收音设备尚未产生有效音频；仪表、校准和声音响应保持不可用。",
             null,
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
 
         _referenceCalibrationObservations.ObserveDevice(configuration.Device);
         var calibrationAvailability = configuration.CalibrationAvailability
-            ?? CalibrationProfileAvailability.Unavailable(CalibrationProfileAvailabilityReason.StorageUnavailable);
+            ?? CalibrationProfileAvailability.Unavailable(CalibrationProfileAvailabilityReason.StoreReadFailed);
 
         _viewModel.CalibrationSettings.ApplyActiveDevice(
             configuration.Device,

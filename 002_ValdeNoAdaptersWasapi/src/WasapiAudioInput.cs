@@ -224,7 +224,7 @@ public sealed class WasapiAudioInput : IAudioInput
                 if (_nextBlockStartedAt is not null &&
                     observedAt.Elapsed - block.EndedAt.Elapsed > MaximumUnexplainedCallbackLateness)
                 {
-                    PublishUnavailable(InputUnavailableReason.ContinuityLost, startedAt);
+                    PublishUnavailable(InputUnavailableReason.DroppedFrames, startedAt);
                     return;
                 }
 
@@ -241,7 +241,7 @@ public sealed class WasapiAudioInput : IAudioInput
 
             // A silently dropped block is a gap in the frame sequence; backpressure
             // remains lossless and a reader delay ends the session fail-safely.
-            PublishUnavailable(InputUnavailableReason.ContinuityLost, continuityStartedAt);
+            PublishUnavailable(InputUnavailableReason.DroppedFrames, continuityStartedAt);
         }
         catch (Exception failure) when (failure is not OperationCanceledException)
         {
@@ -260,7 +260,7 @@ public sealed class WasapiAudioInput : IAudioInput
         if (stopped.Exception is null)
         {
             // A stop without a fault still ends the stream, reported as a disconnect.
-            PublishUnavailable(InputUnavailableReason.Disconnected, GetContinuityEndOrNow());
+            PublishUnavailable(InputUnavailableReason.DeviceDisconnected, GetContinuityEndOrNow());
             return;
         }
 

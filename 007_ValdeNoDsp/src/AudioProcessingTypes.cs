@@ -26,7 +26,5 @@ public enum AudioHealth
     NonFiniteSamples = 1 << 3,
 
     // Names the event recorder uses for the flag above.
-    Clipped = ClippingDetected,
-    Saturated = ClippingDetected,
     Ok = None
 }

@@ -230,7 +230,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository,
     {
         // Only a Succeeded transition produces an audit action; every other state yields null and
         // so writes no audit.
-        return state == SoundResponsePersistedOperationState.Succeeded
+        return state == SoundResponsePersistedOperationState.Completed
             ? AuditAction.SoundResponseStopped
             : null;
     }

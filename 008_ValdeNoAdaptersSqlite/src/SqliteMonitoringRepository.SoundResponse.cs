@@ -245,7 +245,7 @@ public sealed partial class SqliteMonitoringRepository
                 transaction,
                 record.OperationId,
                 record.Ordinal,
-                SoundResponsePersistedOperationState.Rendered,
+                SoundResponsePersistedOperationState.Rendering,
                 record.AcceptedAtUtc,
                 record.AcceptedAtMonotonicTicks,
                 ToCompactId(record.MonotonicEpochId),
@@ -428,8 +428,8 @@ public sealed partial class SqliteMonitoringRepository
         ValidateTransitionIdentity(record.OperationId, record.Ordinal, record.OccurredAtUtc, record.OccurredAtMonotonicTicks, record.MonotonicEpochId, record.AuditId, record.Actor);
         // Enum.IsDefined also rejects numeric values that were cast from outside the enum.
         if (!Enum.IsDefined(record.State) || record.State is
-            SoundResponsePersistedOperationState.Prepared or SoundResponsePersistedOperationState.Rendered or
-            SoundResponsePersistedOperationState.Stopped or SoundResponsePersistedOperationState.Failed or
+            SoundResponsePersistedOperationState.Prepared or SoundResponsePersistedOperationState.Rendering or
+            SoundResponsePersistedOperationState.Completed or SoundResponsePersistedOperationState.Failed or
             SoundResponsePersistedOperationState.TerminalReconstructed)
         {
             throw new ArgumentOutOfRangeException(nameof(record), "This state has a dedicated durable fact or is reserved for preparation/recovery.");
@@ -467,7 +467,7 @@ public sealed partial class SqliteMonitoringRepository
         CancellationToken cancellationToken = default)
         => AppendTerminalAsync(
             record,
-            SoundResponsePersistedOperationState.Stopped,
+            SoundResponsePersistedOperationState.Completed,
             AuditAction.SoundResponseStopped,
             cancellationToken);
 

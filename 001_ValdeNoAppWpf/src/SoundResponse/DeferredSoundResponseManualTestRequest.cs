@@ -125,12 +125,12 @@ internal sealed class DeferredSoundResponseManualTestRequest : ISoundResponseMan
     /// </summary>
     private static string DescribeSuppression(SoundResponseSuppressionReason? reason) => reason switch
     {
-        SoundResponseSuppressionReason.IncompleteCaptureContext => "当前麦克风录音上下文尚未就绪",
-        SoundResponseSuppressionReason.HostOriginatedPlayback => "检测到的声音可能来自本机播放，为避免循环响应，本次不试听",
-        SoundResponseSuppressionReason.SourceConfidenceNearThreshold => "暂时无法确认声音是否来自本机播放",
-        SoundResponseSuppressionReason.RoutingIdentityChanged => "播放设备发生变化，需要重新确认",
-        SoundResponseSuppressionReason.RuleRevisionMismatch => "这条规则已停用或已被修改",
-        SoundResponseSuppressionReason.CaptureGenerationMismatch => "录音连续性已变化",
+        SoundResponseSuppressionReason.StateMismatch => "当前麦克风录音上下文尚未就绪",
+        SoundResponseSuppressionReason.CandidateContaminated => "检测到的声音可能来自本机播放，为避免循环响应，本次不试听",
+        SoundResponseSuppressionReason.CandidateContaminationUnknown => "暂时无法确认声音是否来自本机播放",
+        SoundResponseSuppressionReason.EndpointChanged => "播放设备发生变化，需要重新确认",
+        SoundResponseSuppressionReason.RuleDisabled => "这条规则已停用或已被修改",
+        SoundResponseSuppressionReason.StaleContinuity => "录音连续性已变化",
         _ => "当前条件不允许试听"
     };
 }

@@ -835,7 +835,7 @@ public sealed class SoundResponseProductRuntimeBundle :
         // Without a resolvable preview context, the test is reported as suppressed with
         // ManualStopUnsettled, and no output is attempted.
         return context is null
-            ? new SoundResponseManualTestExecutionResult(false, null, null, SoundResponseSuppressionReason.ManualStopUnsettled)
+            ? new SoundResponseManualTestExecutionResult(false, null, null, SoundResponseSuppressionReason.ManualSafetyRejected)
             : await Runtime.RequestManualTestAsync(ruleId, revision, context, cancellationToken).ConfigureAwait(false);
     }
 
@@ -861,7 +861,7 @@ public sealed class SoundResponseProductRuntimeBundle :
         // epoch/isolation evidence; guardian/confirmed facts are not etiology.
         SoundResponseManualArmContext? context = await ResolveStandalonePreviewContextAsync(cancellationToken).ConfigureAwait(false);
         return context is null
-            ? new SoundResponseManualTestExecutionResult(false, null, null, SoundResponseSuppressionReason.ManualStopUnsettled)
+            ? new SoundResponseManualTestExecutionResult(false, null, null, SoundResponseSuppressionReason.ManualSafetyRejected)
             : await Runtime.RequestDraftPreviewAsync(request, context, cancellationToken).ConfigureAwait(false);
     }
 
@@ -1114,11 +1114,11 @@ public sealed class SoundResponseProductRuntimeBundle :
         // If the switch changed while arming was in flight, the arm just made is stopped again.
         // The latest user intent wins.
         if (!IsUserEnabled || desiredGeneration != Interlocked.Read(ref _userSwitchGeneration))
-            await Runtime.StopAllAsync(SoundResponseStopReason.UserRequest).ConfigureAwait(false);
+            await Runtime.StopAllAsync(SoundResponseStopReason.UserStop).ConfigureAwait(false);
     }
 
     public ValueTask StopAllAsync(
-        SoundResponseStopReason reason = SoundResponseStopReason.UserRequest,
+        SoundResponseStopReason reason = SoundResponseStopReason.UserStop,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();

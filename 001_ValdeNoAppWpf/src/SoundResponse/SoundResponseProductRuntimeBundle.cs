@@ -98,12 +98,12 @@ public sealed class SoundResponseProductRuntimeSessionBridge : ISoundResponseSes
     /// UserDisabled.
     /// </summary>
     public ValueTask DisarmAsync(CancellationToken cancellationToken = default)
-        => _bundle.StopAllAsync(SoundResponseStopReason.UserDisabled, cancellationToken);
+        => _bundle.StopAllAsync(SoundResponseStopReason.UserStop, cancellationToken);
 
     /// <summary>
     /// Stop-all uses the same UserDisabled reason as a manual disarm, so both paths behave
     /// identically.
     /// </summary>
     public ValueTask StopAllAsync(CancellationToken cancellationToken = default)
-        => _bundle.StopAllAsync(SoundResponseStopReason.UserDisabled, cancellationToken);
+        => _bundle.StopAllAsync(SoundResponseStopReason.UserStop, cancellationToken);
 }

@@ -349,7 +349,7 @@ public sealed class WasapiSoundResponseRenderBroker : ISoundResponseRenderBroker
             if (request.QueueExpiryEpoch != now.Epoch || request.QueueExpiresAt <= now.Monotonic)
             {
                 request.Source.Dispose();
-                return ValueTask.FromResult(Rejected(request, SoundResponseRenderResultKind.Cancelled, now, "The frozen render request expired before opening an endpoint."));
+                return ValueTask.FromResult(Rejected(request, SoundResponseRenderResultKind.RejectedExpired, now, "The frozen render request expired before opening an endpoint."));
             }
 
             // A StopAll between freezing and starting supersedes the request, even if the route is
@@ -1187,7 +1187,7 @@ public sealed class WasapiSoundResponseRenderBroker : ISoundResponseRenderBroker
                     handle.MarkFirstDataObserved,
                     Now,
                     time => handle.ReportFirstData(CreateResult(
-                        SoundResponseRenderResultKind.FirstDataSubmitted,
+                        SoundResponseRenderResultKind.RenderAccepted,
                         request.OperationId,
                         _endpoint.EndpointId,
                         time,
@@ -1408,7 +1408,7 @@ public sealed class WasapiSoundResponseRenderBroker : ISoundResponseRenderBroker
                 _mixer?.RemoveMixerInput(active.Input);
                 active.Source.Dispose();
                 active.Handle.Complete(CreateResult(
-                    active.StopRequested ? SoundResponseRenderResultKind.Stopped : SoundResponseRenderResultKind.CompletedNaturally,
+                    active.StopRequested ? SoundResponseRenderResultKind.Stopped : SoundResponseRenderResultKind.Completed,
                     active.Handle.OperationId,
                     _endpoint.EndpointId,
                     time,

@@ -26,17 +26,17 @@ public static class CaptureDeviceChangePolicy
         {
             AudioDeviceChangeKind.DefaultEndpointChanged =>
                 DefaultEndpointChangedAwayFromActive(change, activeDevice)
-                    ? EndSegment(InputUnavailableReason.DeviceChanged)
+                    ? EndSegment(InputUnavailableReason.DeviceDisconnected)
                     : CaptureDeviceChangeDecision.Ignore,
 
             AudioDeviceChangeKind.EndpointRemoved =>
                 AffectsActiveEndpoint(change, activeDevice)
-                    ? EndSegment(InputUnavailableReason.DeviceChanged)
+                    ? EndSegment(InputUnavailableReason.DeviceDisconnected)
                     : CaptureDeviceChangeDecision.Ignore,
 
             AudioDeviceChangeKind.EndpointStateChanged =>
                 AffectsActiveEndpoint(change, activeDevice)
-                    ? EndSegment(InputUnavailableReason.DeviceUnavailable)
+                    ? EndSegment(InputUnavailableReason.DeviceDisconnected)
                     : CaptureDeviceChangeDecision.Ignore,
 
             _ => CaptureDeviceChangeDecision.Ignore

@@ -42,7 +42,7 @@ public static class CaptureEndpointSelectionPolicy
             : requestedAt;
         return AudioInputSignal.Unavailable(
             gapStart,
-            ValdeNo.Core.Levels.InputUnavailableReason.DeviceChanged);
+            ValdeNo.Core.Levels.InputUnavailableReason.DeviceDisconnected);
     }
 
     /// <summary>

@@ -158,7 +158,7 @@ public sealed class LiveInputSnapshotMapper
         if (!reading.IsAvailable)
         {
             return ProjectUnavailable(
-                reading.UnavailableReason ?? InputUnavailableReason.StreamFailed,
+                reading.UnavailableReason ?? InputUnavailableReason.StreamFault,
                 quality);
         }
 
@@ -171,7 +171,7 @@ public sealed class LiveInputSnapshotMapper
 
         if (reading.DecibelsA is not { } decibelsA || !double.IsFinite(decibelsA))
         {
-            return ProjectUnavailable(InputUnavailableReason.StreamFailed, quality);
+            return ProjectUnavailable(InputUnavailableReason.StreamFault, quality);
         }
 
         AddTrendPoint(reading, decibelsA);
@@ -212,7 +212,7 @@ public sealed class LiveInputSnapshotMapper
 
         if (!window.Reading.IsAvailable)
         {
-            var reason = window.Reading.UnavailableReason ?? InputUnavailableReason.StreamFailed;
+            var reason = window.Reading.UnavailableReason ?? InputUnavailableReason.StreamFault;
             if (reason == InputUnavailableReason.PersistentSilence &&
                 quality.Grade != InputQualityGrade.Unavailable)
             {
@@ -410,7 +410,7 @@ public sealed class LiveInputSnapshotMapper
             InputUnavailableReason.DeviceDisconnected => "不可用 · 录音设备已断开",
             InputUnavailableReason.PersistentSilence => "不可用 · 输入持续静音",
             InputUnavailableReason.DroppedFrames => "不可用 · 输入发生丢帧空档",
-            InputUnavailableReason.SystemSuspended => "不可用 · 系统休眠导致输入中断",
+            InputUnavailableReason.SystemSleeping => "不可用 · 系统休眠导致输入中断",
             _ => "不可用 · 输入流故障"
         };
     }

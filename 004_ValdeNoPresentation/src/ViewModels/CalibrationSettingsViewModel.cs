@@ -552,7 +552,7 @@ public sealed class CalibrationSettingsViewModel : ObservableObject
                 "当前设备没有精确匹配的本机档案。",
             CalibrationProfileAvailabilityReason.Invalid =>
                 "本机档案无效或版本不受支持。",
-            CalibrationProfileAvailabilityReason.Unreadable =>
+            CalibrationProfileAvailabilityReason.StoreReadFailed =>
                 "无法读取本机档案。",
             CalibrationProfileAvailabilityReason.DeviceChainChanged =>
                 "设备、输入音量、处理、格式或灵敏度等链路状态与档案不再一致。",
@@ -560,21 +560,21 @@ public sealed class CalibrationSettingsViewModel : ObservableObject
                 "Windows 输入音量状态不可观察。",
             CalibrationProfileAvailabilityReason.ProcessingNotBypassed =>
                 "音频增强已启用或未满足该流程的关闭条件。",
-            CalibrationProfileAvailabilityReason.RawCaptureUnavailable =>
+            CalibrationProfileAvailabilityReason.RawCaptureNotActive =>
                 "原始采集未处于已启用状态。",
-            CalibrationProfileAvailabilityReason.BluetoothPathUntrusted =>
+            CalibrationProfileAvailabilityReason.BluetoothCapturePath =>
                 "蓝牙采集路径可能包含通信处理或自动增益。",
-            CalibrationProfileAvailabilityReason.BandwidthInsufficient =>
+            CalibrationProfileAvailabilityReason.SampleRateTooLow =>
                 "采样率为 8 kHz 或更低。",
-            CalibrationProfileAvailabilityReason.VirtualDevice =>
+            CalibrationProfileAvailabilityReason.VirtualCapturePath =>
                 "当前是虚拟录音端点。",
             CalibrationProfileAvailabilityReason.PhysicalCaptureUnclassified =>
                 "当前录音端点类型未知，自动校准不会将其视为物理麦克风链。",
-            CalibrationProfileAvailabilityReason.MicrophoneSensitivityUnavailable =>
+            CalibrationProfileAvailabilityReason.SensitivityMetadataUnavailableOrChanged =>
                 "Windows 灵敏度元数据已缺失或发生变化。",
-            CalibrationProfileAvailabilityReason.MicrophoneSensitivityOutOfRange =>
+            CalibrationProfileAvailabilityReason.SensitivityMetadataOutsideSupportedRange =>
                 "Windows 灵敏度元数据不在可接受的物理范围内。",
-            CalibrationProfileAvailabilityReason.UnsupportedProfileFormat =>
+            CalibrationProfileAvailabilityReason.ProfileFormatUnsupported =>
                 "档案格式不受当前版本支持。",
             CalibrationProfileAvailabilityReason.None => string.Empty,
             _ => "当前资格状态未知。"
@@ -585,12 +585,12 @@ public sealed class CalibrationSettingsViewModel : ObservableObject
         var parts = new List<string>();
         // Flags are tested separately and joined with "；". With both set, both phrases appear.
         // With neither set, the fixed "no known limitation" text is used.
-        if ((limitations & CalibrationProfileLimitation.EnhancementsNotReportedOff) != 0)
+        if ((limitations & CalibrationProfileLimitation.EnhancementsNotConfirmedDisabled) != 0)
         {
             parts.Add("Windows 未确认音频增强已关闭");
         }
 
-        if ((limitations & CalibrationProfileLimitation.RawCaptureNotConfirmed) != 0)
+        if ((limitations & CalibrationProfileLimitation.RawCaptureNotConfirmedActive) != 0)
         {
             parts.Add("Windows 未确认原始采集已启用");
         }

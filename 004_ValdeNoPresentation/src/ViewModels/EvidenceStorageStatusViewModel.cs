@@ -88,17 +88,17 @@ public sealed class EvidenceStorageStatusViewModel : ObservableObject
             }
 
             var reasons = new List<string>();
-            if (_reasons.HasFlag(StorageWriteAdmissionReason.EvidenceEarlyWarning))
+            if (_reasons.HasFlag(StorageWriteAdmissionReason.EvidenceUsageWarningThresholdReached))
             {
                 reasons.Add($"证据占用已达到 {FormatBytes(_policy.EarlyWarningEvidenceBytes)} 预警线");
             }
 
-            if (_reasons.HasFlag(StorageWriteAdmissionReason.FreeDiskEarlyWarning))
+            if (_reasons.HasFlag(StorageWriteAdmissionReason.FreeDiskWarningThresholdReached))
             {
                 reasons.Add($"可用磁盘已达到 {FormatBytes(_policy.EarlyWarningFreeDiskBytes)} 预警线");
             }
 
-            if (_reasons.HasFlag(StorageWriteAdmissionReason.FreeDiskEmergency))
+            if (_reasons.HasFlag(StorageWriteAdmissionReason.DiskSafetyFloorReached))
             {
                 reasons.Add($"可用磁盘已达到 {FormatBytes(_policy.MinimumFreeDiskBytes)} 安全下限");
             }
@@ -108,12 +108,12 @@ public sealed class EvidenceStorageStatusViewModel : ObservableObject
                 reasons.Add($"证据占用超过 {FormatBytes(_policy.MaximumEvidenceBytes)} 上限");
             }
 
-            if (_reasons.HasFlag(StorageWriteAdmissionReason.LockedEvidenceBlocksAutomaticReclamation))
+            if (_reasons.HasFlag(StorageWriteAdmissionReason.EvidenceCapacityBlockedByLockedEvidence))
             {
                 reasons.Add("已锁定的音频证据使容量无法自动回收");
             }
 
-            if (_reasons.HasFlag(StorageWriteAdmissionReason.AutomaticEvictionOperationFailed))
+            if (_reasons.HasFlag(StorageWriteAdmissionReason.AutomaticRetentionExecutionFailed))
             {
                 reasons.Add("自动留存处理存在失败，未把失败的空间计为已回收");
             }

@@ -571,22 +571,22 @@ public sealed class NoiseEventItemViewModel
     private static string FormatTriggerReasons(LoudnessTriggerReason reasons)
     {
         List<string> labels = [];
-        if (reasons.HasFlag(LoudnessTriggerReason.SustainedExceedance))
+        if (reasons.HasFlag(LoudnessTriggerReason.SustainedLoudness))
         {
             labels.Add("持续超阈");
         }
 
-        if (reasons.HasFlag(LoudnessTriggerReason.RepeatedImpacts))
+        if (reasons.HasFlag(LoudnessTriggerReason.RepeatingImpulses))
         {
             labels.Add("重复冲击");
         }
 
-        if (reasons.HasFlag(LoudnessTriggerReason.StrongImpact))
+        if (reasons.HasFlag(LoudnessTriggerReason.StrongImpulse))
         {
             labels.Add("强冲击");
         }
 
-        if (reasons.HasFlag(LoudnessTriggerReason.ImpulseSemanticsRequested))
+        if (reasons.HasFlag(LoudnessTriggerReason.SemanticRetention))
         {
             labels.Add("语义请求保留");
         }
@@ -615,22 +615,22 @@ public sealed class NoiseEventItemViewModel
             labels.Add("证据不完整");
         }
 
-        if (integrity.HasFlag(EventIntegrityState.Clipping))
+        if (integrity.HasFlag(EventIntegrityState.ContainsClipping))
         {
             labels.Add("检测到削波");
         }
 
-        if (integrity.HasFlag(EventIntegrityState.FrameLoss))
+        if (integrity.HasFlag(EventIntegrityState.ContainsDroppedFrames))
         {
             labels.Add("检测到丢帧");
         }
 
-        if (integrity.HasFlag(EventIntegrityState.InputInterruption))
+        if (integrity.HasFlag(EventIntegrityState.ContainsInputInterruption))
         {
             labels.Add("输入中断");
         }
 
-        if (integrity.HasFlag(EventIntegrityState.ClockAnomaly))
+        if (integrity.HasFlag(EventIntegrityState.ContainsClockAnomaly))
         {
             labels.Add("时钟异常");
         }
@@ -687,7 +687,7 @@ public sealed class NoiseEventItemViewModel
         }
 
         List<string> labels = [];
-        if (health.HasFlag(LevelSampleHealth.Clipping))
+        if (health.HasFlag(LevelSampleHealth.ClippingDetected))
         {
             labels.Add("削波");
         }
@@ -697,32 +697,32 @@ public sealed class NoiseEventItemViewModel
             labels.Add("丢帧");
         }
 
-        if (health.HasFlag(LevelSampleHealth.Disconnected))
+        if (health.HasFlag(LevelSampleHealth.DeviceDisconnected))
         {
             labels.Add("设备断开");
         }
 
-        if (health.HasFlag(LevelSampleHealth.Silenced))
+        if (health.HasFlag(LevelSampleHealth.InputMuted))
         {
             labels.Add("输入静音");
         }
 
-        if (health.HasFlag(LevelSampleHealth.PermissionDenied))
+        if (health.HasFlag(LevelSampleHealth.CapturePermissionDenied))
         {
             labels.Add("采集权限被拒绝");
         }
 
-        if (health.HasFlag(LevelSampleHealth.StreamFailure))
+        if (health.HasFlag(LevelSampleHealth.StreamFault))
         {
             labels.Add("采集流故障");
         }
 
-        if (health.HasFlag(LevelSampleHealth.SystemSleepResumeGap))
+        if (health.HasFlag(LevelSampleHealth.SystemSleeping))
         {
             labels.Add("系统休眠/恢复断续");
         }
 
-        if (health.HasFlag(LevelSampleHealth.DeviceReconnect))
+        if (health.HasFlag(LevelSampleHealth.Reconnected))
         {
             labels.Add("设备重连");
         }
@@ -732,7 +732,7 @@ public sealed class NoiseEventItemViewModel
             labels.Add("时钟异常");
         }
 
-        if (health.HasFlag(LevelSampleHealth.NoInputDevice))
+        if (health.HasFlag(LevelSampleHealth.NoInput))
         {
             labels.Add("无输入设备");
         }
@@ -747,10 +747,10 @@ public sealed class NoiseEventItemViewModel
         {
             InputUnavailableReason.NoInputDevice => "无输入设备",
             InputUnavailableReason.PermissionDenied => "采集权限被拒绝",
-            InputUnavailableReason.Disconnected => "设备断开",
+            InputUnavailableReason.DeviceDisconnected => "设备断开",
             InputUnavailableReason.Silenced => "输入静音",
-            InputUnavailableReason.StreamFailure => "采集流故障",
-            InputUnavailableReason.SystemSleepResumeGap => "系统休眠/恢复断续",
+            InputUnavailableReason.StreamFault => "采集流故障",
+            InputUnavailableReason.SystemSleeping => "系统休眠/恢复断续",
             InputUnavailableReason.DroppedFrames => "丢帧",
             _ => "保存记录未提供",
         };

@@ -71,12 +71,12 @@ public static class SoundResponsePresentationText
             parts.Add($"响应声音种类：{(categories.Length == 0 ? "未指定" : categories)}");
         }
 
-        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ExactModelLabel))
+        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.RawYamNet))
         {
             parts.Add($"语义 521 类 #{trigger.RawSourceClassIndex}：{trigger.SemanticIdentity?.ExactEnglishSourceLabel ?? "冻结标签"}");
         }
 
-        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.Composite))
+        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.Combined))
         {
             parts.Add("组合条件");
         }
@@ -287,7 +287,7 @@ public static class SoundResponsePresentationText
         SoundResponseFastEventKind.ContinuousSound => "持续声超过阈值",
         SoundResponseFastEventKind.LoudnessEventStarted => "响度事件开始",
         SoundResponseFastEventKind.LoudnessEventEnded => "响度事件结束",
-        SoundResponseFastEventKind.UserDefinedEvent => "用户定义快速事件",
+        SoundResponseFastEventKind.UserDefined => "用户定义快速事件",
         _ => "未知快速事件",
     };
 

@@ -161,7 +161,7 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
         _useFastDsp = trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.FastDsp);
         _useProductCategory = trigger.AcceptedPaths.Contains(
             SoundResponseTriggerPath.ProductCategory);
-        _useRawYamNet = trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.RawYamNetIndex);
+        _useRawYamNet = trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.RawYamNet);
         _useCombined = trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.Combined);
         var fastEventKinds = trigger.FastDspCondition?.FrozenEventKinds
                              ?? new HashSet<SoundResponseFastEventKind>();
@@ -169,8 +169,8 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
         _fastRepeatedImpact = fastEventKinds.Contains(SoundResponseFastEventKind.RepeatedImpact);
         _fastSustainedThreshold = fastEventKinds.Contains(
             SoundResponseFastEventKind.SustainedThreshold);
-        _fastLoudnessStarted = fastEventKinds.Contains(SoundResponseFastEventKind.LoudnessStarted);
-        _fastLoudnessEnded = fastEventKinds.Contains(SoundResponseFastEventKind.LoudnessEnded);
+        _fastLoudnessStarted = fastEventKinds.Contains(SoundResponseFastEventKind.LoudnessEventStarted);
+        _fastLoudnessEnded = fastEventKinds.Contains(SoundResponseFastEventKind.LoudnessEventEnded);
         _fastUserDefined = fastEventKinds.Contains(SoundResponseFastEventKind.UserDefined);
         // Names that no longer parse as a SoundResponseProductCategory are dropped silently
         // instead of failing the load.
@@ -1161,7 +1161,7 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
 
         if (UseRawYamNet)
         {
-            paths.Add(SoundResponseTriggerPath.RawYamNetIndex);
+            paths.Add(SoundResponseTriggerPath.RawYamNet);
         }
 
         if (UseCombined)
@@ -1176,7 +1176,7 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
 
         var usesSemanticPath = paths.Any(item =>
             item is SoundResponseTriggerPath.ProductCategory
-                or SoundResponseTriggerPath.RawYamNetIndex
+                or SoundResponseTriggerPath.RawYamNet
                 or SoundResponseTriggerPath.Combined);
         if (usesSemanticPath && _frozenSemanticIdentity is null)
         {
@@ -1244,12 +1244,12 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
 
         if (FastLoudnessStarted)
         {
-            fastEventKinds.Add(SoundResponseFastEventKind.LoudnessStarted);
+            fastEventKinds.Add(SoundResponseFastEventKind.LoudnessEventStarted);
         }
 
         if (FastLoudnessEnded)
         {
-            fastEventKinds.Add(SoundResponseFastEventKind.LoudnessEnded);
+            fastEventKinds.Add(SoundResponseFastEventKind.LoudnessEventEnded);
         }
 
         if (FastUserDefined)
@@ -1455,8 +1455,8 @@ public sealed class SoundResponseRuleEditorViewModel : ObservableObject
         new(SoundResponseProductCategory.IndoorMechanical, "车", "交通与机械", "车辆、发动机和持续机械运转声"),
         new(SoundResponseProductCategory.Appliance, "电", "家用电器", "吸尘器、洗衣机和其他电器声"),
         new(SoundResponseProductCategory.Impact, "◆", "撞击与接触", "物体撞击、碰撞和表面接触声"),
-        new(SoundResponseProductCategory.Footsteps, "步", "脚步与移动", "脚步、跑动和家具移动声"),
-        new(SoundResponseProductCategory.Low, "≋", "低频持续声", "低沉、持续的嗡鸣或振动声"),
+        new(SoundResponseProductCategory.FootstepsOrMovement, "步", "脚步与移动", "脚步、跑动和家具移动声"),
+        new(SoundResponseProductCategory.LowFrequencyContinuous, "≋", "低频持续声", "低沉、持续的嗡鸣或振动声"),
         new(SoundResponseProductCategory.Unknown, "?", "其他高噪声", "其他较大的声音")
     ];
 

@@ -10,8 +10,6 @@ public enum CalibrationProfileLimitation
     EnhancementsNotConfirmedDisabled = 1 << 0,
     RawCaptureNotConfirmedActive = 1 << 1,
     Known = EnhancementsNotConfirmedDisabled | RawCaptureNotConfirmedActive,
-    EnhancementsNotReportedOff = EnhancementsNotConfirmedDisabled,
-    RawCaptureNotConfirmed = RawCaptureNotConfirmedActive
 }
 
 /// <summary>
@@ -37,17 +35,8 @@ public enum CalibrationProfileAvailabilityReason
     None = Available,
     Missing = ProfileNotFound,
     Invalid = StoreInvalidOrUnsupported,
-    Unreadable = StoreReadFailed,
-    StorageUnavailable = StoreReadFailed,
     ProcessingNotBypassed = EnhancementsNotDisabled,
-    RawCaptureUnavailable = RawCaptureNotActive,
-    BluetoothPathUntrusted = BluetoothCapturePath,
-    BandwidthInsufficient = SampleRateTooLow,
-    VirtualDevice = VirtualCapturePath,
     PhysicalCaptureUnclassified = UnknownCapturePath,
-    MicrophoneSensitivityUnavailable = SensitivityMetadataUnavailableOrChanged,
-    MicrophoneSensitivityOutOfRange = SensitivityMetadataOutsideSupportedRange,
-    UnsupportedProfileFormat = ProfileFormatUnsupported
 }
 
 public enum CalibrationProfileSaveStatus

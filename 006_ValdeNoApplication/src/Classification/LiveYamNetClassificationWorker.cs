@@ -495,7 +495,7 @@ public sealed class LiveYamNetClassificationWorker : IAsyncDisposable
         var candidate = new SemanticSoundResponseCandidate(
             $"live-yamnet-{segment.AnalysisId.Value:N}-{sequence:D12}",
             sequence,
-            SoundResponseTriggerPath.DirectSemanticBypass,
+            SoundResponseTriggerPath.RawYamNet,
             topSource.SourceClassIndex,
             topSource.SourceLabel,
             productCategoryName,

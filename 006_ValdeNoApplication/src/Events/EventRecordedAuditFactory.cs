@@ -28,7 +28,7 @@ internal static class EventRecordedAuditFactory
             terminalEvent.EndedAtUtc,
             terminalEvent.EndedAt,
             epoch,
-            AuditAction.EventLifecycle,
+            AuditAction.EventRecorded,
             EventSubjectType,
             terminalEvent.Id.Value.ToString("N"),
             $"Event recorded with evidence outcome {terminalEvent.EvidenceWrite.Status}.",

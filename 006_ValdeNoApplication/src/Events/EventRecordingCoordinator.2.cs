@@ -90,7 +90,7 @@ public sealed record EventRecordingDraft
         }
         // The write-failure flag belongs only to the persistence outcome. Accepting it here would
         // let CreateMetadata report a failure even when the write succeeded.
-        if (baseIntegrity.HasFlag(EventIntegrityState.EventWriteFailure))
+        if (baseIntegrity.HasFlag(EventIntegrityState.EvidenceWriteFailed))
         {
             throw new ArgumentException(
                 "A pending draft cannot claim an evidence write failure before the persistence service reports an outcome.",
@@ -178,7 +178,7 @@ public sealed record EventRecordingDraft
     public Guid? MonitoredHighNoiseOccurrenceId { get; }
 
     /// <summary>
-    /// Creates the final metadata, adding the <see cref="EventIntegrityState.EventWriteFailure"/>
+    /// Creates the final metadata, adding the <see cref="EventIntegrityState.EvidenceWriteFailed"/>
     /// and <see cref="EventIntegrityState.EvidenceIncomplete"/> flags when the evidence write failed.
     /// </summary>
     public NoiseEventMetadata CreateMetadata(EvidenceWriteSnapshot evidenceWrite)
@@ -199,7 +199,7 @@ public sealed record EventRecordingDraft
         if (evidenceWrite.HasFailure)
         {
             integrity = integrity
-                | EventIntegrityState.EventWriteFailure
+                | EventIntegrityState.EvidenceWriteFailed
                 | EventIntegrityState.EvidenceIncomplete;
         }
         return new NoiseEventMetadata(

@@ -127,7 +127,7 @@ public sealed class EventRecordingCoordinator
             EnsureGapFollowsConsumedPcm(source.StartedAt);
             EndForInputGap(
                 CaptureTime(source.StartedAt),
-                InputUnavailableReason.UnsupportedFormat,
+                InputUnavailableReason.DroppedFrames,
                 completed,
                 null);
             return CreateResult(completed, requiresNewCoordinator: true);
@@ -148,7 +148,7 @@ public sealed class EventRecordingCoordinator
         {
             EndForInputGap(
                 CaptureTime(source.StartedAt),
-                InputUnavailableReason.UnsupportedFormat,
+                InputUnavailableReason.DroppedFrames,
                 completed,
                 null);
         }
@@ -201,7 +201,7 @@ public sealed class EventRecordingCoordinator
                 : active.Started.Point.OccurredAt;
             // A stop leaves the event's true end unknown, so the draft is flagged rather than
             // treated as complete.
-            active.BaseIntegrity |= EventIntegrityState.Unknown;
+            active.BaseIntegrity |= EventIntegrityState.ContainsInputInterruption;
             FinalizeActive(CaptureTime(terminalPcmEnd), completed, rememberForMerge: true);
         }
 
@@ -218,7 +218,7 @@ public sealed class EventRecordingCoordinator
         return new EventRecordingResult(
             completed.ToImmutable(),
             requiresNewCoordinator,
-            requiresNewCoordinator ? InputUnavailableReason.UnsupportedFormat : null);
+            requiresNewCoordinator ? InputUnavailableReason.DroppedFrames : null);
     }
 
     private void ProcessSourceBlock(
@@ -379,7 +379,7 @@ public sealed class EventRecordingCoordinator
             window.Reading.UpperBoundDecibelsA,
             window.AWeightedPeakDba,
             _calibration.Status == CalibrationStatus.Uncalibrated,
-            window.Health.HasFlag(AudioHealth.Clipped),
+            window.Health.HasFlag(AudioHealth.ClippingDetected),
             IsInputValid: true);
         var decision = _triggerEngine.Process(sample);
 
@@ -493,7 +493,7 @@ public sealed class EventRecordingCoordinator
         {
             _active.AddWindow(reportedWindow
                 ?? new RecordedWindow(endedAt, null, reason));
-            _active.BaseIntegrity |= EventIntegrityState.Unknown;
+            _active.BaseIntegrity |= EventIntegrityState.ContainsInputInterruption;
             FinalizeActive(endedAt, completed, rememberForMerge: true);
         }
         ClearContinuityState();
@@ -651,7 +651,7 @@ public sealed class EventRecordingCoordinator
         foreach (var window in active.Windows)
         {
             var clockHealth = hasUtcRegression
-                ? LevelSampleHealth.TimestampRegression
+                ? LevelSampleHealth.ClockAnomaly
                 : LevelSampleHealth.None;
             LevelSample sample;
             if (window.SyntheticGapReason is { } reason)
@@ -700,21 +700,21 @@ public sealed class EventRecordingCoordinator
             }
 
             builder.Add(sample);
-            if (sample.Health.HasFlag(LevelSampleHealth.Clipped))
+            if (sample.Health.HasFlag(LevelSampleHealth.ClippingDetected))
             {
-                integrity |= EventIntegrityState.Clipped;
+                integrity |= EventIntegrityState.ContainsClipping;
             }
-            if (sample.Health.HasFlag(LevelSampleHealth.Saturated))
+            if (sample.Health.HasFlag(LevelSampleHealth.ClippingDetected))
             {
-                integrity |= EventIntegrityState.Saturated;
+                integrity |= EventIntegrityState.ContainsClipping;
             }
             if (sample.UnavailableReason is not null)
             {
-                integrity |= EventIntegrityState.InputLost;
+                integrity |= EventIntegrityState.ContainsInputInterruption;
             }
-            if (sample.Health.HasFlag(LevelSampleHealth.TimestampRegression))
+            if (sample.Health.HasFlag(LevelSampleHealth.ClockAnomaly))
             {
-                integrity |= EventIntegrityState.TimestampAnomaly;
+                integrity |= EventIntegrityState.ContainsClockAnomaly;
             }
         }
 
@@ -1056,17 +1056,17 @@ public sealed class EventRecordingCoordinator
         var output = LoudnessTriggerReason.None;
         if (reasons.HasFlag(TriggerReason.SustainedLevel))
         {
-            output |= LoudnessTriggerReason.SustainedLevel;
+            output |= LoudnessTriggerReason.SustainedLoudness;
         }
 
         if (reasons.HasFlag(TriggerReason.RepeatedImpact))
         {
-            output |= LoudnessTriggerReason.RepeatedImpact;
+            output |= LoudnessTriggerReason.RepeatingImpulses;
         }
 
         if (reasons.HasFlag(TriggerReason.StrongImpact))
         {
-            output |= LoudnessTriggerReason.StrongImpact;
+            output |= LoudnessTriggerReason.StrongImpulse;
         }
 
         return output;
@@ -1075,14 +1075,14 @@ public sealed class EventRecordingCoordinator
     private static LevelSampleHealth ToSampleHealth(AudioHealth health)
     {
         var output = LevelSampleHealth.None;
-        if (health.HasFlag(AudioHealth.Clipped))
+        if (health.HasFlag(AudioHealth.ClippingDetected))
         {
-            output |= LevelSampleHealth.Clipped;
+            output |= LevelSampleHealth.ClippingDetected;
         }
 
-        if (health.HasFlag(AudioHealth.Saturated))
+        if (health.HasFlag(AudioHealth.ClippingDetected))
         {
-            output |= LevelSampleHealth.InputSaturated;
+            output |= LevelSampleHealth.ClippingDetected;
         }
 
         return output;

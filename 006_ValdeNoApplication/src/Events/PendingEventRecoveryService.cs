@@ -188,8 +188,8 @@ public sealed class PendingEventRecoveryService
         }
 
         EventIntegrityState integrity = pendingEvent.Integrity
-            | EventIntegrityState.CaptureFailure
-            | EventIntegrityState.PersistenceFailure;
+            | EventIntegrityState.EvidenceIncomplete
+            | EventIntegrityState.EvidenceWriteFailed;
 
         NoiseEventMetadata metadata = new(
             pendingEvent.Metadata.EventGroupId
@@ -475,8 +475,8 @@ public sealed class PendingEventRecoveryService
         // Completed write keeps the original integrity.
         if (evidenceWrite.HasFailure)
         {
-            integrity |= EventIntegrityState.CaptureFailure
-                | EventIntegrityState.PersistenceFailure;
+            integrity |= EventIntegrityState.EvidenceIncomplete
+                | EventIntegrityState.EvidenceWriteFailed;
         }
 
         NoiseEventMetadata metadata = new(

@@ -72,11 +72,11 @@ public sealed class ResponseIsolationController
                 return contamination.Length == 0
                     ? new ResponseIsolationAdmission(
                         false,
-                        SoundResponseSuppressionReason.Unknown,
+                        SoundResponseSuppressionReason.CandidateContaminationUnknown,
                         SoundResponseContaminationAdmission.Unknown)
                     : new ResponseIsolationAdmission(
                         false,
-                        SoundResponseSuppressionReason.SystemOutputContamination,
+                        SoundResponseSuppressionReason.CandidateContaminated,
                         SoundResponseContaminationAdmission.IntersectsSystemOutput,
                         contamination);
             }
@@ -88,7 +88,7 @@ public sealed class ResponseIsolationController
             {
                 return new ResponseIsolationAdmission(
                     false,
-                    SoundResponseSuppressionReason.Unknown,
+                    SoundResponseSuppressionReason.CandidateContaminationUnknown,
                     SoundResponseContaminationAdmission.Unknown);
             }
             // Candidate start times act as a per-epoch waterline. It only moves forward, and only
@@ -109,7 +109,7 @@ public sealed class ResponseIsolationController
             {
                 return new ResponseIsolationAdmission(
                     false,
-                    SoundResponseSuppressionReason.SystemOutputContamination,
+                    SoundResponseSuppressionReason.CandidateContaminated,
                     SoundResponseContaminationAdmission.IntersectsSystemOutput,
                     contamination);
             }
@@ -118,7 +118,7 @@ public sealed class ResponseIsolationController
             return _boundaryKnowledgeUnknown
                 ? new ResponseIsolationAdmission(
                     false,
-                    SoundResponseSuppressionReason.Unknown,
+                    SoundResponseSuppressionReason.CandidateContaminationUnknown,
                     SoundResponseContaminationAdmission.Unknown)
                 : new ResponseIsolationAdmission(
                     true,

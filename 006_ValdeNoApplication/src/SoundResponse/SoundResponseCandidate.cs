@@ -114,7 +114,7 @@ public sealed record FastDspSoundResponseCandidate : SoundResponseCandidate
             throw new ArgumentException("Fast DSP candidate is incomplete.");
         // Only user-defined spectrum events need a centre estimate; for other kinds
         // CenterEstimateDba may stay null.
-        if (EventKindCode == SoundResponseFastEventKind.UserDefinedSpectrum
+        if (EventKindCode == SoundResponseFastEventKind.UserDefined
             && (CenterEstimateDba is not { } centerEstimate || !double.IsFinite(centerEstimate)))
             throw new ArgumentException("A user-defined fast candidate must carry the actual finite dBA centre estimate.");
     }

@@ -82,8 +82,8 @@ public sealed class SoundResponseCoordinator
 
         if (!AllowsNewOperations)
         {
-            proposed.Suppress(SoundResponseSuppressionReason.CapabilityDenied, at);
-            suppression = SoundResponseSuppressionReason.CapabilityDenied;
+            proposed.Suppress(SoundResponseSuppressionReason.Disarmed, at);
+            suppression = SoundResponseSuppressionReason.Disarmed;
             return false;
         }
 
@@ -96,13 +96,13 @@ public sealed class SoundResponseCoordinator
             switch (proposed.Rule.Action.RetriggerPolicy)
             {
                 case SoundResponseRetriggerPolicy.Ignore:
-                    proposed.Suppress(SoundResponseSuppressionReason.SameRuleDebounce, at);
-                    suppression = SoundResponseSuppressionReason.SameRuleDebounce;
+                    proposed.Suppress(SoundResponseSuppressionReason.SameRuleAlreadyActive, at);
+                    suppression = SoundResponseSuppressionReason.SameRuleAlreadyActive;
                     return false;
                 case SoundResponseRetriggerPolicy.Restart:
                     // The old run is asked to stop and the new one is added at once. StopRequested
                     // counts as terminal, so the two do not block each other.
-                    Stop(sameRuleActive, SoundResponseStopReason.Replaced, at);
+                    Stop(sameRuleActive, SoundResponseStopReason.Preempted, at);
                     _active.Add(proposed);
                     suppression = SoundResponseSuppressionReason.None;
                     return true;
@@ -149,8 +149,8 @@ public sealed class SoundResponseCoordinator
             // Equal priority counts as lost. For example, 5 against a running 5 gives
             // PriorityLost, and 6 against 5 gives LowerPriorityPlaybackRunning.
             var reason = proposed.Rule.Priority <= highest.Rule.Priority
-                ? SoundResponseSuppressionReason.PriorityLost
-                : SoundResponseSuppressionReason.LowerPriorityPlaybackRunning;
+                ? SoundResponseSuppressionReason.LowerPriority
+                : SoundResponseSuppressionReason.ConcurrencyBusy;
             proposed.Suppress(reason, at);
             suppression = proposed.SuppressionReason;
             return false;
@@ -159,15 +159,15 @@ public sealed class SoundResponseCoordinator
         // Replacing requires strictly higher priority, so a tie keeps the running operation.
         if (proposed.Rule.Priority <= highest.Rule.Priority)
         {
-            proposed.Suppress(SoundResponseSuppressionReason.PriorityLost, at);
-            suppression = SoundResponseSuppressionReason.PriorityLost;
+            proposed.Suppress(SoundResponseSuppressionReason.LowerPriority, at);
+            suppression = SoundResponseSuppressionReason.LowerPriority;
             return false;
         }
 
         // The list is copied because Stop changes states while it is being iterated.
         foreach (var operation in _active.Where(operation => !IsTerminal(operation.State)).ToArray())
         {
-            Stop(operation, SoundResponseStopReason.Replaced, at);
+            Stop(operation, SoundResponseStopReason.Preempted, at);
         }
         _active.Add(proposed);
         suppression = SoundResponseSuppressionReason.None;
@@ -181,7 +181,7 @@ public sealed class SoundResponseCoordinator
         {
             while (_queued.TryDequeue(out var denied))
             {
-                denied.Suppress(SoundResponseSuppressionReason.CapabilityDenied, now);
+                denied.Suppress(SoundResponseSuppressionReason.Disarmed, now);
             }
             return null;
         }
@@ -213,7 +213,7 @@ public sealed class SoundResponseCoordinator
     /// </summary>
     public bool CanEnterRendering(SoundResponseOperation operation, SoundResponseStartLease lease) =>
         AllowsNewOperations
-        && operation.State == SoundResponseOperationState.Starting
+        && operation.State == SoundResponseOperationState.OpeningDevice
         && lease.GlobalStopGeneration == _globalStopGeneration
         && lease.RuleRevision == operation.Rule.Revision
         && lease.EndpointSelectionGeneration == operation.EndpointSelectionGeneration
@@ -230,7 +230,7 @@ public sealed class SoundResponseCoordinator
         {
             Stop(operation, SoundResponseStopReason.GlobalStop, at);
         }
-        while (_queued.TryDequeue(out var queued)) queued.Suppress(SoundResponseSuppressionReason.CapabilityDenied, at);
+        while (_queued.TryDequeue(out var queued)) queued.Suppress(SoundResponseSuppressionReason.Disarmed, at);
     }
 
     /// <summary>
@@ -275,7 +275,7 @@ public sealed class SoundResponseCoordinator
         if (operation.State == SoundResponseOperationState.Planned)
         {
             if (reason == SoundResponseStopReason.GlobalStop)
-                operation.Suppress(SoundResponseSuppressionReason.CapabilityDenied, at);
+                operation.Suppress(SoundResponseSuppressionReason.Disarmed, at);
             else
                 operation.RequestStop(reason, at);
             return;
@@ -290,9 +290,9 @@ public sealed class SoundResponseCoordinator
     /// </summary>
     private static bool IsTerminal(SoundResponseOperationState state) => state is
         SoundResponseOperationState.Completed or
-        SoundResponseOperationState.Stopped or
+        SoundResponseOperationState.Completed or
         SoundResponseOperationState.StopRequested or
-        SoundResponseOperationState.FaultIsolated or
+        SoundResponseOperationState.Failed or
         SoundResponseOperationState.Suppressed or
-        SoundResponseOperationState.Expired;
+        SoundResponseOperationState.Suppressed;
 }

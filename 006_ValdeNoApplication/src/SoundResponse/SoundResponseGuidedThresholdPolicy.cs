@@ -69,7 +69,7 @@ public static class SoundResponseGuidedThresholdPolicy
         // First legacy shape: product classification only, with no confidence, categories or
         // semantic settings.
         bool singlePath = trigger.AcceptedPaths.Count == 1 &&
-                          trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ProductClassification) &&
+                          trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ProductCategory) &&
                           trigger.ExecutionMode == SoundResponseExecutionMode.ClassificationOnly &&
                           trigger.Combination == SoundResponseTriggerCombination.All &&
                           trigger.MinimumConfidence is null &&
@@ -80,8 +80,8 @@ public static class SoundResponseGuidedThresholdPolicy
         // Second legacy shape: all three paths in parallel with the fixed 0.35 confidence,
         // same-identity stability over one window and a 3 second confirmation window.
         bool allPaths = trigger.AcceptedPaths.Count == 3 &&
-                        trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ProductClassification) &&
-                        trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.SemanticDetectorEvent) &&
+                        trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ProductCategory) &&
+                        trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.RawYamNet) &&
                         trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.UserDefinedDbaCondition) &&
                         trigger.ExecutionMode == SoundResponseExecutionMode.Parallel &&
                         trigger.Combination == SoundResponseTriggerCombination.All &&
@@ -111,7 +111,7 @@ public static class SoundResponseGuidedThresholdPolicy
         {
             MinimumLoudnessDba = null,
             FastDspCondition = new SoundResponseFastDspCondition(
-                new HashSet<SoundResponseFastEventKind> { SoundResponseFastEventKind.PredeclaredDetectorEvent },
+                new HashSet<SoundResponseFastEventKind> { SoundResponseFastEventKind.UserDefined },
                 null,
                 null),
             UserDefinedDbaCondition = CreateCondition(threshold)

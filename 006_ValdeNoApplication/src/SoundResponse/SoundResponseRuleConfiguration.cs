@@ -73,9 +73,9 @@ public sealed record SemanticSoundResponseCandidate : SoundResponseCandidate
         // Only trigger paths that pass through a semantic stage may carry a semantic candidate.
         // Any other path fails with the same incomplete-identity error.
         var hasSemanticStage = TriggerPath is
-            SoundResponseTriggerPath.FlowSegmentation or
-            SoundResponseTriggerPath.RichnessFusion or
-            SoundResponseTriggerPath.DirectSemanticBypass;
+            SoundResponseTriggerPath.ProductCategory or
+            SoundResponseTriggerPath.Combined or
+            SoundResponseTriggerPath.RawYamNet;
         // The index range 0..520 and the length 521 both follow the 521-class output. A default
         // (uninitialized) array is checked before Length, because reading Length on a default
         // ImmutableArray throws.

@@ -195,11 +195,11 @@ public sealed class SoundResponseRuleEngine
         // A candidate must come from both the armed epoch and the clock's current epoch; a window
         // captured under an older epoch cannot trigger.
         if (candidate.Window.Epoch != _armedEpoch || candidate.Window.Epoch != _clock.Epoch)
-            return Result(null, operations, [SoundResponseSuppressionReason.EpochMismatch], admission, contaminationSources, staged);
+            return Result(null, operations, [SoundResponseSuppressionReason.StaleContinuity], admission, contaminationSources, staged);
         // Windows that began before arming are rejected, so audio buffered before Arm cannot fire
         // a response.
         if (candidate.Window.StartsAt < _armedAt)
-            return Result(null, operations, [SoundResponseSuppressionReason.EpochMismatch], admission, contaminationSources, staged);
+            return Result(null, operations, [SoundResponseSuppressionReason.StaleContinuity], admission, contaminationSources, staged);
 
         bool manualTest = candidate is ManualTestSoundResponseCandidate;
         if (!manualTest)
@@ -216,7 +216,7 @@ public sealed class SoundResponseRuleEngine
             // Suppression cannot demand expensive DSP scoring. The ordering is therefore
             // cheap isolation admission -> candidate advancement -> atomic semantics.
             if (!TryAdvanceCandidateWatermark(candidate))
-                return Result(null, operations, [SoundResponseSuppressionReason.DuplicateOrExpiredCandidateSequence], admission, contaminationSources, staged);
+                return Result(null, operations, [SoundResponseSuppressionReason.DuplicateOperation], admission, contaminationSources, staged);
         }
 
         var matchedRules = new List<MatchedRule>();
@@ -267,7 +267,7 @@ public sealed class SoundResponseRuleEngine
         if (matchedRules.Count == 0)
         {
             if (requiresMigrationConfirmation)
-                suppressions.Add(SoundResponseSuppressionReason.MigrationConfirmationRequired);
+                suppressions.Add(SoundResponseSuppressionReason.RequiresMigrationConfirmation);
             if (suppressions.Count == 0)
                 suppressions.Add(SoundResponseSuppressionReason.ConditionNotMatched);
             return Result(null, operations, suppressions, admission, contaminationSources, staged);
@@ -294,7 +294,7 @@ public sealed class SoundResponseRuleEngine
             if (match.TriggerPath != SoundResponseTriggerPath.ManualTest
                 && !TryAdvanceOperationWatermark(rule, candidate.Window, candidate.SequenceNumber, candidate.CandidateId))
             {
-                suppressions.Add(SoundResponseSuppressionReason.DuplicateOrExpiredCandidateSequence);
+                suppressions.Add(SoundResponseSuppressionReason.DuplicateOperation);
                 continue;
             }
 
@@ -341,10 +341,10 @@ public sealed class SoundResponseRuleEngine
             // Schedulable pre-output work may be combined or cancelled normally. A
             // confirmed Emitted or Stopping operation cannot be erased; it is converted
             // into one bounded asymmetric stop reservation.
-            if (operation.State == SoundResponseOperationState.Emitted)
+            if (operation.State == SoundResponseOperationState.Rendering)
                 operation.RequestStop(SoundResponseStopReason.FailureOrDegradation, _clock.Now);
             else if (operation.State is SoundResponseOperationState.None or
-                SoundResponseOperationState.Queued or SoundResponseOperationState.Scheduled)
+                SoundResponseOperationState.Enqueued or SoundResponseOperationState.Enqueued)
                 operation.RequestStop(SoundResponseStopReason.FailureOrDegradation, _clock.Now);
             expired.Add(operation);
         }
@@ -365,9 +365,9 @@ public sealed class SoundResponseRuleEngine
         ArgumentNullException.ThrowIfNull(operation);
         // Only operations still queued past their expiry are suppressed. An operation at exactly
         // QueueExpiresAt is still valid.
-        if (operation.State != SoundResponseOperationState.Queued || _clock.Now <= operation.QueueExpiresAt)
+        if (operation.State != SoundResponseOperationState.Enqueued || _clock.Now <= operation.QueueExpiresAt)
             return false;
-        operation.Suppress(SoundResponseSuppressionReason.WorkerQueueExpired, _clock.Now);
+        operation.Suppress(SoundResponseSuppressionReason.QueueExpired, _clock.Now);
         return true;
     }
 
@@ -564,9 +564,9 @@ public sealed class SoundResponseRuleEngine
 
         bool canMatchFast = isFast && trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.FastDsp);
         bool canMatchSemantic = isSemantic && (trigger.AcceptedPaths.Contains(candidate.TriggerPath)
-            || trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.Semantic)
-            || trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.SemanticHint)
-            || trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.SemanticIndependentOfficial));
+            || trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ProductCategory)
+            || trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.Combined)
+            || trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.RawYamNet));
         if (!canMatchFast && !canMatchSemantic) return RuleMatch.No;
 
         // Sequence history is observed on every candidate that reaches this point, even when
@@ -608,13 +608,13 @@ public sealed class SoundResponseRuleEngine
     {
         SoundResponseHomeActivityPolicy.All => null,
         SoundResponseHomeActivityPolicy.RequireHomeActivity when fact is null =>
-            SoundResponseSuppressionReason.HomeActivityStateUnknown,
+            SoundResponseSuppressionReason.HomeActivityUnverified,
         SoundResponseHomeActivityPolicy.RequireHomeActivity when !fact.IsHomeActivity =>
-            SoundResponseSuppressionReason.RequiredHomeActivityNotPresent,
+            SoundResponseSuppressionReason.HomeActivityNotPresent,
         SoundResponseHomeActivityPolicy.ExcludeHomeActivity when fact is null =>
-            SoundResponseSuppressionReason.HomeActivityStateUnknown,
+            SoundResponseSuppressionReason.HomeActivityUnverified,
         SoundResponseHomeActivityPolicy.ExcludeHomeActivity when fact.IsHomeActivity =>
-            SoundResponseSuppressionReason.ExcludedHomeActivityPresent,
+            SoundResponseSuppressionReason.HomeActivityIgnored,
         _ => null
     };
     private static SoundResponseDailyLimitKey CreateDailyLimitKey(
@@ -643,12 +643,12 @@ public sealed class SoundResponseRuleEngine
         if (fastLeg) return SoundResponseTriggerPath.FastDsp;
         if (candidate is not SemanticSoundResponseCandidate semantic || !semanticLeg)
             return candidate.TriggerPath;
-        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.SemanticIndependentOfficial))
-            return SoundResponseTriggerPath.SemanticIndependentOfficial;
-        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.Semantic) &&
+        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.RawYamNet))
+            return SoundResponseTriggerPath.RawYamNet;
+        if (trigger.AcceptedPaths.Contains(SoundResponseTriggerPath.ProductCategory) &&
             MatchesProductCategory(trigger, semantic))
-            return SoundResponseTriggerPath.Semantic;
-        return SoundResponseTriggerPath.SemanticHint;
+            return SoundResponseTriggerPath.ProductCategory;
+        return SoundResponseTriggerPath.Combined;
     }
 
     private static bool SemanticIdentityMatches(
@@ -674,7 +674,7 @@ public sealed class SoundResponseRuleEngine
             if (trigger.UserDefinedDbaCondition is { } dbaCondition)
             {
                 checks.Add(candidate is FastDspSoundResponseCandidate fast &&
-                    fast.EventKindCode == SoundResponseFastEventKind.ContinuousLoudness &&
+                    fast.EventKindCode == SoundResponseFastEventKind.UserDefined &&
                     trigger.FastDspCondition is { } continuousCondition &&
                     FastConditionMatches(continuousCondition, fast) &&
                     // The state machine latches from the first threshold crossing,
@@ -685,7 +685,7 @@ public sealed class SoundResponseRuleEngine
             {
                 if (trigger.MinimumLoudnessDba is { } minLoudness)
                     checks.Add(candidate is FastDspSoundResponseCandidate fast &&
-                        (fast.EventKindCode == SoundResponseFastEventKind.ContinuousLoudness
+                        (fast.EventKindCode == SoundResponseFastEventKind.UserDefined
                             ? fast.CenterEstimateDba is { } centerLoudness && centerLoudness >= minLoudness
                             : fast.PeakDba >= minLoudness));
                 if (trigger.FastDspCondition is { } fastCondition)

@@ -35,11 +35,6 @@ public enum StorageWriteAdmissionReason
     EvidenceCapacityBlockedByLockedEvidence = 1 << 4,
     AutomaticRetentionExecutionFailed = 1 << 5,
     EvidenceCapacityRequiresDeletionAuthorization = 1 << 6,
-    EvidenceEarlyWarning = EvidenceUsageWarningThresholdReached,
-    FreeDiskEarlyWarning = FreeDiskWarningThresholdReached,
-    FreeDiskEmergency = DiskSafetyFloorReached,
-    LockedEvidenceBlocksAutomaticReclamation = EvidenceCapacityBlockedByLockedEvidence,
-    AutomaticEvictionOperationFailed = AutomaticRetentionExecutionFailed
 }
 
 public interface IStorageSpaceProbe

@@ -15,20 +15,11 @@ public enum InputUnavailableReason
 
     // Names the Wasapi adapter uses for the reasons above.
     MutedOrBelowMeterThreshold = InputMuted,
-    ContinuityLost = DroppedFrames,
-    Disconnected = DeviceDisconnected,
 
     // A format change ends the stream as a dropped-frame discontinuity.
-    UnsupportedFormat = DroppedFrames,
     NoInputDevice = NoInput,
     NoRecordingDevice = NoInput,
     PermissionDenied = CapturePermissionDenied,
-    DeviceUnavailable = DeviceDisconnected,
-    DeviceChanged = DeviceDisconnected,
     PersistentSilence = InputMuted,
     Silenced = InputMuted,
-    StreamFailed = StreamFault,
-    StreamFailure = StreamFault,
-    SystemSleepResumeGap = SystemSleeping,
-    SystemSuspended = SystemSleeping
 }

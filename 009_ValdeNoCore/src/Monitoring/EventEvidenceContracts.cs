@@ -43,20 +43,8 @@ public enum EventIntegrityState
     ContainsClockAnomaly = 1 << 5,
 
     // Names the application layer uses for the flags above.
-    EventWriteFailure = EvidenceWriteFailed,
-    PersistenceFailure = EvidenceWriteFailed,
-    CaptureFailure = EvidenceIncomplete,
-    Clipped = ContainsClipping,
-    Saturated = ContainsClipping,
-    InputLost = ContainsInputInterruption,
-    Unknown = ContainsInputInterruption,
-    TimestampAnomaly = ContainsClockAnomaly,
     Normal = None,
     Clean = None,
-    Clipping = ContainsClipping,
-    FrameLoss = ContainsDroppedFrames,
-    InputInterruption = ContainsInputInterruption,
-    ClockAnomaly = ContainsClockAnomaly
 }
 
 public enum EvidenceWriteStatus

@@ -24,17 +24,5 @@ public enum LevelSampleHealth
     NoInput = 1 << 9,
 
     // Names the event recorder uses for the flags above.
-    Clipped = ClippingDetected,
-    Saturated = ClippingDetected,
-    InputSaturated = ClippingDetected,
-    TimestampRegression = ClockAnomaly,
     Normal = None,
-    Clipping = ClippingDetected,
-    Disconnected = DeviceDisconnected,
-    Silenced = InputMuted,
-    PermissionDenied = CapturePermissionDenied,
-    StreamFailure = StreamFault,
-    SystemSleepResumeGap = SystemSleeping,
-    DeviceReconnect = Reconnected,
-    NoInputDevice = NoInput
 }

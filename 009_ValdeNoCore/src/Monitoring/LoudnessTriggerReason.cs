@@ -13,10 +13,4 @@ public enum LoudnessTriggerReason
     SemanticRetention = 1 << 3,
 
     // Names the event recorder uses for the reasons above.
-    SustainedLevel = SustainedLoudness,
-    RepeatedImpact = RepeatingImpulses,
-    StrongImpact = StrongImpulse,
-    SustainedExceedance = SustainedLoudness,
-    RepeatedImpacts = RepeatingImpulses,
-    ImpulseSemanticsRequested = SemanticRetention
 }

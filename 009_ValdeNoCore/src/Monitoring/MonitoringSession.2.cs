@@ -52,6 +52,5 @@ public enum AuditAction
     SoundResponseOutputDeviceChanged = 32,
 
     // Names the application layer uses for the actions above.
-    EventLifecycle = EventRecorded,
     SettingChanged = ConfigurationChanged
 }

@@ -43,18 +43,9 @@ public enum SoundResponseFastEventKind
     StrongImpact = SingleImpact,
     RepeatedImpacts = RepeatedImpact,
     SustainedLevel = SustainedThreshold,
-    Onset = LoudnessEventStarted,
-    Recovery = LoudnessEventEnded,
-    UserDefinedLevelWindow = UserDefined,
-    ContinuousLoudness = UserDefined,
-    UserDefinedSpectrum = UserDefined,
-    PredeclaredDetectorEvent = UserDefined,
     IsolatedImpact = SingleImpact,
     SingleImpactOne = SingleImpact,
     ContinuousSound = SustainedThreshold,
-    LoudnessStarted = LoudnessEventStarted,
-    LoudnessEnded = LoudnessEventEnded,
-    UserDefinedEvent = UserDefined
 }
 
 /// <summary>
@@ -84,8 +75,6 @@ public enum SoundResponseProductCategory
     IndoorMechanical = TrafficOrMachinery,
     Appliance = HouseholdAppliance,
     Impact = ImpactOrContact,
-    Footsteps = FootstepsOrMovement,
-    Low = LowFrequencyContinuous,
     Unknown = UnknownHighNoise
 }
 
@@ -129,19 +118,8 @@ public enum SoundResponseTriggerPath
     // Names the application layer uses for the paths above. FlowSegmentation, RichnessFusion and
     // DirectSemanticBypass are the semantic candidate paths; ProductClassification,
     // SemanticDetectorEvent and UserDefinedDbaCondition are the legacy (v1) spellings.
-    Semantic = ProductCategory,
-    SemanticIndependentOfficial = RawYamNet,
-    SemanticHint = Combined,
-    FlowSegmentation = ProductCategory,
-    RichnessFusion = Combined,
-    DirectSemanticBypass = RawYamNet,
-    ProductClassification = ProductCategory,
-    SemanticDetectorEvent = RawYamNet,
     UserDefinedDbaCondition = FastDsp,
     Fast = FastDsp,
-    ExactModelLabel = RawYamNet,
-    RawYamNetIndex = RawYamNet,
-    Composite = Combined
 }
 
 /// <summary>
@@ -328,14 +306,6 @@ public enum SoundResponseOperationState
     Planned = Created,
     Prepared = Created,
     Awaiting = Created,
-    Queued = Enqueued,
-    Scheduled = Enqueued,
-    Opening = OpeningDevice,
-    Starting = OpeningDevice,
-    Emitted = Rendering,
-    Stopped = Completed,
-    FaultIsolated = Failed,
-    Expired = Suppressed
 }
 
 /// <summary>
@@ -376,32 +346,8 @@ public enum SoundResponseSuppressionReason
     PersistenceFailed = 30,
 
     // Names the application layer uses for the reasons above.
-    CapabilityDenied = Disarmed,
-    EpochMismatch = StaleContinuity,
-    DuplicateOrExpiredCandidateSequence = DuplicateOperation,
-    PriorityLost = LowerPriority,
-    LowerPriorityPlaybackRunning = ConcurrencyBusy,
-    SameRuleDebounce = SameRuleAlreadyActive,
-    WorkerQueueExpired = QueueExpired,
-    SystemOutputContamination = CandidateContaminated,
-    AttributionUncertain = CandidateContaminated,
-    Unknown = CandidateContaminationUnknown,
-    UnknownSource = CandidateContaminationUnknown,
-    MigrationConfirmationRequired = RequiresMigrationConfirmation,
-    HomeActivityStateUnknown = HomeActivityUnverified,
-    RequiredHomeActivityNotPresent = HomeActivityNotPresent,
-    ExcludedHomeActivityPresent = HomeActivityIgnored,
-    AssetUnavailable = SelectedAssetUnavailable,
-    OutputFailure = PreparationFailed,
 
     // Names the WPF sound-response host uses for the reasons above.
-    IncompleteCaptureContext = StateMismatch,
-    HostOriginatedPlayback = CandidateContaminated,
-    SourceConfidenceNearThreshold = CandidateContaminationUnknown,
-    RoutingIdentityChanged = EndpointChanged,
-    RuleRevisionMismatch = RuleDisabled,
-    CaptureGenerationMismatch = StaleContinuity,
-    ManualStopUnsettled = ManualSafetyRejected
 }
 
 public enum SoundResponseStopReason
@@ -420,16 +366,10 @@ public enum SoundResponseStopReason
 
     // Names the application and WPF layers use for the reasons above.
     PlaybackEnded = Completed,
-    UserStopped = UserStop,
-    UserRequest = UserStop,
-    UserDisabled = UserStop,
-    ManualDisarm = UserStop,
     InputUnavailable = InputDisconnected,
     ApplicationShutdown = ApplicationExit,
     ServiceShutdown = ApplicationExit,
     OutputFailure = Failure,
     FailureOrDegradation = Failure,
-    NewerEventPreemption = Preempted,
-    Replaced = Preempted,
     SemanticConfirmationFailed = SemanticConfirmationTimedOut
 }

@@ -46,7 +46,7 @@ public sealed class SoundResponseRuleEngineTests
                 new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds)),
                 new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds + 0.1)),
                 1, 1, "mic", "48k", "Standard"),
-            SoundResponseFastEventKind.Onset, "level");
+            SoundResponseFastEventKind.LoudnessEventStarted, "level");
 
     private void Arm()
     {
@@ -87,7 +87,7 @@ public sealed class SoundResponseRuleEngineTests
         _clock.Now = new MonotonicTimestamp(TimeSpan.FromSeconds(20));
         _engine.Arm(_clock.Epoch);
         var evaluation = _engine.Evaluate(Loud(1, startSeconds: 15), [Rule()]);
-        Assert.Equal([SoundResponseSuppressionReason.EpochMismatch], evaluation.Suppressions);
+        Assert.Equal([SoundResponseSuppressionReason.StaleContinuity], evaluation.Suppressions);
     }
 
     [Fact]
@@ -97,7 +97,7 @@ public sealed class SoundResponseRuleEngineTests
         Assert.Single(_engine.Evaluate(Loud(1), [Rule()]).Operations);
         var replay = _engine.Evaluate(Loud(1), [Rule()]);
         Assert.Empty(replay.Operations);
-        Assert.Equal([SoundResponseSuppressionReason.DuplicateOrExpiredCandidateSequence], replay.Suppressions);
+        Assert.Equal([SoundResponseSuppressionReason.DuplicateOperation], replay.Suppressions);
     }
 
     [Fact]
@@ -122,7 +122,7 @@ public sealed class SoundResponseRuleEngineTests
         var evaluation = _engine.Evaluate(
             Loud(1), [Rule(homePolicy: SoundResponseHomeActivityPolicy.RequireHomeActivity)]);
         Assert.Empty(evaluation.Operations);
-        Assert.Equal([SoundResponseSuppressionReason.HomeActivityStateUnknown], evaluation.Suppressions);
+        Assert.Equal([SoundResponseSuppressionReason.HomeActivityUnverified], evaluation.Suppressions);
     }
 
     [Fact]

@@ -255,11 +255,11 @@ public sealed class FastDspSoundResponseCandidateProducer
 
             if (decision.HasAction(TriggerAction.BeginEvent))
             {
-                Publish(SoundResponseFastEventKind.Onset, window, start, end, homeActivityFact, 1);
+                Publish(SoundResponseFastEventKind.LoudnessEventStarted, window, start, end, homeActivityFact, 1);
             }
             if (decision.HasAction(TriggerAction.CompleteEvent))
             {
-                Publish(SoundResponseFastEventKind.Recovery, window, start, end, homeActivityFact, 1);
+                Publish(SoundResponseFastEventKind.LoudnessEventEnded, window, start, end, homeActivityFact, 1);
                 // Re-arms sustained publication for the next event.
                 _sustainedPublished = false;
             }
@@ -327,7 +327,7 @@ public sealed class FastDspSoundResponseCandidateProducer
     {
         // Skips windows with no finite centre level, so NaN or infinity never reaches a candidate.
         if (!_options.EnabledEventKinds.Contains(
-                SoundResponseFastEventKind.UserDefinedLevelWindow)
+                SoundResponseFastEventKind.UserDefined)
             || window.Reading.DecibelsA is not { } centerEstimateDba
             || !double.IsFinite(centerEstimateDba))
         {
@@ -335,7 +335,7 @@ public sealed class FastDspSoundResponseCandidateProducer
         }
 
         Publish(
-            SoundResponseFastEventKind.UserDefinedLevelWindow,
+            SoundResponseFastEventKind.UserDefined,
             window,
             start,
             end,

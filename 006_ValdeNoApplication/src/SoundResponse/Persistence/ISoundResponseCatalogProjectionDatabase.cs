@@ -28,9 +28,6 @@ public enum SoundResponsePersistedOperationState
     Prepared = Enqueued,
     PreparedAwaitingDurableEvidence = Enqueued,
     Rejected = Suppressed,
-    Rendered = Rendering,
-    Stopped = Completed,
-    Succeeded = Completed,
     TerminalReconstructed = RecoveredPhysicalOutputUnknown,
     TimedOut = RecoveredPhysicalOutputUnknown
 }

@@ -29,14 +29,11 @@ public enum SoundResponseRenderResultKind
     Completed,
 
     // Names the Wasapi render broker uses for the kinds above.
-    Cancelled = RejectedExpired,
     Superseded = RejectedStaleGeneration,
     Duplicate = RejectedDuplicateOperation,
     FailedToOpen = RejectedEndpointUnavailable,
     InternalFault = RejectedInvalidSource,
     RouteChanged = Failed,
-    FirstDataSubmitted = RenderAccepted,
-    CompletedNaturally = Completed,
 
     // Name the runtime uses for a start that awaits its first submitted data.
     Started = Enqueued

@@ -518,7 +518,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
     public ValueTask OnSleepAsync() => StopAllAsync(SoundResponseStopReason.Sleep);
 
     public async ValueTask StopAllAsync(
-        SoundResponseStopReason reason = SoundResponseStopReason.ManualDisarm) {
+        SoundResponseStopReason reason = SoundResponseStopReason.UserStop) {
         Exception? brokerError = null;
         // The broker is stopped before the gate is taken, so output halts even while another
         // operation holds the gate. Its error is kept and rethrown after the internal cleanup.
@@ -561,7 +561,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
                 // it and it is already Opening or Rendering.
                 var continuesWithoutInput = entry.Operation.Rule.Action.InputDropoutPlaybackPolicy ==
                     SoundResponseInputDropoutPlaybackPolicy.ContinueWithSuspendedMonitoring &&
-                    entry.Operation.State is SoundResponseOperationState.Opening
+                    entry.Operation.State is SoundResponseOperationState.OpeningDevice
                         or SoundResponseOperationState.Rendering;
                 // These entries stay live across the invalidation below, and IsCurrentGeneration
                 // accepts them through this flag.
@@ -627,8 +627,8 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             evaluation.Operations.Count == 0 &&
             evaluation.Suppressions.Count > 0 &&
             evaluation.Suppressions[0] is
-                SoundResponseSuppressionReason.UnknownSource or
-                SoundResponseSuppressionReason.AttributionUncertain) {
+                SoundResponseSuppressionReason.CandidateContaminationUnknown or
+                SoundResponseSuppressionReason.CandidateContaminated) {
             await AppendCandidateSuppressionAsync(candidate, evaluation).ConfigureAwait(false);
             return evaluation;
         }
@@ -643,7 +643,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             // finished before the new one prepares.
             foreach (var stopped in leaseBefore.Active.Where(item => item.State == SoundResponseOperationState.StopRequested)) {
                 if (_entries.TryGetValue(stopped.OperationId, out var stoppedEntry)) {
-                    await StopAndFinishUnderGateAsync(stoppedEntry, SoundResponseStopReason.NewerEventPreemption, stopped: false).ConfigureAwait(false);
+                    await StopAndFinishUnderGateAsync(stoppedEntry, SoundResponseStopReason.Preempted, stopped: false).ConfigureAwait(false);
                 }
             }
             await PrepareUnderGateAsync(operation, candidate, standalone, ct).ConfigureAwait(false);
@@ -703,7 +703,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
                 }
                 if (freeze.Status == SoundResponseRandomAssetFreezeStatus.SelectedUnavailable) {
                     await SuppressBeforeDurableAsync(
-                        op, candidate, SoundResponseSuppressionReason.AssetUnavailable)
+                        op, candidate, SoundResponseSuppressionReason.SelectedAssetUnavailable)
                         .ConfigureAwait(false);
                     return;
                 }
@@ -722,7 +722,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
                 }
                 if (freeze.Status == SoundResponseRandomAssetFreezeStatus.SelectedUnavailable) {
                     await SuppressBeforeDurableAsync(
-                        op, candidate, SoundResponseSuppressionReason.AssetUnavailable)
+                        op, candidate, SoundResponseSuppressionReason.SelectedAssetUnavailable)
                         .ConfigureAwait(false);
                     return;
                 }
@@ -734,7 +734,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
                     .ConfigureAwait(false);
                 if (selectedAsset is null) {
                     await SuppressBeforeDurableAsync(
-                        op, candidate, SoundResponseSuppressionReason.AssetUnavailable)
+                        op, candidate, SoundResponseSuppressionReason.SelectedAssetUnavailable)
                         .ConfigureAwait(false);
                     return;
                 }
@@ -945,7 +945,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             // suppression is recorded with the stage.
             await DisposeAssetsAsync(acquiredAssets).ConfigureAwait(false);
             await SuppressBeforeDurableAsync(
-                op, candidate, SoundResponseSuppressionReason.OutputFailure, failureDetail).ConfigureAwait(false);
+                op, candidate, SoundResponseSuppressionReason.PreparationFailed, failureDetail).ConfigureAwait(false);
         }
     }
 
@@ -1006,7 +1006,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             if (!_coordinator.AllowsNewOperations) {
                 source.Dispose(); source = null;
                 await StopAndFinishUnderGateAsync(
-                    entry, SoundResponseStopReason.ManualDisarm, stopped: false).ConfigureAwait(false);
+                    entry, SoundResponseStopReason.UserStop, stopped: false).ConfigureAwait(false);
                 return;
             }
             var request = BuildRenderRequest(entry, leg, source);
@@ -1019,7 +1019,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             }
             leg.Handle = started.Handle;
             if (!_coordinator.AllowsNewOperations) {
-                await StopAndFinishUnderGateAsync(entry, SoundResponseStopReason.ManualDisarm, stopped: false)
+                await StopAndFinishUnderGateAsync(entry, SoundResponseStopReason.UserStop, stopped: false)
                     .ConfigureAwait(false);
                 return;
             }
@@ -1288,7 +1288,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
         var op = entry.Operation;
         // An operation that is still live is first moved to a terminal state. Failure reasons fail
         // it directly, and any other reason records a stop request before completing.
-        if (op.State is SoundResponseOperationState.Queued or SoundResponseOperationState.Opening
+        if (op.State is SoundResponseOperationState.Enqueued or SoundResponseOperationState.OpeningDevice
             or SoundResponseOperationState.Rendering) {
             if (reason is SoundResponseStopReason.QueueExpired or SoundResponseStopReason.OutputFailure) op.Fail(_clock.Now);
             else {
@@ -1331,7 +1331,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
         Entry entry, string? failureDetail = null) {
         // Work not yet rendering is recorded as a stop request and then failed. A suppressed entry
         // records its suppression transition instead.
-        if (entry.Operation.State is SoundResponseOperationState.Prepared or SoundResponseOperationState.Opening or SoundResponseOperationState.Queued) {
+        if (entry.Operation.State is SoundResponseOperationState.Prepared or SoundResponseOperationState.OpeningDevice or SoundResponseOperationState.Enqueued) {
             entry.Operation.RequestStop(SoundResponseStopReason.OutputFailure, _clock.Now);
             await AppendStopRequestedOnceAsync(
                 entry, SoundResponseStopReason.OutputFailure, failureDetail).ConfigureAwait(false);
@@ -1446,7 +1446,7 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
             (entry.IsDraftPreview || await _rules.IsCurrentAsync(
                 entry.Operation.Rule.RuleId, entry.Operation.Rule.Revision, ct).ConfigureAwait(false)) &&
             await _endpoints.IsSelectionCurrentAsync(entry.Endpoints, ct).ConfigureAwait(false) &&
-            (entry.Operation.State != SoundResponseOperationState.Opening ||
+            (entry.Operation.State != SoundResponseOperationState.OpeningDevice ||
              entry.ContinueAfterInputDisconnect ||
              _coordinator.CanEnterRendering(
                 entry.Operation, new(
