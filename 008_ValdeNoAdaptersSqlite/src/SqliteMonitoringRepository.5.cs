@@ -50,20 +50,20 @@ public sealed partial class SqliteMonitoringRepository
     public ValueTask AppendFailedAsync(
         AppSoundResponseTerminalRecord record,
         CancellationToken cancellationToken = default) =>
-        AppendTerminalAsync(
+        new(RecordSoundResponseTerminalStateAsync(
             record,
             SoundResponsePersistedOperationState.Failed,
             AuditAction.SoundResponseFailed,
-            cancellationToken);
+            cancellationToken));
 
     public ValueTask AppendSemanticUnconfirmedAsync(
         AppSoundResponseTerminalRecord record,
         CancellationToken cancellationToken = default) =>
-        AppendTerminalAsync(
+        new(RecordSoundResponseTerminalStateAsync(
             record,
             SoundResponsePersistedOperationState.SemanticUnconfirmed,
             AuditAction.SoundResponseFailed,
-            cancellationToken);
+            cancellationToken));
 
     /// <summary>
     /// Records when an interval's interference window closed. Calling again with an identical

@@ -465,53 +465,9 @@ public sealed partial class SqliteMonitoringRepository
     public ValueTask AppendStoppedAsync(
         SoundResponseTerminalRecord record,
         CancellationToken cancellationToken = default)
-        => AppendTerminalAsync(
+        => new(RecordSoundResponseTerminalStateAsync(
             record,
             SoundResponsePersistedOperationState.Completed,
             AuditAction.SoundResponseStopped,
-            cancellationToken);
-
-    /// <summary>
-    /// Shared terminal path: appends the terminal transition with its stop reason and the audit
-    /// entry in one transaction.
-    /// </summary>
-    private async ValueTask AppendTerminalAsync(
-        SoundResponseTerminalRecord record,
-        SoundResponsePersistedOperationState state,
-        AuditAction action,
-        CancellationToken cancellationToken)
-    {
-        ArgumentNullException.ThrowIfNull(record);
-        ValidateTransitionIdentity(record.OperationId, record.Ordinal, record.OccurredAtUtc, record.OccurredAtMonotonicTicks, record.MonotonicEpochId, record.AuditId, record.Actor);
-        await InitializeAsync(cancellationToken).ConfigureAwait(false);
-        await ExecuteWriteAsync(async (connection, transaction, token) =>
-        {
-            await AppendSoundResponseTransitionAsync(
-                connection,
-                transaction,
-                record.OperationId,
-                record.Ordinal,
-                state,
-                record.OccurredAtUtc,
-                record.OccurredAtMonotonicTicks,
-                ToCompactId(record.MonotonicEpochId),
-                record.Detail,
-                token,
-                record.StopReason).ConfigureAwait(false);
-            await AppendAuditWithinTransactionAsync(
-                connection,
-                transaction,
-                CreateSoundResponseAudit(
-                    record.AuditId,
-                    record.OccurredAtUtc,
-                    record.OccurredAtMonotonicTicks,
-                    record.MonotonicEpochId,
-                    action,
-                    record.OperationId,
-                    record.Detail,
-                    record.Actor,
-                    "sound-response:terminal:"),
-                token).ConfigureAwait(false);
-        }, cancellationToken).ConfigureAwait(false);
-    }
+            cancellationToken));
 }
