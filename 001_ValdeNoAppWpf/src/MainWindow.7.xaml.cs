@@ -77,14 +77,7 @@ public partial class MainWindow : Window
                     audioInputHost,
                     composition.Runtime,
                     composition.EventClassificationWorker,
-                    // A resumed session starts on exactly the configuration the restart confirmed.
-                    resumeConfiguration => new MonitoringSessionStartRequest(
-                        resumeConfiguration.Device,
-                        resumeConfiguration.Calibration,
-                        resumeConfiguration.Rules,
-                        resumeConfiguration.Estimation,
-                        composition.ApplicationVersion,
-                        "wpf-user"),
+                    composition.CreateSessionStartRequest,
                     wpfContextProvider,
                     audioInputFleet,
                     composition.RuntimeChannels),

@@ -317,9 +317,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Runs on capture threads for every batch admitted to the runtime: new high-noise episodes are
     /// queued for the statistics store and the primary route's level windows are added to the
-    /// ordinary-monitoring minutes.
+    /// ordinary-monitoring minutes. Returns the batch correlated with its high-noise occurrence.
     /// </summary>
-    private void ObserveMonitoredHighNoiseBatch(
+    private AudioAnalysisBatch ObserveMonitoredHighNoiseBatch(
         string routeIdentity,
         MonitoringCaptureConfiguration configuration,
         AudioAnalysisBatch batch)
@@ -329,10 +329,11 @@ public partial class MainWindow : Window
         ArgumentNullException.ThrowIfNull(batch);
         if (_isClosing || _monitoredHighNoiseEpisodeTracker is not { } tracker)
         {
-            return;
+            return batch;
         }
 
         var tracking = tracker.ProcessWithCorrelation(routeIdentity, configuration.Rules, batch);
+        var correlatedBatch = batch with { MonitoredHighNoiseOccurrenceId = tracking.RecordingCorrelationOccurrenceId };
         foreach (var occurrence in tracking.NewOccurrences)
         {
             if (_monitoredHighNoisePersistenceWorker?.TryEnqueue(occurrence) != true)
@@ -352,7 +353,7 @@ public partial class MainWindow : Window
 
         if (primaryRouteIdentity is null || _monitoredLevelMinuteAccumulator is not { } accumulator)
         {
-            return;
+            return correlatedBatch;
         }
 
         var changedMinutes = accumulator.Observe(
@@ -367,6 +368,8 @@ public partial class MainWindow : Window
                 AddPendingMonitoredLevelMinuteLocked(minute);
             }
         }
+
+        return correlatedBatch;
     }
 
     private void EndMonitoredHighNoiseRoute(string routeIdentity)

@@ -2170,7 +2170,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
         }
     }
 
-    private MonitoringSessionStartRequest CreateSessionStartRequest(
+    internal MonitoringSessionStartRequest CreateSessionStartRequest(
         MonitoringCaptureConfiguration configuration)
     {
         ArgumentNullException.ThrowIfNull(configuration);

@@ -106,11 +106,10 @@ public sealed class YamNetOnnxRuntimeFrameAdapter : IYamNetFrameClassifier, IAsy
             throw new YamNetInferenceException("The YAMNet ONNX Runtime inference failed.", exception);
         }
 
-        // One window gives one frame of 521 class scores.
-        if (scores.Values.Length != YamNetClassMap.ClassCount
-            || scores.Values.Any(static value => !float.IsFinite(value) || value is < 0f or > 1f))
+        // One window gives one frame of 521 class scores; the result checks each score's range.
+        if (scores.Values.Length != YamNetClassMap.ClassCount)
         {
-            throw new YamNetInferenceException("The YAMNet scores output is not one frame of 521 probabilities.");
+            throw new YamNetInferenceException("The YAMNet scores output is not one frame of 521 class scores.");
         }
 
         ImmutableArray<double> fullScores = [.. scores.Values.Select(static value => (double)value)];

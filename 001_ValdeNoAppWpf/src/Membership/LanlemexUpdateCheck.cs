@@ -16,7 +16,6 @@ internal static class LanlemexUpdateCheck
     internal sealed record Result(string Status, string Summary)
     {
         public bool HasUpdate { get; init; }
-        public string? LatestVersion { get; init; }
         public string Message { get; init; } = string.Empty;
         public string? Notes { get; init; }
         public string DownloadUrl { get; init; } = string.Empty;
@@ -51,7 +50,6 @@ internal static class LanlemexUpdateCheck
         return new Result(hasUpdate ? "update" : "current", hasUpdate ? "发现新版本 " + latest : "已是最新版本")
         {
             HasUpdate = hasUpdate,
-            LatestVersion = latest,
             Message = hasUpdate ? "发现新版本 " + latest : "已是最新版本",
             Notes = Text(update, "notes"),
             DownloadUrl = Text(update, "downloadUrl") ?? string.Empty,

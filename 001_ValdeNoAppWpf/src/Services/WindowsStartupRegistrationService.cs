@@ -26,12 +26,6 @@ internal sealed class WindowsStartupRegistrationService
     public static WindowsStartupRegistrationService ForLanlemex() =>
         new(LanlemexValueName, () => Environment.ProcessPath);
 
-    public bool IsRegistered()
-    {
-        using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: false);
-        return key?.GetValue(_valueName) is string;
-    }
-
     /// <summary>
     /// Writes or removes the Run entry. With <paramref name="validatePublishedExecutable"/> a
     /// missing or relative executable path throws; without it, such a path only leaves the entry

@@ -47,9 +47,6 @@ public sealed class SoundResponseOutputDeviceConfiguration :
 
     public event EventHandler? TopologyChanged;
 
-    public SoundResponseOutputEndpointSettingsLoadStatus LoadStatus { get; private set; } =
-        SoundResponseOutputEndpointSettingsLoadStatus.NotFound;
-
     public double DefaultApplicationVolume => Volatile.Read(ref _defaultApplicationVolume);
 
     /// <summary>
@@ -60,31 +57,28 @@ public sealed class SoundResponseOutputDeviceConfiguration :
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
         SavedSettings? saved = null;
+        var status = SoundResponseOutputEndpointSettingsLoadStatus.NotFound;
         try
         {
-            if (!File.Exists(_settingsPath))
-            {
-                LoadStatus = SoundResponseOutputEndpointSettingsLoadStatus.NotFound;
-            }
-            else
+            if (File.Exists(_settingsPath))
             {
                 await using var stream = new FileStream(_settingsPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 saved = await JsonSerializer.DeserializeAsync<SavedSettings>(stream, JsonOptions, cancellationToken).ConfigureAwait(false);
-                LoadStatus = saved is not null && SoundResponseApplicationVolume.IsValid(saved.DefaultApplicationVolume)
+                status = saved is not null && SoundResponseApplicationVolume.IsValid(saved.DefaultApplicationVolume)
                     ? SoundResponseOutputEndpointSettingsLoadStatus.Loaded
                     : SoundResponseOutputEndpointSettingsLoadStatus.Invalid;
             }
         }
         catch (JsonException)
         {
-            LoadStatus = SoundResponseOutputEndpointSettingsLoadStatus.Invalid;
+            status = SoundResponseOutputEndpointSettingsLoadStatus.Invalid;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            LoadStatus = SoundResponseOutputEndpointSettingsLoadStatus.Unavailable;
+            status = SoundResponseOutputEndpointSettingsLoadStatus.Unavailable;
         }
 
-        if (LoadStatus == SoundResponseOutputEndpointSettingsLoadStatus.Loaded && saved is not null)
+        if (status == SoundResponseOutputEndpointSettingsLoadStatus.Loaded && saved is not null)
         {
             string[] endpoints = saved.EndpointIdentities?.Where(static id => !string.IsNullOrWhiteSpace(id)).ToArray() ?? [];
             if (endpoints.Length == 0)
@@ -97,7 +91,7 @@ public sealed class SoundResponseOutputDeviceConfiguration :
         }
 
         _watchTask ??= Task.Run(() => WatchRenderDevicesAsync(_watchLifetime.Token));
-        return LoadStatus;
+        return status;
     }
 
     public ValueTask<SoundResponseOutputDeviceCatalogResult> RefreshAsync(CancellationToken cancellationToken = default)

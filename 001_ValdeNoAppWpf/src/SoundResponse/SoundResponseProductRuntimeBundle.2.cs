@@ -833,7 +833,7 @@ public sealed class SoundResponseProductRuntimeBundle :
         // must no longer suppress preview.
         SoundResponseManualArmContext? context = await ResolveStandalonePreviewContextAsync(cancellationToken).ConfigureAwait(false);
         // Without a resolvable preview context, the test is reported as suppressed with
-        // ManualStopUnsettled, and no output is attempted.
+        // ManualSafetyRejected, and no output is attempted.
         return context is null
             ? new SoundResponseManualTestExecutionResult(false, null, null, SoundResponseSuppressionReason.ManualSafetyRejected)
             : await Runtime.RequestManualTestAsync(ruleId, revision, context, cancellationToken).ConfigureAwait(false);

@@ -95,13 +95,13 @@ public sealed class SoundResponseProductRuntimeSessionBridge : ISoundResponseSes
 
     /// <summary>
     /// Disarming stops everything at once, not just the flag, and it records the reason as
-    /// UserDisabled.
+    /// UserStop.
     /// </summary>
     public ValueTask DisarmAsync(CancellationToken cancellationToken = default)
         => _bundle.StopAllAsync(SoundResponseStopReason.UserStop, cancellationToken);
 
     /// <summary>
-    /// Stop-all uses the same UserDisabled reason as a manual disarm, so both paths behave
+    /// Stop-all uses the same UserStop reason as a manual disarm, so both paths behave
     /// identically.
     /// </summary>
     public ValueTask StopAllAsync(CancellationToken cancellationToken = default)

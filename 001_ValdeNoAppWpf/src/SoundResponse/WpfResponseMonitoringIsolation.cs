@@ -19,17 +19,7 @@ internal sealed record WpfResponseMonitoringIsolationDependencies(
     Func<MonitoringCaptureConfiguration, MonitoringSessionStartRequest> CreateMonitoringSessionStartRequest,
     IResponseMonitoringCandidateContextProvider? CandidateContextProvider = null,
     RealtimeAudioInputHostFleet? AudioInputFleet = null,
-    MonitoringChannelRuntimeFleet? SecondaryMonitoringRuntimes = null)
-{
-    public RealtimeAudioInputHost AudioInputHost { get; init; } =
-        AudioInputHost ?? throw new ArgumentNullException(nameof(AudioInputHost));
-
-    public MonitoringSessionRuntime MonitoringRuntime { get; init; } =
-        MonitoringRuntime ?? throw new ArgumentNullException(nameof(MonitoringRuntime));
-
-    public Func<MonitoringCaptureConfiguration, MonitoringSessionStartRequest> CreateMonitoringSessionStartRequest { get; init; } =
-        CreateMonitoringSessionStartRequest ?? throw new ArgumentNullException(nameof(CreateMonitoringSessionStartRequest));
-}
+    MonitoringChannelRuntimeFleet? SecondaryMonitoringRuntimes = null);
 
 /// <summary>
 /// Owns the WPF monitoring-isolation port and the gates it drives: capture fence and live
@@ -42,19 +32,15 @@ internal sealed class WpfResponseMonitoringIsolationBundle : IAsyncDisposable
 
     private WpfResponseMonitoringIsolationBundle(
         WpfResponseMonitoringIsolationPort port,
-        SoundResponseCandidateIngressMonitoringAdmission candidates,
-        ResponseMonitoringIncomingInputMark incomingInputMark)
+        SoundResponseCandidateIngressMonitoringAdmission candidates)
     {
         Port = port;
         Candidates = candidates;
-        IncomingInputMark = incomingInputMark;
     }
 
     public WpfResponseMonitoringIsolationPort Port { get; }
 
     public SoundResponseCandidateIngressMonitoringAdmission Candidates { get; }
-
-    public ResponseMonitoringIncomingInputMark IncomingInputMark { get; }
 
     public static WpfResponseMonitoringIsolationBundle Create(
         RealtimeAudioInputHost audioInputHost,
@@ -107,15 +93,14 @@ internal sealed class WpfResponseMonitoringIsolationBundle : IAsyncDisposable
                 ? new EventClassificationWorkerMonitoringAdmission(eventClassificationWorker)
                 : new UnavailableEventClassificationMonitoringAdmission();
         var candidates = new SoundResponseCandidateIngressMonitoringAdmission(candidateIngress, inputContexts);
-        var incomingInputMark = new ResponseMonitoringIncomingInputMark();
         var port = new WpfResponseMonitoringIsolationPort(
             runtimeFence,
             sessions,
             eventClassification,
             liveClassification,
             candidates,
-            incomingInputMark);
-        return new WpfResponseMonitoringIsolationBundle(port, candidates, incomingInputMark);
+            new ResponseMonitoringIncomingInputMark());
+        return new WpfResponseMonitoringIsolationBundle(port, candidates);
     }
 
     public async ValueTask DisposeAsync()

@@ -5,19 +5,15 @@ using ValdeNo.App.Wpf.Services;
 namespace ValdeNo.App.Wpf.Theme;
 
 /// <summary>
-/// Opens a product web page in the default browser, by key ("help", "support", ...) or by an
+/// Opens a product web page in the default browser, by key ("help" or "support") or by an
 /// absolute http(s) address; anything else is refused.
 /// </summary>
 internal static class LanlemexLinks
 {
     private static readonly Dictionary<string, string> Pages = new(StringComparer.Ordinal)
     {
-        ["home"] = "https://noise-monitor.example/",
         ["help"] = "https://noise-monitor.example/faq",
         ["support"] = "https://noise-monitor.example/feedback",
-        ["feedback"] = "https://noise-monitor.example/feedback",
-        ["privacy"] = "https://noise-monitor.example/privacy",
-        ["terms"] = "https://noise-monitor.example/terms",
     };
 
     public static bool TryOpen(string keyOrUrl)

@@ -65,11 +65,6 @@ public sealed class CalibrationProfileStore : ICalibrationProfileStore
     public void Save(IReadOnlyCollection<CalibrationProfile> profiles)
     {
         ArgumentNullException.ThrowIfNull(profiles);
-        if (profiles.Any(profile => profile is null))
-        {
-            throw new ArgumentException("The calibration profile collection cannot contain null entries.", nameof(profiles));
-        }
-
         lock (_gate)
         {
             JsonSettingsFile.Write(

@@ -294,10 +294,7 @@ public sealed class DeviceSetupViewModel : ObservableObject
     /// <summary>Sound response was switched off to change the capture device; the user may re-arm it.</summary>
     public void ReportResponseClosedForCaptureChange()
     {
-        if (SetProperty(ref _isResponseRearmRecommended, true, nameof(IsResponseRearmRecommended)))
-        {
-            OnPropertyChanged(nameof(SelectionStatusText));
-        }
+        SetProperty(ref _isResponseRearmRecommended, true, nameof(IsResponseRearmRecommended));
     }
 
     public void ClearResponseRearmRecommendation()

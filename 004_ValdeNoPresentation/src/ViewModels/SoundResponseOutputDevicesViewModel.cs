@@ -30,8 +30,6 @@ public sealed class SoundResponseOutputDevicesViewModel : ObservableObject
 
     public int PendingSelectedEndpointCount => _pending.Count;
 
-    public bool IsApplying => _isApplying;
-
     /// <summary>A non-empty pending set that differs from the applied one, with no apply running.</summary>
     public bool CanApplySelectedEndpoints =>
         !_isApplying && _pending.Count > 0 && !_pending.SetEquals(_applied);
@@ -140,7 +138,6 @@ public sealed class SoundResponseOutputDevicesViewModel : ObservableObject
     private void RaiseSelectionChanged()
     {
         OnPropertyChanged(nameof(PendingSelectedEndpointCount));
-        OnPropertyChanged(nameof(IsApplying));
         OnPropertyChanged(nameof(CanApplySelectedEndpoints));
         ApplySelectedEndpointsCommand.NotifyCanExecuteChanged();
     }

@@ -83,22 +83,6 @@ public sealed class SoundResponseViewModel : ObservableObject
         }
     }
 
-    public void EditRule(SoundResponseRuleListItemViewModel rule)
-    {
-        ArgumentNullException.ThrowIfNull(rule);
-        _selectedRule = rule;
-        SetEditor(new SoundResponseRuleEditorViewModel(SoundResponseRuleDraft.FromRevision(rule.RevisionSnapshot)));
-        OnPropertyChanged(nameof(SelectedRule));
-    }
-
-    public void BeginNewRule(SoundResponseRuleDraft draft)
-    {
-        ArgumentNullException.ThrowIfNull(draft);
-        _selectedRule = null;
-        SetEditor(new SoundResponseRuleEditorViewModel(draft));
-        OnPropertyChanged(nameof(SelectedRule));
-    }
-
     /// <summary>
     /// A save that applies replaces the editor with one built from the saved revision; a refused
     /// or failed save keeps the editor and reports why.

@@ -25,12 +25,6 @@ public sealed class MonitoringContaminationQualificationWorker : IAsyncDisposabl
     private readonly IClock _clock;
     private readonly Channel<WorkItem> _queue;
     private readonly Task _consumer;
-    private long _accepted;
-    private long _completed;
-    private long _retried;
-    private long _failed;
-    private long _rejectedQueueFull;
-    private long _rejectedStopped;
     private int _stopped;
 
     public MonitoringContaminationQualificationWorker(
@@ -58,14 +52,6 @@ public sealed class MonitoringContaminationQualificationWorker : IAsyncDisposabl
 
     /// <summary>Raised after every record of a target has been appended.</summary>
     public event EventHandler<string>? QualificationCompleted;
-
-    public MonitoringContaminationQualificationWorkerStatistics Statistics => new(
-        Interlocked.Read(ref _accepted),
-        Interlocked.Read(ref _completed),
-        Interlocked.Read(ref _retried),
-        Interlocked.Read(ref _failed),
-        Interlocked.Read(ref _rejectedQueueFull),
-        Interlocked.Read(ref _rejectedStopped));
 
     public static string EventTarget(NoiseEventId eventId) => $"event:{eventId.Value:N}";
 
@@ -132,7 +118,6 @@ public sealed class MonitoringContaminationQualificationWorker : IAsyncDisposabl
     {
         if (Volatile.Read(ref _stopped) != 0)
         {
-            Interlocked.Increment(ref _rejectedStopped);
             QualificationRejected?.Invoke(this, new MonitoringContaminationQualificationRejectedEventArgs(item.Target, stopped: true));
             return false;
         }
@@ -140,12 +125,10 @@ public sealed class MonitoringContaminationQualificationWorker : IAsyncDisposabl
         if (!_queue.Writer.TryWrite(item))
         {
             bool stopped = Volatile.Read(ref _stopped) != 0;
-            Interlocked.Increment(ref stopped ? ref _rejectedStopped : ref _rejectedQueueFull);
             QualificationRejected?.Invoke(this, new MonitoringContaminationQualificationRejectedEventArgs(item.Target, stopped));
             return false;
         }
 
-        Interlocked.Increment(ref _accepted);
         return true;
     }
 
@@ -161,19 +144,15 @@ public sealed class MonitoringContaminationQualificationWorker : IAsyncDisposabl
                 try
                 {
                     await item.AppendAsync(qualifiedAtUtc).ConfigureAwait(false);
-                    Interlocked.Increment(ref _completed);
                     QualificationCompleted?.Invoke(this, item.Target);
                     break;
                 }
-                catch (Exception exception) when (attempt < MaximumAttempts)
+                catch (Exception) when (attempt < MaximumAttempts)
                 {
-                    _ = exception;
-                    Interlocked.Increment(ref _retried);
                     await Task.Delay(TimeSpan.FromMilliseconds(200 * attempt)).ConfigureAwait(false);
                 }
                 catch (Exception exception)
                 {
-                    Interlocked.Increment(ref _failed);
                     QualificationFailed?.Invoke(this, new MonitoringContaminationQualificationFailedEventArgs(item.Target, exception));
                     break;
                 }

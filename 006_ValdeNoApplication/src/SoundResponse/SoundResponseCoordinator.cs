@@ -290,9 +290,7 @@ public sealed class SoundResponseCoordinator
     /// </summary>
     private static bool IsTerminal(SoundResponseOperationState state) => state is
         SoundResponseOperationState.Completed or
-        SoundResponseOperationState.Completed or
         SoundResponseOperationState.StopRequested or
         SoundResponseOperationState.Failed or
-        SoundResponseOperationState.Suppressed or
         SoundResponseOperationState.Suppressed;
 }

@@ -344,7 +344,7 @@ public sealed class SoundResponseRuleEngine
             if (operation.State == SoundResponseOperationState.Rendering)
                 operation.RequestStop(SoundResponseStopReason.FailureOrDegradation, _clock.Now);
             else if (operation.State is SoundResponseOperationState.None or
-                SoundResponseOperationState.Enqueued or SoundResponseOperationState.Enqueued)
+                SoundResponseOperationState.Enqueued)
                 operation.RequestStop(SoundResponseStopReason.FailureOrDegradation, _clock.Now);
             expired.Add(operation);
         }

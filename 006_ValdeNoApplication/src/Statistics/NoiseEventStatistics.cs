@@ -28,11 +28,7 @@ public enum NoiseEventThresholdDurationAvailability
     NoMatchingEvents,
     NoCandidateEvents = NoMatchingEvents,
     PartialThresholdNotProvided = ThresholdNotProvided,
-    PartialCurveUnavailable = IncompleteCurve,
-    /// <summary>
-    /// CurveCoverageIncomplete withholds a duration that would otherwise be understated.
-    /// </summary>
-    CurveCoverageIncomplete = IncompleteCurve
+    PartialCurveUnavailable = IncompleteCurve
 }
 
 /// <summary>

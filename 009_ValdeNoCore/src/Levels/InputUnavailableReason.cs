@@ -15,8 +15,6 @@ public enum InputUnavailableReason
 
     // Names the Wasapi adapter uses for the reasons above.
     MutedOrBelowMeterThreshold = InputMuted,
-
-    // A format change ends the stream as a dropped-frame discontinuity.
     NoInputDevice = NoInput,
     NoRecordingDevice = NoInput,
     PermissionDenied = CapturePermissionDenied,

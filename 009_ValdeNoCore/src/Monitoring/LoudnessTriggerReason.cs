@@ -10,7 +10,5 @@ public enum LoudnessTriggerReason
     SustainedLoudness = 1 << 0,
     RepeatingImpulses = 1 << 1,
     StrongImpulse = 1 << 2,
-    SemanticRetention = 1 << 3,
-
-    // Names the event recorder uses for the reasons above.
+    SemanticRetention = 1 << 3
 }

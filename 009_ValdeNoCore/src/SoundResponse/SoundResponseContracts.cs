@@ -115,9 +115,8 @@ public enum SoundResponseTriggerPath
     Combined = 3,
     ManualTest = 4,
 
-    // Names the application layer uses for the paths above. FlowSegmentation, RichnessFusion and
-    // DirectSemanticBypass are the semantic candidate paths; ProductClassification,
-    // SemanticDetectorEvent and UserDefinedDbaCondition are the legacy (v1) spellings.
+    // Names the application layer uses for the fast path; UserDefinedDbaCondition is the legacy
+    // (v1) spelling.
     UserDefinedDbaCondition = FastDsp,
     Fast = FastDsp,
 }
@@ -344,10 +343,6 @@ public enum SoundResponseSuppressionReason
     ManualSafetyRejected = 28,
     OutputEndpointMissing = 29,
     PersistenceFailed = 30,
-
-    // Names the application layer uses for the reasons above.
-
-    // Names the WPF sound-response host uses for the reasons above.
 }
 
 public enum SoundResponseStopReason

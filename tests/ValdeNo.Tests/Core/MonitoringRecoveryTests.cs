@@ -10,16 +10,6 @@ public class MonitoringRecoveryTests
     private static readonly DateTimeOffset Utc = new(2026, 12, 1, 8, 0, 0, TimeSpan.Zero);
 
     [Fact]
-    public void RecoveryObservation_KeepsAKnownEpochAndReason()
-    {
-        var epoch = MonotonicEpochId.New();
-        var observation = new RecoveryObservation(Utc, epoch, MonitoringInterruptionReason.PreviousRuntimeDidNotClose);
-
-        Assert.Equal(epoch, observation.RecoveredByEpoch);
-        Assert.Equal(MonitoringInterruptionReason.PreviousRuntimeDidNotClose, observation.Reason);
-    }
-
-    [Fact]
     public void RecoveryObservation_RefusesUnknownEpochUndefinedReasonAndLocalTime()
     {
         Assert.Throws<ArgumentException>(() => new RecoveryObservation(

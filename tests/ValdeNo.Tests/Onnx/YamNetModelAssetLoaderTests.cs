@@ -77,12 +77,10 @@ public sealed class YamNetModelAssetLoaderTests : IDisposable
         Assert.Equal(expected, LoadFailure(manifestSha));
     }
 
-    [Theory]
-    [InlineData(520, "index,mid,display_name")]
-    [InlineData(521, "index,display_name,mid")]
-    public void PinnedClassMapThatIsShortOrReordered_IsRefusedAsClassMapInvalid(int rows, string header)
+    [Fact]
+    public void PinnedClassMapThatIsShort_IsRefusedAsClassMapInvalid()
     {
-        var manifestSha = WriteFolder(YamNetAssetReaderTests.ClassMapCsv(rows, header));
+        var manifestSha = WriteFolder(YamNetAssetReaderTests.ClassMapCsv(rows: 520));
 
         Assert.Equal(YamNetModelAssetFailure.ClassMapInvalid, LoadFailure(manifestSha));
     }

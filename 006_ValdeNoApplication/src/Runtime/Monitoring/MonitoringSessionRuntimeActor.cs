@@ -314,7 +314,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
     {
         MonitoringSession session = _session!;
         // The stop instant never predates PCM the detector has already consumed.
-        MonotonicTimestamp endedAt = Max(_lastConsumedBoundary, _clock.MonotonicNow) ?? _clock.MonotonicNow;
+        MonotonicTimestamp endedAt = Max(_lastConsumedBoundary, _clock.MonotonicNow);
         ImmutableArray<EventPersistenceTicket> admitted = [];
         if (_coordinator is { } coordinator)
         {
@@ -328,9 +328,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
         }
 
         DateTimeOffset endedAtUtc = _context!.ProjectUtc(endedAt);
-        MonitoringSession closed = session.MonotonicEpoch.IsUnknown
-            ? session.Close(endedAtUtc, endedAt)
-            : session.Close(endedAtUtc, endedAt, session.MonotonicEpoch);
+        MonitoringSession closed = session.Close(endedAtUtc, endedAt, session.MonotonicEpoch);
         await PersistSessionAsync(closed, _startRequest?.Actor ?? LifecycleActor, cancellationToken).ConfigureAwait(false);
 
         _coordinator = null;
@@ -401,11 +399,9 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
         }
 
         MonitoringSession session = _session!;
-        MonotonicTimestamp startedAt = Max(_lastConsumedBoundary, unavailable.ObservedAt) ?? unavailable.ObservedAt;
+        MonotonicTimestamp startedAt = Max(_lastConsumedBoundary, unavailable.ObservedAt);
         DateTimeOffset startedAtUtc = _context!.ProjectUtc(startedAt);
-        var gap = session.MonotonicEpoch.IsUnknown
-            ? new SystemGap(SystemGapId.New(), session.Id, MapGapKind(reason), startedAtUtc, startedAt)
-            : new SystemGap(SystemGapId.New(), session.Id, MapGapKind(reason), startedAtUtc, startedAt, session.MonotonicEpoch);
+        var gap = new SystemGap(SystemGapId.New(), session.Id, MapGapKind(reason), startedAtUtc, startedAt, session.MonotonicEpoch);
         await PersistGapAsync(gap, cancellationToken).ConfigureAwait(false);
         Volatile.Write(ref _openGap, gap);
     }
@@ -419,9 +415,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
         }
 
         DateTimeOffset endedAtUtc = _context!.ProjectUtc(endedAt);
-        SystemGap closed = gap.MonotonicEpoch.IsUnknown
-            ? gap.Close(endedAtUtc, endedAt)
-            : gap.Close(endedAtUtc, endedAt, gap.MonotonicEpoch);
+        SystemGap closed = gap.Close(endedAtUtc, endedAt, gap.MonotonicEpoch);
         await PersistGapAsync(closed, cancellationToken).ConfigureAwait(false);
         Volatile.Write(ref _openGap, null);
     }
@@ -431,7 +425,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
         string actor,
         CancellationToken cancellationToken)
     {
-        if (_repository is IMonitoringLifecycleAuditRepository lifecycle && !session.MonotonicEpoch.IsUnknown)
+        if (_repository is IMonitoringLifecycleAuditRepository lifecycle)
         {
             AuditAction action = session.IsOpen ? AuditAction.SessionStarted : AuditAction.SessionStopped;
             await lifecycle.CommitSessionLifecycleWithAuditAsync(
@@ -454,7 +448,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
 
     private async ValueTask PersistGapAsync(SystemGap gap, CancellationToken cancellationToken)
     {
-        if (_repository is IMonitoringLifecycleAuditRepository lifecycle && !gap.MonotonicEpoch.IsUnknown)
+        if (_repository is IMonitoringLifecycleAuditRepository lifecycle)
         {
             AuditAction action = gap.IsOpen ? AuditAction.SystemGapOpened : AuditAction.SystemGapClosed;
             await lifecycle.CommitSystemGapLifecycleWithAuditAsync(
@@ -502,7 +496,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
         AnchoredEventRecordingContext context) =>
         new(request.Device, request.Calibration, request.Rules, request.Estimation, context);
 
-    internal static SystemGapKind MapGapKind(InputUnavailableReason reason) => reason switch
+    private static SystemGapKind MapGapKind(InputUnavailableReason reason) => reason switch
     {
         InputUnavailableReason.CapturePermissionDenied => SystemGapKind.CapturePermissionDenied,
         InputUnavailableReason.InputMuted => SystemGapKind.InputMuted,
@@ -528,7 +522,7 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
             ?? throw new ArgumentException("A batch must carry PCM or an unavailable reading.", nameof(batch));
     }
 
-    private static MonotonicTimestamp? Max(MonotonicTimestamp? left, MonotonicTimestamp right) =>
+    private static MonotonicTimestamp Max(MonotonicTimestamp? left, MonotonicTimestamp right) =>
         left is { } value && value > right ? value : right;
 
     private MonitoringRuntimeResult CreateResult(
