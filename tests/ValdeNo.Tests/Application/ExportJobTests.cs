@@ -1,0 +1,149 @@
+using System.Collections.Immutable;
+using System.IO.Compression;
+using ValdeNo.Adapters.Evidence;
+using ValdeNo.Adapters.Sqlite;
+using ValdeNo.Core.Ports;
+using ValdeNo.Application.Export;
+using ValdeNo.Core.Audio;
+using ValdeNo.Core.Calibration;
+using ValdeNo.Core.Devices;
+using ValdeNo.Core.Monitoring;
+using ValdeNo.Core.Rules;
+using ValdeNo.Core.Time;
+
+namespace ValdeNo.Tests.Application;
+
+public sealed class ExportJobTests : IAsyncLifetime
+{
+    private static readonly DateTimeOffset Origin = new(2025, 6, 1, 8, 0, 0, TimeSpan.Zero);
+    private static readonly AudioFormat Format = new(8_000, 1, AudioSampleFormat.Pcm16);
+
+    private static readonly AudioDeviceSnapshot Device = new(
+        "endpoint-1", null, null, "Microphone", AudioDeviceKind.Usb, Format, null,
+        BluetoothAudioMode.NotApplicable, DeviceProcessingState.Disabled, RawCaptureState.NotSupported, Origin);
+
+    private static readonly NoiseRuleSnapshot Rules = new(
+        "v1", 60, TimeSpan.FromSeconds(2), 3, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5),
+        TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(10), 10, 3,
+        TimeSpan.FromSeconds(10), 0.5);
+
+    private static readonly EstimationProvenanceSnapshot Estimation = new("profile", "1", "1");
+    private static readonly ExportSnapshotRange Range = new(Origin, Origin.AddHours(1));
+
+    private readonly string _root = Directory.CreateTempSubdirectory("valdeno-export-").FullName;
+    private SqliteMonitoringRepository _repository = null!;
+    private FileEvidenceStore _evidenceStore = null!;
+
+    private string Destination => Path.Combine(_root, "out", "evidence.zip");
+
+    public Task InitializeAsync()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "evidence"));
+        _repository = new SqliteMonitoringRepository(Path.Combine(_root, "monitoring.sqlite3"));
+        _evidenceStore = new FileEvidenceStore(Path.Combine(_root, "evidence"));
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _repository.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    // The composition's ExportFromSnapshotAsync: one snapshot, reconciled contamination, then the package.
+    private async Task<ExportPackageResult> ExportAsync()
+    {
+        var snapshot = await _repository.GetExportSnapshotAsync(Range);
+        var eventIds = snapshot.Events.Select(item => item.Id).ToArray();
+        int maxRecords = Math.Max(1, eventIds.Length + snapshot.Events.Sum(item => item.Evidence.Length));
+        await _repository.ReconcileMissingContaminationQualificationsAsync(eventIds, maxRecords, Origin.AddHours(2));
+        var contamination = await _repository.GetExportContaminationSnapshotAsync(eventIds, maxRecords);
+        var service = new EvidenceExportPackageService(_evidenceStore);
+        return await service.ExportAsync(new ExportPackageRequest(Destination, snapshot) { MonitoringContamination = contamination });
+    }
+
+    // Seeds one recorded event the way the repository accepts it: pending first, then finalized.
+    private async Task<(NoiseEvent Event, EvidenceReference Evidence)> SeedEventAsync(EvidenceWriteStatus finalStatus)
+    {
+        var session = new MonitoringSession(
+            MonitoringSessionId.New(), Origin, new MonotonicTimestamp(TimeSpan.FromSeconds(1)), MonotonicEpochId.New(),
+            Device, CalibrationState.Uncalibrated(), Rules, Estimation, "1.0.0");
+        var start = new MonotonicTimestamp(TimeSpan.FromSeconds(30));
+        var end = start.Add(TimeSpan.FromSeconds(6));
+        var eventId = NoiseEventId.New();
+        var groupId = new EventGroupId(Guid.NewGuid());
+        var block = new AudioBlock(Format, start, Enumerable.Range(0, 6 * 16_000).Select(i => (byte)i).ToArray());
+        var evidence = await _evidenceStore.WriteAsync(new EvidenceWriteRequest(session.Id, eventId, Format, [block], "event"));
+        NoiseEvent Build(EvidenceWriteSnapshot write, bool withEvidence) => new(
+            eventId, session.Id, Origin.AddSeconds(29), Origin.AddSeconds(35), start, end,
+            new EventLevelSummary(62, 75, -40, -30, CalibrationStatus.Uncalibrated, 57, 67, 70, 80),
+            Device, CalibrationState.Uncalibrated(), Rules, withEvidence ? [evidence] : ImmutableArray<EvidenceReference>.Empty, [],
+            new NoiseEventMetadata(
+                groupId,
+                new EventTimelineSnapshot(
+                    new EventTimePoint(Origin.AddSeconds(29), start, "UTC", TimeSpan.Zero),
+                    new EventTimePoint(Origin.AddSeconds(31), start.Add(TimeSpan.FromSeconds(2)), "UTC", TimeSpan.Zero),
+                    new EventTimePoint(Origin.AddSeconds(29), start, "UTC", TimeSpan.Zero),
+                    new EventTimePoint(Origin.AddSeconds(35), end, "UTC", TimeSpan.Zero)),
+                new EventTriggerSnapshot(LoudnessTriggerReason.SustainedLoudness, 60),
+                write.HasFailure ? EventIntegrityState.EvidenceWriteFailed | EventIntegrityState.EvidenceIncomplete : EventIntegrityState.None,
+                write,
+                Estimation,
+                [new LevelSample(Origin.AddSeconds(30), start.Add(TimeSpan.FromSeconds(1)), -30, -32, 70, 75,
+                    CalibrationStatus.Uncalibrated, 65, 75)]));
+
+        await _repository.SaveSessionAsync(session);
+        await _repository.SaveEventAsync(Build(new EvidenceWriteSnapshot(EvidenceWriteStatus.NotAttempted), false));
+        var finalized = finalStatus == EvidenceWriteStatus.Failed
+            ? Build(new EvidenceWriteSnapshot(EvidenceWriteStatus.Failed, "disk full"), false)
+            : Build(new EvidenceWriteSnapshot(EvidenceWriteStatus.Succeeded), true);
+        await _repository.SaveEventAsync(finalized);
+        return (finalized, evidence);
+    }
+
+    [Fact]
+    public async Task Export_writes_a_zip_holding_the_event_and_its_audio()
+    {
+        var (noiseEvent, evidence) = await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+
+        var result = await ExportAsync();
+
+        Assert.Equal((1, 1, 1), (result.SessionCount, result.EventCount, result.AudioFileCount));
+        using var archive = ZipFile.OpenRead(Destination);
+        using (var events = new StreamReader(archive.GetEntry("events.json")!.Open()))
+            Assert.Contains(noiseEvent.Id.Value.ToString(), await events.ReadToEndAsync());
+        var audio = archive.GetEntry($"audio/{noiseEvent.Id.Value:N}/{evidence.Id.Value:N}.wav")!;
+        using var copy = new MemoryStream();
+        await using (var stream = audio.Open())
+            await stream.CopyToAsync(copy);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(_root, "evidence", evidence.RelativePath)), copy.ToArray());
+        Assert.NotNull(archive.GetEntry("manifest.json"));
+        Assert.NotNull(archive.GetEntry("local-playback-contamination.json"));
+    }
+
+    [Fact]
+    public async Task Export_refuses_tampered_evidence_and_leaves_no_package()
+    {
+        var (_, evidence) = await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+        var path = Path.Combine(_root, "evidence", evidence.RelativePath);
+        var bytes = File.ReadAllBytes(path);
+        bytes[^1] ^= 0xFF;
+        File.WriteAllBytes(path, bytes);
+
+        await Assert.ThrowsAsync<EvidenceExportIntegrityException>(ExportAsync);
+
+        Assert.Empty(Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(Destination)!));
+    }
+
+    [Fact]
+    public async Task Export_refuses_an_event_whose_audio_was_not_retained()
+    {
+        var (noiseEvent, _) = await SeedEventAsync(EvidenceWriteStatus.Failed);
+
+        var refused = await Assert.ThrowsAsync<EvidenceExportUnavailableException>(ExportAsync);
+
+        Assert.Equal(noiseEvent.Id, refused.EventId);
+        Assert.False(Directory.Exists(Path.GetDirectoryName(Destination)));
+    }
+}
