@@ -1,20 +1,7 @@
-using System.Collections.Immutable;
-using ValdeNo.Adapters.Evidence;
-using ValdeNo.Adapters.Sqlite;
 using ValdeNo.Application.Classification;
-using ValdeNo.Application.Events;
 using ValdeNo.Application.Membership;
-using ValdeNo.Application.Monitoring;
-using ValdeNo.Application.Runtime.Monitoring;
-using ValdeNo.Application.Storage;
-using ValdeNo.Application.Time;
-using ValdeNo.Core.Audio;
-using ValdeNo.Core.Devices;
 using ValdeNo.Core.Monitoring;
-using ValdeNo.Core.Ports;
-using ValdeNo.Core.Time;
 using ValdeNo.Dsp.ClassificationInput;
-using ValdeNo.Presentation.Models;
 
 namespace ValdeNo.Tests.Application;
 
@@ -26,14 +13,7 @@ namespace ValdeNo.Tests.Application;
 /// </summary>
 public sealed class ClassificationJobTests : IDisposable
 {
-    private const int SampleRate = 16_000;
     private const int DogIndex = 69;
-    private static readonly AudioFormat Format = new(SampleRate, 1, AudioSampleFormat.Pcm16);
-
-    private static readonly AudioDeviceSnapshot Device = new(
-        "endpoint-1", null, null, "Microphone", AudioDeviceKind.Usb, Format, null,
-        BluetoothAudioMode.NotApplicable, DeviceProcessingState.Disabled, RawCaptureState.NotSupported,
-        DateTimeOffset.UtcNow);
 
     private readonly string _directory = Directory.CreateTempSubdirectory("valdeno-classification-").FullName;
 
@@ -85,62 +65,27 @@ public sealed class ClassificationJobTests : IDisposable
 
     private async Task<(EventClassificationRevision Revision, int Windows)> RecordAndClassifyAsync(Fault fault)
     {
-        var clock = new SystemClock();
-        await using var repository = new SqliteMonitoringRepository(Path.Combine(_directory, "monitoring.sqlite3"));
-        await repository.InitializeAsync();
-        string evidenceDirectory = Path.Combine(_directory, "evidence");
-        Directory.CreateDirectory(evidenceDirectory);
-        var evidenceStore = new FileEvidenceStore(evidenceDirectory);
-        var retention = new StorageRetentionExecutionService(repository, evidenceStore, clock, new StorageRetentionPlanner());
-        var admission = new StorageWriteAdmissionService(new DriveInfoStorageSpaceProbe(evidenceDirectory), retention);
-        await using var persistence = new EventPersistenceWorker(new EventPersistenceService(repository, evidenceStore, admission), 16);
         var classifier = new FakeClassifier(fault);
-        await using var classification = new EventClassificationWorker(
-            new EventYamNetClassificationPipeline(classifier, clock, null), repository, 4);
-        await using var runtime = new MonitoringSessionRuntime(
-            clock, repository, persistence, classification, AllowAllProductFeatureGate.Instance);
+        EventClassificationWorker? classification = null;
+        EventClassificationRevision? revision = null;
+        await RecordedSession.RunAsync(
+            _directory,
+            AllowAllProductFeatureGate.Instance,
+            (clock, repository) => classification = new EventClassificationWorker(
+                new EventYamNetClassificationPipeline(classifier, clock, null), repository, 4),
+            async (repository, _, _, tickets) =>
+            {
+                var ticket = Assert.Single(tickets);
+                Assert.Equal(EvidenceWriteStatus.Completed, (await ticket.Completion).PersistedEvent.EvidenceWrite.Status);
+                await classification!.DrainAsync();
 
-        var configuration = MonitoringProductDefaults.FreezeFor(Device, confirmedThresholdDba: 70);
-        var start = await runtime.StartAsync(new MonitoringSessionStartRequest(
-            configuration.Device, configuration.Calibration, configuration.Rules, configuration.Estimation, "test"));
-        Assert.True(start.IsApplied);
-        var analyzer = new AudioStreamAnalyzer(
-            configuration.Device, configuration.Calibration, configuration.EstimateProfile.OffsetDecibels);
-        var tickets = new List<EventPersistenceTicket>();
-        MonotonicTimestamp at = clock.MonotonicNow;
-        // 100 ms blocks: 2 s quiet, 4 s loud, 20 s quiet, so the runtime records one event.
-        for (int block = 0; block < 260; block++)
-        {
-            double amplitude = block is >= 20 and < 60 ? 0.5 : 0.0001;
-            var audio = new AudioBlock(Format, at, Sine(amplitude, SampleRate / 10));
-            at = audio.EndedAt;
-            var result = await runtime.ProcessAsync(new MonitoringProcessRequest(
-                configuration.Device, configuration.Calibration, configuration.Estimation,
-                analyzer.Process(AudioInputSignal.FromBlock(audio))));
-            tickets.AddRange(result.AdmittedEventPersistences);
-        }
+                var revisions = new List<EventClassificationRevision>();
+                await foreach (var stored in repository.GetEventClassificationRevisionsAsync(ticket.EventId))
+                    revisions.Add(stored);
+                revision = Assert.Single(revisions);
+            });
 
-        tickets.AddRange((await runtime.StopAsync()).AdmittedEventPersistences);
-        var ticket = Assert.Single(tickets);
-        Assert.Equal(EvidenceWriteStatus.Completed, (await ticket.Completion).PersistedEvent.EvidenceWrite.Status);
-        await classification.DrainAsync();
-
-        var revisions = new List<EventClassificationRevision>();
-        await foreach (var stored in repository.GetEventClassificationRevisionsAsync(ticket.EventId))
-            revisions.Add(stored);
-        return (Assert.Single(revisions), classifier.Calls);
-    }
-
-    private static byte[] Sine(double amplitude, int frames)
-    {
-        var bytes = new byte[frames * 2];
-        for (int i = 0; i < frames; i++)
-        {
-            short sample = (short)(amplitude * short.MaxValue * Math.Sin(2 * Math.PI * 1000 * i / SampleRate));
-            BitConverter.TryWriteBytes(bytes.AsSpan(i * 2), sample);
-        }
-
-        return bytes;
+        return (revision!, classifier.Calls);
     }
 
     private sealed class FakeClassifier(Fault fault) : IYamNetFrameClassifier
