@@ -38,7 +38,17 @@ public sealed class EventRecordingJobTests : IDisposable
         Assert.Empty(events);
     }
 
-    private async Task<(List<NoiseEvent> Events, FileEvidenceStore EvidenceStore)> RunSessionAsync(IProductFeatureGate gate)
+    [Fact]
+    public async Task A_capture_reopen_of_the_same_device_keeps_detecting_and_records_the_event()
+    {
+        var (events, _) = await RunSessionAsync(AllowAllProductFeatureGate.Instance, reopenAtBlock: 10);
+
+        Assert.Single(events);
+    }
+
+    private async Task<(List<NoiseEvent> Events, FileEvidenceStore EvidenceStore)> RunSessionAsync(
+        IProductFeatureGate gate,
+        int? reopenAtBlock = null)
     {
         var events = new List<NoiseEvent>();
         FileEvidenceStore? evidenceStore = null;
@@ -54,7 +64,7 @@ public sealed class EventRecordingJobTests : IDisposable
             {
                 events.Add(noiseEvent);
             }
-        });
+        }, reopenAtBlock);
 
         return (events, evidenceStore!);
     }

@@ -33,13 +33,16 @@ internal static class RecordedSession
 
     /// <summary>
     /// Runs one session; <paramref name="inspect"/> sees the stores and the admitted persistence
-    /// tickets after the session stopped, before they are disposed.
+    /// tickets after the session stopped, before they are disposed. At <paramref name="reopenAtBlock"/>
+    /// capture reopens as RealtimeAudioInputHost does: a new observation of the same device, a
+    /// configuration frozen for it and a new analyser.
     /// </summary>
     internal static async Task RunAsync(
         string directory,
         IProductFeatureGate gate,
         Func<IClock, SqliteMonitoringRepository, EventClassificationWorker?> createClassification,
-        Func<SqliteMonitoringRepository, FileEvidenceStore, MonitoringSessionId, List<EventPersistenceTicket>, Task> inspect)
+        Func<SqliteMonitoringRepository, FileEvidenceStore, MonitoringSessionId, List<EventPersistenceTicket>, Task> inspect,
+        int? reopenAtBlock = null)
     {
         var clock = new SystemClock();
         await using var repository = new SqliteMonitoringRepository(Path.Combine(directory, "monitoring.sqlite3"));
@@ -66,6 +69,13 @@ internal static class RecordedSession
             MonotonicTimestamp at = clock.MonotonicNow;
             for (int block = 0; block < 260; block++)
             {
+                if (block == reopenAtBlock)
+                {
+                    configuration = MonitoringProductDefaults.FreezeFor(Reobserve(Device), confirmedThresholdDba: 70);
+                    analyzer = new AudioStreamAnalyzer(
+                        configuration.Device, configuration.Calibration, configuration.EstimateProfile.OffsetDecibels);
+                }
+
                 double amplitude = block is >= 20 and < 60 ? 0.5 : 0.0001;
                 var audio = new AudioBlock(Format, at, Sine(amplitude, SampleRate / 10));
                 at = audio.EndedAt;
@@ -87,6 +97,11 @@ internal static class RecordedSession
             }
         }
     }
+
+    private static AudioDeviceSnapshot Reobserve(AudioDeviceSnapshot device) => new(
+        device.EndpointId, device.ContainerId, device.HardwareId, device.DisplayName, device.Kind, device.Format,
+        device.InputGainPercent, device.BluetoothMode, device.Enhancements, device.RawCapture,
+        device.ObservedAtUtc.AddSeconds(1), device.SensitivityInDbfs2);
 
     private static byte[] Sine(double amplitude, int frames)
     {

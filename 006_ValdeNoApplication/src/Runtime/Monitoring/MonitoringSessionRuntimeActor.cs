@@ -141,8 +141,9 @@ public sealed class MonitoringSessionRuntime : IMonitoringChannelRuntime
             }
 
             // A batch analysed under another device, calibration or estimation than the one the
-            // session froze at start must not be detected against this session.
-            if (request.Device != _startRequest.Device ||
+            // session froze at start must not be detected against this session. The device is
+            // compared by its fingerprint, so a reopen of the same device chain keeps detecting.
+            if (request.Device.Fingerprint != _startRequest.Device.Fingerprint ||
                 request.Calibration != _startRequest.Calibration ||
                 request.Estimation != _startRequest.Estimation)
             {
