@@ -7,6 +7,7 @@ using ValdeNo.App.Wpf.Services;
 using ValdeNo.App.Wpf.Theme;
 using ValdeNo.Application.Events;
 using ValdeNo.Application.Export;
+using ValdeNo.Application.Membership;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Core.Time;
@@ -238,6 +239,8 @@ public partial class MainWindow
             // Reached only when every step above succeeded; any exception skips this and reports
             // through the catch block instead.
             ClearControlOperationalFailure();
+            // Without the licence grant the runtime skips every event, so the user is told why.
+            ShowFeatureDenial(ProductFeatures.AutomaticRecording, "高噪记录已开始，但暂不保存录音：");
         }
         catch (Exception exception)
         {
@@ -247,6 +250,22 @@ public partial class MainWindow
         {
             _viewModel.CompleteControlOperation();
         }
+    }
+
+    /// <summary>
+    /// Shows the licence gate's own denial text when it refuses the feature; false when the feature
+    /// is granted or the gate gives no reason.
+    /// </summary>
+    private bool ShowFeatureDenial(string featureCode, string refusedText)
+    {
+        if (_composition?.FeatureGate is not IProductFeatureDenialReason reason ||
+            _composition.FeatureGate.Allows(featureCode))
+        {
+            return false;
+        }
+
+        ShowLanlemexToast(refusedText + reason.DescribeDenial(featureCode), isError: true, seconds: 8);
+        return true;
     }
 
     internal static void ApplyEvidenceExportResult(

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using ValdeNo.App.Wpf.SoundResponse;
+using ValdeNo.Application.Membership;
 using ValdeNo.Application.Runtime.Monitoring;
 using ValdeNo.Adapters.Wasapi;
 using ValdeNo.Core.Devices;
@@ -214,6 +215,10 @@ public partial class MainWindow : Window
                     if (rebuilt.IsArmed)
                     {
                         deviceSetup.ClearResponseRearmRecommendation();
+                    }
+                    else
+                    {
+                        ShowFeatureDenial(ProductFeatures.SoundResponseAutomation, "声音响应没有开启：");
                     }
                 }
             }
