@@ -42,8 +42,10 @@ internal static class LanlemexLogExport
         {
             var folder = Path.GetDirectoryName(LanlemexUiLog.LogPath)!;
             Directory.CreateDirectory(folder);
+            // A folder handed to a running Explorer starts no new process, so Process.Start may
+            // return null although the folder opened; only an exception means it failed.
             using var process = Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
-            return process is not null;
+            return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
