@@ -49,10 +49,10 @@ public partial class App : System.Windows.Application
                 "存储位置控制信息在启动迁移完成后发生变化；为避免打开错误的数据目录，本次不会创建本地高噪记录服务。");
         }
 
-        // A retryable failure with a pending move is allowed to continue only when the migration
+        // A blocked move that is still pending is allowed to continue only when the migration
         // journal loads. Without a readable journal, creating writable storage could change the
         // source data and make the recovery list stale.
-        if (migrationResult.Status == StorageDirectoryMigrationStatus.FailedRetryable &&
+        if (migrationResult.Status == StorageDirectoryMigrationStatus.Blocked &&
             locationAfterMigration.PendingMigration is not null)
         {
             StorageDirectoryMigrationJournalLoadResult journal =

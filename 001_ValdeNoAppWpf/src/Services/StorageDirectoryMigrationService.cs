@@ -86,7 +86,7 @@ public sealed class StorageDirectoryMigrationService : IStorageDirectoryMigratio
         if (journalLoad.Status != StorageDirectoryMigrationJournalLoadStatus.Loaded ||
             journalLoad.Journal is null)
             return ValueTask.FromResult(Result(
-                StorageDirectoryMigrationStatus.BlockedByUnsafeState,
+                StorageDirectoryMigrationStatus.Blocked,
                 location.ActiveDataDirectory,
                 false,
                 false,
@@ -101,7 +101,7 @@ public sealed class StorageDirectoryMigrationService : IStorageDirectoryMigratio
         catch (Exception exception) when (IsRecoverableFileSystemFailure(exception))
         {
             return ValueTask.FromResult(Result(
-                StorageDirectoryMigrationStatus.BlockedByUnsafeState,
+                StorageDirectoryMigrationStatus.Blocked,
                 location.ActiveDataDirectory,
                 false,
                 false,
@@ -113,7 +113,7 @@ public sealed class StorageDirectoryMigrationService : IStorageDirectoryMigratio
         if (journal.Stage != StorageDirectoryMigrationStage.PointerSwitched ||
             !PathEquals(journal.Request.TargetDirectory, location.ActiveDataDirectory))
             return ValueTask.FromResult(Result(
-                StorageDirectoryMigrationStatus.BlockedByUnsafeState,
+                StorageDirectoryMigrationStatus.Blocked,
                 location.ActiveDataDirectory,
                 false,
                 StorageDirectoryPathPolicy.AreOnDifferentVolumes(
@@ -199,7 +199,7 @@ public sealed class StorageDirectoryMigrationService : IStorageDirectoryMigratio
             else
             {
                 return Result(
-                    StorageDirectoryMigrationStatus.BlockedByUnsafeState,
+                    StorageDirectoryMigrationStatus.Blocked,
                     request.SourceDirectory,
                     false,
                     crossVolume,
@@ -279,7 +279,7 @@ public sealed class StorageDirectoryMigrationService : IStorageDirectoryMigratio
             }
 
             return Result(
-                StorageDirectoryMigrationStatus.BlockedByUnsafeState,
+                StorageDirectoryMigrationStatus.Blocked,
                 request.SourceDirectory,
                 false,
                 crossVolume,

@@ -16,17 +16,15 @@ public enum StorageDirectoryMigrationStatus
     MigratedAndCleaned,
     MigratedCleanupPending,
     CleanupCompleted,
-    Blocked,
     /// <summary>
     /// The move stopped on a condition that a later start may clear; the pending move is kept.
     /// </summary>
-    FailedRetryable,
+    Blocked,
     NotNeeded = NoPendingMigration,
     FellBackToDefault = PointerInvalidUsingDefault,
     Migrated = MigratedAndCleaned,
     CrashRecoverableCleanupPending = MigratedCleanupPending,
-    RecoveredAfterCrash = CleanupCompleted,
-    BlockedByUnsafeState = Blocked
+    RecoveredAfterCrash = CleanupCompleted
 }
 
 /// <summary>
