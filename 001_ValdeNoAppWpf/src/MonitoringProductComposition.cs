@@ -266,11 +266,13 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
             // The exclusive lease is taken before migration or any database access, so a second
             // instance cannot migrate or open the same store concurrently.
             singleInstanceLease = AcquireSingleInstanceLease(normalizedDataDirectory, paths);
-            SqliteEvidenceLayoutMigrationResult evidenceLayoutMigration = await new SqliteEvidenceLayoutMigrationService()
+            SqliteEvidenceLayoutMigrationResult evidenceLayoutMigration = await new SqliteEvidenceLayoutMigrationService(new LocalEvidenceFingerprintVerifier())
                 .MigrateAsync(normalizedDataDirectory)
                 .ConfigureAwait(false);
             // A failed evidence-layout migration stops startup instead of opening the store with a
-            // half-moved layout.
+            // half-moved layout. Every other status leaves committed paths the store can read:
+            // files still waiting (deferred, blocked or not yet cleaned up) are found through its
+            // legacy root.
             if (evidenceLayoutMigration.Status == SqliteEvidenceLayoutMigrationStatus.ApplyFailed)
             {
                 throw new IOException(
