@@ -24,7 +24,9 @@ public enum StorageDirectoryMigrationStatus
     FellBackToDefault = PointerInvalidUsingDefault,
     Migrated = MigratedAndCleaned,
     CrashRecoverableCleanupPending = MigratedCleanupPending,
-    RecoveredAfterCrash = CleanupCompleted
+    RecoveredAfterCrash = CleanupCompleted,
+    BlockedByUnsafeState = Blocked,
+    FailedRetryable = Blocked
 }
 
 /// <summary>
