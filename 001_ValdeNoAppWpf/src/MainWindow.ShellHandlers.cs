@@ -53,8 +53,9 @@ public partial class MainWindow
 
     private void DeviceSelfCheckTimer_OnTick(object? sender, EventArgs e)
     {
-        // The check itself advances with each live snapshot; the timer only ends once the check
-        // is no longer running, or cancels it when the window closes.
+        // The check itself advances with each live snapshot; the timer ends it once its duration
+        // has passed even when no snapshot arrives, stops once it is no longer running, or cancels
+        // it when the window closes.
         var setup = _viewModel.DeviceSetup;
         if (_isClosing || _composition is null)
         {
@@ -63,6 +64,7 @@ public partial class MainWindow
             return;
         }
 
+        setup.CompleteSelfCheckIfDue(_composition.Clock.MonotonicNow.Elapsed);
         if (setup.SelfCheckState != DeviceSelfCheckState.Running)
         {
             _deviceSelfCheckTimer.Stop();

@@ -325,13 +325,12 @@ public sealed class DeviceSetupViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Starts the self-check once per newly active device while a monitoring session is open; false
-    /// when nothing was started.
+    /// Starts the self-check once per newly active device; live values flow while idle too, so no
+    /// monitoring session is needed. False when nothing was started.
     /// </summary>
     public bool BeginAutomaticSelfCheck(TimeSpan now)
     {
         if (_selfCheckState == DeviceSelfCheckState.Running ||
-            !_isMonitoringSessionOpen ||
             _activeDevice is not { } device ||
             string.Equals(_selfCheckedEndpointId, device.EndpointId, StringComparison.Ordinal))
         {
@@ -354,7 +353,15 @@ public sealed class DeviceSetupViewModel : ObservableObject
         }
 
         check.Observe(snapshot, now);
-        if (now - check.StartedAt >= SelfCheckDuration)
+        CompleteSelfCheckIfDue(now);
+    }
+
+    /// <summary>Ends a running check once its duration has passed, even when no snapshot arrived.</summary>
+    public void CompleteSelfCheckIfDue(TimeSpan now)
+    {
+        if (_selfCheckState == DeviceSelfCheckState.Running &&
+            _selfCheck is { } check &&
+            now - check.StartedAt >= SelfCheckDuration)
         {
             _selfCheckReport = check.CreateReport(SelfCheckDuration);
             _selfCheck = null;
