@@ -106,8 +106,9 @@ public partial class MainWindow
             TimeZoneInfo.ClearCachedData();
             TimeZoneInfo zone = TimeZoneInfo.Local;
             var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(now, zone).DateTime);
+            // The rolling 24 hours, which the summary's texts name and the free statistics allow.
             var query = this.ResolveStatisticsRefreshQuery(
-                "today",
+                "24h",
                 now,
                 zone,
                 null,
@@ -631,6 +632,10 @@ public partial class MainWindow
         await this.ApplyThresholdDraftAsync().ConfigureAwait(true);
     }
 
+    /// <summary>
+    /// A threshold typed just before exit is still waiting for the apply timer; it is confirmed and
+    /// saved now, since the capture it would reconfigure is about to close.
+    /// </summary>
     private void FlushPendingThresholdConfirmationForExit()
     {
         if (!_thresholdApplyTimer.IsEnabled)
@@ -639,6 +644,7 @@ public partial class MainWindow
         }
 
         _thresholdApplyTimer.Stop();
+        _viewModel.TryConfirmThreshold();
     }
 
     private Task<bool> ApplyThresholdDraftAsync()

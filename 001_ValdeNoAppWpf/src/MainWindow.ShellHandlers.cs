@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using ValdeNo.App.Wpf.Membership;
+using ValdeNo.Application.Membership;
 using ValdeNo.Application.Statistics;
 using ValdeNo.Presentation.Models;
 using ValdeNo.Presentation.Settings;
@@ -68,6 +69,65 @@ public partial class MainWindow
         if (setup.SelfCheckState != DeviceSelfCheckState.Running)
         {
             _deviceSelfCheckTimer.Stop();
+        }
+    }
+
+    /// <summary>
+    /// Saves the reference reading typed on the device page against the current device's stable
+    /// A-weighted window; the profile is used once this exact chain's capture configuration is
+    /// next resolved.
+    /// </summary>
+    private async void SaveReferenceCalibrationButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        var settings = _viewModel.CalibrationSettings;
+        if (_isClosing
+            || _composition is not { } composition
+            || _latestCaptureConfiguration?.Device is not { } device)
+        {
+            return;
+        }
+
+        if (!_referenceCalibrationObservations.TryGetReadyObservation(device, out var observation)
+            || observation is null)
+        {
+            settings.ReportReferenceSaveBlocked("当前设备还没有稳定的实际 A 计权 dBFS 窗口；请保持参考声源稳定后再保存。");
+            return;
+        }
+
+        if (!settings.TryCreateReferenceRequest(observation, composition.Clock, out var request)
+            || request is null)
+        {
+            return;
+        }
+
+        try
+        {
+            var commit = await composition
+                .SaveReferenceCalibrationWithAuditAsync(device, request, _startupLifetime.Token)
+                .ConfigureAwait(true);
+            if (_isClosing)
+            {
+                return;
+            }
+
+            settings.ApplyReferenceSaveResult(commit.ProfileSave);
+            var auditFailed = commit.AuditStatus == CalibrationProfileAuditCommitStatus.Failed;
+            if (commit.HasCurrentProfile
+                && _latestCaptureConfiguration?.Device.Fingerprint != device.Fingerprint)
+            {
+                settings.ReportReferenceSaveDeferredAfterDeviceChange(!auditFailed);
+            }
+            else if (auditFailed)
+            {
+                settings.ReportReferenceAuditFailure(commit.AuditFailureText ?? "校准变更审计未写入。");
+            }
+        }
+        catch (OperationCanceledException) when (_isClosing || _startupLifetime.IsCancellationRequested)
+        {
+        }
+        catch (Exception exception)
+        {
+            settings.ReportReferenceSaveBlocked(DescribeFailure("保存参考校准档案", exception));
         }
     }
 
@@ -238,12 +298,31 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>The window has no preset picker, so statistics follow the filter's own dates.</summary>
-    private string GetSelectedStatisticsRangeTag() => StatisticsCustomRangeTag;
+    /// <summary>The preset picker's tag; "custom" follows the filter's own dates.</summary>
+    private string GetSelectedStatisticsRangeTag() =>
+        StatisticsRangePicker.SelectedValue as string ?? StatisticsCustomRangeTag;
 
-    /// <summary>Starts the statistics filter on the last seven local days when it has no dates yet.</summary>
+    /// <summary>The range picker and the refresh button both query the selected range again.</summary>
+    private async void StatisticsRange_OnChanged(object sender, RoutedEventArgs e)
+    {
+        if (_isClosing)
+        {
+            return;
+        }
+
+        await RefreshStatisticsAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// Starts the statistics filter on the last seven local days when it has no dates yet. Without
+    /// extended statistics only the rolling 24 hours may be read, so the picker starts there.
+    /// </summary>
     private void EnsureInitialStatisticsDateRange()
     {
+        StatisticsRangePicker.SelectedValue =
+            _composition?.FeatureGate.Allows(ProductFeatures.ExtendedStatistics) == true
+                ? StatisticsCustomRangeTag
+                : "24h";
         var filter = _viewModel.StatisticsFilter;
         if (filter.StartDateInclusive.HasValue && filter.EndDateInclusive.HasValue)
         {
