@@ -634,7 +634,8 @@ public partial class MainWindow
 
     /// <summary>
     /// A threshold typed just before exit is still waiting for the apply timer; it is confirmed and
-    /// saved now, since the capture it would reconfigure is about to close.
+    /// saved now. The timer keeps running: the closing cleanup stops it, and should the exit be
+    /// called off, it still applies the threshold to the capture.
     /// </summary>
     private void FlushPendingThresholdConfirmationForExit()
     {
@@ -643,7 +644,6 @@ public partial class MainWindow
             return;
         }
 
-        _thresholdApplyTimer.Stop();
         _viewModel.TryConfirmThreshold();
     }
 
