@@ -106,8 +106,9 @@ public partial class MainWindow
             TimeZoneInfo.ClearCachedData();
             TimeZoneInfo zone = TimeZoneInfo.Local;
             var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(now, zone).DateTime);
+            // The rolling 24 hours, which the summary's texts name and the free statistics allow.
             var query = this.ResolveStatisticsRefreshQuery(
-                "today",
+                "24h",
                 now,
                 zone,
                 null,
@@ -631,6 +632,11 @@ public partial class MainWindow
         await this.ApplyThresholdDraftAsync().ConfigureAwait(true);
     }
 
+    /// <summary>
+    /// A threshold typed just before exit is still waiting for the apply timer; it is confirmed and
+    /// saved now. The timer keeps running: the closing cleanup stops it, and should the exit be
+    /// called off, it still applies the threshold to the capture.
+    /// </summary>
     private void FlushPendingThresholdConfirmationForExit()
     {
         if (!_thresholdApplyTimer.IsEnabled)
@@ -638,7 +644,7 @@ public partial class MainWindow
             return;
         }
 
-        _thresholdApplyTimer.Stop();
+        _viewModel.TryConfirmThreshold();
     }
 
     private Task<bool> ApplyThresholdDraftAsync()
