@@ -225,6 +225,7 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
         var systemGaps = new List<SystemGap>();
         var revisions = new List<EventClassificationRevision>();
         var reviewRevisions = new List<EventReviewRevision>();
+        var retentionDeletedEventIds = new HashSet<NoiseEventId>();
         // Both range bounds are converted to UTC ticks once. All three range queries take the same
         // inclusive-from and exclusive-to pair.
         long fromInclusiveUtcTicks = SqliteEntityCodec.ToUtcTicks(range.FromInclusiveUtc);
@@ -279,11 +280,19 @@ public sealed partial class SqliteMonitoringRepository : IMonitoringRepository, 
                     if (revision.EventId != evt.Id) throw new InvalidDataException("An export user-review query returned another event's history.");
                     reviewRevisions.Add(await MaterializeEventReviewRevisionAsync(connection, transaction, revision, cancellationToken));
                 }
+                // The deletion that storage retention records for the event's audio, read in the
+                // same transaction, so the export leaves out exactly the audio that is gone.
+                var retentionCommand = CreateCommand(connection, transaction, SelectRetentionEventSql, c => Add(c, "$eventId", ToId(evt.Id)));
+                await using (retentionCommand) await using (var reader = await retentionCommand.ExecuteReaderAsync(cancellationToken))
+                    if (await reader.ReadAsync(cancellationToken) && ReadStoredRetentionEvent(reader).State is StorageEvidenceState.DeletionPending or StorageEvidenceState.PermanentlyDeleted) retentionDeletedEventIds.Add(evt.Id);
             }
             // The transaction only reads. Commit just ends it, and the snapshot is built from the
             // lists already gathered.
             transaction.Commit();
         }
-        return new ExportSnapshot(range, sessions, events, systemGaps, revisions, reviewRevisions);
+        return new ExportSnapshot(range, sessions, events, systemGaps, revisions, reviewRevisions)
+        {
+            RetentionDeletedEventIds = [.. retentionDeletedEventIds]
+        };
     }
 }

@@ -33,8 +33,9 @@ public sealed class EvidenceExportPackageService
         cancellationToken.ThrowIfCancellationRequested();
 
         // An event whose audio was not completely retained refuses the whole export before any
-        // file is written.
-        foreach (NoiseEvent noiseEvent in request.Events)
+        // file is written; an event whose audio retention deleted is exported as its record only.
+        NoiseEvent[] withAudio = request.Events.Where(item => !request.RetentionDeletedEventIds.Contains(item.Id)).ToArray();
+        foreach (NoiseEvent noiseEvent in withAudio)
         {
             if (noiseEvent.EvidenceWrite.Status != EvidenceWriteStatus.Succeeded || noiseEvent.Evidence.IsDefaultOrEmpty)
             {
@@ -49,7 +50,18 @@ public sealed class EvidenceExportPackageService
         string destination = request.DestinationPath;
         string directory = Path.GetDirectoryName(destination) ??
             throw new ArgumentException("The export destination has no parent directory.", nameof(request));
-        Directory.CreateDirectory(directory);
+        // Like the diagnostics package, an unknown folder is not created and an existing file is
+        // not replaced.
+        if (!Directory.Exists(directory))
+        {
+            throw new DirectoryNotFoundException("证据包 ZIP 的保存目录不存在；应用不会自动创建目录。");
+        }
+
+        if (File.Exists(destination))
+        {
+            throw new IOException("证据包 ZIP 的目标文件已存在；不会覆盖已有文件。");
+        }
+
         string temporaryPath = Path.Combine(directory, $".{Path.GetFileName(destination)}.{Guid.NewGuid():N}.partial");
         var files = ImmutableArray.CreateBuilder<ExportPackageFile>();
         int audioFileCount = 0;
@@ -74,7 +86,7 @@ public sealed class EvidenceExportPackageService
                     files.Add(AddJson(archive, "sound-response-history.json", history));
                 }
 
-                foreach (NoiseEvent noiseEvent in request.Events)
+                foreach (NoiseEvent noiseEvent in withAudio)
                 {
                     foreach (EvidenceReference evidence in noiseEvent.Evidence)
                     {
@@ -96,12 +108,13 @@ public sealed class EvidenceExportPackageService
                     range = request.SelectionRange is { } range
                         ? new { fromInclusiveUtc = range.FromInclusiveUtc, toExclusiveUtc = range.ToExclusiveUtc }
                         : null,
+                    retentionDeletedAudioEvents = request.Events.Except(withAudio).Select(static item => item.Id.Value),
                     files = files.Select(static file => new { path = file.ArchivePath, bytes = file.ByteLength, sha256 = file.Sha256 })
                 });
             }
 
             (string sha256, long byteLength) = await HashFileAsync(temporaryPath, cancellationToken).ConfigureAwait(false);
-            File.Move(temporaryPath, destination, overwrite: true);
+            File.Move(temporaryPath, destination, overwrite: false);
             return new ExportPackageResult(
                 destination,
                 sha256,

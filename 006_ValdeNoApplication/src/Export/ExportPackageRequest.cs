@@ -42,6 +42,7 @@ public sealed record ExportPackageRequest
             snapshot.ReviewRevisions,
             snapshot.Range)
     {
+        RetentionDeletedEventIds = snapshot.RetentionDeletedEventIds;
     }
 
     /// <summary>
@@ -150,6 +151,11 @@ public sealed record ExportPackageRequest
     public ImmutableArray<EventReviewRevision> ReviewRevisions { get; }
 
     public ExportSnapshotRange? SelectionRange { get; }
+
+    /// <summary>
+    /// Events whose audio storage retention has deleted; they are exported as records only.
+    /// </summary>
+    public ImmutableHashSet<NoiseEventId> RetentionDeletedEventIds { get; init; } = [];
 
     /// <summary>
     /// Optional payloads set through init; the constructor does not check them.

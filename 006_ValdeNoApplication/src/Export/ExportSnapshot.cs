@@ -149,6 +149,12 @@ public sealed record ExportSnapshot
     public ImmutableArray<EventReviewRevision> ReviewRevisions { get; }
 
     /// <summary>
+    /// Gets the events whose audio storage retention has deleted (or claimed for deletion); their
+    /// records are kept and exported without the audio.
+    /// </summary>
+    public ImmutableHashSet<NoiseEventId> RetentionDeletedEventIds { get; init; } = [];
+
+    /// <summary>
     /// Materializes each collection once and rejects null entries before the
     /// canonical snapshot is constructed.
     /// </summary>

@@ -4,6 +4,7 @@ using ValdeNo.Adapters.Evidence;
 using ValdeNo.Adapters.Sqlite;
 using ValdeNo.Core.Ports;
 using ValdeNo.Application.Export;
+using ValdeNo.Application.Storage;
 using ValdeNo.Core.Audio;
 using ValdeNo.Core.Calibration;
 using ValdeNo.Core.Devices;
@@ -39,6 +40,7 @@ public sealed class ExportJobTests : IAsyncLifetime
     public Task InitializeAsync()
     {
         Directory.CreateDirectory(Path.Combine(_root, "evidence"));
+        Directory.CreateDirectory(Path.GetDirectoryName(Destination)!);
         _repository = new SqliteMonitoringRepository(Path.Combine(_root, "monitoring.sqlite3"));
         _evidenceStore = new FileEvidenceStore(Path.Combine(_root, "evidence"));
         return Task.CompletedTask;
@@ -144,6 +146,53 @@ public sealed class ExportJobTests : IAsyncLifetime
         var refused = await Assert.ThrowsAsync<EvidenceExportUnavailableException>(ExportAsync);
 
         Assert.Equal(noiseEvent.Id, refused.EventId);
-        Assert.False(Directory.Exists(Path.GetDirectoryName(Destination)));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(Destination)!));
+    }
+
+    [Fact]
+    public async Task Export_keeps_the_record_of_an_event_whose_audio_retention_deleted()
+    {
+        var (noiseEvent, evidence) = await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+        // The composition's retention service: aged evidence goes to the recycle bin, then is deleted.
+        var clock = new SettableClock { UtcNow = Origin.AddDays(40) };
+        var retention = new StorageRetentionExecutionService(_repository, _evidenceStore, clock, new StorageRetentionPlanner());
+        Assert.Equal(1, (await retention.ExecuteAsync(await retention.PlanAsync(100L * StorageRetentionPolicy.BytesPerGiB))).ExecutedCount);
+        clock.UtcNow = Origin.AddDays(50);
+        Assert.Equal(1, (await retention.ExecuteAsync(await retention.PlanAsync(100L * StorageRetentionPolicy.BytesPerGiB))).ExecutedCount);
+        Assert.False(File.Exists(Path.Combine(_root, "evidence", evidence.RelativePath)));
+
+        var result = await ExportAsync();
+
+        Assert.Equal((1, 0), (result.EventCount, result.AudioFileCount));
+        using var archive = ZipFile.OpenRead(Destination);
+        Assert.DoesNotContain(archive.Entries, entry => entry.FullName.StartsWith("audio/", StringComparison.Ordinal));
+        using (var events = new StreamReader(archive.GetEntry("events.json")!.Open()))
+            Assert.Contains(noiseEvent.Id.Value.ToString(), await events.ReadToEndAsync());
+        using (var manifest = new StreamReader(archive.GetEntry("manifest.json")!.Open()))
+            Assert.Contains(noiseEvent.Id.Value.ToString(), await manifest.ReadToEndAsync());
+    }
+
+    [Fact]
+    public async Task Export_neither_creates_a_missing_folder_nor_replaces_an_existing_zip()
+    {
+        await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+        string folder = Path.GetDirectoryName(Destination)!;
+        Directory.Delete(folder);
+
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(ExportAsync);
+        Assert.False(Directory.Exists(folder));
+
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Destination, "kept");
+        await Assert.ThrowsAsync<IOException>(ExportAsync);
+        Assert.Equal("kept", File.ReadAllText(Destination));
+        Assert.Single(Directory.EnumerateFileSystemEntries(folder));
+    }
+
+    private sealed class SettableClock : IClock
+    {
+        public DateTimeOffset UtcNow { get; set; }
+
+        public MonotonicTimestamp MonotonicNow => new(TimeSpan.FromHours(1));
     }
 }
