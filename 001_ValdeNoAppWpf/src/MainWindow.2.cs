@@ -315,6 +315,7 @@ public partial class MainWindow
         // later UI/presentation exception must not retain it indefinitely
         // waiting for some other background retry to discover the event.
         _viewModel.AddOrUpdateEvent(terminal.PersistedEvent);
+        _ = LoadEventHistoriesAsync(terminal.PersistedEvent.Id);
         if (terminal.StorageWriteAdmission is { } terminalAdmission)
         {
             _composition?.RecordStorageAdmission(terminalAdmission);

@@ -257,6 +257,11 @@ public partial class MainWindow : Window
         composition.RuntimeChannels.EventPersisted += RuntimeChannels_OnEventPersisted;
         composition.RuntimeChannels.EventPersistenceFailed += RuntimeChannels_OnEventPersistenceFailed;
         composition.RuntimeChannels.EventRecordedAuditFailed += RuntimeChannels_OnEventRecordedAuditFailed;
+        if (composition.EventClassificationWorker is { } classificationWorker)
+        {
+            classificationWorker.RevisionAppended += EventClassificationWorker_OnRevisionAppended;
+        }
+
         _runtimeEventsSubscribed = true;
     }
 
@@ -273,6 +278,11 @@ public partial class MainWindow : Window
         composition.RuntimeChannels.EventPersisted -= RuntimeChannels_OnEventPersisted;
         composition.RuntimeChannels.EventPersistenceFailed -= RuntimeChannels_OnEventPersistenceFailed;
         composition.RuntimeChannels.EventRecordedAuditFailed -= RuntimeChannels_OnEventRecordedAuditFailed;
+        if (composition.EventClassificationWorker is { } classificationWorker)
+        {
+            classificationWorker.RevisionAppended -= EventClassificationWorker_OnRevisionAppended;
+        }
+
         _runtimeEventsSubscribed = false;
     }
 

@@ -616,6 +616,7 @@ public partial class MainWindow : Window
             // Events are shown and statistics refreshed before the outbox for those event ids is
             // acknowledged.
             _viewModel.LoadEvents(events);
+            _ = LoadListedEventHistoriesAsync();
             await RefreshStatisticsAsync().ConfigureAwait(true);
             await AcknowledgeLoadedEventOutboxAsync(
                     composition,
