@@ -50,7 +50,7 @@ public partial class MainWindow
             evidence.TryApplySelectedEvidence(
                 item.EventId,
                 generation,
-                await composition.Repository.GetRetentionEventAsync(item.EventId, _startupLifetime.Token).ConfigureAwait(true));
+                await Task.Run(() => composition.Repository.GetRetentionEventAsync(item.EventId, _startupLifetime.Token).AsTask()).ConfigureAwait(true));
         }
         catch (OperationCanceledException) when (_isClosing || _startupLifetime.IsCancellationRequested)
         {
@@ -91,7 +91,7 @@ public partial class MainWindow
             records.TryApplyEventReviewHistory(
                 eventId,
                 generation,
-                await composition.GetEventReviewRevisionsAsync(eventId, _startupLifetime.Token).ConfigureAwait(true));
+                await Task.Run(() => composition.GetEventReviewRevisionsAsync(eventId, _startupLifetime.Token)).ConfigureAwait(true));
         }
         catch (OperationCanceledException) when (_isClosing || _startupLifetime.IsCancellationRequested)
         {
@@ -115,7 +115,7 @@ public partial class MainWindow
             records.TryApplyClassificationRevisionHistory(
                 eventId,
                 generation,
-                await composition.GetEventClassificationRevisionsAsync(eventId, _startupLifetime.Token).ConfigureAwait(true));
+                await Task.Run(() => composition.GetEventClassificationRevisionsAsync(eventId, _startupLifetime.Token)).ConfigureAwait(true));
         }
         catch (OperationCanceledException) when (_isClosing || _startupLifetime.IsCancellationRequested)
         {
@@ -159,8 +159,9 @@ public partial class MainWindow
         {
             // The composition numbers the revision after the stored history and writes it with its
             // audit entry in one transaction.
-            EventReviewRevision revision = await composition
-                .AppendEventReviewRevisionWithAuditAsync(draft, _startupLifetime.Token)
+            EventReviewRevision revision = await Task.Run(() => composition
+                    .AppendEventReviewRevisionWithAuditAsync(draft, _startupLifetime.Token)
+                    .AsTask())
                 .ConfigureAwait(true);
             records.TryCompleteEventReviewSubmission(revision);
         }
@@ -311,16 +312,18 @@ public partial class MainWindow
         export.BeginExport();
         try
         {
-            MonitoringExportResult result = await composition
-                .ExportAsync(
-                    submission.Range,
-                    submission.DestinationPath,
-                    new SoundResponseHistoryExportOptions
-                    {
-                        IncludeCompleteHistory = submission.IncludeCompleteSoundResponseHistory,
-                        IncludeContentDisplayNames = submission.IncludeSoundResponseContentDisplayNames
-                    },
-                    _startupLifetime.Token)
+            // The package is read and written on the thread pool, so the window stays responsive.
+            MonitoringExportResult result = await Task.Run(() => composition
+                    .ExportAsync(
+                        submission.Range,
+                        submission.DestinationPath,
+                        new SoundResponseHistoryExportOptions
+                        {
+                            IncludeCompleteHistory = submission.IncludeCompleteSoundResponseHistory,
+                            IncludeContentDisplayNames = submission.IncludeSoundResponseContentDisplayNames
+                        },
+                        _startupLifetime.Token)
+                    .AsTask())
                 .ConfigureAwait(true);
             ApplyEvidenceExportResult(export, result);
         }
@@ -347,7 +350,7 @@ public partial class MainWindow
         try
         {
             diagnostics.ApplyPreview(
-                await composition.CreateDiagnosticsPreviewAsync(_startupLifetime.Token).ConfigureAwait(true));
+                await Task.Run(() => composition.CreateDiagnosticsPreviewAsync(_startupLifetime.Token).AsTask()).ConfigureAwait(true));
         }
         catch (OperationCanceledException) when (_isClosing || _startupLifetime.IsCancellationRequested)
         {
@@ -407,7 +410,7 @@ public partial class MainWindow
         try
         {
             diagnostics.ReportSuccess(
-                await composition.ExportDiagnosticsAsync(request, _startupLifetime.Token).ConfigureAwait(true));
+                await Task.Run(() => composition.ExportDiagnosticsAsync(request, _startupLifetime.Token).AsTask()).ConfigureAwait(true));
         }
         catch (OperationCanceledException) when (_isClosing || _startupLifetime.IsCancellationRequested)
         {
