@@ -305,8 +305,10 @@ public sealed class ResponseMonitoringIsolationController
 
     /// <summary>
     /// An unknown boundary or a pending manual resume fences everything. While outputs are live,
-    /// incoming input is marked, PauseNewEvents and stronger close event and live classification
-    /// admission, and ResumeInNewEpoch also fences the runtime and response candidates.
+    /// PauseNewEvents and stronger close event, live classification and candidate admission, and
+    /// ResumeInNewEpoch also fences the runtime. Incoming input is marked only while outputs are
+    /// live and the runtime is not fenced, since a fenced state keeps every input-derived gate
+    /// closed and candidates open only with both event and live classification admission.
     /// </summary>
     private ResponseMonitoringIsolationState BuildState()
     {
@@ -320,8 +322,8 @@ public sealed class ResponseMonitoringIsolationController
             IsRuntimeFenced: fenced,
             IsNewEventAdmissionOpen: !eventsPaused,
             IsLiveClassificationAdmissionOpen: !eventsPaused,
-            IsCandidateAdmissionOpen: !fenced,
-            IsIncomingInputMarked: active,
+            IsCandidateAdmissionOpen: !eventsPaused,
+            IsIncomingInputMarked: active && !fenced,
             HasUnknownBoundary: _boundaryUnknown,
             RequiresManualMonitoringResume: _manualMonitoringResumeRequired);
     }

@@ -43,7 +43,7 @@ public sealed class ResponseMonitoringIsolationOrchestrator
                 _controller.State,
                 [],
                 IsStale: false,
-                IsNoOp: true),
+                IsNoOp: false),
             cancellationToken);
 
     /// <summary>
