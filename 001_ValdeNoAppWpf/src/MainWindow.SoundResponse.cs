@@ -1,6 +1,8 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
+using ValdeNo.App.Wpf.Services;
 using ValdeNo.App.Wpf.SoundResponse;
 using ValdeNo.Application.Detection;
 using ValdeNo.Application.Monitoring;
@@ -15,7 +17,8 @@ namespace ValdeNo.App.Wpf;
 
 /// <summary>
 /// Sound-response wiring of the main window: the presentation and its deferred controls, the
-/// runtime bundle started on the first arm, UI updates from the runtime, and its advance and stop.
+/// runtime bundle started on the first arm, UI updates from the runtime, and its advance and stop,
+/// and the 响应 page's handlers: rules, their editor and tests, arming and device test tones.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -46,19 +49,24 @@ public partial class MainWindow : Window
         _soundResponseManualTestRequest ??= new DeferredSoundResponseManualTestRequest();
         _soundResponseCaptureProfileControl ??= new DeferredSoundResponseCaptureProfileControl();
 
-        var outputDevices = new SoundResponseOutputDevicesViewModel(_soundResponseOutputConfiguration);
+        var outputDevices = new SoundResponseOutputDevicesViewModel(
+            _soundResponseOutputConfiguration,
+            _soundResponseOutputDeviceTestPlayer);
+        var picker = new WpfSoundResponseLocalAssetPicker();
         var soundResponse = new SoundResponseViewModel(
             configuration,
             _soundResponseSessionControl,
-            new SoundResponseAssetLibraryViewModel(assets, new WpfSoundResponseLocalAssetPicker()),
+            (identities, changed) => new SoundResponseAssetLibraryViewModel(assets, picker, identities, changed),
             _soundResponseCaptureProfileControl,
-            outputDevices);
+            outputDevices,
+            _soundResponseManualTestRequest);
         _viewModel.ConfigureSoundResponse(soundResponse);
         soundResponse.PropertyChanged += SoundResponse_OnPropertyChanged;
         _soundResponseOutputConfiguration.TopologyChanged += (_, _) =>
             QueueUiAction(() => _ = RefreshSoundResponseOutputDevicesAsync(_startupLifetime.Token));
 
         await soundResponse.LoadRulesAsync(cancellationToken).ConfigureAwait(true);
+        await SeedSoundResponseAssetsAsync(assets, cancellationToken).ConfigureAwait(true);
         await soundResponse.RefreshAssetsAsync(cancellationToken).ConfigureAwait(true);
         try
         {
@@ -71,6 +79,30 @@ public partial class MainWindow : Window
         }
 
         await RefreshSoundResponseOutputDevicesAsync(cancellationToken).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// Imports the initial response audio shipped under the resource root; a missing or damaged
+    /// pack is reported and the page still opens.
+    /// </summary>
+    private async Task SeedSoundResponseAssetsAsync(
+        ISoundResponseAssetConfigurationService assets,
+        CancellationToken cancellationToken)
+    {
+        try
+        {
+            var seeded = await new SoundResponseBundledAssetSeeder(assets)
+                .SeedAsync(Path.Combine(LanlemexLaunchOptions.ResourceRoot, "sound-response", "initial"), cancellationToken)
+                .ConfigureAwait(true);
+            if (seeded.Notices.Count > 0)
+            {
+                _viewModel.ReportOperationalFailure("响应" + seeded.Notices[0]);
+            }
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _viewModel.ReportOperationalFailure(DescribeFailure("读取响应初始音频", exception));
+        }
     }
 
     private async Task RefreshSoundResponseOutputDevicesAsync(CancellationToken cancellationToken)
@@ -399,5 +431,91 @@ public partial class MainWindow : Window
         {
             _ = AdvanceSoundResponseRuntimeAsync();
         }
+    }
+
+    private async void SoundResponseArmedSwitch_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_isClosing ||
+            sender is not System.Windows.Controls.Primitives.ToggleButton { IsChecked: { } armed } ||
+            _viewModel.SoundResponse is not { } soundResponse)
+        {
+            return;
+        }
+
+        await soundResponse.SetArmedAsync(armed, _startupLifetime.Token).ConfigureAwait(true);
+    }
+
+    private void NewSoundResponseRuleButton_OnClick(object sender, RoutedEventArgs e) =>
+        OpenSoundResponseRuleEditor(null);
+
+    private void EditSoundResponseRuleButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: SoundResponseRuleListItemViewModel rule })
+        {
+            OpenSoundResponseRuleEditor(rule);
+        }
+    }
+
+    /// <summary>
+    /// The editor is modal over the main window and edits through the page's view model; a null
+    /// rule opens a new one.
+    /// </summary>
+    private void OpenSoundResponseRuleEditor(SoundResponseRuleListItemViewModel? rule)
+    {
+        if (_isClosing || _viewModel.SoundResponse is not { } soundResponse)
+        {
+            return;
+        }
+
+        soundResponse.OpenEditor(rule);
+        new SoundResponseRuleEditorWindow { Owner = this, DataContext = soundResponse }.ShowDialog();
+    }
+
+    private async void ToggleSoundResponseRuleEnabledButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_isClosing ||
+            sender is not FrameworkElement { DataContext: SoundResponseRuleListItemViewModel rule } ||
+            _viewModel.SoundResponse is not { } soundResponse)
+        {
+            return;
+        }
+
+        await soundResponse.SetRuleEnabledAsync(rule, !rule.IsEnabled, _startupLifetime.Token).ConfigureAwait(true);
+    }
+
+    private async void DeleteSoundResponseRuleButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_isClosing ||
+            sender is not FrameworkElement { DataContext: SoundResponseRuleListItemViewModel rule } ||
+            _viewModel.SoundResponse is not { } soundResponse)
+        {
+            return;
+        }
+
+        await soundResponse.DeleteRuleAsync(rule, _startupLifetime.Token).ConfigureAwait(true);
+    }
+
+    private async void TestSoundResponseRuleButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_isClosing ||
+            sender is not FrameworkElement { DataContext: SoundResponseRuleListItemViewModel rule } ||
+            _viewModel.SoundResponse is not { } soundResponse)
+        {
+            return;
+        }
+
+        await soundResponse.RequestManualTestAsync(rule, _startupLifetime.Token).ConfigureAwait(true);
+    }
+
+    private async void PlaybackDeviceTestButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_isClosing ||
+            sender is not FrameworkElement { DataContext: SoundResponseOutputDeviceOption device } ||
+            _viewModel.SoundResponse?.OutputDevices is not { } section)
+        {
+            return;
+        }
+
+        await section.PlayTestToneAsync(device, _startupLifetime.Token).ConfigureAwait(true);
     }
 }

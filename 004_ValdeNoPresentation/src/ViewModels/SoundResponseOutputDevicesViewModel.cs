@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using ValdeNo.Core.SoundResponse;
 
 namespace ValdeNo.Presentation.ViewModels;
 
@@ -11,15 +12,19 @@ namespace ValdeNo.Presentation.ViewModels;
 public sealed class SoundResponseOutputDevicesViewModel : ObservableObject
 {
     private readonly ISoundResponseOutputDeviceConfigurationPort _port;
+    private readonly ISoundResponseOutputDeviceTestPlayer? _testPlayer;
     private readonly ObservableCollection<SoundResponseOutputDeviceOption> _devices = new();
     private readonly HashSet<string> _pending = new(StringComparer.Ordinal);
     private HashSet<string> _applied = new(StringComparer.Ordinal);
     private bool _isApplying;
     private string _statusText = string.Empty;
 
-    public SoundResponseOutputDevicesViewModel(ISoundResponseOutputDeviceConfigurationPort port)
+    public SoundResponseOutputDevicesViewModel(
+        ISoundResponseOutputDeviceConfigurationPort port,
+        ISoundResponseOutputDeviceTestPlayer? testPlayer = null)
     {
         _port = port ?? throw new ArgumentNullException(nameof(port));
+        _testPlayer = testPlayer;
         Devices = new ReadOnlyObservableCollection<SoundResponseOutputDeviceOption>(_devices);
         ApplySelectedEndpointsCommand = new RelayCommand(
             () => _ = ApplySelectedEndpointsAsync(),
@@ -64,6 +69,36 @@ public sealed class SoundResponseOutputDevicesViewModel : ObservableObject
 
         SetStatus(catalog.StatusText);
         RaiseSelectionChanged();
+    }
+
+    public ValueTask<SoundResponseOutputConfirmationResult> ConfirmRuleOutputAsync(
+        SoundResponseActionDefinition action,
+        CancellationToken cancellationToken = default) =>
+        _port.ConfirmRuleOutputAsync(action, cancellationToken);
+
+    /// <summary>Plays the test tone on one row's endpoint; a row already testing is left alone.</summary>
+    public async Task PlayTestToneAsync(
+        SoundResponseOutputDeviceOption device,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(device);
+        if (_testPlayer is null || device.IsTestPlaybackPending)
+        {
+            return;
+        }
+
+        device.ApplyTestPlaybackState(true, "正在播放测试音…");
+        try
+        {
+            SoundResponseOutputDeviceTestPlaybackResult result = await _testPlayer
+                .PlayTestToneAsync(device.EndpointIdentity, cancellationToken)
+                .ConfigureAwait(true);
+            device.ApplyTestPlaybackState(false, result.StatusText);
+        }
+        catch (Exception exception)
+        {
+            device.ApplyTestPlaybackState(false, AudioFailurePresentation.Describe(exception, "测试音未播放，请重试") + "。");
+        }
     }
 
     public void ReportSelectionValidationFailure(string message)

@@ -1,21 +1,24 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using ValdeNo.Application.SoundResponse;
+using ValdeNo.Application.SoundResponseAssets;
 using ValdeNo.Core.SoundResponse;
 
 namespace ValdeNo.Presentation.ViewModels;
 
 /// <summary>
-/// Sound-response panel: the saved rules, the rule being edited and its save, arming of the
-/// response session, and the playback-device section. Arming only ever follows a user request or
-/// an automatic restore whose intent token is still current; any user arming change voids a
-/// captured restore intent.
+/// Sound-response panel: the saved rules and their enable, delete and test, the rule being edited
+/// with its playback library and its save, arming of the response session, and the playback-device
+/// section. Arming only ever follows a user request or an automatic restore whose intent token is
+/// still current; any user arming change voids a captured restore intent.
 /// </summary>
 public sealed class SoundResponseViewModel : ObservableObject
 {
     private readonly ISoundResponseConfigurationService _configuration;
     private readonly ISoundResponseSessionControl _session;
     private readonly ISoundResponseCaptureProfileControl? _captureProfileControl;
+    private readonly Func<IEnumerable<string>?, Action<IReadOnlyList<string>>, SoundResponseAssetLibraryViewModel>? _assetLibraryFactory;
+    private readonly ISoundResponseManualTestRequest? _manualTest;
     private readonly ObservableCollection<SoundResponseRuleListItemViewModel> _rules = new();
     private SoundResponseRuleListItemViewModel? _selectedRule;
     private SoundResponseRuleEditorViewModel? _editor;
@@ -30,14 +33,16 @@ public sealed class SoundResponseViewModel : ObservableObject
     public SoundResponseViewModel(
         ISoundResponseConfigurationService configuration,
         ISoundResponseSessionControl session,
-        SoundResponseAssetLibraryViewModel? assetLibrary = null,
+        Func<IEnumerable<string>?, Action<IReadOnlyList<string>>, SoundResponseAssetLibraryViewModel>? assetLibraryFactory = null,
         ISoundResponseCaptureProfileControl? captureProfileControl = null,
-        SoundResponseOutputDevicesViewModel? outputDevices = null)
+        SoundResponseOutputDevicesViewModel? outputDevices = null,
+        ISoundResponseManualTestRequest? manualTest = null)
     {
         _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _captureProfileControl = captureProfileControl;
-        AssetLibrary = assetLibrary;
+        _assetLibraryFactory = assetLibraryFactory;
+        _manualTest = manualTest;
         OutputDevices = outputDevices;
         Rules = new ReadOnlyObservableCollection<SoundResponseRuleListItemViewModel>(_rules);
         _captureProfile = captureProfileControl?.CurrentProfile;
@@ -45,7 +50,8 @@ public sealed class SoundResponseViewModel : ObservableObject
 
     public ReadOnlyObservableCollection<SoundResponseRuleListItemViewModel> Rules { get; }
 
-    public SoundResponseAssetLibraryViewModel? AssetLibrary { get; }
+    /// <summary>The playback library of the rule under edit; null until an editor is opened.</summary>
+    public SoundResponseAssetLibraryViewModel? AssetLibrary { get; private set; }
 
     public SoundResponseOutputDevicesViewModel? OutputDevices { get; }
 
@@ -84,6 +90,64 @@ public sealed class SoundResponseViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Opens the editor on a saved rule, or on a new rule when <paramref name="rule"/> is null. The
+    /// asset library is built for that rule's playback library and passes its changes to the
+    /// current editor.
+    /// </summary>
+    public void OpenEditor(SoundResponseRuleListItemViewModel? rule)
+    {
+        _selectedRule = rule;
+        SetEditor(new SoundResponseRuleEditorViewModel(rule is null
+            ? CreateNewRuleDraft()
+            : SoundResponseRuleDraft.FromRevision(rule.RevisionSnapshot)));
+        AssetLibrary = _assetLibraryFactory?.Invoke(
+            _editor!.PlaybackLibraryAssetIdentities,
+            identities => _editor?.SetPlaybackLibraryAssetIdentities(identities));
+        OnPropertyChanged(nameof(AssetLibrary));
+        OnPropertyChanged(nameof(SelectedRule));
+        SetStatus(rule is null ? "正在新建规则…" : $"正在编辑“{rule.Name}”…");
+    }
+
+    public Task SetRuleEnabledAsync(
+        SoundResponseRuleListItemViewModel rule,
+        bool enabled,
+        CancellationToken cancellationToken = default) =>
+        ChangeRuleAsync(
+            () => _configuration.SetEnabledAsync(rule.RuleId, rule.Revision, enabled, cancellationToken),
+            enabled ? $"已启用“{rule.Name}”。" : $"已停用“{rule.Name}”。",
+            cancellationToken);
+
+    public Task DeleteRuleAsync(SoundResponseRuleListItemViewModel rule, CancellationToken cancellationToken = default) =>
+        ChangeRuleAsync(
+            () => _configuration.DeleteAsync(rule.RuleId, rule.Revision, cancellationToken),
+            $"已删除“{rule.Name}”。",
+            cancellationToken);
+
+    /// <summary>Asks for a manual test of the rule's saved revision; one test per rule at a time.</summary>
+    public async Task RequestManualTestAsync(
+        SoundResponseRuleListItemViewModel rule,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(rule);
+        if (_manualTest is null || !rule.TryBeginTest())
+        {
+            return;
+        }
+
+        try
+        {
+            SoundResponseManualTestRequestResult result = await _manualTest
+                .RequestAsync(rule.RuleId, rule.Revision, cancellationToken)
+                .ConfigureAwait(true);
+            rule.CompleteTest(result.StatusText);
+        }
+        catch (Exception exception)
+        {
+            rule.CompleteTest("试听请求不可用：" + AudioFailurePresentation.Describe(exception, "请稍后重试") + "。");
+        }
+    }
+
+    /// <summary>
     /// A save that applies replaces the editor with one built from the saved revision; a refused
     /// or failed save keeps the editor and reports why.
     /// </summary>
@@ -103,6 +167,20 @@ public sealed class SoundResponseViewModel : ObservableObject
         SetSavePending(true);
         try
         {
+            // The editor tells the user that saving confirms playback devices not yet confirmed.
+            if (editor.LastConfirmedOutputEndpoints is null && OutputDevices is { } outputDevices)
+            {
+                SoundResponseOutputConfirmationResult confirmation = await outputDevices
+                    .ConfirmRuleOutputAsync(draft.Action, cancellationToken)
+                    .ConfigureAwait(true);
+                editor.ApplyConfirmedOutputEndpoints(confirmation.Confirmations);
+                if (!editor.TryBuildDraft(out draft, out validationText) || draft is null)
+                {
+                    SetStatus(validationText);
+                    return;
+                }
+            }
+
             SoundResponseRuleListItemViewModel? rule = _selectedRule;
             SoundResponseConfigurationResult result = rule is null
                 ? await _configuration.CreateAsync(draft, cancellationToken).ConfigureAwait(true)
@@ -121,6 +199,12 @@ public sealed class SoundResponseViewModel : ObservableObject
             else
             {
                 rule.ApplyRevision(saved, IsArmed);
+            }
+
+            // Saving an enabled rule disables every other rule in the same write.
+            foreach (SoundResponseRuleRevision successor in result.PersistedRevisions.Where(item => item.RuleId != saved.RuleId))
+            {
+                _rules.FirstOrDefault(item => item.RuleId == successor.RuleId)?.ApplyRevision(successor, IsArmed);
             }
 
             _selectedRule = rule;
@@ -249,6 +333,59 @@ public sealed class SoundResponseViewModel : ObservableObject
         _captureProfile = _captureProfileControl.CurrentProfile;
         OnPropertyChanged(nameof(CaptureProfile));
     }
+
+    /// <summary>
+    /// Re-reads the rules after an applied change, since enabling one rule disables the others.
+    /// </summary>
+    private async Task ChangeRuleAsync(
+        Func<ValueTask<SoundResponseConfigurationResult>> change,
+        string appliedText,
+        CancellationToken cancellationToken)
+    {
+        try
+        {
+            SoundResponseConfigurationResult result = await change().ConfigureAwait(true);
+            if (!result.Succeeded)
+            {
+                SetStatus(AudioFailurePresentation.SanitizeExternalFailure(result.StatusText, "响应规则未更改，请刷新后重试") + "。");
+                return;
+            }
+
+            await LoadRulesAsync(cancellationToken).ConfigureAwait(true);
+            SetStatus(appliedText);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            SetStatus("响应规则未更改：" + AudioFailurePresentation.Describe(exception, "请检查本机存储后重试") + "。");
+        }
+    }
+
+    /// <summary>
+    /// A new rule plays at random from its own playback library, empty until audio is imported, on
+    /// the global playback devices, frozen as the first device currently in use.
+    /// </summary>
+    private SoundResponseRuleDraft CreateNewRuleDraft() =>
+        new(
+            string.Empty,
+            true,
+            1,
+            "sound-response-v1",
+            new SoundResponseTriggerDefinition(new HashSet<SoundResponseTriggerPath> { SoundResponseTriggerPath.FastDsp }),
+            new SoundResponseActionDefinition(
+                SoundResponsePlaybackLibrary.RandomAssetIdentity,
+                OutputDevices?.Devices.FirstOrDefault(static device => device.IsApplied)?.EndpointIdentity ?? string.Empty,
+                SoundResponseOutputEndpointSettingsDefaults.DefaultApplicationVolume,
+                SoundResponsePlaybackMode.Once,
+                null,
+                null,
+                TimeSpan.Zero,
+                SoundResponseQueueValidityPolicy.Default,
+                SoundResponseMonitoringPolicy.ContinueAndMark,
+                SoundResponseConcurrencyPolicy.SingleByPriority)
+            {
+                PlaybackLibraryAssetIdentities = [],
+                OutputEndpointSelectionMode = SoundResponseOutputEndpointSelectionMode.GlobalDefault
+            });
 
     private void SetEditor(SoundResponseRuleEditorViewModel? editor)
     {
