@@ -5,6 +5,7 @@ using System.Windows.Threading;
 using ValdeNo.App.Wpf.Services;
 using ValdeNo.App.Wpf.SoundResponse;
 using ValdeNo.Application.Detection;
+using ValdeNo.Application.Membership;
 using ValdeNo.Application.Monitoring;
 using ValdeNo.Application.SoundResponse;
 using ValdeNo.Application.SoundResponse.Runtime;
@@ -443,6 +444,10 @@ public partial class MainWindow : Window
         }
 
         await soundResponse.SetArmedAsync(armed, _startupLifetime.Token).ConfigureAwait(true);
+        if (armed && !soundResponse.IsArmed)
+        {
+            ShowFeatureDenial(ProductFeatures.SoundResponseAutomation, "声音响应没有开启：");
+        }
     }
 
     private void NewSoundResponseRuleButton_OnClick(object sender, RoutedEventArgs e) =>
