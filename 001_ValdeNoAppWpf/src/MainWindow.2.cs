@@ -338,7 +338,7 @@ public partial class MainWindow
         if (terminal.StorageWriteAdmission is { } terminalAdmission)
         {
             _composition?.RecordStorageAdmission(terminalAdmission);
-            _viewModel.EvidenceStorage.ApplyAdmission(terminalAdmission);
+            ApplyStorageAdmission(terminalAdmission);
         }
         if (acknowledgeOutbox)
         {

@@ -476,7 +476,7 @@ namespace ValdeNo.App.Wpf
                 // A successful refresh clears the fault flag, so the tray status stops reporting a
                 // storage admission failure.
                 _hasStorageAdmissionRefreshFault = false;
-                _viewModel.EvidenceStorage.ApplyAdmission(e.Admission);
+                ApplyStorageAdmission(e.Admission);
                 _viewModel.EvidenceStorage.ReportPeriodicAdmissionRefreshSucceeded();
                 UpdateSystemTrayStatus();
             });

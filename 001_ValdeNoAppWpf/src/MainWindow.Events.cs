@@ -7,6 +7,7 @@ using ValdeNo.Application.Classification;
 using ValdeNo.Application.Diagnostics;
 using ValdeNo.Application.Export;
 using ValdeNo.Application.Review;
+using ValdeNo.Application.Storage;
 using ValdeNo.Core.Monitoring;
 using ValdeNo.Presentation.ViewModels;
 
@@ -58,6 +59,20 @@ public partial class MainWindow
         catch (Exception)
         {
             evidence.TryReportSelectedEvidenceLoadFailure(item.EventId, generation);
+        }
+    }
+
+    /// <summary>
+    /// Shows a storage admission; when its automatic retention changed any evidence, the selected
+    /// event's evidence is read again, so a recording it just recycled or deleted is no longer
+    /// offered for playback.
+    /// </summary>
+    private void ApplyStorageAdmission(StorageWriteAdmissionResult admission)
+    {
+        _viewModel.EvidenceStorage.ApplyAdmission(admission);
+        if (admission.ExecutionResult is { ExecutedCount: > 0 } && _viewModel.EventRecords.SelectedItem is { } item)
+        {
+            _ = LoadSelectedEvidenceAsync(item);
         }
     }
 

@@ -449,7 +449,7 @@ public partial class MainWindow
                 .RefreshStorageAdmissionAsync(_startupLifetime.Token)
                 .ConfigureAwait(true);
             _hasStorageAdmissionRefreshFault = false;
-            _viewModel.EvidenceStorage.ApplyAdmission(admission);
+            ApplyStorageAdmission(admission);
             _viewModel.EvidenceStorage.ReportPeriodicAdmissionRefreshSucceeded();
             this.UpdateSystemTrayStatus();
             return true;
