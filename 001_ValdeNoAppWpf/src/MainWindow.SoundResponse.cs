@@ -95,6 +95,7 @@ public partial class MainWindow : Window
             var seeded = await new SoundResponseBundledAssetSeeder(assets)
                 .SeedAsync(Path.Combine(LanlemexLaunchOptions.ResourceRoot, "sound-response", "initial"), cancellationToken)
                 .ConfigureAwait(true);
+            _viewModel.SoundResponse?.NewRulePlaybackLibraryAssetIdentities = seeded.AssetIdentities;
             if (seeded.Notices.Count > 0)
             {
                 _viewModel.ReportOperationalFailure("响应" + seeded.Notices[0]);

@@ -146,7 +146,7 @@ public sealed class SqliteEvidenceLayoutMigrationService
             journal = Save(dataRoot, journal, SqliteEvidenceLayoutMigrationCheckpoint.BeforeCleanup);
             try
             {
-                foreach (var entry in journal.Entries)
+                foreach (var entry in journal.Entries.Where(entry => File.Exists(Resolve(legacyRoot, entry.LegacyRelativePath))))
                 {
                     File.Delete(Resolve(legacyRoot, entry.LegacyRelativePath));
                 }

@@ -53,6 +53,9 @@ public sealed class SoundResponseViewModel : ObservableObject
     /// <summary>The playback library of the rule under edit; null until an editor is opened.</summary>
     public SoundResponseAssetLibraryViewModel? AssetLibrary { get; private set; }
 
+    /// <summary>The playback library a new rule starts with: the shipped initial audio once it is seeded.</summary>
+    public IReadOnlyList<string> NewRulePlaybackLibraryAssetIdentities { get; set; } = [];
+
     public SoundResponseOutputDevicesViewModel? OutputDevices { get; }
 
     public SoundResponseCaptureProfile? CaptureProfile => _captureProfile;
@@ -361,8 +364,8 @@ public sealed class SoundResponseViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A new rule plays at random from its own playback library, empty until audio is imported, on
-    /// the global playback devices, frozen as the first device currently in use.
+    /// A new rule plays at random from its own playback library, starting with the seeded initial
+    /// audio, on the global playback devices, frozen as the first device currently in use.
     /// </summary>
     private SoundResponseRuleDraft CreateNewRuleDraft() =>
         new(
@@ -383,7 +386,7 @@ public sealed class SoundResponseViewModel : ObservableObject
                 SoundResponseMonitoringPolicy.ContinueAndMark,
                 SoundResponseConcurrencyPolicy.SingleByPriority)
             {
-                PlaybackLibraryAssetIdentities = [],
+                PlaybackLibraryAssetIdentities = NewRulePlaybackLibraryAssetIdentities,
                 OutputEndpointSelectionMode = SoundResponseOutputEndpointSelectionMode.GlobalDefault
             });
 

@@ -42,6 +42,19 @@ public sealed class SoundResponseViewModelTests : IDisposable
         Assert.Equal(saved.RuleId, Assert.Single(page.Rules).RuleId);
     }
 
+    [Fact]
+    public async Task A_new_rule_starts_with_the_seeded_initial_audio_as_its_playback_library()
+    {
+        await using var repository = new SqliteMonitoringRepository(Path.Combine(_directory, "monitoring.sqlite3"));
+        var page = new SoundResponseViewModel(new SoundResponseConfigurationService(repository), new Session());
+        string[] seeded = [$"sound-response-asset/{Guid.NewGuid():N}/1"];
+        page.NewRulePlaybackLibraryAssetIdentities = seeded;
+
+        page.OpenEditor(null);
+
+        Assert.Equal(seeded, page.Editor!.PlaybackLibraryAssetIdentities);
+    }
+
     private sealed class Session : ISoundResponseSessionControl
     {
         public bool IsArmed => false;
