@@ -172,6 +172,64 @@ public sealed class ExportJobTests : IAsyncLifetime
             Assert.Contains(noiseEvent.Id.Value.ToString(), await manifest.ReadToEndAsync());
     }
 
+    // The selected event's evidence actions, through the composition's retention service.
+    [Fact]
+    public async Task Evidence_the_user_locked_is_skipped_by_retention()
+    {
+        var (noiseEvent, evidence) = await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+        var clock = new SettableClock { UtcNow = Origin.AddMinutes(1) };
+        var retention = new StorageRetentionExecutionService(_repository, _evidenceStore, clock, new StorageRetentionPlanner());
+        Assert.True(await retention.SetEvidenceLockAsync(noiseEvent.Id, isLocked: true));
+
+        clock.UtcNow = Origin.AddDays(40);
+        var result = await retention.ExecuteAsync(await retention.PlanAsync(100L * StorageRetentionPolicy.BytesPerGiB));
+
+        Assert.Empty(result.Items);
+        var stored = (await _repository.GetRetentionEventAsync(noiseEvent.Id))!.Candidate;
+        Assert.Equal((StorageEvidenceState.Retained, true), (stored.State, stored.IsLocked));
+        Assert.True(File.Exists(Path.Combine(_root, "evidence", evidence.RelativePath)));
+    }
+
+    [Fact]
+    public async Task Evidence_the_user_recycled_then_restored_has_its_audio_back()
+    {
+        var (noiseEvent, evidence) = await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+        var retention = new StorageRetentionExecutionService(
+            _repository, _evidenceStore, new SettableClock { UtcNow = Origin.AddMinutes(1) }, new StorageRetentionPlanner());
+
+        Assert.True(await retention.MoveEvidenceToRecycleBinAsync(noiseEvent.Id));
+        Assert.Equal(StorageEvidenceState.InRecycleBin, (await _repository.GetRetentionEventAsync(noiseEvent.Id))!.Candidate.State);
+        Assert.True(await retention.RestoreEvidenceAsync(noiseEvent.Id));
+
+        var restored = (await _repository.GetRetentionEventAsync(noiseEvent.Id))!;
+        Assert.Equal(StorageEvidenceState.Retained, restored.Candidate.State);
+        Assert.Equal(evidence.RelativePath, Assert.Single(restored.Evidence).RelativePath);
+        Assert.True((await _evidenceStore.VerifyAsync(restored.Evidence[0])).IsValid);
+    }
+
+    [Fact]
+    public async Task Evidence_the_user_deleted_permanently_loses_its_audio_but_the_event_stays_and_exports()
+    {
+        var (noiseEvent, evidence) = await SeedEventAsync(EvidenceWriteStatus.Succeeded);
+        var retention = new StorageRetentionExecutionService(
+            _repository, _evidenceStore, new SettableClock { UtcNow = Origin.AddMinutes(1) }, new StorageRetentionPlanner());
+
+        Assert.True(await retention.PermanentlyDeleteEvidenceAsync(noiseEvent.Id));
+
+        Assert.False(File.Exists(Path.Combine(_root, "evidence", evidence.RelativePath)));
+        Assert.Equal(StorageEvidenceState.PermanentlyDeleted, (await _repository.GetRetentionEventAsync(noiseEvent.Id))!.Candidate.State);
+        var listed = new List<NoiseEventId>();
+        await foreach (var stored in _repository.GetEventsAsync(noiseEvent.SessionId))
+            listed.Add(stored.Id);
+        Assert.Equal([noiseEvent.Id], listed);
+        var result = await ExportAsync();
+        Assert.Equal((1, 0), (result.EventCount, result.AudioFileCount));
+        using var archive = ZipFile.OpenRead(Destination);
+        Assert.DoesNotContain(archive.Entries, entry => entry.FullName.StartsWith("audio/", StringComparison.Ordinal));
+        using (var events = new StreamReader(archive.GetEntry("events.json")!.Open()))
+            Assert.Contains(noiseEvent.Id.Value.ToString(), await events.ReadToEndAsync());
+    }
+
     [Fact]
     public async Task Export_neither_creates_a_missing_folder_nor_replaces_an_existing_zip()
     {
