@@ -169,7 +169,7 @@ internal sealed record MembershipSnapshot(
                 LoginOpen: loginOpen,
                 SmsAvailable: loginOpen && Bool(login, "smsAvailable"),
                 HasCode: loginOpen && Bool(login, "hasCode"),
-                ResendSeconds: loginOpen && login.TryGetProperty("resendSeconds", out var resend) && resend.TryGetInt32(out var seconds) ? seconds : 0,
+                ResendSeconds: loginOpen && login.TryGetProperty("resendSeconds", out var resend) && resend.ValueKind == System.Text.Json.JsonValueKind.Number && resend.TryGetInt32(out var seconds) ? seconds : 0,
                 Devices: devices,
                 Plans: MembershipPlanText.Order(plans))
             {
