@@ -217,9 +217,9 @@ internal sealed class DeferredSoundResponseSessionControl : ISoundResponseSessio
         {
             lock (_gate)
             {
-                // A newer request may already own these fields, so only the matching generation
-                // clears them.
-                if (_requestGeneration == generation)
+                // A newer request may already own these fields, so only the request that stored
+                // them clears them.
+                if (ReferenceEquals(_pendingArmCancellation, armCancellation))
                 {
                     _pendingArmTask = null;
                     _pendingArmCancellation = null;
