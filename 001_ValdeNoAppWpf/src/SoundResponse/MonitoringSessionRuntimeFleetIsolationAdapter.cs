@@ -148,15 +148,24 @@ internal sealed class MonitoringSessionRuntimeFleetIsolationAdapter
                     throw new InvalidOperationException(
                         $"Capture lane '{secondarySnapshot.EndpointIdentity}' did not enter its paused state.");
                 }
-
-                // Only lanes confirmed as Paused are recorded, keyed by endpoint identity, so
-                // resume touches exactly the lanes this adapter paused and not ones that were
-                // already paused or stopped.
-                _secondarySessionsPausedByResponse[secondarySnapshot.EndpointIdentity] = currentSession.Id;
             }
             catch (Exception exception)
             {
                 AddFailure(exception, ref failures);
+            }
+            finally
+            {
+                // Only lanes confirmed as Paused are recorded, keyed by endpoint identity, so
+                // resume touches exactly the lanes this adapter paused and not ones that were
+                // already paused or stopped. Recorded in finally so a lane that ended up Paused is
+                // remembered even when PauseAsync threw or reported rejection.
+                if (_secondaryRuntimes.TryGetSnapshot(
+                        secondarySnapshot.EndpointIdentity,
+                        out var laneSnapshot) &&
+                    laneSnapshot?.State == MonitoringRuntimeState.Paused)
+                {
+                    _secondarySessionsPausedByResponse[secondarySnapshot.EndpointIdentity] = currentSession.Id;
+                }
             }
         }
 
