@@ -185,6 +185,8 @@ public sealed class WasapiEvidencePlayer : IAsyncDisposable
         private CancellationTokenRegistration _cancellationRegistration;
         private CancellationToken _cancellationToken;
         private bool _cancellationRequested;
+        private bool _initializing;
+        private bool _stopRequested;
         private bool _outputInitialized;
         private bool _completed;
 
@@ -281,23 +283,50 @@ public sealed class WasapiEvidencePlayer : IAsyncDisposable
 
                 // Checked once more before Initialize, so a Stop or cancel that arrived during
                 // setup wins over starting playback.
-                if (cancellationToken.IsCancellationRequested || IsCompleted())
+                bool initializing;
+                lock (_gate)
+                {
+                    initializing = !_completed && !cancellationToken.IsCancellationRequested;
+                    _initializing = initializing;
+                }
+
+                if (!initializing)
                 {
                     CompleteCanceled(cancellationToken);
                     return;
                 }
 
                 output.Initialize(waveReader);
+                bool stopRequested;
+                bool cancellationRequested;
                 lock (_gate)
                 {
-                    // A Stop during Initialize leaves _outputInitialized false, and Play is
-                    // skipped; Complete has already disposed the output.
+                    // A Stop or cancel during Initialize is only recorded; it is completed here,
+                    // after Initialize returns, and Play is skipped.
+                    _initializing = false;
                     if (_completed)
                     {
                         return;
                     }
 
-                    _outputInitialized = true;
+                    stopRequested = _stopRequested;
+                    cancellationRequested = _cancellationRequested;
+                    if (!stopRequested && !cancellationRequested)
+                    {
+                        _outputInitialized = true;
+                    }
+                }
+
+                if (cancellationRequested)
+                {
+                    CompleteCanceled(cancellationToken);
+                    return;
+                }
+
+                if (stopRequested)
+                {
+                    CompleteSuccessfully();
+                    return;
                 }
 
                 output.Play();
@@ -322,6 +351,12 @@ public sealed class WasapiEvidencePlayer : IAsyncDisposable
             {
                 if (_completed)
                 {
+                    return Completion;
+                }
+
+                if (_initializing)
+                {
+                    _stopRequested = true;
                     return Completion;
                 }
 
@@ -376,6 +411,11 @@ public sealed class WasapiEvidencePlayer : IAsyncDisposable
                 // as cancelled, not as success.
                 _cancellationRequested = true;
                 cancellationToken = _cancellationToken;
+                if (_initializing)
+                {
+                    return;
+                }
+
                 outputInitialized = _outputInitialized;
             }
 
