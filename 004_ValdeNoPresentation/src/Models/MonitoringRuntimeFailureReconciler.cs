@@ -30,9 +30,9 @@ public static class MonitoringRuntimeFailureReconciler
         MonitoringRunState runtimeState,
         bool hasCurrentSession)
     {
-        // A live session or a runtime still reporting Monitoring means the failure did not end
-        // monitoring, so the current UI state is kept.
-        if (hasCurrentSession || runtimeState == MonitoringRunState.Monitoring)
+        // A runtime still reporting Monitoring means the failure did not end monitoring, so the
+        // current UI state is kept.
+        if (runtimeState == MonitoringRunState.Monitoring)
         {
             return MonitoringRuntimeFailureReconciliation.NoChange;
         }
