@@ -471,7 +471,7 @@ public sealed partial class NoiseEventStatisticsViewModel : ObservableObject
 
     private static string FormatDuration(TimeSpan value) =>
         value.TotalHours >= 1
-            ? value.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)
+            ? ((long)value.TotalHours).ToString(CultureInfo.InvariantCulture) + ":" + value.ToString(@"mm\:ss", CultureInfo.InvariantCulture)
             : value.ToString(@"m\:ss", CultureInfo.InvariantCulture);
 
     private static string FormatEventId(NoiseEventId eventId) =>
