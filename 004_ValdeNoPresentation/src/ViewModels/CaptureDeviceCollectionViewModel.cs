@@ -379,7 +379,7 @@ public sealed class CaptureDeviceItemViewModel : ObservableObject
             throw new ArgumentOutOfRangeException(nameof(volumePercent));
         }
 
-        if (SetProperty(ref _pendingWindowsEndpointMasterVolumePercent, volumePercent))
+        if (SetProperty(ref _pendingWindowsEndpointMasterVolumePercent, volumePercent, nameof(WindowsEndpointMasterVolumePercent)))
         {
             OnPropertyChanged(nameof(WindowsEndpointMasterVolumeText));
             OnPropertyChanged(nameof(HasPendingWindowsEndpointMasterVolumeChange));
