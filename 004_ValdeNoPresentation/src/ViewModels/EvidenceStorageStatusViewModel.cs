@@ -464,7 +464,7 @@ public sealed class EvidenceStorageStatusViewModel : ObservableObject
     /// </summary>
     public void SetSelectedEvidenceActionPending(bool isPending)
     {
-        if (SetProperty(ref _isSelectedEvidenceActionPending, isPending))
+        if (SetProperty(ref _isSelectedEvidenceActionPending, isPending, nameof(IsSelectedEvidenceActionPending)))
         {
             NotifySelectedEvidenceActionAvailabilityChanged();
         }
