@@ -775,8 +775,8 @@ public sealed class NoiseEventItemViewModel
             nonNegative.TotalSeconds * 10d,
             MidpointRounding.AwayFromZero);
         // 36 000 tenths per hour, 600 per minute.
-        long hours = totalTenths / (36L * 60L * 10L);
-        long remainingTenths = totalTenths % (36L * 60L * 10L);
+        long hours = totalTenths / (60L * 60L * 10L);
+        long remainingTenths = totalTenths % (60L * 60L * 10L);
         long minutes = remainingTenths / (60L * 10L);
         long tenths = remainingTenths % (60L * 10L);
         // Whole seconds drop the decimal: 50 tenths shows "5", 55 shows "5.5".
