@@ -195,7 +195,14 @@ public sealed class EventPersistenceWorker : IDisposable, IAsyncDisposable
         }
 
         // Cancelling this wait only stops the caller waiting; queued items keep being persisted.
-        await drainAnchor.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await drainAnchor.WaitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception) when (drainAnchor.IsCompleted)
+        {
+            // A failed item still reached its terminal state; its owner observes the failure.
+        }
     }
 
     /// <summary>Rejects new work, drains accepted work, and returns after the single consumer stops.</summary>
