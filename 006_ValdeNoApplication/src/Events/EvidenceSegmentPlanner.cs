@@ -110,8 +110,10 @@ public static class EvidenceSegmentPlanner
         int takeFrames,
         ImmutableArray<AudioBlock>.Builder currentSegment)
     {
-        // A block that fits whole into the current segment is reused untouched, avoiding a slice.
-        if (consumedFrames == 0 && takeFrames == source.FrameCount)
+        // A block that fits whole into the current segment and lines up exactly with the previous
+        // piece is reused untouched, avoiding a slice.
+        if (consumedFrames == 0 && takeFrames == source.FrameCount
+            && (currentSegment.Count == 0 || currentSegment[^1].EndedAt == source.StartedAt))
         {
             return source;
         }
