@@ -199,6 +199,7 @@ public sealed class ResponseMonitoringIsolationController
             // or generation become stale.
             _latchedSessionPolicy = null; _outputs.Clear(); _history.Clear();
             _evictedCoverageThrough = null;
+            Array.Clear(_preparedIntervalReplayBits);
             return CreateTransition(before, forceApply: true, resumedInNewEpoch: true);
         }
     }
@@ -356,8 +357,8 @@ public sealed class ResponseMonitoringIsolationController
 
     /// <summary>
     /// Bloom-style membership test over 8192 bits (128 ulongs). False positives are possible and
-    /// only cause a fail-closed boundary-unknown; false negatives are not, since bits are only ever
-    /// set here and never cleared.
+    /// only cause a fail-closed boundary-unknown; false negatives are not within an epoch, since
+    /// bits are cleared only by ResetForNewEpoch.
     /// </summary>
     private bool MayHavePreparedInterval(Guid intervalId)
     {
