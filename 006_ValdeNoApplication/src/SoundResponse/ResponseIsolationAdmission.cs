@@ -12,7 +12,7 @@ public sealed record ResponseIsolationAdmission(
     /// Sorting by interval, then operation, then root identity gives the same order whatever order
     /// the caller passed in. Null sources become an empty list. Sources are not validated here.
     /// </summary>
-    public IReadOnlyList<SoundResponseContaminationSourceIdentity> DeterministicSources { get; } =
+    public IReadOnlyList<SoundResponseContaminationSourceIdentity> DeterministicSources =>
         (Sources ?? Array.Empty<SoundResponseContaminationSourceIdentity>())
         .OrderBy(source => source.IntervalId)
         .ThenBy(source => source.OperationId)
