@@ -2034,8 +2034,9 @@ public sealed partial class SoundResponseRuntimeService : IAsyncDisposable {
         public Rendering.ISoundResponseRenderHandle? Handle { get; set; }
         public bool Accepted { get; set; }
         public bool FirstDataResolved { get; set; }
-        public bool Terminal { get; set; }
-        public PersistRecord.SoundResponseOutputRouteTerminalKind? TerminalKind { get; set; }
+        public bool Terminal { get; set; } = preparationFailure is not null;
+        public PersistRecord.SoundResponseOutputRouteTerminalKind? TerminalKind { get; set; } =
+            preparationFailure is null ? null : PersistRecord.SoundResponseOutputRouteTerminalKind.Failed;
         public bool RouteTerminalPersisted { get; set; }
         public bool AssetTransferred { get; set; }
         public bool AssetDisposed { get; set; }
