@@ -158,7 +158,7 @@ public sealed class SoundResponseRuleEngine
             throw new ArgumentException("Arming requires a known input epoch.", nameof(epoch));
         // Re-arming under a different epoch discards all continuity state, so samples, sequences
         // and latches from the old input cannot combine with new ones.
-        if (_armed && _armedEpoch != epoch)
+        if (_armedEpoch != epoch)
             ResetContinuity();
         _armed = true;
         _armedEpoch = epoch;
@@ -799,7 +799,7 @@ public sealed class SoundResponseRuleEngine
     {
         if (trigger.Sequence is null) return true;
         var state = GetState(rule.RuleId, rule.Revision, candidate.Window);
-        PruneSequence(state, candidate.Window.EndsAt, trigger.Sequence.Window);
+        PruneSequence(state, candidate.Window.StartsAt, trigger.Sequence.Window);
         var conditionIds = GetConditionIds(trigger, candidate);
         // The second condition counts only if a first condition ended no later than this window's
         // start and lies within the sequence window. Example: first ended at 10 s, window 5 s, and
