@@ -73,9 +73,9 @@ public sealed class SoundResponseStagedExecutionCoordinator
         var key = SoundResponseStageKey.From(rule, candidate.Window);
         var isFast = candidate is FastDspSoundResponseCandidate;
         var isSemantic = candidate is SemanticSoundResponseCandidate;
-        // Entries for this key at or past their deadline are dropped first, so a semantic leg
-        // arriving too late finds nothing and gets SemanticConfirmationLate with no candidate id;
-        // such a drop reports no timeout, unlike Expire.
+        // Candidate-only entries for this key at or past their deadline are dropped first, so a
+        // semantic leg arriving too late finds nothing and gets SemanticConfirmationLate with no
+        // candidate id; started-output entries stay for Expire to report.
         ExpireKey(key, now);
 
         // An undefined execution mode throws, after this key's expiry has already run.
@@ -153,14 +153,17 @@ public sealed class SoundResponseStagedExecutionCoordinator
         if (!isSemantic || !semanticLegMatches || !isClean)
             return new(SoundResponseStageDisposition.Ignored);
 
-        // Removing consumes the entry, so a second semantic match for the same key is reported
-        // late without a candidate id.
-        if (!_pending.Remove(key, out var pending))
+        if (!_pending.TryGetValue(key, out var pending))
             return new(SoundResponseStageDisposition.SemanticConfirmationLate);
 
-        return now < pending.Deadline
-            ? new(SoundResponseStageDisposition.SemanticConfirmed, pending.FastCandidateId, pending.Deadline)
-            : new(SoundResponseStageDisposition.SemanticConfirmationLate, pending.FastCandidateId, pending.Deadline);
+        // A late leg leaves the started entry for Expire to report as a timeout. Removing a
+        // confirmed entry consumes it, so a second semantic match for the same key is reported
+        // late without a candidate id.
+        if (now >= pending.Deadline)
+            return new(SoundResponseStageDisposition.SemanticConfirmationLate, pending.FastCandidateId, pending.Deadline);
+
+        _pending.Remove(key);
+        return new(SoundResponseStageDisposition.SemanticConfirmed, pending.FastCandidateId, pending.Deadline);
     }
 
     private SoundResponseStageResult ObserveFastCandidateConfirm(
@@ -198,7 +201,7 @@ public sealed class SoundResponseStagedExecutionCoordinator
 
     private void ExpireKey(SoundResponseStageKey key, MonotonicTimestamp now)
     {
-        if (_pending.TryGetValue(key, out var pending) && now >= pending.Deadline)
+        if (_pending.TryGetValue(key, out var pending) && now >= pending.Deadline && !pending.StartedOutput)
             _pending.Remove(key);
     }
 }
