@@ -45,7 +45,7 @@ public sealed record SoundResponseAsset
             throw new ArgumentOutOfRangeException(nameof(storageMode), "An asset contains an unknown enum value.");
         }
 
-        ValidateLocation(storageMode, location);
+        ValidateLocation(storageMode, location.Trim());
 
         if (storageMode == SoundResponseAssetStorageMode.Generated)
         {
@@ -144,8 +144,8 @@ public sealed record SoundResponseAsset
 
         AssetId = assetId;
         Revision = revision;
-        // Names and locations are stored trimmed, but validation ran on the untrimmed location, so
-        // surrounding whitespace is checked as given.
+        // Names and locations are stored trimmed, and validation ran on the trimmed location, so
+        // the stored location is the one that was checked.
         DisplayName = displayName.Trim();
         StorageMode = storageMode;
         Location = location.Trim();
