@@ -319,7 +319,7 @@ public sealed class MonitoredHighNoiseOccurrencePersistenceWorker : IAsyncDispos
         List<PendingAttempt> pending = [];
         while (true)
         {
-            if (_queue.Reader.TryRead(out var occurrence))
+            if (pending.Count < _unstagedCapacity && _queue.Reader.TryRead(out var occurrence))
             {
                 // New records start with zero failures and join the records still being retried.
                 pending.Add(new PendingAttempt(occurrence, 0));
