@@ -141,7 +141,7 @@ public static class PcmDecoder
         {
             PcmSampleEncoding.LinearPcm => format.BitsPerSample switch
             {
-                8 => DecodeSigned((sbyte)sample[0], Int8FullScale),
+                8 => DecodeSigned(sample[0] - 128, Int8FullScale),
                 16 => DecodeSigned(BinaryPrimitives.ReadInt16LittleEndian(sample), Int16FullScale),
                 24 => DecodeSigned((sample[2] << 24 | sample[1] << 16 | sample[0] << 8) >> 8, Int24PositiveFullScale),
                 32 => DecodeSigned(BinaryPrimitives.ReadInt32LittleEndian(sample), Int32FullScale),
