@@ -25,14 +25,14 @@ public sealed record SoundResponseSemanticStability(SoundResponseSemanticStabili
         }
 
         // Single mode must keep the defaults: exactly one window and no duration.
-        if (Mode == SoundResponseSemanticStabilityMode.Single && (RequiredWindows != 1 || Window is not null))
+        if (Mode == SoundResponseSemanticStabilityMode.SingleWindow && (RequiredWindows != 1 || Window is not null))
         {
             throw new ArgumentException("A single semantic window cannot carry aggregation settings.");
         }
 
         // !(Window > Zero) rejects both null and zero, so every multi-window mode needs a positive
         // window and at least two windows.
-        if (Mode != SoundResponseSemanticStabilityMode.Single && (RequiredWindows < 2 || !(Window > TimeSpan.Zero)))
+        if (Mode != SoundResponseSemanticStabilityMode.SingleWindow && (RequiredWindows < 2 || !(Window > TimeSpan.Zero)))
         {
             throw new ArgumentException("Multi-window semantic stability requires a bounded positive window and at least two windows.");
         }
