@@ -24,7 +24,7 @@ internal sealed record MembershipPlan(string Id, string Name, decimal Price, int
         var name = element.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String
             ? n.GetString()!
             : id.GetString()!;
-        var days = element.TryGetProperty("days", out var d) && d.TryGetInt32(out var value) ? value : 0;
+        var days = element.TryGetProperty("days", out var d) && d.ValueKind == JsonValueKind.Number && d.TryGetInt32(out var value) ? value : 0;
         var permanent = element.TryGetProperty("permanent", out var p) && p.ValueKind == JsonValueKind.True;
         return new MembershipPlan(id.GetString()!, name, price, days, permanent);
     }
