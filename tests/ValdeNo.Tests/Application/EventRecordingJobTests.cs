@@ -1,6 +1,10 @@
+using System.Collections.Immutable;
 using ValdeNo.Adapters.Evidence;
+using ValdeNo.Application.Events;
 using ValdeNo.Application.Membership;
+using ValdeNo.Core.Audio;
 using ValdeNo.Core.Monitoring;
+using ValdeNo.Core.Time;
 
 namespace ValdeNo.Tests.Application;
 
@@ -36,6 +40,26 @@ public sealed class EventRecordingJobTests : IDisposable
         var (events, _) = await RunSessionAsync(new MutableProductFeatureGate());
 
         Assert.Empty(events);
+    }
+
+    [Fact]
+    public void Evidence_split_at_44100_Hz_keeps_a_whole_block_after_a_cut_one_in_the_same_segment()
+    {
+        // 10 ms blocks; a 17 ms ceiling cuts the second block and leaves the third whole in the
+        // second segment, where the cut piece's end may differ by a tick from the block's start.
+        var format = new AudioFormat(44100, 1, AudioSampleFormat.Pcm16);
+        var blocks = ImmutableArray.CreateBuilder<AudioBlock>();
+        var startedAt = new MonotonicTimestamp(TimeSpan.Zero);
+        for (var index = 0; index < 3; index++)
+        {
+            blocks.Add(new AudioBlock(format, startedAt, new byte[441 * 2].ToImmutableArray()));
+            startedAt = blocks[^1].EndedAt;
+        }
+
+        var segments = EvidenceSegmentPlanner.Split(blocks.ToImmutable(), TimeSpan.FromMilliseconds(17));
+
+        Assert.Equal(2, segments.Length);
+        Assert.Equal(3 * 441, segments.Sum(segment => segment.Blocks.Sum(block => block.FrameCount)));
     }
 
     [Fact]
