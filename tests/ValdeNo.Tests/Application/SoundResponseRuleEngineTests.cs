@@ -8,7 +8,7 @@ public sealed class SoundResponseRuleEngineTests
 {
     private sealed class TestClock : ISoundResponseClock
     {
-        public MonotonicEpochId Epoch { get; } = new(Guid.NewGuid());
+        public MonotonicEpochId Epoch { get; set; } = new(Guid.NewGuid());
         public MonotonicTimestamp Now { get; set; } = new(TimeSpan.FromSeconds(10));
         public DateTimeOffset UtcNow { get; set; } = new(2024, 5, 1, 12, 0, 0, TimeSpan.Zero);
     }
@@ -39,12 +39,12 @@ public sealed class SoundResponseRuleEngineTests
             },
             new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero), new string('a', 64));
 
-    private FastDspSoundResponseCandidate Loud(long sequence, double peakDba = 75, double startSeconds = 11) =>
+    private FastDspSoundResponseCandidate Loud(long sequence, double peakDba = 75, double startSeconds = 11, double seconds = 0.1) =>
         new($"fast:{sequence}", sequence, "v1", "Onset", peakDba, 1, new Dictionary<string, string>(),
             new SoundResponseCandidateWindow(
                 _clock.Epoch,
                 new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds)),
-                new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds + 0.1)),
+                new MonotonicTimestamp(TimeSpan.FromSeconds(startSeconds + seconds)),
                 1, 1, "mic", "48k", "Standard"),
             SoundResponseFastEventKind.LoudnessEventStarted, "level");
 
@@ -139,5 +139,58 @@ public sealed class SoundResponseRuleEngineTests
 
         _engine.CancelDailyLimitPreparation(first);
         Assert.True(_engine.TryPrepareDailyLimit(second, out _));
+    }
+
+    [Fact]
+    public void Rearming_under_a_new_input_epoch_after_disarm_accepts_the_new_inputs_candidates()
+    {
+        Arm();
+        Assert.Single(_engine.Evaluate(Loud(1), [Rule()]).Operations);
+        _engine.Disarm();
+
+        _clock.Epoch = new MonotonicEpochId(Guid.NewGuid());
+        Arm();
+        Assert.Single(_engine.Evaluate(Loud(1, startSeconds: 13), [Rule()]).Operations);
+    }
+
+    [Fact]
+    public void Sequence_matches_a_second_window_that_starts_inside_the_window_and_ends_after_it()
+    {
+        Arm();
+        var rule = Rule() with
+        {
+            Trigger = Rule().Trigger with { Sequence = new SoundResponseSequenceCondition("fast", "fast", TimeSpan.FromSeconds(5)) }
+        };
+        Assert.Empty(_engine.Evaluate(Loud(1), [rule]).Operations);
+
+        Assert.Single(_engine.Evaluate(Loud(2, startSeconds: 15, seconds: 2), [rule]).Operations);
+    }
+
+    [Fact]
+    public void Semantic_leg_after_the_deadline_leaves_the_started_fast_output_for_expiry_to_stop()
+    {
+        var rule = Rule() with
+        {
+            Trigger = Rule().Trigger with
+            {
+                ExecutionMode = SoundResponseExecutionMode.FastStartThenSemanticConfirm,
+                SemanticConfirmationWindow = TimeSpan.FromSeconds(2)
+            }
+        };
+        var fast = Loud(1);
+        var semantic = new SemanticSoundResponseCandidate(
+            "semantic:1", 1, SoundResponseTriggerPath.ProductCategory, 0, "dog", "dog", 0.9, [0.9],
+            "model", "map", "catalog", "policy", fast.Window);
+        var stages = new SoundResponseStagedExecutionCoordinator();
+        var startedAt = new MonotonicTimestamp(TimeSpan.FromSeconds(12));
+        Assert.Equal(
+            SoundResponseStageDisposition.StartAwaitingSemantic,
+            stages.Observe(rule, fast, true, false, true, startedAt).Disposition);
+
+        var late = startedAt.Add(TimeSpan.FromSeconds(3));
+        var result = stages.Observe(rule, semantic, false, true, true, late);
+
+        Assert.Equal(SoundResponseStageDisposition.SemanticConfirmationLate, result.Disposition);
+        Assert.Equal(fast.CandidateId, Assert.Single(stages.Expire(late)).FastCandidateId);
     }
 }
