@@ -11,7 +11,7 @@ namespace ValdeNo.App.Wpf;
 /// Application/UI boundary queue. UI thread queries and processes, but never
 /// awaits registered app-owned clients. Session-owned sinks may receive
 /// ordered/coalesced current facts only through the narrow ready-values-first
-/// Phase 7.2 contract.
+/// contract.
 /// </summary>
 internal sealed class RealtimeRuntimeBatchQueue : IAsyncDisposable
 {
@@ -125,7 +125,7 @@ internal sealed class RealtimeRuntimeBatchQueue : IAsyncDisposable
     }
 
     /// <summary>
-    /// Public optional Phase 7.3 gap admission. A diagnostic gap has no PCM and
+    /// Public optional gap admission. A diagnostic gap has no PCM and
     /// can be written beside already-queued full work. Unexpected pending
     /// batches are also counted; because session-owned ready memberships are
     /// bounded for the foreground, the gap starts no later than the earliest of

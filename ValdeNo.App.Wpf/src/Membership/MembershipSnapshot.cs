@@ -3,22 +3,22 @@ namespace ValdeNo.App.Wpf.Membership;
 using System.Collections.Generic;
 
 /// <summary>
-/// 会员登录链路的不可变快照，来自一台隔离会员进程的一行回复（[ADR 0021](../../../docs/adr/0021-membership-client-core-service.md)）。
+/// 会员登录链路的不可变快照，来自一台隔离会员进程的一行回复。
 ///
 /// 这是渲染模型，不是协议本身：<see cref="MembershipProtocol"/> 只负责"字节到这条记录"的合法性，
-/// 记录本身不联网、不含会员流程的判定。判定都在 TypeScript 那边（ADR 0017：协议与
-/// 编排是契约）。有意不含 ADR 0021 列出的 `machineCode`、`sessionId`、`orderId`、`payUrl`、
-/// `qrUrl`、`challengeId` 或 `invoiceText`——前四者按令牌/凭据对待（ADR 0020），其余是订阅支付
-/// 切片才会一并到位的字段；现在就加进来只会变成没有调用方的死状态（ADR 0018 I5）。
+/// 记录本身不联网、不含会员流程的判定。判定都在 TypeScript 那边（协议与
+/// 编排是契约）。有意不含回复协议里的 `machineCode`、`sessionId`、`orderId`、`payUrl`、
+/// `qrUrl`、`challengeId` 或 `invoiceText`——前四者按令牌/凭据对待，其余是订阅支付
+/// 切片才会一并到位的字段；现在就加进来只会变成没有调用方的死状态。
 ///
 /// <see cref="Message"/> 已经过用户可见化（<see cref="Friendly"/>）：`available=false` 是产品
-/// 常态，会员未开放必须是人话而不是技术词（速览 §八）。
+/// 常态，会员未开放必须是人话而不是技术词。
 /// </summary>
 internal sealed record MembershipSnapshot(
     /// <summary>会员进程是否拿到了一个合法、解析得开的回复——回复的这个直接意思，不等于 <see langword="ok"/>。</summary>
     bool Ok,
     /// <summary>会员组件根本没跑起来，例如没有随包附上 `membership-login.mjs`。
-    /// 这是**组件缺失**（[ADR 0024](../../../docs/adr/0024-membership-purchase-and-renewal-closure.md)），不是"暂时登不上"。</summary>
+    /// 这是**组件缺失**，不是"暂时登不上"。</summary>
     bool BridgeMissing,
     /// <summary>会员的产品开关——`VALDENO_MEMBERSHIP_AVAILABLE`。
     /// 跟"这台电脑已完成真实会员校验"是两回事。现实里产品常态就是关着的，UI 必须照实说"尚未开放"，
@@ -42,7 +42,7 @@ internal sealed record MembershipSnapshot(
     bool HasCode,
     int ResendSeconds,
     IReadOnlyList<MembershipDevice> Devices,
-    /// <summary>可兑换套餐（ADR 0025）；后端关写路径时此列表为空。</summary>
+    /// <summary>可兑换套餐；后端关写路径时此列表为空。</summary>
     IReadOnlyList<MembershipPlan> Plans)
 {
     /// <summary>会员尚未开放（后端尚待审核与生产配置，或产品开关关着时没有任何原话）。</summary>
@@ -54,7 +54,7 @@ internal sealed record MembershipSnapshot(
     /// <summary>暂时连不上——含 `连不上`/`网络` 这类"暂时性不可用"的原话一起归到这里。</summary>
     internal const string NetworkText = "暂时连不上会员服务，请检查网络后重试。";
 
-    /// <summary>组件缺失（[ADR 0024](../../../docs/adr/0024-membership-purchase-and-renewal-closure.md)）——**不是**"暂时登不上"：
+    /// <summary>组件缺失——**不是**"暂时登不上"：
     /// 这份安装坏了，重连重试只会永远转圈，正确出路是**重新安装**。</summary>
     internal const string MissingText = "会员组件缺失，重新安装可恢复。";
 
@@ -83,13 +83,13 @@ internal sealed record MembershipSnapshot(
     /// 之类的附注，有附注的有效会员同样算数。</summary>
     internal bool IsMember => SignedIn && Status.StartsWith("会员有效", System.StringComparison.Ordinal);
 
-    /// <summary>数据行右侧只读标签：已登录显示掩码手机号（速览 §八），否则「未登录」。</summary>
+    /// <summary>数据行右侧只读标签：已登录显示掩码手机号，否则「未登录」。</summary>
     internal string AccountLabel => !SignedIn ? "未登录" : MaskPhone(Phone);
 
     /// <summary>
     /// 把会员进程吐出来的一行（<see cref="MembershipProtocol"/> 已校验过恰好一行）解析成快照。
     ///
-    /// JSON 只在这一个文件里出现（ADR 0020 §9：JSON 文本只在边界出现）。认知不出的字段一律按
+    /// JSON 只在这一个文件里出现（JSON 文本只在边界出现）。认知不出的字段一律按
     /// "缺"处理而不是猜——所有读取器（<see cref="Text"/>/<see cref="Bool"/>）对类型不符都返
     /// 回 null/false。回复不是合法 JSON 时记一笔日志，返回带 <see cref="GenericText"/> 的快照。
     /// </summary>
@@ -135,7 +135,7 @@ internal sealed record MembershipSnapshot(
                 }
             }
 
-            // plans[]（ADR 0025）：可兑换套餐；解析不出的套餐会被丢弃（MembershipPlan.Parse）。
+            // plans[]：可兑换套餐；解析不出的套餐会被丢弃（MembershipPlan.Parse）。
             var plans = new List<MembershipPlan>();
             if (stateOk && state.TryGetProperty("plans", out var plansProp) && plansProp.ValueKind == System.Text.Json.JsonValueKind.Array)
             {
@@ -244,7 +244,7 @@ internal sealed record MembershipSnapshot(
     }
 
     /// <summary>
-    /// 把手机号遮成 `138****1234`（速览 §八）；绝不在 UI 明文落地。形状非法则原样（或「已登录」）。
+    /// 把手机号遮成 `138****1234`；绝不在 UI 明文落地。形状非法则原样（或「已登录」）。
     /// </summary>
     internal static string MaskPhone(string phone)
     {
@@ -268,7 +268,7 @@ internal sealed record MembershipSnapshot(
     }
 
     // ------------------------------------------------------------------
-    // 平台解析器（ADR 0020 §9：JSON 文本只在这一个文件里出现）
+    // 平台解析器（JSON 文本只在这一个文件里出现）
     // ------------------------------------------------------------------
 
     private static string Text(System.Text.Json.JsonElement element, string name) => element.ValueKind == System.Text.Json.JsonValueKind.Object

@@ -20,20 +20,20 @@ namespace ValdeNo.App.Wpf.SoundResponse;
 /// <summary>
 /// WPF/Windows-only composition bundle for the sound-response stack.
 ///
-/// One-composition rule (§6.2 / §7.3): Core/Appax/Persistence callers
-/// constrate only the abstract ports at startup; this class is constructed in
+/// One-composition rule: Core/Application/Persistence callers
+/// construct only the abstract ports at startup; this class is constructed in
 /// ValdeNo.App.Wpf alone and supplies the concrete audio/cue/ledger
 /// bindings. Callers in this bundle own the real Wasapi/MMDevice, SQLite
 /// ledger, and filesystem resources; disposal is deterministic and frees
 /// every FILE_SHARE_READ handle and render registration.
 ///
-/// Runtime handoff (§7.3, §7.4, §7.15): the WPF shell wires the event/YAMNet
+/// Runtime handoff: the WPF shell wires the event/YAMNet
 /// pipeline to the SAME monotonic epoch used by the runtime clock, feed
 /// fast-candidate contexts through the admitter, and keep the
 /// manually-armed toggle as the only way automatic response begins.
 /// Already-committed expired operations leave this composition roll back and
 /// execute the configured stop policy, while POST-STOP observations can never
-/// create a new automatic response (§7.3 monotonic epoch).
+/// create a new automatic response (monotonic epoch).
 /// </summary>
 public sealed class SoundResponseProductRuntimeBundle :
     IAsyncDisposable,
@@ -128,8 +128,7 @@ public sealed class SoundResponseProductRuntimeBundle :
 
     public SoundResponseCandidateIngress CandidateIngress { get; }
 
-    // MONITORING_CONFIG_SCOPE_ISOLATION_CAUSAL_FENCE_V1 / R2:
-    // capture replacement swaps the exact producer instance. Exposing a stable
+    // Capture replacement swaps the exact producer instance. Exposing a stable
     // wrapper here is not a bypass; stale-boundary admission work must always
     // read the current producer under the orchestrator operation gate.
     public FastDspSoundResponseCandidateProducer FastProducer { get; private set; }
@@ -155,7 +154,7 @@ public sealed class SoundResponseProductRuntimeBundle :
     public IResponseMonitoringIsolationPort? MonitoringIsolationPort =>
         _wpfIsolation?.Port ?? _externalMonitoringPort;
 
-    // RUNTIME_PRODUCTION_LIFETIME_SCOPE_ISOLATION_LOOP_V1: the recorder
+    // The recorder
     // session host invokes the only supervisor-facing advance bridge in
     // product lifetime. This bundle still never ticks its own runtime.
     public MonitoringContaminationQualificationWorker? ContaminationWorker =>
@@ -549,10 +548,10 @@ public sealed class SoundResponseProductRuntimeBundle :
             PauseAndClearAllFastProducersLocked();
     }
 
-    // §7.3 owner adapter: capture profile changes require a fenced WPF input
+    // Owner adapter: capture profile changes require a fenced WPF input
     // restart before producer replacement and are committed as disarmed. This
     // is a lifecycle boundary command, never a per-batch or per-timer path.
-    /// <summary>RUNTIME_RULE_PROFILE_CHAIN_V1: fenced backend profile transition.</summary>
+    /// <summary>Fenced backend profile transition.</summary>
     public async ValueTask SetCaptureProfileAsync(
         string monitoringMode,
         SoundResponseCaptureHomePresence homePresence,
@@ -646,7 +645,7 @@ public sealed class SoundResponseProductRuntimeBundle :
                     Volatile.Write(ref _captureProfile, profile);
                 }
 
-                // POST_MODE_SWITCH_NOT_ARMED_OVERRIDDEN_BY_LIFECYCLE_V1: post-stop
+                // Post-stop
                 // candidate admission is closed by Runtime; this terminal assertion
                 // records failure if the stop boundary itself could not be proven.
                 if (Runtime.IsArmed)
@@ -721,7 +720,7 @@ public sealed class SoundResponseProductRuntimeBundle :
                 "Automatic response cannot arm while monitoring candidate admission is closed.");
         }
 
-        // ENDPOINT_FENCE_SAFETY_AND_MICROPHONE_RESUME_PARITY_V1: both public shells
+        // Both public shells
         // enter manual arming after their fast-candidate handoff.  The controller's
         // newer generation is institutional admission truth, and its exact context
         // is authoritative for profile freezing.  The sound-response profile below
@@ -774,7 +773,7 @@ public sealed class SoundResponseProductRuntimeBundle :
         ThrowIfDisposed();
         ArgumentNullException.ThrowIfNull(contexts);
 
-        // MANUAL_ARM_CURRENT_CAPTURE_AUTHORITATIVE_OVERRIDE_V1: resolve the
+        // Resolve the
         // context only after isolation states are edge-activated and after manual
         // arming becomes a real candidate boundary. Do not reserve an endpoint
         // release before resolution; that ordering blocked bounded resolvers.
@@ -1061,8 +1060,7 @@ public sealed class SoundResponseProductRuntimeBundle :
         }
     }
 
-    // NORMAL_STOP_GENERATION_COMPLETION_DRAIN_V2 / CONFIG_UI_STOP_AGGREGATION_CONVERGENCE_V5:
-    // the recorder bootstrap retains host lifetime, but configuration task
+    // The recorder bootstrap retains host lifetime, but configuration task
     // times out only observe Runtime.AdvanceAsync. User switches use that same
     // side-effect-free generation token and remove their shell wrapper before
     // any ordinary rearm or stop assertion may run.
@@ -1123,7 +1121,7 @@ public sealed class SoundResponseProductRuntimeBundle :
     {
         cancellationToken.ThrowIfCancellationRequested();
         ThrowIfDisposed();
-        // INSTITUTIONAL_STOP_COMPLETION_CONVERGENCE_OWNER_DECISION_V5: after the
+        // After the
         // ordinary runtime stop returns Stopped/NothingToStop, the composition
         // owner converges that settled result into the user + monitor mutual fence.
         // Admission fault/bootstrap failures remain exploding aggregates.

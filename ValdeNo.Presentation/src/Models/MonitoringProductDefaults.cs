@@ -7,7 +7,7 @@ using ValdeNo.Core.Rules;
 namespace ValdeNo.Presentation.Models;
 
 /// <summary>
-/// 由 P2 产品口径生成一次捕获会话的只读配置快照。
+/// 由产品口径生成一次捕获会话的只读配置快照。
 /// </summary>
 public static class MonitoringProductDefaults
 {
@@ -17,7 +17,7 @@ public static class MonitoringProductDefaults
     public const string MeasurementAlgorithmVersion = "a-weighted-rms-v3";
 
     /// <summary>
-    /// P6.1-R1 开发版候选起点；非生产默认，不能作为真实测量结论使用。
+    /// 开发版候选起点；非生产默认，不能作为真实测量结论使用。
     /// </summary>
     public const double DevelopmentBetaInitialCandidateThresholdDba = 72;
 
