@@ -119,7 +119,7 @@ public sealed class SoundResponseProductRuntimeBundle :
     // Config
     public ISoundResponseConfigurationService Configuration { get; }
 
-    // Isolation (Core/Appax)
+    // Isolation (Core/Application)
     public ResponseIsolationController CausalIsolation { get; }
 
     public ResponseMonitoringIsolationController MonitoringIsolation { get; }
