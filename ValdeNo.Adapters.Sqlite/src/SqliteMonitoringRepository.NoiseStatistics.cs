@@ -242,7 +242,7 @@ public sealed partial class SqliteMonitoringRepository
                     occurrence.DetectedWindowsTimeZoneId,
                     StringComparison.Ordinal)
                 && ReadNullableInt32(stored, "saved_noise_linkage_version")
-                    == (occurrence.SupportsSavedNoiseStatus ? 1 : (int?)null))
+                    == (occurrence.SupportsSavedNoiseStatus ? 1 : null))
             {
                 // An identical replay succeeds with appended left false, so callers can tell a
                 // repeated save from a first save without getting an error.

@@ -86,7 +86,7 @@ internal sealed class ConfigurationChangeAuditCoordinator
     {
         var operationKey = entry.OperationKey
             ?? throw new InvalidOperationException("配置变更审计缺少操作键。");
-        var existing = await ((IAuditOperationLookup)_repository)
+        var existing = await _repository
             .GetAuditByOperationKeyAsync(operationKey, cancellationToken)
             .ConfigureAwait(false);
         if (existing is null)

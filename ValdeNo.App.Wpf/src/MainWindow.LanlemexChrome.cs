@@ -206,7 +206,7 @@ public partial class MainWindow
 
         // Refit the page on every visibility change, including hide, so the layout is recalculated
         // either way.
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)FitMonitoringPageToViewport);
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, FitMonitoringPageToViewport);
 
         if (sender is not FrameworkElement card || !(bool)e.NewValue)
         {

@@ -679,7 +679,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
         {
             // Each request allows at most 512 records per batch. A batch whose records exceed that
             // presumably shows up as InvalidDataException and is then split by the catch below.
-            MonitoringExportContaminationSnapshot snapshot = await ((IMonitoringContaminationPersistenceRepository)Repository)
+            MonitoringExportContaminationSnapshot snapshot = await Repository
                 .GetExportContaminationSnapshotAsync(
                     eventIds,
                     MaximumStatisticsContaminationBatchRecords,
@@ -1210,7 +1210,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
             // This throws InvalidDataException before any reconciliation when the range exceeds
             // the batch limits. The export stops with no partial writes.
             int maximumRecords = GetContaminationRecordLimit(preflight);
-            await ((IMonitoringContaminationPersistenceRepository)Repository).ReconcileMissingContaminationQualificationsAsync(
+            await Repository.ReconcileMissingContaminationQualificationsAsync(
                     preflight.Events.Select(item => item.Id).ToArray(),
                     maximumRecords,
                     Clock.UtcNow.ToUniversalTime(),
@@ -1232,7 +1232,7 @@ internal sealed class MonitoringProductComposition : IAsyncDisposable, IStorageA
             // the repository for a full reconciliation, after which every key is released.
             if (qualificationGate.Snapshot().RequiresFullReconciliation)
             {
-                await ((IMonitoringContaminationPersistenceRepository)Repository).ReconcileMissingContaminationQualificationsAsync(
+                await Repository.ReconcileMissingContaminationQualificationsAsync(
                         Array.Empty<NoiseEventId>(),
                         MaximumStatisticsContaminationBatchRecords,
                         Clock.UtcNow.ToUniversalTime(),
