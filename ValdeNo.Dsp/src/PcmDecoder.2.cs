@@ -4,7 +4,7 @@ using ValdeNo.Core.Audio;
 
 namespace ValdeNo.Dsp;
 
-/// <summary>Exact PCM decoding for the formats admitted by the Phase 2 capture contract.</summary>
+/// <summary>Exact PCM decoding for the formats admitted by the capture contract.</summary>
 public static class PcmDecoder
 {
     /// <summary>
