@@ -2,7 +2,7 @@ using ValdeNo.Application.Export;
 
 namespace ValdeNo.Presentation.ViewModels;
 
-/// <summary>Outcome after an Evidence Export sprint.</summary>
+/// <summary>Outcome of an evidence export.</summary>
 public enum EvidenceExportOutcomeKind
 {
     Success = 0,
@@ -15,8 +15,8 @@ public enum EvidenceExportOutcomeKind
     OperationalFault = 4,
 }
 
-/// <summary>Sprint completion payload (screens, focus, announcements).</summary>
-public sealed record EvidenceExportSprintOutcome(
+/// <summary>Export completion payload (screens, focus, announcements).</summary>
+public sealed record EvidenceExportOutcome(
     EvidenceExportOutcomeKind Kind,
     EvidenceExportProgressStage ScreenStage,
     bool FocusPrimaryAction,
