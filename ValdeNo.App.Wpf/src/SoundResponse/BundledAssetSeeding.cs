@@ -47,9 +47,9 @@ public sealed class SoundResponseBundledAssetSeeder
         foreach (var item in manifest.Assets)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var filePath = ResolvePackFile(root, item.FileName);
             try
             {
+                var filePath = ResolvePackFile(root, item.FileName);
                 // A valid asset with the same SHA-256 is reused, so reseeding does not import
                 // duplicates.
                 var existing = current.FirstOrDefault(candidate =>

@@ -1,5 +1,8 @@
+using System.Text.Json.Nodes;
 using ValdeNo.Adapters.Sqlite;
+using ValdeNo.App.Wpf.SoundResponse;
 using ValdeNo.Application.SoundResponse;
+using ValdeNo.Application.SoundResponseAssets;
 using ValdeNo.Core.SoundResponse;
 using ValdeNo.Presentation.ViewModels;
 
@@ -7,7 +10,8 @@ namespace ValdeNo.Tests.Presentation;
 
 /// <summary>
 /// The 响应 page's new-rule path as the main window joins it: the page view model over the SQLite
-/// rule store and the playback-device section, the editor opened for a new rule, then saved.
+/// rule store and the playback-device section, the editor opened for a new rule, then saved; and
+/// the initial response audio seeded into the asset library.
 /// </summary>
 public sealed class SoundResponseViewModelTests : IDisposable
 {
@@ -53,6 +57,29 @@ public sealed class SoundResponseViewModelTests : IDisposable
         page.OpenEditor(null);
 
         Assert.Equal(seeded, page.Editor!.PlaybackLibraryAssetIdentities);
+    }
+
+    [Fact]
+    public async Task The_shipped_pack_seeds_its_audio_and_a_listed_file_that_is_missing_becomes_a_notice()
+    {
+        await using var repository = new SqliteMonitoringRepository(Path.Combine(_directory, "monitoring.sqlite3"));
+        await repository.InitializeAsync();
+        var shipped = Path.Combine(AppContext.BaseDirectory, "sound-response", "initial");
+        var pack = Directory.CreateDirectory(Path.Combine(_directory, "pack")).FullName;
+        File.Copy(Path.Combine(shipped, "silence.wav"), Path.Combine(pack, "silence.wav"));
+        var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(shipped, SoundResponseBundledAssetSeeder.ManifestFileName)))!;
+        manifest["assets"]!.AsArray().Add(new JsonObject
+        {
+            ["fileName"] = "missing.wav", ["displayName"] = "缺失的音频", ["sha256"] = new string('a', 64)
+        });
+        File.WriteAllText(Path.Combine(pack, SoundResponseBundledAssetSeeder.ManifestFileName), manifest.ToJsonString());
+        var assets = new SoundResponseAssetConfigurationService(repository, new WindowsSoundResponseAssetStoreOwner(_directory).Store);
+
+        var seeded = await new SoundResponseBundledAssetSeeder(assets).SeedAsync(pack);
+
+        var identity = Assert.Single(seeded.AssetIdentities);
+        Assert.Equal(identity, Assert.Single(await assets.GetLatestAsync()).AssetIdentity.ToString());
+        Assert.Contains("缺失的音频", Assert.Single(seeded.Notices));
     }
 
     private sealed class Session : ISoundResponseSessionControl
