@@ -193,9 +193,13 @@ public static class PcmDecoder
             destination[frameIndex] = (float)(averageData / format.Channels);
             if (frameContainsNonFiniteSample)
             {
-                // When no index buffer is passed this span is empty, so a non-finite frame throws
-                // IndexOutOfRangeException on the DecodeToMono path.
-                nonFiniteFrameIndices[nonFiniteFrameCount] = frameIndex;
+                // When no index buffer is passed (the DecodeToMono path) this span is empty, and the
+                // frame is zeroed without being named.
+                if (!nonFiniteFrameIndices.IsEmpty)
+                {
+                    nonFiniteFrameIndices[nonFiniteFrameCount] = frameIndex;
+                }
+
                 nonFiniteFrameCount++;
             }
         }
